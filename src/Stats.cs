@@ -1,0 +1,6 @@
+using BepInEx;
+using UnityEngine;
+namespace ModernWarfare {
+/// Counters.
+public static class Stats { public static int Spawned; }
+}
