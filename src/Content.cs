@@ -576,7 +576,7 @@ namespace ModernWarfare
         /// created without an icon.
         /// </summary>
         internal static Landfall.TABS.UnitBlueprint Make(string key, string display, string desc, GameObject weapon, List<GameObject> props,
-            ArmorSpec armor, float hp, int cost, float speed, float anim, float step, float balance, float mass = 1f, bool friendly = false)
+            ArmorSpec armor, float hp, int cost, float speed = 1f, float anim = 1f, float step = 1f, float balance = 1f, float mass = 1f, bool friendly = false)
         {
             // icon from the weapon's asset
             string wk = null;

@@ -231,5 +231,27 @@ namespace ModernWarfare
         public static string F(float f) { return f.ToString("0.###", IC); }
         public static string V3(Vector3 v) { return "(" + F(v.x) + "," + F(v.y) + "," + F(v.z) + ")"; }
         static string Key(Keyframe k) { return F(k.time) + ":" + F(k.value); }
+        /// <summary>
+        /// One value for the dump: engine objects by name, floats and vectors in the short forms
+        /// above, a curve by its keys, arrays and lists item by item, and other objects by their
+        /// fields until depth reaches 3, after which they print through ToString.
+        /// </summary>
+        static string Fmt(object v, int depth)
+        {
+            if (v == null) return "null";
+            if (v is UnityEngine.Object) return Nm((UnityEngine.Object)v);
+            if (v is float) return F((float)v);
+            if (v is Vector3) return V3((Vector3)v);
+            if (v is AnimationCurve) return "[" + string.Join(" ", ((AnimationCurve)v).keys.Select(k => Key(k)).ToArray()) + "]";
+            if (v is string) return (string)v;
+            if (v is System.Collections.IEnumerable)
+            {
+                var items = new List<string>();
+                foreach (object x in (System.Collections.IEnumerable)v) items.Add(Fmt(x, depth + 1));
+                return "[" + string.Join(", ", items.ToArray()) + "]";
+            }
+            if (v.GetType().IsValueType || depth >= 3) return v.ToString();
+            return "{" + Fields(v, depth) + "}";
+        }
     }
 }

@@ -63,7 +63,7 @@ namespace ModernWarfare
         /// into ONE instance's bone space so it sticks in the world and equips to the right bone.
         /// </summary>
         public static GameObject Prop(string key, string display, UnitRig.GearType gear, string bone,
-                                      MB body, Material[] mats, int teamSlot)
+                                      MB body, Material[] mats, int teamSlot = -1)
         {
             var go = Prefabs.Clone(staticTemplate, "MW_" + key);
             // Children are removed from the last index down, so the indices still to visit stay

@@ -372,10 +372,10 @@ namespace ModernWarfare
             }
             for (int i = 0; i < 6; i++)
                 FX.Puff(pos - transform.forward * (4f + i * 2f), Random.insideUnitSphere * 2f, 0.8f, new Color(0.85f, 0.87f, 0.9f, 0.55f), 2);
-            // Each homing round locked on this jet loses its target with 60% chance; other
+            // Each IR round locked on this jet loses its target with 60% chance; other
             // guidance keeps its target.
             foreach (Ordnance o in Ordnance.Live)
-                if (o != null && o.target != null && o.target.root == root && o.guide == ShellGuide.Homing && Random.value < 0.6f)
+                if (o != null && o.target != null && o.target.root == root && o.guide == Ordnance.Guide.IR && Random.value < 0.6f)
                     o.target = null;
             Sounds.Play("Flare", pos, 1f, 1f);
             Chaff++;

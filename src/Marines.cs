@@ -59,7 +59,7 @@ namespace ModernWarfare
             if (!AssetLib.Has("M27") || !AssetLib.Has("M16A4")) { Plugin.Log.LogWarning("marines: assets missing, skipped"); return; }
             var P40 = Content.Bullets;
 
-            Landfall.TABS.UnitRig.GearType gearHead = Landfall.TABS.UnitRig.GearType.head, gearTorso = Landfall.TABS.UnitRig.GearType.torso;
+            Landfall.TABS.UnitRig.GearType gearHead = Landfall.TABS.UnitRig.GearType.Head, gearTorso = Landfall.TABS.UnitRig.GearType.Torso;
             var mcA = new Uniforms.Region(1.22f, 1.712f, 0.86f, 0.016f, 0.36f);
             var mcB = new Uniforms.Region(0.10f, 1.31f, 0.50f, 0.011f, 0.36f);
             // If the region-based uniform can't be made, Gear.Uniform is called under the same
@@ -72,9 +72,9 @@ namespace ModernWarfare
 
             Gear.ImportedProp("lwhmarpat", "Lightweight Helmet (MARPAT, ESS)", gearHead, "head", "h_lwhmarpat", Gear.HeadFit(1.04f));
             Gear.ImportedProp("spc", "Scalable Plate Carrier (Rifleman)", gearTorso, "torso", "v_spc", Gear.ChestFit(1.0f));
-            Gear.ImportedProp("spc_belt", "SPC Belt Kit", Landfall.TABS.UnitRig.GearType.hip, "hip", "v_spc_hip", Gear.ChestFit(1.0f));
+            Gear.ImportedProp("spc_belt", "SPC Belt Kit", Landfall.TABS.UnitRig.GearType.Belt, "hip", "v_spc_hip", Gear.ChestFit(1.0f));
             Gear.ImportedProp("spcmg", "Scalable Plate Carrier (Machine Gunner)", gearTorso, "torso", "v_spcmg", Gear.ChestFit(1.0f));
-            Gear.ImportedProp("spcmg_belt", "SPC Belt Kit (MG)", Landfall.TABS.UnitRig.GearType.hip, "hip", "v_spcmg_hip", Gear.ChestFit(1.0f));
+            Gear.ImportedProp("spcmg_belt", "SPC Belt Kit (MG)", Landfall.TABS.UnitRig.GearType.Belt, "hip", "v_spcmg_hip", Gear.ChestFit(1.0f));
             Gear.ImportedProp("spcmk", "Scalable Plate Carrier (Marksman)", gearTorso, "torso", "v_spcmk", Gear.ChestFit(1.0f));
             var mask = Gear.ImportedProp("m50", "M50 Gas Mask (Olive)", gearHead, "head", "f_m50", Gear.HeadFit(1.0f));
             // The mask's renderers start disabled, so units carry it unseen; ShowMask turns them

@@ -103,7 +103,7 @@ namespace ModernWarfare
             return best;
         }
 
-        public static Unit Nearest(Unit self, Vector3 from, float range, System.Func<Unit, bool> filter)
+        public static Unit Nearest(Unit self, Vector3 from, float range, System.Func<Unit, bool> filter = null)
         {
             Unit best = null; float bestScore = range;
             foreach (Unit u in Units())

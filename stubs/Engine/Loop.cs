@@ -1,0 +1,254 @@
+// Stand-in for the engine's (Unity's) frame loop, simulated time, coroutines, logging and
+// Application. A frame is one fixed step of 0.02 s; EngineLoop.Frame() runs one.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class EngineLoop
+    {
+        public const float Step = 0.02f;
+        static readonly List<Object> s_DestroyQueue = new List<Object>();
+        static readonly List<(float at, Action act)> s_Later = new List<(float, Action)>();
+
+        public static bool QuitRequested => Application.s_Quit;
+
+        internal static void QueueDestroy(Object o) => s_DestroyQueue.Add(o);
+        internal static void Later(float delay, Action a) => s_Later.Add((Time.time + delay, a));
+
+        /// <summary>Runs one frame: starts, fixed update, physics, update, coroutines, late update, end of frame, destruction.</summary>
+        public static void Frame()
+        {
+            Time.Advance(Step);
+            Lifecycle.RunStarts();
+            Lifecycle.Run(m => m.FixedUpdate);
+            Coroutines.Run(Coroutines.Phase.Fixed);
+            Physics.Simulate(Time.fixedDeltaTime);
+            Lifecycle.RunStarts();
+            Lifecycle.Run(m => m.Update);
+            Coroutines.Run(Coroutines.Phase.Update);
+            Lifecycle.Run(m => m.LateUpdate);
+            Camera.PreCull();
+            Coroutines.Run(Coroutines.Phase.EndOfFrame);
+            for (int i = 0; i < s_Later.Count; i++)
+                if (s_Later[i].at <= Time.time) { Action a = s_Later[i].act; s_Later.RemoveAt(i--); a(); }
+            while (s_DestroyQueue.Count > 0)
+            {
+                Object[] q = s_DestroyQueue.ToArray();
+                s_DestroyQueue.Clear();
+                foreach (Object o in q) if (!o.m_Destroyed) o.DestroyNow();
+            }
+            SceneManagement.SceneManager.FinishLoads();
+        }
+    }
+
+    public static class Time
+    {
+        public static float time { get; private set; }
+        public static float deltaTime => Step * timeScale;
+        public static float fixedDeltaTime { get; set; } = EngineLoop.Step;
+        public static float unscaledDeltaTime => Step;
+        public static float unscaledTime { get; private set; }
+        public static float realtimeSinceStartup { get; private set; }
+        public static float timeSinceLevelLoad => time - SceneManagement.SceneManager.s_LoadTime;
+        public static float fixedTime => time;
+        public static float smoothDeltaTime => deltaTime;
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static int frameCount { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+        const float Step = EngineLoop.Step;
+        internal static void Advance(float dt)
+        {
+            frameCount++;
+            time += dt * timeScale;
+            unscaledTime += dt;
+            realtimeSinceStartup += dt;
+        }
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Emit(message?.ToString() ?? "Null", "", LogType.Log);
+        public static void Log(object message, Object context) => Log(message);
+        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
+        public static void LogWarning(object message) => Emit(message?.ToString() ?? "Null", "", LogType.Warning);
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
+        public static void LogError(object message) => Emit(message?.ToString() ?? "Null", Environment.StackTrace, LogType.Error);
+        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
+        public static void LogException(Exception e) => Emit(e.GetType().Name + ": " + e.Message, e.StackTrace ?? "", LogType.Exception);
+        public static void LogException(Exception e, Object context) => LogException(e);
+        public static void Assert(bool condition) { if (!condition) Emit("Assertion failed", Environment.StackTrace, LogType.Assert); }
+        public static void DrawLine(Vector3 a, Vector3 b) { }
+        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
+        public static void DrawRay(Vector3 a, Vector3 d) { }
+        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t = 0f) { }
+
+        static void Emit(string msg, string stack, LogType type)
+        {
+            Console.WriteLine((type == LogType.Log ? "" : "[" + type + "] ") + msg + (type == LogType.Exception ? "\n" + stack : ""));
+            Application.Raise(msg, stack, type);
+        }
+    }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+        internal static bool s_Quit;
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isBatchMode => true;
+        public static string dataPath { get; set; } = AppContext.BaseDirectory;
+        public static string persistentDataPath { get; set; } = AppContext.BaseDirectory;
+        public static string streamingAssetsPath => dataPath;
+        public static string version => "1.0";
+        public static string unityVersion => "stand-in";
+        public static string productName => "stand-in";
+        public static int targetFrameRate { get; set; } = -1;
+        public static bool runInBackground { get; set; } = true;
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static void Quit() { s_Quit = true; }
+        public static void Quit(int exitCode) { s_Quit = true; }
+        internal static void Raise(string c, string s, LogType t)
+        {
+            // a handler that throws does not stop the others
+            foreach (LogCallback h in logMessageReceived?.GetInvocationList() ?? Array.Empty<Delegate>())
+                try { h(c, s, t); } catch (Exception e) { Console.WriteLine("log handler: " + e.Message); }
+            logMessageReceivedThreaded?.Invoke(c, s, t);
+        }
+    }
+
+    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
+
+    // ---- coroutines ----
+    public class YieldInstruction { }
+    public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public virtual void Reset() { }
+    }
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        float m_Until;
+        public float waitTime { get; set; }
+        public WaitForSecondsRealtime(float time) { waitTime = time; m_Until = Time.realtimeSinceStartup + time; }
+        public override bool keepWaiting => Time.realtimeSinceStartup < m_Until;
+    }
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> m_P;
+        public WaitUntil(Func<bool> predicate) { m_P = predicate; }
+        public override bool keepWaiting => !m_P();
+    }
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> m_P;
+        public WaitWhile(Func<bool> predicate) { m_P = predicate; }
+        public override bool keepWaiting => m_P();
+    }
+    public class AsyncOperation : YieldInstruction
+    {
+        public bool isDone { get; internal set; }
+        public float progress => isDone ? 1f : 0f;
+        public bool allowSceneActivation { get; set; } = true;
+    }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal readonly MonoBehaviour m_Owner;
+        internal readonly IEnumerator m_Routine;
+        internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
+        internal Coroutines.Phase m_Phase;
+        internal float m_Until;
+        internal object m_Wait;
+        internal bool m_Done;
+        internal int m_Frame;
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Routine = routine; m_Stack.Push(routine); }
+        internal void Stop() { m_Done = true; m_Owner.m_Coroutines.Remove(this); Coroutines.s_All.Remove(this); }
+    }
+
+    internal static class Coroutines
+    {
+        internal enum Phase { Update, Fixed, EndOfFrame }
+        internal static readonly List<Coroutine> s_All = new List<Coroutine>();
+
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
+        {
+            var c = new Coroutine(owner, routine);
+            owner.m_Coroutines.Add(c);
+            s_All.Add(c);
+            Step(c);
+            return c;
+        }
+
+        internal static void StopAll(MonoBehaviour mb) { foreach (Coroutine c in mb.m_Coroutines.ToArray()) c.Stop(); }
+
+        internal static void Run(Phase phase)
+        {
+            foreach (Coroutine c in s_All.ToArray())
+            {
+                if (c.m_Done || c.m_Phase != phase) continue;
+                if (c.m_Owner.m_Destroyed) { c.Stop(); continue; }
+                if (phase != Phase.EndOfFrame && c.m_Frame == Time.frameCount) continue;
+                if (!Ready(c)) continue;
+                Step(c);
+            }
+        }
+
+        static bool Ready(Coroutine c)
+        {
+            switch (c.m_Wait)
+            {
+                case WaitForSeconds _: return Time.time >= c.m_Until - 1e-5f;
+                case Coroutine inner: return inner.m_Done;
+                case CustomYieldInstruction y: return !y.keepWaiting;
+                case AsyncOperation op: return op.isDone;
+                default: return true;
+            }
+        }
+
+        static void Step(Coroutine c)
+        {
+            c.m_Wait = null;
+            c.m_Frame = Time.frameCount;
+            while (!c.m_Done)
+            {
+                IEnumerator top = c.m_Stack.Peek();
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception e) { Debug.LogException(e); c.Stop(); return; }
+                if (c.m_Done) return;
+                if (!more)
+                {
+                    c.m_Stack.Pop();
+                    if (c.m_Stack.Count == 0) { c.Stop(); return; }
+                    continue;
+                }
+                object y = top.Current;
+                c.m_Phase = Phase.Update;
+                switch (y)
+                {
+                    case null: break;
+                    case WaitForSeconds w: c.m_Until = Time.time + w.m_Seconds; break;
+                    case WaitForFixedUpdate _: c.m_Phase = Phase.Fixed; break;
+                    case WaitForEndOfFrame _: c.m_Phase = Phase.EndOfFrame; break;
+                    case Coroutine _: case CustomYieldInstruction _: case AsyncOperation _: break;
+                    case IEnumerator nested: c.m_Stack.Push(nested); continue;
+                }
+                c.m_Wait = y;
+                return;
+            }
+        }
+    }
+}

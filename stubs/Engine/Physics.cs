@@ -1,0 +1,360 @@
+// Stand-in for the engine's (Unity's) physics: colliders tested by their world bounds (box,
+// sphere, capsule, mesh), ray/sphere/box queries with layer masks and trigger rules, and
+// rigidbodies that move their transform and, each fixed step, move by their velocity (no
+// gravity, no collision response). Joints are data only.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+
+    public struct LayerMask
+    {
+        // the engine's built-in layers, then the project's own
+        static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Ground", "Unit" };
+        public int value { get; set; }
+        public static implicit operator int(LayerMask m) => m.value;
+        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
+        public static string LayerToName(int layer) => layer >= 0 && layer < s_Names.Length ? s_Names[layer] : "";
+        public static int NameToLayer(string n) => Array.IndexOf(s_Names, n) is int i && i >= 0 && n != "" ? i : -1;
+        public static int GetMask(params string[] names) { int m = 0; foreach (string n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
+    }
+
+    public class PhysicMaterial : Object
+    {
+        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
+        public PhysicMaterial() { }
+        public PhysicMaterial(string name) { this.name = name; }
+    }
+
+    public class Collider : Component
+    {
+        internal static readonly List<Collider> s_All = new List<Collider>();
+        internal bool m_Enabled = true;
+        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        public bool isTrigger;
+        public PhysicMaterial sharedMaterial, material;
+        public float contactOffset = 0.01f;
+        internal override void Registered(bool on) { if (on) { if (!s_All.Contains(this)) s_All.Add(this); } else s_All.Remove(this); }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
+        internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds lb = LocalBounds;
+                Matrix4x4 m = transform.localToWorldMatrix;
+                Vector3 mn = lb.min, mx = lb.max;
+                Bounds b = new Bounds(m.MultiplyPoint3x4(mn), Vector3.zero);
+                for (int i = 1; i < 8; i++)
+                    b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? mx.x : mn.x, (i & 2) != 0 ? mx.y : mn.y, (i & 4) != 0 ? mx.z : mn.z)));
+                return b;
+            }
+        }
+        public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
+        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
+        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Physics.Test(this, ray.origin, ray.direction, 0f, maxDistance, out hit);
+        internal bool Usable => m_Enabled && !m_Destroyed && gameObject.activeInHierarchy;
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center = Vector3.zero, size = Vector3.one;
+        internal override Bounds LocalBounds => new Bounds(center, size);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center = Vector3.zero;
+        public float radius = 0.5f;
+        internal override Bounds LocalBounds => new Bounds(center, Vector3.one * radius * 2f);
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center = Vector3.zero;
+        public float radius = 0.5f, height = 2f;
+        public int direction = 1;
+        internal override Bounds LocalBounds
+        {
+            get
+            {
+                Vector3 s = Vector3.one * radius * 2f;
+                s[direction] = Mathf.Max(height, radius * 2f);
+                return new Bounds(center, s);
+            }
+        }
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh;
+        public bool convex;
+        internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; internal set; }
+        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
+        public Transform transform { get { Rigidbody r = rigidbody; return r != null ? r.transform : collider != null ? collider.transform : null; } }
+        public Vector3 barycentricCoordinate { get; set; }
+        public int triangleIndex => -1;
+        public Vector2 textureCoord => Vector2.zero;
+    }
+
+    public class Rigidbody : Component
+    {
+        internal static readonly List<Rigidbody> s_All = new List<Rigidbody>();
+        internal override void Registered(bool on) { if (on) { if (!s_All.Contains(this)) s_All.Add(this); } else s_All.Remove(this); }
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
+        float m_Mass = 1f;
+        public float drag, angularDrag = 0.05f;
+        public bool isKinematic, useGravity = true, detectCollisions = true, freezeRotation;
+        public RigidbodyInterpolation interpolation;
+        public CollisionDetectionMode collisionDetectionMode;
+        public RigidbodyConstraints constraints;
+        public Vector3 centerOfMass { get; set; }
+        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+        public float maxAngularVelocity { get; set; } = 7f;
+        public float maxDepenetrationVelocity { get; set; } = 1e10f;
+        public float sleepThreshold { get; set; } = 0.005f;
+        public int solverIterations { get; set; } = 6;
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void MovePosition(Vector3 p) => transform.position = p;
+        public void MoveRotation(Quaternion q) => transform.rotation = q;
+        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
+        public void WakeUp() { }
+        public bool IsSleeping() => velocity == Vector3.zero && angularVelocity == Vector3.zero;
+        public Vector3 GetPointVelocity(Vector3 p) => velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
+
+        public void AddForce(Vector3 f) => AddForce(f, ForceMode.Force);
+        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
+        public void AddForce(Vector3 f, ForceMode mode) { if (!isKinematic) velocity += Change(f, mode); }
+        public void AddRelativeForce(Vector3 f, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(f), mode);
+        public void AddTorque(Vector3 t) => AddTorque(t, ForceMode.Force);
+        public void AddTorque(Vector3 t, ForceMode mode) { if (!isKinematic) angularVelocity += Change(t, mode); }
+        public void AddRelativeTorque(Vector3 t, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(t), mode);
+        public void AddForceAtPosition(Vector3 f, Vector3 p, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(f, mode);
+            AddTorque(Vector3.Cross(p - worldCenterOfMass, f), mode);
+        }
+        public void AddExplosionForce(float force, Vector3 pos, float radius, float upwards = 0f, ForceMode mode = ForceMode.Force)
+        {
+            Vector3 d = position - pos;
+            float dist = d.magnitude;
+            if (radius > 0f && dist > radius) return;
+            float scale = radius > 0f ? 1f - dist / radius : 1f;
+            Vector3 dir = (d + Vector3.up * upwards).normalized;
+            AddForce(dir * force * scale, mode);
+        }
+        Vector3 Change(Vector3 f, ForceMode mode)
+        {
+            switch (mode)
+            {
+                case ForceMode.Force: return f / mass * Time.fixedDeltaTime;
+                case ForceMode.Acceleration: return f * Time.fixedDeltaTime;
+                case ForceMode.Impulse: return f / mass;
+                default: return f;
+            }
+        }
+
+        internal void Integrate(float dt)
+        {
+            if (isKinematic) return;
+            velocity *= Mathf.Clamp01(1f - drag * dt);
+            angularVelocity *= Mathf.Clamp01(1f - angularDrag * dt);
+            if (angularVelocity.sqrMagnitude > maxAngularVelocity * maxAngularVelocity) angularVelocity = angularVelocity.normalized * maxAngularVelocity;
+            if (velocity.sqrMagnitude > 0f) transform.position += velocity * dt;
+            float w = angularVelocity.magnitude;
+            if (w > 1e-6f && !freezeRotation) transform.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, angularVelocity / w) * transform.rotation;
+        }
+    }
+
+    public enum ConfigurableJointMotion { Locked, Limited, Free }
+    public struct JointDrive
+    {
+        public float positionSpring { get; set; }
+        public float positionDamper { get; set; }
+        public float maximumForce { get; set; }
+    }
+    public struct SoftJointLimit { public float limit { get; set; } }
+    public class Joint : Component
+    {
+        public Rigidbody connectedBody;
+        public Vector3 anchor, connectedAnchor, axis = Vector3.right;
+        public float breakForce = float.PositiveInfinity, breakTorque = float.PositiveInfinity;
+        public bool enableCollision, autoConfigureConnectedAnchor = true;
+    }
+    public class ConfigurableJoint : Joint
+    {
+        public ConfigurableJointMotion xMotion, yMotion, zMotion, angularXMotion, angularYMotion, angularZMotion;
+        public JointDrive xDrive, yDrive, zDrive, angularXDrive, angularYZDrive, slerpDrive;
+        public Quaternion targetRotation = Quaternion.identity;
+        public Vector3 targetPosition, targetVelocity, targetAngularVelocity;
+        public SoftJointLimit lowAngularXLimit, highAngularXLimit, angularYLimit, angularZLimit, linearLimit;
+    }
+    public class FixedJoint : Joint { }
+    public class CharacterJoint : Joint { }
+    public class HingeJoint : Joint { }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = ~(1 << 2);
+        public const int AllLayers = -1;
+        public const int IgnoreRaycastLayer = 1 << 2;
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool autoSyncTransforms { get; set; }
+        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
+        static readonly HashSet<(int, int)> s_Ignored = new HashSet<(int, int)>();
+
+        public static void SyncTransforms() { }
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
+        {
+            var k = (Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID()));
+            if (ignore) s_Ignored.Add(k); else s_Ignored.Remove(k);
+        }
+        public static bool GetIgnoreCollision(Collider a, Collider b) =>
+            s_Ignored.Contains((Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID())));
+
+        internal static void Simulate(float dt)
+        {
+            foreach (Rigidbody r in s_RigidbodiesSnapshot())
+                if (!r.m_Destroyed && r.gameObject.activeInHierarchy) r.Integrate(dt);
+        }
+        static Rigidbody[] s_RigidbodiesSnapshot() => Rigidbody.s_All.ToArray();
+
+        static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
+        {
+            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            foreach (Collider c in Collider.s_All.ToArray())
+            {
+                if (!c.Usable) continue;
+                if ((mask & (1 << c.gameObject.layer)) == 0) continue;
+                if (c.isTrigger && !triggers) continue;
+                yield return c;
+            }
+        }
+
+        // ray (or swept sphere, radius r) against one collider's world bounds
+        internal static bool Test(Collider c, Vector3 origin, Vector3 dir, float r, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            Vector3 d = dir.normalized;
+            if (d.sqrMagnitude < 1e-12f) return false;
+            Bounds b = c.bounds;
+            if (r > 0f) b.Expand(r * 2f);
+            if (!b.IntersectRay(new Ray(origin, d), out float t) || t > maxDistance) return false;
+            Vector3 p = origin + d * t;
+            Vector3 n;
+            if (t <= 0f) n = -d;
+            else
+            {
+                Vector3 mn = b.min, mx = b.max;
+                n = Vector3.zero; float best = float.MaxValue;
+                for (int i = 0; i < 3; i++)
+                {
+                    float dl = Math.Abs(p[i] - mn[i]), dh = Math.Abs(p[i] - mx[i]);
+                    if (dl < best) { best = dl; n = Vector3.zero; n[i] = -1f; }
+                    if (dh < best) { best = dh; n = Vector3.zero; n[i] = 1f; }
+                }
+            }
+            hit = new RaycastHit { point = r > 0f ? p - n * r : p, normal = n, distance = t, collider = c };
+            return true;
+        }
+
+        static List<RaycastHit> Cast(Vector3 origin, Vector3 dir, float r, float maxDistance, int mask, QueryTriggerInteraction q)
+        {
+            var list = new List<RaycastHit>();
+            foreach (Collider c in Candidates(mask, q))
+                if (Test(c, origin, dir, r, maxDistance, out RaycastHit h)) list.Add(h);
+            list.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return list;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Cast(origin, direction, 0f, maxDistance, layerMask, q).Count > 0;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var l = Cast(origin, direction, 0f, maxDistance, layerMask, q);
+            hitInfo = l.Count > 0 ? l[0] : default;
+            return l.Count > 0;
+        }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Cast(origin, direction, 0f, maxDistance, layerMask, q).ToArray();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Fill(Cast(origin, direction, 0f, maxDistance, layerMask, q), results);
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Raycast(start, end - start, (end - start).magnitude, layerMask, q);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var l = Cast(origin, direction, radius, maxDistance, layerMask, q);
+            hitInfo = l.Count > 0 ? l[0] : default;
+            return l.Count > 0;
+        }
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Cast(origin, direction, radius, maxDistance, layerMask, q).ToArray();
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Fill(Cast(origin, direction, radius, maxDistance, layerMask, q), results);
+
+        static int Fill(List<RaycastHit> l, RaycastHit[] results)
+        {
+            int n = Math.Min(l.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = l[i];
+            return n;
+        }
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var list = new List<Collider>();
+            foreach (Collider c in Candidates(layerMask, q)) if (c.bounds.SqrDistance(position) <= radius * radius) list.Add(c);
+            return list.ToArray();
+        }
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            Collider[] all = OverlapSphere(position, radius, layerMask, q);
+            int n = Math.Min(all.Length, results.Length);
+            Array.Copy(all, results, n);
+            return n;
+        }
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => OverlapSphere(position, radius, layerMask, q).Length > 0;
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            // the oriented box is tested by its world bounds, as every collider is
+            Bounds box = new Bounds(center, Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                box.Encapsulate(center + orientation * new Vector3((i & 1) != 0 ? halfExtents.x : -halfExtents.x, (i & 2) != 0 ? halfExtents.y : -halfExtents.y, (i & 4) != 0 ? halfExtents.z : -halfExtents.z));
+            var list = new List<Collider>();
+            foreach (Collider c in Candidates(layerMask, q)) if (c.bounds.Intersects(box)) list.Add(c);
+            return list.ToArray();
+        }
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            Collider[] all = OverlapBox(center, halfExtents, orientation, mask, q);
+            int n = Math.Min(all.Length, results.Length);
+            Array.Copy(all, results, n);
+            return n;
+        }
+    }
+}

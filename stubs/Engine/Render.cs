@@ -1,0 +1,577 @@
+// Stand-in for the engine's (Unity's) render-side data: meshes (arrays, submeshes, bounds,
+// normals), materials holding their properties, shaders by name, textures with real pixels,
+// sprites, renderers, LOD groups, lights and cameras. There is no renderer: nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+}
+
+namespace UnityEngine
+{
+    public enum MeshTopology { Triangles = 0, Lines = 3, Points = 5 }
+
+    public struct BoneWeight
+    {
+        public int boneIndex0 { get; set; }
+        public int boneIndex1 { get; set; }
+        public int boneIndex2 { get; set; }
+        public int boneIndex3 { get; set; }
+        public float weight0 { get; set; }
+        public float weight1 { get; set; }
+        public float weight2 { get; set; }
+        public float weight3 { get; set; }
+    }
+
+    public sealed class Mesh : Object
+    {
+        Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
+        Vector4[] m_Tangents = new Vector4[0];
+        Vector2[] m_UV = new Vector2[0], m_UV2 = new Vector2[0];
+        Color[] m_Colors = new Color[0];
+        BoneWeight[] m_BoneWeights = new BoneWeight[0];
+        Matrix4x4[] m_Bindposes = new Matrix4x4[0];
+        List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
+        Bounds m_Bounds;
+        public IndexFormat indexFormat { get; set; }
+        public bool isReadable => true;
+
+        public Mesh() { }
+
+        internal static Mesh Primitive(PrimitiveType type)
+        {
+            // a unit cube stands for every primitive's shape
+            var m = new Mesh { name = type.ToString() };
+            var v = new List<Vector3>(); var t = new List<int>();
+            Vector3[] dirs = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
+            foreach (Vector3 n in dirs)
+            {
+                Vector3 a = Mathf.Abs(n.y) > 0.5f ? Vector3.right : Vector3.up, b = Vector3.Cross(n, a);
+                int s = v.Count;
+                v.Add((n - a - b) * 0.5f); v.Add((n + a - b) * 0.5f); v.Add((n + a + b) * 0.5f); v.Add((n - a + b) * 0.5f);
+                t.AddRange(new[] { s, s + 1, s + 2, s, s + 2, s + 3 });
+            }
+            m.vertices = v.ToArray();
+            m.triangles = t.ToArray();
+            m.RecalculateNormals();
+            return m;
+        }
+
+        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); RecalculateBounds(); } }
+        public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
+        public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = (Vector4[])(value ?? new Vector4[0]).Clone(); }
+        public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = (Vector2[])(value ?? new Vector2[0]).Clone(); }
+        public Vector2[] uv2 { get => (Vector2[])m_UV2.Clone(); set => m_UV2 = (Vector2[])(value ?? new Vector2[0]).Clone(); }
+        public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])(value ?? new Color[0]).Clone(); }
+        public Color32[] colors32 { get => m_Colors.Select(c => (Color32)c).ToArray(); set => m_Colors = (value ?? new Color32[0]).Select(c => (Color)c).ToArray(); }
+        public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set => m_BoneWeights = (BoneWeight[])(value ?? new BoneWeight[0]).Clone(); }
+        public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
+        public int vertexCount => m_Vertices.Length;
+        public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
+
+        public int subMeshCount
+        {
+            get => m_SubMeshes.Count;
+            set
+            {
+                while (m_SubMeshes.Count < value) m_SubMeshes.Add(new int[0]);
+                if (m_SubMeshes.Count > value) m_SubMeshes.RemoveRange(value, m_SubMeshes.Count - value);
+            }
+        }
+        public int[] triangles
+        {
+            get => m_SubMeshes.SelectMany(s => s).ToArray();
+            set { m_SubMeshes = new List<int[]> { Checked(value) }; }
+        }
+        int[] Checked(int[] idx)
+        {
+            idx = (int[])(idx ?? new int[0]).Clone();
+            foreach (int i in idx)
+                if (i < 0 || i >= m_Vertices.Length) throw new ArgumentException("Mesh.triangles: some indices are referencing out of bounds vertices. IndexCount: " + idx.Length + ", VertexCount: " + m_Vertices.Length);
+            if (idx.Length % 3 != 0) throw new ArgumentException("Mesh.triangles: the index count must be a multiple of 3");
+            if (m_Vertices.Length > 65535 && indexFormat == IndexFormat.UInt16) throw new ArgumentException("Mesh.vertices is too large for 16-bit indices");
+            return idx;
+        }
+        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
+        public int[] GetIndices(int submesh) => GetTriangles(submesh);
+        public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
+        public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
+        {
+            if (submesh < 0 || submesh >= m_SubMeshes.Count) throw new IndexOutOfRangeException("Failed setting triangles. Submesh index is out of bounds.");
+            m_SubMeshes[submesh] = Checked(tris);
+            if (calculateBounds) RecalculateBounds();
+        }
+        public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh, true);
+        public void SetIndices(int[] idx, MeshTopology topology, int submesh) => SetTriangles(idx, submesh);
+        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
+        public void SetColors(List<Color> c) => colors = c.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); else uv2 = uvs.ToArray(); }
+        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(m_Vertices); }
+        public void Clear() { m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_UV = new Vector2[0]; m_Colors = new Color[0]; m_SubMeshes = new List<int[]> { new int[0] }; m_Bounds = default; }
+
+        public void RecalculateBounds()
+        {
+            if (m_Vertices.Length == 0) { m_Bounds = default; return; }
+            Bounds b = new Bounds(m_Vertices[0], Vector3.zero);
+            foreach (Vector3 v in m_Vertices) b.Encapsulate(v);
+            m_Bounds = b;
+        }
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[m_Vertices.Length];
+            foreach (int[] s in m_SubMeshes)
+                for (int i = 0; i + 2 < s.Length; i += 3)
+                {
+                    Vector3 f = Vector3.Cross(m_Vertices[s[i + 1]] - m_Vertices[s[i]], m_Vertices[s[i + 2]] - m_Vertices[s[i]]);
+                    n[s[i]] += f; n[s[i + 1]] += f; n[s[i + 2]] += f;
+                }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
+            m_Normals = n;
+        }
+        public void RecalculateTangents() { m_Tangents = new Vector4[m_Vertices.Length]; for (int i = 0; i < m_Tangents.Length; i++) m_Tangents[i] = new Vector4(1, 0, 0, 1); }
+        public void Optimize() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+        public void MarkDynamic() { }
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
+        {
+            var v = new List<Vector3>(); var n = new List<Vector3>(); var subs = new List<int[]>(); var all = new List<int>();
+            foreach (CombineInstance ci in combine)
+            {
+                if (ci.mesh == null) continue;
+                int b = v.Count;
+                Matrix4x4 m = useMatrices ? ci.transform : Matrix4x4.identity;
+                v.AddRange(ci.mesh.m_Vertices.Select(p => m.MultiplyPoint3x4(p)));
+                n.AddRange(ci.mesh.m_Normals.Select(p => m.MultiplyVector(p).normalized));
+                int[] tri = ci.mesh.m_SubMeshes[Math.Min(ci.subMeshIndex, ci.mesh.m_SubMeshes.Count - 1)].Select(i => i + b).ToArray();
+                if (mergeSubMeshes) all.AddRange(tri); else subs.Add(tri);
+            }
+            if (v.Count > 65535) indexFormat = IndexFormat.UInt32;
+            m_Vertices = v.ToArray(); m_Normals = n.Count == v.Count ? n.ToArray() : new Vector3[0];
+            m_SubMeshes = mergeSubMeshes ? new List<int[]> { all.ToArray() } : subs;
+            RecalculateBounds();
+        }
+    }
+
+    public struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public int subMeshIndex { get; set; }
+        public Matrix4x4 transform { get; set; }
+    }
+
+    public sealed class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> s_Known = new Dictionary<string, Shader>();
+        static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
+        Shader() { }
+        /// <summary>Stand-in hook: the game names the shaders it ships.</summary>
+        public static Shader Register(string name) { if (!s_Known.TryGetValue(name, out Shader s)) s_Known[name] = s = new Shader { name = name }; return s; }
+        public static Shader Find(string name) => s_Known.TryGetValue(name, out Shader s) ? s : null;
+        public static int PropertyToID(string name) { if (!s_Ids.TryGetValue(name, out int id)) s_Ids[name] = id = s_Ids.Count + 1; return id; }
+        public bool isSupported => true;
+        public int renderQueue => 2000;
+        static Shader() { Register("Standard"); }
+    }
+
+    public class Material : Object
+    {
+        Shader m_Shader;
+        Dictionary<string, object> m_Props = new Dictionary<string, object>();
+        HashSet<string> m_Keywords = new HashSet<string>();
+        Dictionary<string, string> m_Tags = new Dictionary<string, string>();
+        int m_RenderQueue = -1;
+
+        public Material(Shader shader) { m_Shader = shader; name = ""; }
+        public Material(Material source)
+        {
+            if (source == null) throw new ArgumentNullException(nameof(source));
+            m_Shader = source.m_Shader; name = source.name;
+            m_Props = new Dictionary<string, object>(source.m_Props);
+            m_Keywords = new HashSet<string>(source.m_Keywords);
+            m_Tags = new Dictionary<string, string>(source.m_Tags);
+            m_RenderQueue = source.m_RenderQueue;
+        }
+        internal override Object Duplicate() => new Material(this);
+
+        public Shader shader { get => m_Shader; set => m_Shader = value; }
+        public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : 2000; set => m_RenderQueue = value; }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureScale { get => m_Props.TryGetValue("_MainTex_ST", out object v) ? (Vector2)v : Vector2.one; set => m_Props["_MainTex_ST"] = value; }
+        public Vector2 mainTextureOffset { get => m_Props.TryGetValue("_MainTex_Off", out object v) ? (Vector2)v : Vector2.zero; set => m_Props["_MainTex_Off"] = value; }
+        public string[] shaderKeywords { get => m_Keywords.ToArray(); set => m_Keywords = new HashSet<string>(value ?? new string[0]); }
+        public bool enableInstancing { get; set; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
+
+        // a shader answers for the properties it was given, plus the common ones every shader here has
+        public bool HasProperty(string n) => m_Props.ContainsKey(n) || n == "_Color" || n == "_MainTex";
+        public bool HasProperty(int id) => true;
+        public void SetColor(string n, Color c) => m_Props[n] = c;
+        public Color GetColor(string n) => m_Props.TryGetValue(n, out object v) && v is Color c ? c : Color.white;
+        public void SetFloat(string n, float f) => m_Props[n] = f;
+        public float GetFloat(string n) => m_Props.TryGetValue(n, out object v) && v is float f ? f : 0f;
+        public void SetInt(string n, int i) => m_Props[n] = (float)i;
+        public int GetInt(string n) => (int)GetFloat(n);
+        public void SetVector(string n, Vector4 v) => m_Props[n] = v;
+        public Vector4 GetVector(string n) => m_Props.TryGetValue(n, out object v) && v is Vector4 x ? x : default;
+        public void SetTexture(string n, Texture t) => m_Props[n] = t;
+        public Texture GetTexture(string n) => m_Props.TryGetValue(n, out object v) ? v as Texture : null;
+        public void SetTextureScale(string n, Vector2 s) => m_Props[n + "_ST"] = s;
+        public void SetTextureOffset(string n, Vector2 o) => m_Props[n + "_Off"] = o;
+        public void EnableKeyword(string k) => m_Keywords.Add(k);
+        public void DisableKeyword(string k) => m_Keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => m_Keywords.Contains(k);
+        public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
+        public string GetTag(string tag, bool searchFallbacks) => m_Tags.TryGetValue(tag, out string v) ? v : "";
+        public void CopyPropertiesFromMaterial(Material m) { m_Props = new Dictionary<string, object>(m.m_Props); m_Keywords = new HashSet<string>(m.m_Keywords); }
+    }
+
+    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
+
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        public virtual int mipmapCount => 1;
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        internal Color[] m_Pixels;
+        internal int m_W, m_H;
+        bool m_Mip, m_Readable = true;
+        public TextureFormat format { get; private set; }
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            m_W = Math.Max(1, width); m_H = Math.Max(1, height); format = textureFormat; m_Mip = mipChain;
+            m_Pixels = new Color[m_W * m_H];
+            for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color(0.804f, 0.804f, 0.804f, 1f);
+        }
+
+        public override int width { get => m_W; set { } }
+        public override int height { get => m_H; set { } }
+        public override int mipmapCount
+        {
+            get { if (!m_Mip) return 1; int n = 1, s = Math.Max(m_W, m_H); while (s > 1) { s >>= 1; n++; } return n; }
+        }
+        public bool isReadable => m_Readable;
+        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; } }
+        public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.black, 16).ToArray()); return t; } }
+
+        void Readable() { if (!m_Readable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
+
+        public Color GetPixel(int x, int y) { Readable(); x = Wrap(x, m_W); y = Wrap(y, m_H); return m_Pixels[y * m_W + x]; }
+        int Wrap(int i, int n) => wrapMode == TextureWrapMode.Repeat ? ((i % n) + n) % n : Mathf.Clamp(i, 0, n - 1);
+        public Color GetPixelBilinear(float u, float v)
+        {
+            Readable();
+            float x = u * m_W - 0.5f, y = v * m_H - 0.5f;
+            int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y);
+            float fx = x - x0, fy = y - y0;
+            Color a = GetPixel(x0, y0), b = GetPixel(x0 + 1, y0), c = GetPixel(x0, y0 + 1), d = GetPixel(x0 + 1, y0 + 1);
+            return Color.Lerp(Color.Lerp(a, b, fx), Color.Lerp(c, d, fx), fy);
+        }
+        public Color[] GetPixels() { Readable(); return (Color[])m_Pixels.Clone(); }
+        public Color[] GetPixels(int miplevel) => GetPixels();
+        public Color32[] GetPixels32() => GetPixels().Select(c => (Color32)c).ToArray();
+        public void SetPixel(int x, int y, Color c) { Readable(); if (x >= 0 && y >= 0 && x < m_W && y < m_H) m_Pixels[y * m_W + x] = c; }
+        public void SetPixels(Color[] colors) { Readable(); if (colors.Length != m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available"); m_Pixels = (Color[])colors.Clone(); }
+        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
+        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) m_Readable = false; }
+        public void Compress(bool highQuality) { format = TextureFormat.DXT5; }
+        public bool Resize(int w, int h) { m_W = w; m_H = h; m_Pixels = new Color[w * h]; return true; }
+        public bool Reinitialize(int w, int h) => Resize(w, h);
+        internal void Load(int w, int h, Color[] px) { m_W = w; m_H = h; m_Pixels = px; format = TextureFormat.RGBA32; }
+        public byte[] EncodeToPNG() { Readable(); return Png.Encode(m_W, m_H, m_Pixels); }
+    }
+
+    public static class ImageConversion
+    {
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (!Png.TryDecode(data, out int w, out int h, out Color[] px)) return false;
+            tex.Load(w, h, px);
+            if (markNonReadable) tex.Apply(false, true);
+            return true;
+        }
+        public static byte[] EncodeToPNG(this Texture2D tex) => tex.EncodeToPNG();
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+        {
+            if (texture == null) throw new ArgumentNullException(nameof(texture));
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
+        }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh;
+        public Mesh mesh
+        {
+            get { if (sharedMesh != null && !m_Owned) { sharedMesh = (Mesh)Instantiate(sharedMesh); m_Owned = true; } return sharedMesh; }
+            set { sharedMesh = value; m_Owned = true; }
+        }
+        bool m_Owned;
+    }
+
+    public class Renderer : Component
+    {
+        Material[] m_Materials = new Material[0];
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public int sortingOrder { get; set; }
+        public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; } }
+        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
+        public Material material
+        {
+            get { if (m_Materials.Length > 0 && m_Materials[0] != null && !m_Instanced) { m_Materials[0] = new Material(m_Materials[0]); m_Instanced = true; } return sharedMaterial; }
+            set => sharedMaterial = value;
+        }
+        public Material[] materials
+        {
+            get { if (!m_Instanced) { m_Materials = m_Materials.Select(m => m == null ? null : new Material(m)).ToArray(); m_Instanced = true; } return sharedMaterials; }
+            set => sharedMaterials = value;
+        }
+        bool m_Instanced;
+        public virtual Bounds bounds
+        {
+            get
+            {
+                MeshFilter mf = GetComponent<MeshFilter>();
+                return WorldBounds(mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero));
+            }
+        }
+        internal Bounds WorldBounds(Bounds lb)
+        {
+            Matrix4x4 m = transform.localToWorldMatrix;
+            Vector3 mn = lb.min, mx = lb.max;
+            Bounds b = new Bounds(m.MultiplyPoint3x4(mn), Vector3.zero);
+            for (int i = 1; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? mx.x : mn.x, (i & 2) != 0 ? mx.y : mn.y, (i & 4) != 0 ? mx.z : mn.z)));
+            return b;
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh;
+        public Transform[] bones = new Transform[0];
+        public Transform rootBone;
+        public Bounds localBounds;
+        public bool updateWhenOffscreen;
+        public SkinQuality quality;
+        public override Bounds bounds => WorldBounds(localBounds);
+        public void BakeMesh(Mesh into) { if (sharedMesh != null) { into.vertices = sharedMesh.vertices; into.triangles = sharedMesh.triangles; } }
+    }
+    public enum SkinQuality { Auto, Bone1, Bone2, Bone4 }
+
+    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum LineAlignment { View, TransformZ }
+
+    public class LineRenderer : Renderer
+    {
+        Vector3[] m_Positions = new Vector3[0];
+        public bool useWorldSpace { get; set; } = true;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public AnimationCurve widthCurve { get; set; }
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public Gradient colorGradient { get; set; }
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public LineTextureMode textureMode { get; set; }
+        public LineAlignment alignment { get; set; }
+        public bool loop { get; set; }
+        public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, value); }
+        public void SetPosition(int i, Vector3 p) => m_Positions[i] = p;
+        public Vector3 GetPosition(int i) => m_Positions[i];
+        public void SetPositions(Vector3[] p) { m_Positions = (Vector3[])p.Clone(); }
+    }
+
+    public class TrailRenderer : Renderer
+    {
+        public float time { get; set; } = 5f;
+        public float minVertexDistance { get; set; } = 0.1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; }
+        public AnimationCurve widthCurve { get; set; }
+        public Gradient colorGradient { get; set; }
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public LineTextureMode textureMode { get; set; }
+        public LineAlignment alignment { get; set; }
+        public bool emitting { get; set; } = true;
+        public bool autodestruct { get; set; }
+        public void Clear() { }
+    }
+
+    public struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public float fadeTransitionWidth;
+        public Renderer[] renderers;
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
+        {
+            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
+            this.renderers = renderers;
+            fadeTransitionWidth = 0f;
+        }
+    }
+
+    public class LODGroup : Component
+    {
+        LOD[] m_LODs = new LOD[0];
+        public bool enabled { get; set; } = true;
+        public int lodCount => m_LODs.Length;
+        public float size { get; set; } = 1f;
+        public Vector3 localReferencePoint { get; set; }
+        public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
+        public void SetLODs(LOD[] lods) { m_LODs = (LOD[])(lods ?? new LOD[0]).Clone(); }
+        public void RecalculateBounds()
+        {
+            Bounds? b = null;
+            foreach (LOD l in m_LODs)
+                foreach (Renderer r in l.renderers ?? new Renderer[0])
+                    if (r != null) { if (b == null) b = r.bounds; else { Bounds x = b.Value; x.Encapsulate(r.bounds); b = x; } }
+            if (b != null) { localReferencePoint = transform.InverseTransformPoint(b.Value.center); size = Mathf.Max(b.Value.size.x, b.Value.size.y, b.Value.size.z); }
+        }
+        public void ForceLOD(int index) { }
+    }
+
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; }
+    }
+
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public class Camera : Behaviour
+    {
+        internal static readonly List<Camera> s_All = new List<Camera>();
+        internal override void Registered(bool on) { if (on) { if (!s_All.Contains(this)) s_All.Add(this); } else s_All.Remove(this); }
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public float aspect => (float)Screen.width / Screen.height;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float depth { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
+
+        public static Camera main => s_All.FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
+        public static Camera current => main;
+        public static Camera[] allCameras => s_All.Where(c => c.isActiveAndEnabled).ToArray();
+
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            Vector3 v = transform.InverseTransformPoint(p);
+            float f = 0.5f * Screen.height / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            if (Mathf.Abs(v.z) < 1e-5f) v.z = 1e-5f;
+            return new Vector3(Screen.width * 0.5f + v.x / v.z * f, Screen.height * 0.5f + v.y / v.z * f, v.z);
+        }
+        public Ray ScreenPointToRay(Vector3 s)
+        {
+            float f = 0.5f * Screen.height / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            Vector3 d = new Vector3(s.x - Screen.width * 0.5f, s.y - Screen.height * 0.5f, f);
+            return new Ray(transform.position, transform.TransformDirection(d));
+        }
+        public void Render() { }
+
+        // OnPreCull goes to the scripts on each enabled camera's object
+        internal static void PreCull()
+        {
+            foreach (Camera c in s_All.ToArray())
+            {
+                if (!c.isActiveAndEnabled) continue;
+                foreach (Component k in c.gameObject.m_Components.ToArray())
+                    if (k is MonoBehaviour mb && mb.m_Started && mb.isActiveAndEnabled && mb.m_Msgs?.OnPreCull != null) Lifecycle.Call(mb, mb.m_Msgs.OnPreCull);
+            }
+        }
+    }
+
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int w, int h, int depth) { width = w; height = h; }
+        public static RenderTexture active { get; set; }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+        public static bool fullScreen { get; set; }
+        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
+    }
+
+    public static class ScreenCapture
+    {
+        // there is no renderer: the capture is a blank image of the screen's size
+        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
+        public static void CaptureScreenshot(string filename, int superSize)
+        {
+            int s = Math.Max(1, superSize);
+            var px = new Color[Screen.width * s * Screen.height * s];
+            for (int i = 0; i < px.Length; i++) px[i] = Color.black;
+            System.IO.File.WriteAllBytes(filename, Png.Encode(Screen.width * s, Screen.height * s, px));
+        }
+    }
+
+    public static class QualitySettings
+    {
+        public static float lodBias { get; set; } = 1f;
+        public static int maximumLODLevel { get; set; }
+        public static int antiAliasing { get; set; }
+        public static float shadowDistance { get; set; } = 150f;
+    }
+}
