@@ -172,13 +172,16 @@ namespace UnityEngine
         static readonly Dictionary<string, Shader> s_Known = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
         Shader() { }
-        /// <summary>Stand-in hook: the game names the shaders it ships.</summary>
-        public static Shader Register(string name) { if (!s_Known.TryGetValue(name, out Shader s)) s_Known[name] = s = new Shader { name = name }; return s; }
-        public static Shader Find(string name) => s_Known.TryGetValue(name, out Shader s) ? s : null;
+        // every name answers with its one shader
+        public static Shader Find(string name)
+        {
+            if (name == null) return null;
+            if (!s_Known.TryGetValue(name, out Shader s)) s_Known[name] = s = new Shader { name = name };
+            return s;
+        }
         public static int PropertyToID(string name) { if (!s_Ids.TryGetValue(name, out int id)) s_Ids[name] = id = s_Ids.Count + 1; return id; }
         public bool isSupported => true;
         public int renderQueue => 2000;
-        static Shader() { Register("Standard"); }
     }
 
     public class Material : Object

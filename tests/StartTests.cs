@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using Landfall.TABS;
+using Landfall.TABS.Save;
+using ModernWarfare;
+using UnityEngine;
+using Xunit;
+
+namespace ModernWarfare.Tests
+{
+    [Collection("game")]
+    public class StartTests
+    {
+        [Fact]
+        public void LoadingAppliesEveryPatchSetAndCreatesTheRunner()
+        {
+            string log = Game.Log;
+            Assert.Contains("Modern Warfare 1.0.0 loaded from " + Game.Folder, log);
+            Assert.DoesNotContain("patch", log.Split('\n').Where(l => l.Contains("[Error") || l.Contains("[Warning")).Aggregate("", (a, l) => a + l));
+            Assert.DoesNotContain("not found", log);
+            var patched = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.GUID)).Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
+            foreach (string m in new[] { "Localizer.GetSinglePhrase", "TABSSave.GetFactionBar", "ProjectileHit.DoGameplayEffects", "HealthHandler.TakeDamage",
+                                         "BrushBehaviourBase.CanPlace", "UnitPlacementBrush.Update", "Water.OnTriggerStay", "GooglyEye.Start", "RangeWeapon.Attack", "ProjectileHit.Hit" })
+                Assert.Contains(m, patched);
+            Assert.NotNull(UnityEngine.Object.FindObjectOfType<Runner>());
+        }
+
+        [Fact]
+        public void ContentBuildRegistersFactionsUnitsAndSounds()
+        {
+            Assert.True(Content.Built);
+            string log = Game.Log;
+            Assert.Matches(@"Modern Warfare content built in [0-9.]+s: \d+ units, \d+ weapons, \d+ props", log);
+            Assert.DoesNotContain("failed", log);
+            Assert.DoesNotContain(log.Split('\n'), l => l.StartsWith("[Error") || l.StartsWith("[Exception"));
+            var ldb = DM.ContentDatabase.Instance().LandfallContentDatabase;
+            var factions = R.Get<Dictionary<DatabaseID, Faction>>(ldb, "m_factions").Values.Select(f => f.Entity.Name).ToList();
+            Assert.Contains("FACTION_MW_US", factions);
+            Assert.Contains("FACTION_MW_RU", factions);
+            UnitBlueprint rifleman = ldb.GetUnitBlueprints().Single(b => b.Entity.Name == "UNIT_MW_M4RIFLEMAN");
+            Assert.Same(Weapons.All["M4A1"], rifleman.RightWeapon);
+            Assert.Same(rifleman, ldb.GetUnitBlueprint(rifleman.Entity.GUID));
+            var loose = R.Get<Dictionary<DatabaseID, UnityEngine.Object>>(DM.ContentDatabase.Instance().AssetLoader, "m_nonStreamableAssets");
+            Assert.Same(rifleman, loose[rifleman.Entity.GUID]);
+            Assert.Contains(Content.US, u => u == rifleman);
+            Assert.NotNull(rifleman.Entity.SpriteIcon);
+            var bank = ServiceLocator.GetService<SoundPlayer>().soundBank;
+            Assert.Contains(bank.Categories, c => c.categoryName == "Modern Warfare" && c.soundEffects.Any(s => s.soundRef == "M4A1"));
+        }
+
+        [Fact]
+        public void GameAnswersModNamesAndAppendsModFactionsToTheBarOnce()
+        {
+            Assert.Equal("M4A1 Rifleman", Localizer.GetSinglePhrase("UNIT_MW_M4RIFLEMAN", Localizer.Locale.en, true, ""));
+            Assert.Equal("Deadeye", Localizer.GetSinglePhrase("UNIT_WESTERN_DEADEYE", Localizer.Locale.en, true, ""));
+            Faction[] bar = new TABSSave().GetFactionBar();
+            Assert.Equal("FACTION_WESTERN", bar[0].Entity.Name);
+            var ours = bar.Where(f => f.Entity.Name.StartsWith("FACTION_MW_")).ToList();
+            Assert.Equal(Registry.OurFactions.Count, ours.Count);
+            Assert.Equal(ours, bar.Skip(bar.Length - ours.Count));
+        }
+
+        [Fact]
+        public void IdsStepPastTakenNumbersAndRepeatKeysGetNewIds()
+        {
+            DatabaseID a = Registry.Id("test:same"), b = Registry.Id("test:same");
+            Assert.NotEqual(a, b);
+            Assert.Equal(a.m_ID + 1, b.m_ID);
+            // an id already in a table is stepped past too
+            DatabaseID c = Registry.Id("test:taken");
+            Registry.AddProp(new DatabaseID(-1, c.m_ID + 1), new GameObject("taken"));
+            DatabaseID d = Registry.Id("test:taken");
+            Assert.Equal(c.m_ID + 2, d.m_ID);
+        }
+
+        [Fact]
+        public void FactionBarPostfixLeavesTheArrayAloneWhenNothingIsNew()
+        {
+            Faction[] bar = new TABSSave().GetFactionBar();
+            var postfix = AccessTools.Method(typeof(Registry), "FactionBarPostfix");
+            object[] args = { bar };
+            postfix.Invoke(null, args);
+            Assert.Same(bar, args[0]);
+        }
+    }
+
+    public class HostRunTests
+    {
+        [Fact]
+        public void DumpFlagWritesEverySectionDeletesTheFlagAndQuits()
+        {
+            string dir = HostRun.NewFolder();
+            File.WriteAllText(Path.Combine(dir, "dump.flag"), "");
+            string output = HostRun.Run(dir);
+            Assert.Contains(", quit", output);
+            Assert.DoesNotContain(output.Split('\n'), l => l.StartsWith("[Error") || l.StartsWith("[Exception"));
+            Assert.False(File.Exists(Path.Combine(dir, "dump.flag")));
+            string dump = File.ReadAllText(Path.Combine(dir, "dump.txt"));
+            foreach (string s in new[] { "SCENES", "FACTIONS", "BLUEPRINTS", "UNIT BASES", "WEAPONS", "PROJECTILES", "COMBAT MOVES", "PROPS", "SOUNDBANK", "MAPS", "VOICES" })
+                Assert.Contains("##### " + s + "\n", dump);
+            Assert.Contains("BP 'UNIT_MW_M4RIFLEMAN'", dump);
+            Assert.Contains("atkCurve=[", dump);
+            Assert.DoesNotContain(" !! ", dump);
+        }
+
+        [Fact]
+        public void DevFlagWritesTheBodyDumpAndIcons()
+        {
+            string dir = HostRun.NewFolder();
+            File.WriteAllText(Path.Combine(dir, "dev.flag"), "");
+            HostRun.Run(dir, 200);
+            string dev = Path.Combine(dir, "dev");
+            Assert.StartsWith("v ", File.ReadAllText(Path.Combine(dev, "tabs_body.obj")));
+            Assert.Contains("\"head\"", File.ReadAllText(Path.Combine(dev, "tabs_body.json")));
+            Assert.True(File.Exists(Path.Combine(dev, "icon_u_M4Rifleman.png")));
+            Assert.True(File.Exists(Path.Combine(dev, "icon_w_M4A1.png")));
+        }
+    }
+}
