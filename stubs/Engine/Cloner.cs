@@ -38,6 +38,7 @@ namespace UnityEngine
             Transform t = copy.transform;
             Vector3 wp = src.transform.position; Quaternion wr = src.transform.rotation;
             if (parent != null) { t.m_Parent = parent; parent.m_Children.Add(t); }
+            GameObject.s_HierarchyVersion++;
             if (pos.HasValue) { t.position = pos.Value; t.rotation = rot ?? Quaternion.identity; }
             else if (parent != null && worldStays) { t.position = wp; t.rotation = wr; }
 
@@ -51,6 +52,7 @@ namespace UnityEngine
             GameObject sg = s.gameObject;
             var g = new GameObject(sg.name) { layer = sg.layer, tag = sg.tag, hideFlags = sg.hideFlags };
             g.m_ActiveSelf = sg.m_ActiveSelf;
+            GameObject.s_HierarchyVersion++;
             Transform t = g.transform;
             t.m_LocalPosition = s.m_LocalPosition; t.m_LocalRotation = s.m_LocalRotation; t.m_LocalScale = s.m_LocalScale;
             if (parent != null) { t.m_Parent = parent; parent.m_Children.Add(t); }

@@ -167,13 +167,19 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public SceneManagement.Scene scene => new SceneManagement.Scene(transform.root.gameObject.m_Scene);
         public bool activeSelf => m_ActiveSelf;
+        // any SetActive or reparenting bumps the version, which drops every cached answer
+        internal static int s_HierarchyVersion;
+        int m_ActiveVersion = -1;
+        bool m_ActiveCache;
         public bool activeInHierarchy
         {
             get
             {
-                for (Transform t = m_Transform; t != null; t = t.m_Parent)
-                    if (!t.m_GameObject.m_ActiveSelf) return false;
-                return true;
+                if (m_ActiveVersion == s_HierarchyVersion) return m_ActiveCache;
+                bool a = m_ActiveSelf && (m_Transform.m_Parent == null || m_Transform.m_Parent.m_GameObject.activeInHierarchy);
+                m_ActiveCache = a;
+                m_ActiveVersion = s_HierarchyVersion;
+                return a;
             }
         }
         public bool CompareTag(string t) => tag == t;
@@ -184,6 +190,7 @@ namespace UnityEngine
             if (m_ActiveSelf == value) return;
             bool before = activeInHierarchy;
             m_ActiveSelf = value;
+            s_HierarchyVersion++;
             bool after = activeInHierarchy;
             if (before != after) Lifecycle.HierarchyChanged(this, after);
         }
@@ -298,6 +305,7 @@ namespace UnityEngine
             foreach (Transform child in m_Transform.m_Children.ToArray()) child.m_GameObject.DestroyNow();
             foreach (Component c in m_Components.ToArray()) if (!(c is Transform)) Lifecycle.Remove(c, active);
             if (m_Transform.m_Parent != null) m_Transform.m_Parent.m_Children.Remove(m_Transform);
+            s_HierarchyVersion++;
             m_Transform.m_Destroyed = true;
             m_Destroyed = true;
             s_All.Remove(this);

@@ -234,7 +234,7 @@ namespace UnityEngine
         internal static void Simulate(float dt)
         {
             foreach (Rigidbody r in s_RigidbodiesSnapshot())
-                if (!r.m_Destroyed && r.gameObject.activeInHierarchy) r.Integrate(dt);
+                if (!r.isKinematic && (r.velocity != Vector3.zero || r.angularVelocity != Vector3.zero) && !r.m_Destroyed && r.gameObject.activeInHierarchy) r.Integrate(dt);
         }
         static Rigidbody[] s_RigidbodiesSnapshot() => Rigidbody.s_All.ToArray();
 

@@ -126,6 +126,7 @@ namespace UnityEngine
             SceneManagement.SceneData scene = root.m_GameObject.m_Scene;
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = p;
+            GameObject.s_HierarchyVersion++;
             if (p != null) p.m_Children.Add(this);
             else m_GameObject.m_Scene = scene;
             if (worldPositionStays)
