@@ -433,7 +433,7 @@ namespace ModernWarfare
             }
             if (name == "tanks")
             {
-                Line(red, U("M1A2"), 1, -40f, 0f, 0f);
+                Line(red, U("M1A2SEPv3"), 1, -40f, 0f, 0f);
                 Line(red, U("JavelinGunner"), 2, -30f, -12f, 24f);
                 Line(red, U("M4Rifleman"), 3, -30f, -6f, 4f);
                 Line(blue, U("T90M"), 1, 40f, 0f, 0f);
@@ -447,8 +447,8 @@ namespace ModernWarfare
                 Line(red, U("AH64"), 1, -45f, 10f, 0f);
                 Line(red, U("StingerGunner"), 2, -25f, -4f, 8f);
                 Line(red, U("M4Rifleman"), 3, -25f, -6f, 4f);
-                Line(blue, U("Su25"), 1, 60f, 10f, 0f);
-                Line(blue, U("Mi24"), 1, 45f, -10f, 0f);
+                Line(blue, U("SU25"), 1, 60f, 10f, 0f);
+                Line(blue, U("MI24"), 1, 45f, -10f, 0f);
                 Line(blue, U("IglaGunner"), 2, 25f, -4f, 8f);
                 Line(blue, U("AKRifleman"), 3, 25f, -6f, 4f);
                 return;

@@ -215,7 +215,7 @@ namespace Landfall.TABS
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DoGameplayEffects(HitData hit, float m, Unit unit)
         {
-            if (hit.rigidbody != null && force != 0f) hit.rigidbody.AddForce(transform.forward * force * m, ForceMode.Impulse);
+            if (hit.rigidbody != null && force != 0f) hit.rigidbody.AddForce(transform.forward * force * m, ForceMode.Force);
             Damagable d = hit.rigidbody != null ? hit.rigidbody.GetComponentInParent<Damagable>() : hit.collider?.GetComponentInParent<Damagable>();
             if (d == null || !m_Hurt.Add(d)) return;
             GameObject spawner = GetComponent<TeamHolder>()?.spawner;
