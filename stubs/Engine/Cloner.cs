@@ -39,6 +39,7 @@ namespace UnityEngine
             Vector3 wp = src.transform.position; Quaternion wr = src.transform.rotation;
             if (parent != null) { t.m_Parent = parent; parent.m_Children.Add(t); }
             GameObject.s_HierarchyVersion++;
+            t.MarkDirty();
             if (pos.HasValue) { t.position = pos.Value; t.rotation = rot ?? Quaternion.identity; }
             else if (parent != null && worldStays) { t.position = wp; t.rotation = wr; }
 

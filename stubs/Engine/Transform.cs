@@ -16,12 +16,39 @@ namespace UnityEngine
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
         public bool hasChanged { get; set; }
+        // world pose, worked out on demand and kept until this transform or an ancestor moves;
+        // a dirty transform's descendants are all dirty too
+        bool m_Dirty = true, m_InverseDirty = true;
+        Matrix4x4 m_World, m_WorldInverse;
+        Quaternion m_WorldRotation;
+        static int s_Stamps;
+        // changes each time the world pose is worked out anew
+        internal int m_PoseStamp;
 
         internal Transform() { }
 
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        internal void MarkDirty()
+        {
+            hasChanged = true;
+            if (m_Dirty) return;
+            m_Dirty = true;
+            m_InverseDirty = true;
+            foreach (Transform c in m_Children) c.MarkDirty();
+        }
+
+        void Clean()
+        {
+            if (!m_Dirty) return;
+            Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+            if (m_Parent == null) { m_World = local; m_WorldRotation = m_LocalRotation; }
+            else { m_World = m_Parent.localToWorldMatrix * local; m_WorldRotation = m_Parent.rotation * m_LocalRotation; }
+            m_Dirty = false;
+            m_PoseStamp = ++s_Stamps;
+        }
+
+        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; MarkDirty(); } }
+        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); MarkDirty(); } }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; MarkDirty(); } }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
@@ -31,21 +58,22 @@ namespace UnityEngine
         }
         public Quaternion rotation
         {
-            get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
+            get { Clean(); return m_WorldRotation; }
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
-        public Matrix4x4 localToWorldMatrix
+        public Matrix4x4 localToWorldMatrix { get { Clean(); return m_World; } }
+        public Matrix4x4 worldToLocalMatrix
         {
             get
             {
-                Matrix4x4 m = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
-                return m_Parent == null ? m : m_Parent.localToWorldMatrix * m;
+                Clean();
+                if (m_InverseDirty) { m_WorldInverse = m_World.inverse; m_InverseDirty = false; }
+                return m_WorldInverse;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
@@ -126,6 +154,8 @@ namespace UnityEngine
             SceneManagement.SceneData scene = root.m_GameObject.m_Scene;
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = p;
+            m_Dirty = false;
+            MarkDirty();
             GameObject.s_HierarchyVersion++;
             if (p != null) p.m_Children.Add(this);
             else m_GameObject.m_Scene = scene;
