@@ -37,7 +37,7 @@ namespace ModernWarfare
         {
             rb = GetComponent<Rigidbody>();
             unit = GetComponentInParent<Landfall.TABS.Unit>();
-            if (fall == null) fall = typeof(Mount).GetMethod("Fall", BindingFlags.Public | BindingFlags.Instance);
+            if (fall == null) fall = typeof(Mount).GetMethod("Fall", BindingFlags.NonPublic | BindingFlags.Instance);
             var clip = Sounds.ArmaClip("EngineWheeled");
             if (clip != null)
             {

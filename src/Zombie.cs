@@ -135,8 +135,9 @@ namespace ModernWarfare
             }
 
             pick -= dt;
-            // While a dead prey is still being chewed, retargeting is suspended.
-            bool eating = prey != null && !Targets.Alive(prey) && chew > 0f;
+            // While a dead prey is not yet counted or is still being chewed, retargeting is
+            // suspended.
+            bool eating = prey != null && !Targets.Alive(prey) && (!counted || chew > 0f);
             // Retargets every 0.30 s, or at once when prey is missing or dead and chewing is not
             // under way.
             if (!eating && (pick <= 0f || prey == null || !Targets.Alive(prey)))

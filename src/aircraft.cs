@@ -964,7 +964,7 @@ namespace ModernWarfare
             if (d.DoorGuns != null) foreach (var dg in d.DoorGuns) SetupDoorGun(b, bas, dg, poser);
             var fl = bas.gameObject.AddComponent<HeliFlight>();
             fl.mode = d.Mode; fl.exit = d.Exit; fl.seats = d.Seats.Length; fl.pilotSeats = d.PilotSeats; fl.passengerFrom = d.PassengerFrom; fl.passengerCount = d.PassengerCount;
-            fl.cruiseAlt = d.CruiseAlt; fl.speed = d.Speed; fl.orbitRadius = d.Orbit; fl.dropAlt = d.DropAlt; fl.sniper = d.Sniper;
+            fl.cruiseAlt = d.CruiseAlt; fl.speed = d.Speed; fl.orbitRadius = d.Orbit; fl.dropAlt = d.DropAlt; fl.standoff = d.Standoff; fl.sniper = d.Sniper;
             fl.mainRotor = b.transform.FindDeep("MainRotor"); fl.tailRotor = b.transform.FindDeep("TailRotor");
             fl.loopSound = d.Loop; fl.engineSound = d.Engine; fl.gunLoop = d.GunLoop; fl.flares = d.Flares; fl.sniper = d.Sniper; fl.naval = d.Naval;
             // Post runs after HeliFlight is added and after the door guns are set up, so weapon
