@@ -58,7 +58,13 @@ namespace ModernWarfare.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "mw-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            foreach (string f in Directory.GetFiles(Program.DefaultFolder())) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            string from = Program.DefaultFolder();
+            foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(dir, Path.GetRelativePath(from, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
             return dir;
         }
 

@@ -52,6 +52,19 @@ namespace ModernWarfare.Tests
         }
 
         [Fact]
+        public void ShippedArtFolderLetsEveryBuilderRegister()
+        {
+            Assert.Matches(@"Imported assets: 82 meshes in .*arma", Game.Log);
+            var factions = DM.ContentDatabase.Instance().GetFactionsOrderedByIndex().Select(f => f.Entity.Name).ToList();
+            foreach (string f in new[] { "US", "RU", "FORT", "POLICE", "UK", "USMC" }) Assert.Contains("FACTION_MW_" + f, factions);
+            foreach (string k in new[] { "UKRifleman", "MarineRifleman", "M2A2", "BTR82A", "M1A2SEPv3", "T90M", "T72B3", "ZSU234", "Challenger2", "Warrior",
+                                         "FMTV", "Stryker", "MarineBoat", "LHD", "AH6", "MH6", "UH60", "AH64", "AH1Z", "A10", "MI8", "MI24", "SU25",
+                                         "ApacheAH1", "WildcatAH1", "MerlinHC3", "UH1Y", "M240Gunner", "KordGunner", "SandbagWall", "CRAM", "M252Mortar",
+                                         "BarracksUS", "TentUSMC", "PoliceOfficer", "RiotPolice", "ChemGroza", "SpetsnazVSS", "MXCAssaulter", "RPKGunner" })
+                Assert.True(Units.All.ContainsKey(k), k);
+        }
+
+        [Fact]
         public void GameAnswersModNamesAndAppendsModFactionsToTheBarOnce()
         {
             Assert.Equal("M4A1 Rifleman", Localizer.GetSinglePhrase("UNIT_MW_M4RIFLEMAN", Localizer.Locale.en, true, ""));
