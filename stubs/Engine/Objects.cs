@@ -106,6 +106,13 @@ namespace UnityEngine
         public static Object FindObjectOfType(Type type) => Find(type, false).FirstOrDefault();
         static IEnumerable<Object> Find(Type type, bool inactive)
         {
+            // scripts that have woken are the only ones that can be live and active
+            if (!inactive && typeof(MonoBehaviour).IsAssignableFrom(type))
+            {
+                foreach (MonoBehaviour mb in Lifecycle.s_Live.ToArray())
+                    if (!mb.m_Destroyed && type.IsInstanceOfType(mb) && mb.gameObject.activeInHierarchy && mb.gameObject.InLoadedScene) yield return mb;
+                yield break;
+            }
             foreach (GameObject g in GameObject.s_All.ToArray())
             {
                 if (g.m_Destroyed || !g.InLoadedScene) continue;

@@ -245,8 +245,10 @@ namespace UnityEngine
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
-            foreach (Collider c in Collider.s_All.ToArray())
+            List<Collider> all = Collider.s_All;
+            for (int i = 0; i < all.Count; i++)
             {
+                Collider c = all[i];
                 if (!c.Usable) continue;
                 if ((mask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && !triggers) continue;
@@ -261,14 +263,17 @@ namespace UnityEngine
             Vector3 d = dir.normalized;
             if (d.sqrMagnitude < 1e-12f) return false;
             Bounds b = c.bounds;
-            if (r > 0f) b.Expand(r * 2f);
-            if (!b.IntersectRay(new Ray(origin, d), out float t) || t > maxDistance) return false;
+            Vector3 mn = b.min, mx = b.max;
+            if (r > 0f) { mn.x -= r; mn.y -= r; mn.z -= r; mx.x += r; mx.y += r; mx.z += r; }
+            // slab test; a ray starting inside hits at distance 0
+            float t0 = 0f, t1 = maxDistance;
+            if (!Slab(origin.x, d.x, mn.x, mx.x, ref t0, ref t1) || !Slab(origin.y, d.y, mn.y, mx.y, ref t0, ref t1) || !Slab(origin.z, d.z, mn.z, mx.z, ref t0, ref t1)) return false;
+            float t = t0;
             Vector3 p = origin + d * t;
             Vector3 n;
             if (t <= 0f) n = -d;
             else
             {
-                Vector3 mn = b.min, mx = b.max;
                 n = Vector3.zero; float best = float.MaxValue;
                 for (int i = 0; i < 3; i++)
                 {
@@ -279,6 +284,16 @@ namespace UnityEngine
             }
             hit = new RaycastHit { point = r > 0f ? p - n * r : p, normal = n, distance = t, collider = c };
             return true;
+        }
+
+        static bool Slab(float o, float d, float mn, float mx, ref float t0, ref float t1)
+        {
+            if (Math.Abs(d) < 1e-9f) return o >= mn && o <= mx;
+            float a = (mn - o) / d, b = (mx - o) / d;
+            if (a > b) { float x = a; a = b; b = x; }
+            if (a > t0) t0 = a;
+            if (b < t1) t1 = b;
+            return t0 <= t1;
         }
 
         static List<RaycastHit> Cast(Vector3 origin, Vector3 dir, float r, float maxDistance, int mask, QueryTriggerInteraction q)
