@@ -10,6 +10,7 @@ namespace UnityEngine
     internal sealed class Messages
     {
         public MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy, OnPreCull;
+        public MethodInfo OnTriggerStay;
     }
 
     internal static class Lifecycle
@@ -22,16 +23,17 @@ namespace UnityEngine
         {
             if (s_Cache.TryGetValue(t, out Messages m)) return m;
             m = new Messages();
-            foreach (FieldInfo f in typeof(Messages).GetFields()) f.SetValue(m, Find(t, f.Name));
+            foreach (FieldInfo f in typeof(Messages).GetFields()) f.SetValue(m, Find(t, f.Name, f.Name == "OnTriggerStay" ? new[] { typeof(Collider) } : Type.EmptyTypes));
             s_Cache[t] = m;
             return m;
         }
 
-        static MethodInfo Find(Type t, string name)
+        static MethodInfo Find(Type t, string name) => Find(t, name, Type.EmptyTypes);
+        static MethodInfo Find(Type t, string name, Type[] args)
         {
             for (Type k = t; k != null && k != typeof(MonoBehaviour) && k != typeof(ScriptableObject) && k != typeof(object); k = k.BaseType)
             {
-                MethodInfo mi = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                MethodInfo mi = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
                 if (mi != null) return mi;
             }
             return null;
@@ -45,6 +47,12 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             catch (Exception e) { Debug.LogException(e); }
             return null;
+        }
+
+        internal static void Call(object target, MethodInfo m, object arg)
+        {
+            try { m.Invoke(target, new[] { arg }); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
         internal static void Message(object target, string name)

@@ -239,6 +239,26 @@ namespace UnityEngine
         {
             foreach (Rigidbody r in s_RigidbodiesSnapshot())
                 if (!r.isKinematic && (r.velocity != Vector3.zero || r.angularVelocity != Vector3.zero) && !r.m_Destroyed && r.gameObject.activeInHierarchy) r.Integrate(dt);
+            Triggers();
+        }
+
+        // each step, the scripts on a trigger hear OnTriggerStay for every collider with a body inside it
+        static void Triggers()
+        {
+            foreach (Collider t in Collider.s_All.ToArray())
+            {
+                if (!t.isTrigger || !t.Usable) continue;
+                var scripts = new List<MonoBehaviour>();
+                foreach (Component c in t.gameObject.m_Components)
+                    if (c is MonoBehaviour mb && mb.isActiveAndEnabled && mb.m_Msgs?.OnTriggerStay != null) scripts.Add(mb);
+                if (scripts.Count == 0) continue;
+                Bounds tb = t.bounds;
+                foreach (Collider o in Collider.s_All.ToArray())
+                {
+                    if (o == t || o.isTrigger || !o.Usable || o.attachedRigidbody == null || !o.bounds.Intersects(tb)) continue;
+                    foreach (MonoBehaviour mb in scripts) if (!mb.m_Destroyed) Lifecycle.Call(mb, mb.m_Msgs.OnTriggerStay, o);
+                }
+            }
         }
         static Rigidbody[] s_RigidbodiesSnapshot() => Rigidbody.s_All.ToArray();
 

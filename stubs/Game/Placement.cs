@@ -10,7 +10,8 @@ namespace Landfall.TABS.UnitPlacement
     {
         public LayerMask PrimaryActionMask = 1 << Layers.Ground;
         public LayerMask InvalidUnitPlacementMask = 1 << 4;
-        public LayerMask UnitMask = 1 << Layers.Unit;
+        // units, and whatever else stands on the map's default layer
+        public LayerMask UnitMask = (1 << 0) | (1 << Layers.Unit);
         public Vector3 Position;
     }
 

@@ -348,9 +348,10 @@ namespace Landfall.TABS
             b.layer = Layers.Unit;
             Rigidbody rb = b.AddComponent<Rigidbody>();
             rb.mass = 10f;
-            b.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 2f);
             b.AddComponent<DeathEvent>();
-            Cube("Stick", b.transform, Vector3.zero, new Vector3(0.08f, 0.08f, 2f), mat);
+            GameObject stick = Cube("Stick", b.transform, Vector3.zero, new Vector3(0.08f, 0.08f, 2f), mat);
+            stick.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 2f);
+            stick.layer = Layers.Unit;
             Node("MountPos", b.transform, new Vector3(0f, 0.2f, 0f)).AddComponent<MountPos>();
             DataHandler data = b.AddComponent<DataHandler>();
             data.unit = unit;
