@@ -45,6 +45,7 @@ namespace Landfall.TABS
             data.targetMainRig = target != null ? target.data.mainRig : null;
             if (target == null) return;
             data.distanceToTarget = Vector3.Distance(data.mainRig.position, target.data.mainRig.position);
+            w.internalCounter = 0f;
             w.Attack(target.data.mainRig.position, target.data.mainRig, Vector3.zero, false);
         }
 
