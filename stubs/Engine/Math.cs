@@ -594,6 +594,15 @@ namespace UnityEngine
             distance = tmin;
             return true;
         }
+        // the world box around a local box carried through a matrix
+        internal static Bounds Transform(Matrix4x4 m, Bounds lb)
+        {
+            Vector3 mn = lb.min, mx = lb.max;
+            Bounds b = new Bounds(m.MultiplyPoint3x4(mn), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+                b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? mx.x : mn.x, (i & 2) != 0 ? mx.y : mn.y, (i & 4) != 0 ? mx.z : mn.z)));
+            return b;
+        }
         public override string ToString() => ToString("F2");
         public string ToString(string f) => "Center: " + m_Center.ToString(f) + ", Extents: " + m_Extents.ToString(f);
     }

@@ -53,11 +53,7 @@ namespace UnityEngine
                 Matrix4x4 m = transform.localToWorldMatrix;
                 if (m_Stamp == transform.m_PoseStamp && lb.center == m_Local.center && lb.extents == m_Local.extents) return m_World;
                 m_Stamp = transform.m_PoseStamp; m_Local = lb;
-                Vector3 mn = lb.min, mx = lb.max;
-                Bounds b = new Bounds(m.MultiplyPoint3x4(mn), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? mx.x : mn.x, (i & 2) != 0 ? mx.y : mn.y, (i & 4) != 0 ? mx.z : mn.z)));
-                return m_World = b;
+                return m_World = Bounds.Transform(m, lb);
             }
         }
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);

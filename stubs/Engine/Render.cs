@@ -378,14 +378,7 @@ namespace UnityEngine
                 return WorldBounds(mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero));
             }
         }
-        internal Bounds WorldBounds(Bounds lb)
-        {
-            Matrix4x4 m = transform.localToWorldMatrix;
-            Vector3 mn = lb.min, mx = lb.max;
-            Bounds b = new Bounds(m.MultiplyPoint3x4(mn), Vector3.zero);
-            for (int i = 1; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? mx.x : mn.x, (i & 2) != 0 ? mx.y : mn.y, (i & 4) != 0 ? mx.z : mn.z)));
-            return b;
-        }
+        internal Bounds WorldBounds(Bounds lb) => Bounds.Transform(transform.localToWorldMatrix, lb);
     }
 
     public class MeshRenderer : Renderer { }
