@@ -54,7 +54,7 @@ namespace ModernWarfare.Tests
         [Fact]
         public void ShippedArtFolderLetsEveryBuilderRegister()
         {
-            Assert.Matches(@"Imported assets: 86 meshes in .*arma", Game.Log);
+            Assert.Matches(@"Imported assets: 116 meshes in .*arma", Game.Log);
             var factions = DM.ContentDatabase.Instance().GetFactionsOrderedByIndex().Select(f => f.Entity.Name).ToList();
             foreach (string f in new[] { "US", "RU", "FORT", "POLICE", "UK", "USMC" }) Assert.Contains("FACTION_MW_" + f, factions);
             foreach (string k in new[] { "UKRifleman", "MarineRifleman", "M2A2", "BTR82A", "M1A2SEPv3", "T90M", "T72B3", "ZSU234", "Challenger2", "Warrior",

@@ -49,15 +49,18 @@ namespace Landfall.TABS
             w.Attack(target.data.mainRig.position, target.data.mainRig, Vector3.zero, false);
         }
 
+        // the nearest by distance over the target blueprint's targeting priority multiplier
         Unit Nearest(Vector3 from, float range)
         {
             Unit best = null;
-            float bd = range * range;
+            float bs = float.MaxValue;
             foreach (Unit u in s_Live)
             {
                 if (u == null || u.Team == Team || u.data == null || u.data.Dead || u.data.mainRig == null || !u.isActiveAndEnabled) continue;
-                float d = (u.data.mainRig.position - from).sqrMagnitude;
-                if (d <= bd) { bd = d; best = u; }
+                float d = (u.data.mainRig.position - from).magnitude;
+                if (d > range) continue;
+                float s = d / Mathf.Max(1e-6f, u.unitBlueprint != null ? u.unitBlueprint.targetingPriorityMultiplier : 1f);
+                if (s <= bs) { bs = s; best = u; }
             }
             return best;
         }
@@ -117,6 +120,9 @@ namespace Landfall.TABS
         float m_ReloadUntil;
 
         public int GetAmmo() => ammo;
+
+        // the magazine starts full
+        void Start() { ammo = magSize; }
 
         void Update() { if (reloading && Time.time >= m_ReloadUntil) { reloading = false; ammo = magSize; } }
 
