@@ -1,5 +1,6 @@
 // Stand-in for the game's unit spawning: a blueprint becomes a unit made of its base, with its
-// weapons in the hands, its props on their bones, its extra children and its riders in their seats.
+// weapons in the hands, its props on their bones, its extra children and its riders in their seats,
+// resting on what lies under it.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -53,6 +54,7 @@ namespace Landfall.TABS
             }
             foreach (GameObject child in bp.objectsToSpawnAsChildren ?? new GameObject[0])
                 if (child != null) Object.Instantiate(child, go.transform, false);
+            Settle(go);
 
             var result = new List<GameObject> { go };
             UnitBlueprint[] riders = bp.UnitRiders ?? new UnitBlueprint[0];
@@ -66,6 +68,21 @@ namespace Landfall.TABS
                 result.AddRange(r);
             }
             return result.ToArray();
+        }
+
+        // the game's gravity drops a placed unit onto what lies under it: the unit comes to rest with
+        // its lowest collider on the first surface below (there is no gravity step to do it later)
+        static void Settle(GameObject go)
+        {
+            float low = float.PositiveInfinity;
+            foreach (Collider c in go.GetComponentsInChildren<Collider>())
+                if (c.enabled && !c.isTrigger) low = Mathf.Min(low, c.bounds.min.y);
+            if (float.IsInfinity(low)) return;
+            Vector3 p = go.transform.position;
+            float top = float.NegativeInfinity;
+            foreach (RaycastHit h in Physics.RaycastAll(new Vector3(p.x, low, p.z), Vector3.down, float.PositiveInfinity, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                if (!h.collider.transform.IsChildOf(go.transform)) top = Mathf.Max(top, h.point.y);
+            if (!float.IsInfinity(top)) go.transform.position = p + Vector3.up * (top - low);
         }
 
         static Weapon Hold(GameObject prefab, Transform hand)
