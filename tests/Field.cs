@@ -22,6 +22,8 @@ namespace ModernWarfare.Tests
             Battle(false);
             foreach (Unit u in Object.FindObjectsOfType<Unit>()) Object.Destroy(u.gameObject);
             Game.Frames(1);
+            // each test's battle rolls the same dice whatever ran before it
+            Random.InitState(7);
         }
 
         public static void Battle(bool on)

@@ -121,8 +121,8 @@ namespace Landfall.TABS
 
         public int GetAmmo() => ammo;
 
-        // the magazine starts full
-        void Start() { ammo = magSize; }
+        // a fresh weapon starts loaded and ready to fire
+        void Start() { ammo = magSize; internalCounter = internalCooldown; }
 
         void Update() { if (reloading && Time.time >= m_ReloadUntil) { reloading = false; ammo = magSize; } }
 

@@ -1,0 +1,183 @@
+using Landfall.TABS;
+using ModernWarfare;
+using UnityEngine;
+using Xunit;
+
+namespace ModernWarfare.Tests
+{
+    /// <summary>The mod's battle behaviours, on units spawned from its blueprints as the game spawns them.</summary>
+    [Collection("game")]
+    public class BattleTests
+    {
+        public BattleTests() { Field.Open(); }
+
+        // a vanilla knight that cannot be hurt: no ranged weapon, so it stands and takes it
+        static Unit Dummy(Vector3 at)
+        {
+            Unit u = Registry.VanillaUnit("UNIT_MEDIEVAL_KNIGHT").Spawn(at, Quaternion.identity, Team.Blue)[0].GetComponent<Unit>();
+            u.data.healthHandler.SetInvulnerable(true);
+            return u;
+        }
+
+        static void Fight(float seconds)
+        {
+            Field.Battle(true);
+            Game.Frames((int)(seconds / 0.02f));
+        }
+
+        [Fact]
+        public void RiflesFireWithCasingsAndHitsAndTheUnderbarrelLaunchesGrenades()
+        {
+            int cases = Casings.Ejected, bullets = ArmorSystem.BulletsSeen, fired = Ordnance.Fired;
+            Field.Spawn("M4Grenadier", new Vector3(0f, 0f, -15f), Team.Red);
+            Dummy(new Vector3(0f, 0.5f, 15f));
+            Fight(10f);
+            Assert.True(Casings.Ejected > cases);
+            Assert.True(ArmorSystem.BulletsSeen > bullets);
+            Assert.True(Ordnance.Fired > fired);
+        }
+
+        [Fact]
+        public void LauncherMissileFliesToArmourAndHitsIt()
+        {
+            int launched = Launcher.TotalLaunched, impacts = Ordnance.Impacts;
+            Field.Spawn("JavelinGunner", new Vector3(0f, 0f, -30f), Team.Red);
+            Unit tank = Field.Spawn("T90M", new Vector3(0f, 0f, 30f), Team.Blue);
+            float hp = tank.data.health;
+            Fight(20f);
+            Assert.True(Launcher.TotalLaunched > launched);
+            Assert.True(Ordnance.Impacts > impacts);
+            Assert.True(tank.data.health < hp);
+        }
+
+        [Fact]
+        public void IfvFiresItsCannonAndDismountsItsSquad()
+        {
+            int shells = IFV.Shells, out_ = IFV.Dismounted;
+            Field.Spawn("Warrior", new Vector3(-12f, 0f, -46f), Team.Red);
+            Field.Spawn("BTR82A", new Vector3(0f, 0f, 46f), Team.Blue);
+            for (int i = 0; i < 3; i++) Field.Spawn("AKRifleman", new Vector3(i * 4f - 4f, 0f, 30f), Team.Blue);
+            Fight(20f);
+            Assert.True(IFV.Shells > shells);
+            Assert.True(IFV.Dismounted > out_);
+        }
+
+        [Fact]
+        public void TransportHelicopterDropsItsTroopsByRope()
+        {
+            int drops = HeliFlight.Drops;
+            Field.Spawn("UH60", new Vector3(22f, 0f, -66f), Team.Red);
+            for (int i = 0; i < 3; i++) Field.Spawn("AKRifleman", new Vector3(i * 6f - 6f, 0f, 30f), Team.Blue);
+            Fight(25f);
+            Assert.True(HeliFlight.Drops > drops);
+        }
+
+        [Fact]
+        public void StrikeJetMakesItsRuns()
+        {
+            int runs = JetStrike.Runs;
+            Field.Spawn("A10", new Vector3(0f, 0f, -60f), Team.Red);
+            for (int i = 0; i < 3; i++) Field.Spawn("AKRifleman", new Vector3(i * 4f - 4f, 0f, 25f), Team.Blue);
+            Fight(20f);
+            Assert.True(JetStrike.Runs > runs);
+        }
+
+        [Fact]
+        public void MachineGunnerSetsUpHisTripod()
+        {
+            int deployed = SetupGun.Deployed;
+            Field.Spawn("M240Gunner", new Vector3(0f, 0f, -15f), Team.Red);
+            Dummy(new Vector3(0f, 0.5f, 20f));
+            Fight(10f);
+            Assert.True(SetupGun.Deployed > deployed);
+        }
+
+        [Fact]
+        public void BarracksSendOutTroops()
+        {
+            int spawned = BarracksSpawner.Spawned;
+            Field.Spawn("BarracksUS", new Vector3(0f, 0f, -40f), Team.Red);
+            Field.Spawn("AKRifleman", new Vector3(0f, 0f, 60f), Team.Blue);
+            Fight(16f);
+            Assert.True(BarracksSpawner.Spawned > spawned);
+        }
+
+        [Fact]
+        public void CramEngagesIncomingMissiles()
+        {
+            int engaged = CRAM.Engagements;
+            Field.Spawn("JavelinGunner", new Vector3(0f, 0f, -40f), Team.Red);
+            Field.Spawn("T90M", new Vector3(0f, 0f, 40f), Team.Blue);
+            Field.Spawn("CRAM", new Vector3(10f, 0f, 30f), Team.Blue);
+            Fight(10f);
+            Assert.True(CRAM.Engagements > engaged);
+        }
+
+        [Fact]
+        public void AssaultShipLaunchesWaves()
+        {
+            int waves = AmphibShip.Waves;
+            Field.Spawn("LHD", new Vector3(0f, 0f, -150f), Team.Red);
+            Field.Spawn("AKRifleman", new Vector3(0f, 0f, 28f), Team.Blue);
+            Fight(8f);
+            Assert.True(AmphibShip.Waves > waves);
+        }
+
+        [Fact]
+        public void ChemGrenadeCloudSickensTheEnemy()
+        {
+            int throws = ChemThrow.Throws, clouds = ChemCloud.Clouds, sick = ChemCloud.Sickened, acts = HandAction.Actions;
+            for (int i = 0; i < 2; i++) Field.Spawn("ChemGroza", new Vector3(i * 3f, 0f, -6f), Team.Red);
+            for (int i = 0; i < 3; i++) Dummy(new Vector3(i * 3f - 3f, 0.5f, 8f));
+            Fight(12f);
+            Assert.True(ChemThrow.Throws > throws);
+            Assert.True(HandAction.Actions > acts);
+            Assert.True(ChemCloud.Clouds > clouds);
+            Assert.True(ChemCloud.Sickened > sick);
+        }
+
+        [Fact]
+        public void MarinesDonTheirMasksWhenAChemCloudComes()
+        {
+            int donned = MaskDon.Donned, on = Marines.MasksOn;
+            Unit marine = Field.Spawn("MarineRifleman", new Vector3(0f, 0f, 0f), Team.Blue);
+            Field.Battle(true);
+            ChemCloud.Spawn(marine.data.mainRig.position + Vector3.forward * 2f, Team.Red, null);
+            Game.Frames(250);
+            Assert.True(MaskDon.Donned > donned);
+            Assert.True(Marines.MasksOn > on);
+        }
+
+        [Fact]
+        public void ZombieRisesAndBites()
+        {
+            int risen = Zombie.Risen, bites = Zombie.Bites;
+            Field.Spawn("Infected", new Vector3(0f, 0f, 0f), Team.Red);
+            Dummy(new Vector3(0f, 0.5f, 3f));
+            Fight(8f);
+            Assert.True(Zombie.Risen > risen);
+            Assert.True(Zombie.Bites > bites);
+        }
+
+        [Fact]
+        public void InfantrySitInTheCoverOfAFriendlyFort()
+        {
+            int sits = Tactics.Sits;
+            Field.Spawn("SandbagWall", new Vector3(0f, 0f, -20f), Team.Red);
+            for (int i = 0; i < 3; i++) Field.Spawn("M4Rifleman", new Vector3(i * 1.5f - 1.5f, 0f, -22f), Team.Red);
+            // the enemy is out of rifle range: the squad idles
+            Dummy(new Vector3(0f, 0.5f, 50f));
+            Fight(12f);
+            Assert.True(Tactics.Sits > sits);
+        }
+
+        [Fact]
+        public void RiotPoliceHoldTheirShieldsFittedToTheHand()
+        {
+            int fitted = HeldFit.Fitted;
+            Field.Spawn("RiotPolice", new Vector3(0f, 0f, 0f), Team.Red);
+            Game.Frames(50);
+            Assert.True(HeldFit.Fitted > fitted);
+        }
+    }
+}
