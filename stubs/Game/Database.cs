@@ -44,8 +44,6 @@ namespace Landfall.TABS
         public DatabaseEntity ShallowCopy() => (DatabaseEntity)MemberwiseClone();
     }
 
-    public interface IDatabaseEntity { DatabaseEntity Entity { get; } }
-
     [Serializable]
     public class PropItemData
     {
@@ -53,7 +51,7 @@ namespace Landfall.TABS
         public int m_colorIndex;
     }
 
-    public class UnitBlueprint : ScriptableObject, IDatabaseEntity
+    public class UnitBlueprint : ScriptableObject
     {
         [SerializeField] DatabaseEntity m_entity = new DatabaseEntity();
         [SerializeField] bool m_isSecret;
@@ -102,7 +100,7 @@ namespace Landfall.TABS
 
     public enum NavmeshAgentType { Humanoid, Large, Huge }
 
-    public class Faction : ScriptableObject, IDatabaseEntity
+    public class Faction : ScriptableObject
     {
         public enum FactionCatagory { Default, Secret, Custom, Modded }
         [SerializeField] DatabaseEntity m_entity;
@@ -117,7 +115,7 @@ namespace Landfall.TABS
         public void Init(DatabaseID id) { m_entity = new DatabaseEntity(id, name); }
     }
 
-    public class MapAsset : ScriptableObject, IDatabaseEntity
+    public class MapAsset : ScriptableObject
     {
         public enum MapType { Simulation, Campaign, Custom }
         [SerializeField] DatabaseEntity m_entity = new DatabaseEntity();

@@ -16,19 +16,13 @@ public static class ServiceLocator
     public static void RegisterService<T>(T service) where T : class { s_Services[typeof(T)] = service; }
 }
 
-// plays the bank's effects by path; there is no audio output, so a play is only looked up and counted
+// plays the bank's effects by path; there is no audio output, so a play only looks its effect up
 public class SoundPlayer
 {
     public SoundBank soundBank = new SoundBank();
-    int m_Played;
 
     public bool PlaySoundEffectNonAlloc(TFBGames.AudioPathData path, float volume, Vector3 position, SoundEffectVariations.MaterialType material, Transform follow, float pitch)
-    {
-        SoundEffectInstance fx = soundBank.Find(path.Category, path.Effect);
-        if (fx == null) return false;
-        m_Played++;
-        return true;
-    }
+        => soundBank.Find(path.Category, path.Effect) != null;
 }
 
 [Serializable]

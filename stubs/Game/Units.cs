@@ -101,8 +101,6 @@ namespace Landfall.TABS
         public DataHandler connectedData => GetComponentInParent<Unit>()?.data;
     }
 
-    public class MeleeWeaponBase : Weapon { }
-
     public class RangeWeapon : Weapon
     {
         public enum SoundTiming { OnFire, OnCooldown }
@@ -284,7 +282,7 @@ namespace Landfall.TABS
     }
 
     // ---- items ----
-    public class CharacterItem : MonoBehaviour, IDatabaseEntity
+    public class CharacterItem : MonoBehaviour
     {
         [Serializable] public class Tag { public string value; }
         [SerializeField] protected DatabaseEntity m_entity = new DatabaseEntity();
@@ -306,7 +304,7 @@ namespace Landfall.TABS
         public float[] SubmeshArea = new float[0];
     }
 
-    public class ProjectileEntity : MonoBehaviour, IDatabaseEntity
+    public class ProjectileEntity : MonoBehaviour
     {
         [SerializeField] DatabaseEntity m_entity = new DatabaseEntity();
         public DatabaseEntity Entity => m_entity;
@@ -342,7 +340,6 @@ namespace Landfall.TABS
 namespace Landfall.TABS.AI.Components.Modifiers
 {
     public interface IMovementComponent { }
-    [Serializable] public class KeepPreferredDistance : IMovementComponent { public float preferredDistance = 10f; }
     [Serializable] public class NeverStopRunning : IMovementComponent { }
 }
 
