@@ -138,22 +138,6 @@ namespace UnityEngine
             c.gameObject.m_Components.Remove(c);
         }
 
-        internal static void Send(GameObject g, string method, object value)
-        {
-            foreach (Component c in g.m_Components.ToArray())
-            {
-                if (!(c is MonoBehaviour mb) || c.m_Destroyed) continue;
-                for (Type k = c.GetType(); k != null && k != typeof(MonoBehaviour); k = k.BaseType)
-                {
-                    MethodInfo m = k.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                    if (m == null) continue;
-                    try { m.Invoke(mb, m.GetParameters().Length == 0 ? null : new[] { value }); }
-                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-                    break;
-                }
-            }
-        }
-
         // ---- per-frame phases ----
         internal static void RunStarts()
         {

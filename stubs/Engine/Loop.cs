@@ -51,10 +51,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime => Step;
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static float timeSinceLevelLoad => time - SceneManagement.SceneManager.s_LoadTime;
-        public static float fixedTime => time;
-        public static float smoothDeltaTime => deltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
         const float Step = EngineLoop.Step;
@@ -67,26 +63,18 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
         public static void Log(object message) => Emit(message?.ToString() ?? "Null", "", LogType.Log);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Emit(message?.ToString() ?? "Null", "", LogType.Warning);
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Emit(message?.ToString() ?? "Null", Environment.StackTrace, LogType.Error);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception e) => Emit(e.GetType().Name + ": " + e.Message, e.StackTrace ?? "", LogType.Exception);
         public static void LogException(Exception e, Object context) => LogException(e);
-        public static void Assert(bool condition) { if (!condition) Emit("Assertion failed", Environment.StackTrace, LogType.Assert); }
-        public static void DrawLine(Vector3 a, Vector3 b) { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t = 0f) { }
 
         static void Emit(string msg, string stack, LogType type)
         {
@@ -101,20 +89,7 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
         internal static bool s_Quit;
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => true;
-        public static string dataPath { get; set; } = AppContext.BaseDirectory;
-        public static string persistentDataPath { get; set; } = AppContext.BaseDirectory;
-        public static string streamingAssetsPath => dataPath;
-        public static string version => "1.0";
-        public static string unityVersion => "stand-in";
-        public static string productName => "stand-in";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static void Quit() { s_Quit = true; }
-        public static void Quit(int exitCode) { s_Quit = true; }
         internal static void Raise(string c, string s, LogType t)
         {
             // a handler that throws does not stop the others
@@ -123,8 +98,6 @@ namespace UnityEngine
             logMessageReceivedThreaded?.Invoke(c, s, t);
         }
     }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
 
     // ---- coroutines ----
     public class YieldInstruction { }
@@ -145,23 +118,9 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { waitTime = time; m_Until = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < m_Until;
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_P;
-        public WaitUntil(Func<bool> predicate) { m_P = predicate; }
-        public override bool keepWaiting => !m_P();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_P;
-        public WaitWhile(Func<bool> predicate) { m_P = predicate; }
-        public override bool keepWaiting => m_P();
-    }
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
     }
 
     public sealed class Coroutine : YieldInstruction

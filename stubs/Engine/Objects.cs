@@ -10,20 +10,12 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+    public enum PrimitiveType { Sphere, Capsule, Plane, Quad }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string h) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 
     public class Object
     {
@@ -136,12 +128,9 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class MissingReferenceException : Exception { public MissingReferenceException(string m) : base(m) { } }
-    public class UnassignedReferenceException : Exception { public UnassignedReferenceException(string m) : base(m) { } }
 
     public sealed class GameObject : Object
     {
@@ -156,10 +145,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
         internal GameObject(string name, bool withTransform)
         {
             this.name = name;
@@ -171,8 +156,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
-        public SceneManagement.Scene scene => new SceneManagement.Scene(transform.root.gameObject.m_Scene);
         public bool activeSelf => m_ActiveSelf;
         // any SetActive or reparenting bumps the version, which drops every cached answer
         internal static int s_HierarchyVersion;
@@ -236,18 +219,10 @@ namespace UnityEngine
             return g;
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject g in s_All)
-                if (!g.m_Destroyed && g.activeInHierarchy && g.name == name && g.InLoadedScene) return g;
-            return null;
-        }
-
         // ---- component queries ----
         internal IEnumerable<Component> Live() { foreach (Component c in m_Components) if (!c.m_Destroyed) yield return c; }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) { foreach (Component c in Live()) if (type.IsInstanceOfType(c)) return c; return null; }
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T[] GetComponents<T>() => Live().OfType<T>().ToArray();
         public Component[] GetComponents(Type type) => Live().Where(type.IsInstanceOfType).ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Live().OfType<T>()); }
@@ -301,10 +276,6 @@ namespace UnityEngine
             }
         }
 
-        public void SendMessage(string method) => Lifecycle.Send(this, method, null);
-        public void SendMessage(string method, object value) => Lifecycle.Send(this, method, value);
-        public void SendMessage(string method, object value, SendMessageOptions o) => Lifecycle.Send(this, method, value);
-
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
@@ -328,13 +299,11 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public bool CompareTag(string t) => m_GameObject.CompareTag(t);
         public override string name { get => m_GameObject.name; set => m_GameObject.name = value; }
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T c) => m_GameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
         public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
@@ -350,8 +319,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t);
         public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string method) => m_GameObject.SendMessage(method);
-        public void SendMessage(string method, object value) => m_GameObject.SendMessage(method, value);
 
         internal override void DestroyNow()
         {
@@ -380,7 +347,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
-        internal List<string> m_Invokes;
         internal bool m_Awoken, m_Started;
         internal Messages m_Msgs;
 
@@ -394,36 +360,9 @@ namespace UnityEngine
             }
             return Coroutines.Start(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName)
-        {
-            MethodInfo m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
         public void StopCoroutine(Coroutine c) { if (c != null) c.Stop(); }
         public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in m_Coroutines.ToArray()) if (c.m_Routine == routine) c.Stop(); }
         public void StopAllCoroutines() { foreach (Coroutine c in m_Coroutines.ToArray()) c.Stop(); }
-
-        public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            MethodInfo m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (m == null) { Debug.LogError("Trying to Invoke method: " + GetType().Name + "." + methodName + " couldn't be called."); return; }
-            (m_Invokes ??= new List<string>()).Add(methodName);
-            StartCoroutine(InvokeRoutine(m, methodName, time, repeatRate));
-        }
-        IEnumerator InvokeRoutine(MethodInfo m, string nm, float time, float rate)
-        {
-            if (time > 0) yield return new WaitForSeconds(time);
-            while (m_Invokes != null && m_Invokes.Contains(nm))
-            {
-                if (enabled) m.Invoke(this, null);
-                if (rate <= 0) { m_Invokes.Remove(nm); yield break; }
-                yield return new WaitForSeconds(rate);
-            }
-        }
-        public void CancelInvoke() { m_Invokes?.Clear(); }
-        public void CancelInvoke(string methodName) { m_Invokes?.RemoveAll(s => s == methodName); }
-        public bool IsInvoking(string methodName) => m_Invokes != null && m_Invokes.Contains(methodName);
     }
 
     public class ScriptableObject : Object

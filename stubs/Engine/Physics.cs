@@ -9,9 +9,7 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+    public enum RigidbodyInterpolation { None, Interpolate }
 
     public struct LayerMask
     {
@@ -21,15 +19,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static string LayerToName(int layer) => layer >= 0 && layer < s_Names.Length ? s_Names[layer] : "";
-        public static int NameToLayer(string n) => Array.IndexOf(s_Names, n) is int i && i >= 0 && n != "" ? i : -1;
-        public static int GetMask(params string[] names) { int m = 0; foreach (string n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
-    }
-
-    public class PhysicMaterial : Object
-    {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
-        public PhysicMaterial() { }
-        public PhysicMaterial(string name) { this.name = name; }
     }
 
     public class Collider : Component
@@ -38,8 +27,6 @@ namespace UnityEngine
         internal bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger;
-        public PhysicMaterial sharedMaterial, material;
-        public float contactOffset = 0.01f;
         internal override void Registered(bool on) { if (on) { if (!s_All.Contains(this)) s_All.Add(this); } else s_All.Remove(this); }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
@@ -57,8 +44,6 @@ namespace UnityEngine
             }
         }
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
-        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Physics.Test(this, ray.origin, ray.direction, 0f, maxDistance, out hit);
         internal bool Usable => m_Enabled && !m_Destroyed && gameObject.activeInHierarchy;
     }
 
@@ -94,7 +79,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
     }
 
@@ -106,9 +90,6 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public Transform transform { get { Rigidbody r = rigidbody; return r != null ? r.transform : collider != null ? collider.transform : null; } }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
     }
 
     public class Rigidbody : Component
@@ -122,46 +103,19 @@ namespace UnityEngine
         public float drag, angularDrag = 0.05f;
         public bool isKinematic, useGravity = true, detectCollisions = true, freezeRotation;
         public RigidbodyInterpolation interpolation;
-        public CollisionDetectionMode collisionDetectionMode;
-        public RigidbodyConstraints constraints;
         public Vector3 centerOfMass { get; set; }
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = 1e10f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MovePosition(Vector3 p) => transform.position = p;
         public void MoveRotation(Quaternion q) => transform.rotation = q;
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public bool IsSleeping() => velocity == Vector3.zero && angularVelocity == Vector3.zero;
-        public Vector3 GetPointVelocity(Vector3 p) => velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
 
         public void AddForce(Vector3 f) => AddForce(f, ForceMode.Force);
         public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
         public void AddForce(Vector3 f, ForceMode mode) { if (!isKinematic) velocity += Change(f, mode); }
-        public void AddRelativeForce(Vector3 f, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(f), mode);
-        public void AddTorque(Vector3 t) => AddTorque(t, ForceMode.Force);
         public void AddTorque(Vector3 t, ForceMode mode) { if (!isKinematic) angularVelocity += Change(t, mode); }
-        public void AddRelativeTorque(Vector3 t, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(t), mode);
-        public void AddForceAtPosition(Vector3 f, Vector3 p, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(f, mode);
-            AddTorque(Vector3.Cross(p - worldCenterOfMass, f), mode);
-        }
-        public void AddExplosionForce(float force, Vector3 pos, float radius, float upwards = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 d = position - pos;
-            float dist = d.magnitude;
-            if (radius > 0f && dist > radius) return;
-            float scale = radius > 0f ? 1f - dist / radius : 1f;
-            Vector3 dir = (d + Vector3.up * upwards).normalized;
-            AddForce(dir * force * scale, mode);
-        }
         Vector3 Change(Vector3 f, ForceMode mode)
         {
             switch (mode)
@@ -185,41 +139,25 @@ namespace UnityEngine
         }
     }
 
-    public enum ConfigurableJointMotion { Locked, Limited, Free }
+    public enum ConfigurableJointMotion { Locked, Free }
     public struct JointDrive
     {
-        public float positionSpring { get; set; }
-        public float positionDamper { get; set; }
-        public float maximumForce { get; set; }
     }
-    public struct SoftJointLimit { public float limit { get; set; } }
     public class Joint : Component
     {
         public Rigidbody connectedBody;
-        public Vector3 anchor, connectedAnchor, axis = Vector3.right;
-        public float breakForce = float.PositiveInfinity, breakTorque = float.PositiveInfinity;
-        public bool enableCollision, autoConfigureConnectedAnchor = true;
     }
     public class ConfigurableJoint : Joint
     {
         public ConfigurableJointMotion xMotion, yMotion, zMotion, angularXMotion, angularYMotion, angularZMotion;
         public JointDrive xDrive, yDrive, zDrive, angularXDrive, angularYZDrive, slerpDrive;
-        public Quaternion targetRotation = Quaternion.identity;
-        public Vector3 targetPosition, targetVelocity, targetAngularVelocity;
-        public SoftJointLimit lowAngularXLimit, highAngularXLimit, angularYLimit, angularZLimit, linearLimit;
     }
-    public class FixedJoint : Joint { }
-    public class CharacterJoint : Joint { }
-    public class HingeJoint : Joint { }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 1 << 2;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         static readonly HashSet<(int, int)> s_Ignored = new HashSet<(int, int)>();
 
         public static void SyncTransforms() { }
@@ -228,8 +166,6 @@ namespace UnityEngine
             var k = (Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID()));
             if (ignore) s_Ignored.Add(k); else s_Ignored.Remove(k);
         }
-        public static bool GetIgnoreCollision(Collider a, Collider b) =>
-            s_Ignored.Contains((Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID())));
 
         internal static void Simulate(float dt)
         {
@@ -349,8 +285,6 @@ namespace UnityEngine
         }
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, radius, maxDistance, layerMask, q).ToArray();
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Fill(Cast(origin, direction, radius, maxDistance, layerMask, q), results);
 
         static int Fill(List<RaycastHit> l, RaycastHit[] results)
         {
@@ -365,15 +299,6 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, q)) if (c.bounds.SqrDistance(position) <= radius * radius) list.Add(c);
             return list.ToArray();
         }
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            Collider[] all = OverlapSphere(position, radius, layerMask, q);
-            int n = Math.Min(all.Length, results.Length);
-            Array.Copy(all, results, n);
-            return n;
-        }
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, q).Length > 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             // the oriented box is tested by its world bounds, as every collider is

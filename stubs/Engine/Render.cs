@@ -9,25 +9,15 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Lines = 3, Points = 5 }
-
     public struct BoneWeight
     {
         public int boneIndex0 { get; set; }
-        public int boneIndex1 { get; set; }
-        public int boneIndex2 { get; set; }
-        public int boneIndex3 { get; set; }
         public float weight0 { get; set; }
-        public float weight1 { get; set; }
-        public float weight2 { get; set; }
-        public float weight3 { get; set; }
     }
 
     public sealed class Mesh : Object
@@ -41,7 +31,6 @@ namespace UnityEngine
         List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         Bounds m_Bounds;
         public IndexFormat indexFormat { get; set; }
-        public bool isReadable => true;
 
         public Mesh() { }
 
@@ -100,7 +89,6 @@ namespace UnityEngine
             return idx;
         }
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
         {
@@ -109,13 +97,10 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
         public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh, true);
-        public void SetIndices(int[] idx, MeshTopology topology, int submesh) => SetTriangles(idx, submesh);
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); else uv2 = uvs.ToArray(); }
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(m_Vertices); }
-        public void Clear() { m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_UV = new Vector2[0]; m_Colors = new Color[0]; m_SubMeshes = new List<int[]> { new int[0] }; m_Bounds = default; }
 
         public void RecalculateBounds()
         {
@@ -137,40 +122,11 @@ namespace UnityEngine
             m_Normals = n;
         }
         public void RecalculateTangents() { m_Tangents = new Vector4[m_Vertices.Length]; for (int i = 0; i < m_Tangents.Length; i++) m_Tangents[i] = new Vector4(1, 0, 0, 1); }
-        public void Optimize() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void MarkDynamic() { }
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
-        {
-            var v = new List<Vector3>(); var n = new List<Vector3>(); var subs = new List<int[]>(); var all = new List<int>();
-            foreach (CombineInstance ci in combine)
-            {
-                if (ci.mesh == null) continue;
-                int b = v.Count;
-                Matrix4x4 m = useMatrices ? ci.transform : Matrix4x4.identity;
-                v.AddRange(ci.mesh.m_Vertices.Select(p => m.MultiplyPoint3x4(p)));
-                n.AddRange(ci.mesh.m_Normals.Select(p => m.MultiplyVector(p).normalized));
-                int[] tri = ci.mesh.m_SubMeshes[Math.Min(ci.subMeshIndex, ci.mesh.m_SubMeshes.Count - 1)].Select(i => i + b).ToArray();
-                if (mergeSubMeshes) all.AddRange(tri); else subs.Add(tri);
-            }
-            if (v.Count > 65535) indexFormat = IndexFormat.UInt32;
-            m_Vertices = v.ToArray(); m_Normals = n.Count == v.Count ? n.ToArray() : new Vector3[0];
-            m_SubMeshes = mergeSubMeshes ? new List<int[]> { all.ToArray() } : subs;
-            RecalculateBounds();
-        }
-    }
-
-    public struct CombineInstance
-    {
-        public Mesh mesh { get; set; }
-        public int subMeshIndex { get; set; }
-        public Matrix4x4 transform { get; set; }
     }
 
     public sealed class Shader : Object
     {
         static readonly Dictionary<string, Shader> s_Known = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
         Shader() { }
         // every name answers with its one shader
         public static Shader Find(string name)
@@ -179,9 +135,6 @@ namespace UnityEngine
             if (!s_Known.TryGetValue(name, out Shader s)) s_Known[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) { if (!s_Ids.TryGetValue(name, out int id)) s_Ids[name] = id = s_Ids.Count + 1; return id; }
-        public bool isSupported => true;
-        public int renderQueue => 2000;
     }
 
     public class Material : Object
@@ -208,11 +161,6 @@ namespace UnityEngine
         public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : 2000; set => m_RenderQueue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => m_Props.TryGetValue("_MainTex_ST", out object v) ? (Vector2)v : Vector2.one; set => m_Props["_MainTex_ST"] = value; }
-        public Vector2 mainTextureOffset { get => m_Props.TryGetValue("_MainTex_Off", out object v) ? (Vector2)v : Vector2.zero; set => m_Props["_MainTex_Off"] = value; }
-        public string[] shaderKeywords { get => m_Keywords.ToArray(); set => m_Keywords = new HashSet<string>(value ?? new string[0]); }
-        public bool enableInstancing { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
 
         // a shader answers for the properties it was given, plus the common ones every shader here has
         public bool HasProperty(string n) => m_Props.ContainsKey(n) || n == "_Color" || n == "_MainTex";
@@ -227,20 +175,12 @@ namespace UnityEngine
         public Vector4 GetVector(string n) => m_Props.TryGetValue(n, out object v) && v is Vector4 x ? x : default;
         public void SetTexture(string n, Texture t) => m_Props[n] = t;
         public Texture GetTexture(string n) => m_Props.TryGetValue(n, out object v) ? v as Texture : null;
-        public void SetTextureScale(string n, Vector2 s) => m_Props[n + "_ST"] = s;
-        public void SetTextureOffset(string n, Vector2 o) => m_Props[n + "_Off"] = o;
         public void EnableKeyword(string k) => m_Keywords.Add(k);
-        public void DisableKeyword(string k) => m_Keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => m_Keywords.Contains(k);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => m_Tags.TryGetValue(tag, out string v) ? v : "";
-        public void CopyPropertiesFromMaterial(Material m) { m_Props = new Dictionary<string, object>(m.m_Props); m_Keywords = new HashSet<string>(m.m_Keywords); }
     }
 
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
-
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4, DXT5 = 12 }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
 
     public class Texture : Object
@@ -250,7 +190,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
     }
 
@@ -261,7 +200,6 @@ namespace UnityEngine
         bool m_Mip, m_Readable = true;
         public TextureFormat format { get; private set; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -276,9 +214,6 @@ namespace UnityEngine
         {
             get { if (!m_Mip) return 1; int n = 1, s = Math.Max(m_W, m_H); while (s > 1) { s >>= 1; n++; } return n; }
         }
-        public bool isReadable => m_Readable;
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; } }
-        public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.black, 16).ToArray()); return t; } }
 
         void Readable() { if (!m_Readable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
 
@@ -295,17 +230,13 @@ namespace UnityEngine
         }
         public Color[] GetPixels() { Readable(); return (Color[])m_Pixels.Clone(); }
         public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color32[] GetPixels32() => GetPixels().Select(c => (Color32)c).ToArray();
         public void SetPixel(int x, int y, Color c) { Readable(); if (x >= 0 && y >= 0 && x < m_W && y < m_H) m_Pixels[y * m_W + x] = c; }
         public void SetPixels(Color[] colors) { Readable(); if (colors.Length != m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available"); m_Pixels = (Color[])colors.Clone(); }
         public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
-        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) m_Readable = false; }
         public void Compress(bool highQuality) { format = TextureFormat.DXT5; }
-        public bool Resize(int w, int h) { m_W = w; m_H = h; m_Pixels = new Color[w * h]; return true; }
-        public bool Reinitialize(int w, int h) => Resize(w, h);
         internal void Load(int w, int h, Color[] px) { m_W = w; m_H = h; m_Pixels = px; format = TextureFormat.RGBA32; }
         public byte[] EncodeToPNG() { Readable(); return Png.Encode(m_W, m_H, m_Pixels); }
     }
@@ -329,8 +260,6 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
@@ -341,12 +270,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh
-        {
-            get { if (sharedMesh != null && !m_Owned) { sharedMesh = (Mesh)Instantiate(sharedMesh); m_Owned = true; } return sharedMesh; }
-            set { sharedMesh = value; m_Owned = true; }
-        }
-        bool m_Owned;
     }
 
     public class Renderer : Component
@@ -355,15 +278,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public int sortingOrder { get; set; }
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
-        public Material material
-        {
-            get { if (m_Materials.Length > 0 && m_Materials[0] != null && !m_Instanced) { m_Materials[0] = new Material(m_Materials[0]); m_Instanced = true; } return sharedMaterial; }
-            set => sharedMaterial = value;
-        }
         public Material[] materials
         {
             get { if (!m_Instanced) { m_Materials = m_Materials.Select(m => m == null ? null : new Material(m)).ToArray(); m_Instanced = true; } return sharedMaterials; }
@@ -390,34 +306,18 @@ namespace UnityEngine
         public Transform rootBone;
         public Bounds localBounds;
         public bool updateWhenOffscreen;
-        public SkinQuality quality;
         public override Bounds bounds => WorldBounds(localBounds);
-        public void BakeMesh(Mesh into) { if (sharedMesh != null) { into.vertices = sharedMesh.vertices; into.triangles = sharedMesh.triangles; } }
     }
-    public enum SkinQuality { Auto, Bone1, Bone2, Bone4 }
 
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum LineAlignment { View, TransformZ }
+    public enum LineTextureMode { Stretch }
 
     public class LineRenderer : Renderer
     {
         Vector3[] m_Positions = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; }
-        public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
-        public bool loop { get; set; }
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, value); }
-        public void SetPosition(int i, Vector3 p) => m_Positions[i] = p;
-        public Vector3 GetPosition(int i) => m_Positions[i];
         public void SetPositions(Vector3[] p) { m_Positions = (Vector3[])p.Clone(); }
     }
 
@@ -426,19 +326,11 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float minVertexDistance { get; set; } = 0.1f;
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; }
         public AnimationCurve widthCurve { get; set; }
         public Gradient colorGradient { get; set; }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public void Clear() { }
     }
 
     public struct LOD
@@ -457,8 +349,6 @@ namespace UnityEngine
     public class LODGroup : Component
     {
         LOD[] m_LODs = new LOD[0];
-        public bool enabled { get; set; } = true;
-        public int lodCount => m_LODs.Length;
         public float size { get; set; } = 1f;
         public Vector3 localReferencePoint { get; set; }
         public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
@@ -471,58 +361,20 @@ namespace UnityEngine
                     if (r != null) { if (b == null) b = r.bounds; else { Bounds x = b.Value; x.Encapsulate(r.bounds); b = x; } }
             if (b != null) { localReferencePoint = transform.InverseTransformPoint(b.Value.center); size = Mathf.Max(b.Value.size.x, b.Value.size.y, b.Value.size.z); }
         }
-        public void ForceLOD(int index) { }
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Directional, Point }
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public class Camera : Behaviour
     {
         internal static readonly List<Camera> s_All = new List<Camera>();
         internal override void Registered(bool on) { if (on) { if (!s_All.Contains(this)) s_All.Add(this); } else s_All.Remove(this); }
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float aspect => (float)Screen.width / Screen.height;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; }
-        public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
 
         public static Camera main => s_All.FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
-        public static Camera current => main;
-        public static Camera[] allCameras => s_All.Where(c => c.isActiveAndEnabled).ToArray();
-
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            Vector3 v = transform.InverseTransformPoint(p);
-            float f = 0.5f * Screen.height / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            if (Mathf.Abs(v.z) < 1e-5f) v.z = 1e-5f;
-            return new Vector3(Screen.width * 0.5f + v.x / v.z * f, Screen.height * 0.5f + v.y / v.z * f, v.z);
-        }
-        public Ray ScreenPointToRay(Vector3 s)
-        {
-            float f = 0.5f * Screen.height / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            Vector3 d = new Vector3(s.x - Screen.width * 0.5f, s.y - Screen.height * 0.5f, f);
-            return new Ray(transform.position, transform.TransformDirection(d));
-        }
-        public void Render() { }
 
         // OnPreCull goes to the scripts on each enabled camera's object
         internal static void PreCull()
@@ -536,18 +388,10 @@ namespace UnityEngine
         }
     }
 
-    public class RenderTexture : Texture
-    {
-        public RenderTexture(int w, int h, int depth) { width = w; height = h; }
-        public static RenderTexture active { get; set; }
-    }
-
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static bool fullScreen { get; set; }
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     }
 
     public static class ScreenCapture
@@ -561,13 +405,5 @@ namespace UnityEngine
             for (int i = 0; i < px.Length; i++) px[i] = Color.black;
             System.IO.File.WriteAllBytes(filename, Png.Encode(Screen.width * s, Screen.height * s, px));
         }
-    }
-
-    public static class QualitySettings
-    {
-        public static float lodBias { get; set; } = 1f;
-        public static int maximumLODLevel { get; set; }
-        public static int antiAliasing { get; set; }
-        public static float shadowDistance { get; set; } = 150f;
     }
 }

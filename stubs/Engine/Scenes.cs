@@ -3,7 +3,6 @@
 // of the frame. What a scene holds is made by the builder the game registers for its name.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
@@ -16,22 +15,14 @@ namespace UnityEngine.SceneManagement
         internal bool loaded = true;
     }
 
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene : IEquatable<Scene>
     {
         internal readonly SceneData d;
         internal Scene(SceneData data) { d = data; }
         public string name => d?.name ?? "";
-        public string path => d?.path ?? "";
         public int handle => d?.handle ?? 0;
-        public int buildIndex => d?.buildIndex ?? -1;
-        public bool isLoaded => d != null && d.loaded;
-        public bool IsValid() => d != null;
-        public GameObject[] GetRootGameObjects() { SceneData me = d; return GameObject.s_All.Where(g => !g.m_Destroyed && g.transform.m_Parent == null && g.m_Scene == me).ToArray(); }
-        public int rootCount => GetRootGameObjects().Length;
-        public static bool operator ==(Scene a, Scene b) => a.d == b.d;
-        public static bool operator !=(Scene a, Scene b) => a.d != b.d;
         public bool Equals(Scene o) => d == o.d;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => handle;
@@ -58,17 +49,10 @@ namespace UnityEngine.SceneManagement
             s_Builders[name] = build;
         }
 
-        public static int sceneCount => 1;
         public static int sceneCountInBuildSettings => s_Build.Count;
         public static Scene GetActiveScene() => new Scene(Active);
-        public static Scene GetSceneAt(int i) => new Scene(Active);
-        public static Scene GetSceneByName(string n) => Active.name == n ? new Scene(Active) : default;
-        public static bool SetActiveScene(Scene s) { if (s.d == null) return false; Active = s.d; return true; }
         internal static string PathOf(int i) => i >= 0 && i < s_Build.Count ? "Assets/Scenes/" + s_Build[i] + ".unity" : "";
 
-        public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
-        public static void LoadScene(string name, LoadSceneMode mode) => LoadSceneAsync(name, mode);
-        public static void LoadScene(int index) => LoadScene(index >= 0 && index < s_Build.Count ? s_Build[index] : "");
         public static AsyncOperation LoadSceneAsync(string name) => LoadSceneAsync(name, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode)
         {

@@ -17,8 +17,6 @@ namespace Landfall.TABS
         public int modID;
         public int m_ID;
         public DatabaseID(int modID, int id) { this.modID = modID; m_ID = id; }
-        public int ID => m_ID;
-        public bool IsValid => m_ID != 0 || modID != 0;
         public bool Equals(DatabaseID o) => modID == o.modID && m_ID == o.m_ID;
         public override bool Equals(object o) => o is DatabaseID d && Equals(d);
         public override int GetHashCode() => HashCode.Combine(modID, m_ID);
@@ -47,8 +45,6 @@ namespace Landfall.TABS
     [Serializable]
     public class PropItemData
     {
-        public Color color = Color.white;
-        public int m_colorIndex;
     }
 
     public class UnitBlueprint : ScriptableObject
@@ -98,11 +94,11 @@ namespace Landfall.TABS
             => Spawner.Spawn(this, position, rotation, team, sizeMultiplier);
     }
 
-    public enum NavmeshAgentType { Humanoid, Large, Huge }
+    public enum NavmeshAgentType { Humanoid }
 
     public class Faction : ScriptableObject
     {
-        public enum FactionCatagory { Default, Secret, Custom, Modded }
+        public enum FactionCatagory { Default }
         [SerializeField] DatabaseEntity m_entity;
         [SerializeField] bool m_isSecret, m_sortByCost;
         public UnitBlueprint[] Units = new UnitBlueprint[0];
@@ -117,7 +113,7 @@ namespace Landfall.TABS
 
     public class MapAsset : ScriptableObject
     {
-        public enum MapType { Simulation, Campaign, Custom }
+        public enum MapType { Simulation }
         [SerializeField] DatabaseEntity m_entity = new DatabaseEntity();
         public DatabaseEntity Entity => m_entity;
         public string MapName;
@@ -164,11 +160,6 @@ namespace Landfall.TABS
         public UnitBlueprint GetUnitBlueprint(DatabaseID id) => m_unitBlueprints.TryGetValue(id, out UnitBlueprint b) ? b : null;
         public Faction GetFaction(DatabaseID id) => m_factions.TryGetValue(id, out Faction f) ? f : null;
         public IEnumerable<Faction> GetFactions() => m_factions.Values;
-        public GameObject GetWeapon(DatabaseID id) => m_weapons.TryGetValue(id, out GameObject g) ? g : null;
-        public GameObject GetCharacterProp(DatabaseID id) => m_characterProps.TryGetValue(id, out GameObject g) ? g : null;
-        public GameObject GetUnitBase(DatabaseID id) => m_unitBases.TryGetValue(id, out GameObject g) ? g : null;
-        public GameObject GetCombatMove(DatabaseID id) => m_combatMoves.TryGetValue(id, out GameObject g) ? g : null;
-        public GameObject GetProjectile(DatabaseID id) => m_projectiles.TryGetValue(id, out GameObject g) ? g : null;
         public IEnumerable<Faction> GetDefaultHotbarFactions() => m_defaultHotbarFactionIds.Select(GetFaction);
         internal IEnumerable<MapAsset> Maps => m_maps.Values;
         internal IEnumerable<VoiceBundle> Voices => m_voiceBundles.Values;
@@ -176,7 +167,6 @@ namespace Landfall.TABS
         // ---- the game's own content, put in at boot ----
         internal void AddUnitBase(DatabaseID id, GameObject g) { m_unitBases[id] = g; DM.ContentDatabase.Instance().AssetLoader.Add(id, g); }
         internal void AddWeapon(DatabaseID id, GameObject g) { m_weapons[id] = g; DM.ContentDatabase.Instance().AssetLoader.Add(id, g); }
-        internal void AddCombatMove(DatabaseID id, GameObject g) { m_combatMoves[id] = g; DM.ContentDatabase.Instance().AssetLoader.Add(id, g); }
         internal void AddProp(DatabaseID id, GameObject g) { m_characterProps[id] = g; DM.ContentDatabase.Instance().AssetLoader.Add(id, g); }
         internal void AddProjectile(DatabaseID id, GameObject g) { m_projectiles[id] = g; DM.ContentDatabase.Instance().AssetLoader.Add(id, g); }
         internal void AddBlueprint(UnitBlueprint b) { m_unitBlueprints[b.Entity.GUID] = b; DM.ContentDatabase.Instance().AssetLoader.Add(b.Entity.GUID, b); }
@@ -189,7 +179,6 @@ namespace Landfall.TABS
     {
         Dictionary<DatabaseID, UnityEngine.Object> m_nonStreamableAssets = new Dictionary<DatabaseID, UnityEngine.Object>();
         internal void Add(DatabaseID id, UnityEngine.Object o) { m_nonStreamableAssets[id] = o; }
-        public T LoadAsset<T>(DatabaseID id) where T : UnityEngine.Object => m_nonStreamableAssets.TryGetValue(id, out UnityEngine.Object o) ? o as T : null;
     }
 
     // The localised text of a phrase: the game's table answers its own ids; an unknown id comes back as itself.
@@ -204,7 +193,6 @@ namespace Landfall.TABS
             if (phraseID == null) return "";
             return s_Table.TryGetValue(phraseID, out string s) ? s : phraseID;
         }
-        public static string GetSinglePhrase(string phraseID) => GetSinglePhrase(phraseID, Locale.en, true, "");
     }
 }
 

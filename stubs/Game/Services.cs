@@ -51,7 +51,7 @@ public class SoundBankCategory
 [Serializable]
 public class SoundEffectInstance
 {
-    public enum MaxInstanceBehaviour { StopOldest, DontPlay }
+    public enum MaxInstanceBehaviour { StopOldest }
     public string soundRef;
     public SoundEffectVariations[] clipTypes = new SoundEffectVariations[0];
     public Vector2 volume = Vector2.one, pitch = Vector2.one;
@@ -64,7 +64,7 @@ public class SoundEffectInstance
 [Serializable]
 public class SoundEffectVariations
 {
-    public enum MaterialType { None, Metal, Wood, Flesh, Stone }
+    public enum MaterialType { None }
     public MaterialType materialType;
     public AudioClip[] clips = new AudioClip[0];
 }
@@ -79,9 +79,9 @@ namespace TFBGames
         public AudioPathData(string category, string effect, float volume, float pitch) { Category = category; Effect = effect; Volume = volume; Pitch = pitch; }
     }
 
-    public struct UnitPoolInfo { public int poolIndex; }
+    public struct UnitPoolInfo { }
 
-    public class LodGroupMaterialIndexer : MonoBehaviour { public int[] indices = new int[0]; }
+    public class LodGroupMaterialIndexer : MonoBehaviour { }
 }
 
 namespace Landfall.TABS.GameState
@@ -93,7 +93,6 @@ namespace Landfall.TABS.GameState
         public GameStateEnum GameState { get; private set; } = GameStateEnum.MainMenu;
         public void EnterPlacementState() { GameState = GameStateEnum.PlacementState; }
         public void EnterBattleState() { GameState = GameStateEnum.BattleState; }
-        internal void EnterMainMenu() { GameState = GameStateEnum.MainMenu; }
     }
 }
 

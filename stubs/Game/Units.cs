@@ -20,7 +20,6 @@ namespace Landfall.TABS
         public Team Team;
         public UnitBlueprint unitBlueprint;
         public PlacementSquare PlacementSquare = new PlacementSquare();
-        public DatabaseEntity Entity => m_entity;
 
         void Awake() { if (data == null) data = GetComponentInChildren<DataHandler>(true); }
 
@@ -74,7 +73,7 @@ namespace Landfall.TABS
     public class PlacementSquare { public Vector3 Size = new Vector3(1f, 2f, 1f); }
 
     [Serializable]
-    public struct DamageType { public int kind; }
+    public struct DamageType { }
 
     public class HitData
     {
@@ -284,7 +283,7 @@ namespace Landfall.TABS
     // ---- items ----
     public class CharacterItem : MonoBehaviour
     {
-        [Serializable] public class Tag { public string value; }
+        [Serializable] public class Tag { }
         [SerializeField] protected DatabaseEntity m_entity = new DatabaseEntity();
         [SerializeField] protected bool m_showInEditor = true;
         [SerializeField] protected UnitRig.GearType m_gearType;
@@ -307,7 +306,6 @@ namespace Landfall.TABS
     public class ProjectileEntity : MonoBehaviour
     {
         [SerializeField] DatabaseEntity m_entity = new DatabaseEntity();
-        public DatabaseEntity Entity => m_entity;
     }
 
     // ---- rig ----
@@ -345,8 +343,8 @@ namespace Landfall.TABS.AI.Components.Modifiers
 
 namespace Landfall.TABS.AI.Components
 {
-    [Serializable] public class TargetClosestEnemy { public float range = 1000f; }
-    [Serializable] public class TargetClosestFriendly { public float range = 1000f; }
+    [Serializable] public class TargetClosestEnemy { }
+    [Serializable] public class TargetClosestFriendly { }
 }
 
 // ---- parts the mod names without a using that reaches the game's namespaces ----
@@ -408,7 +406,7 @@ public class MeleeWeapon : Weapon { }
 // a seat on a machine; the rider's Mount names the seat by its index
 public class MountPos : MonoBehaviour
 {
-    public enum MountType { Simple, Joint, Sitting }
+    public enum MountType { Simple }
     public MountType mountType;
     public bool LockedLegs, neverLetGo, EnableCollision, removeArmColliders, giveForwardObjectToRider, inheritVelocity, killRiderIfVehicleDies, killVehicleIfRiderDies, overrideInputDirection, overrideInputFull, disablePossession, setGrounded, sendGroundedToMount;
     public float letGoAngle, dropMountWithinRange, breakForce, upwardsDropForce, forwardDropForce, setMassOnMountOnDrop, upwardDismountForce, forwardDismountForce, jointStrength = 1f, angularJointStrength = 1f;

@@ -42,9 +42,7 @@ namespace BepInEx
     public static class Paths
     {
         public static string GameRootPath { get; internal set; }
-        public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string PluginPath { get; internal set; }
-        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
     }
 }
 
@@ -84,7 +82,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { None = 0, Error = 2, Warning = 4, Info = 16 }
 
     public static class Logger
     {
@@ -96,11 +94,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void Log(LogLevel level, object data) => Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
