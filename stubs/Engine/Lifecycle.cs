@@ -1,5 +1,5 @@
 // Stand-in for the engine's (Unity's) script lifecycle: Awake/OnEnable when an object becomes
-// active, Start before the first update, OnDisable/OnDestroy, and SendMessage.
+// active, Start before the first update, OnDisable/OnDestroy.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
-// Stand-in for the engine's (Unity's) curves and gradients, particle systems (settings and emitted
-// counts; nothing is drawn), audio clips that hold their samples, audio sources that play in
+// Stand-in for the engine's (Unity's) curves and gradients, particle systems (settings only;
+// nothing is emitted or drawn), audio clips that hold their samples, audio sources that play in
 // simulated time (no sound is output), mixer groups, and UnityEvent/UnityAction.
 using System;
 using System.Collections.Generic;
@@ -118,8 +118,6 @@ namespace UnityEngine
         LimitVelocityOverLifetimeModule m_Limit = new LimitVelocityOverLifetimeModule();
         TextureSheetAnimationModule m_Sheet = new TextureSheetAnimationModule();
         RotationOverLifetimeModule m_Rot = new RotationOverLifetimeModule();
-        bool m_Playing = true;
-        int m_Count;
 
         public MainModule main => m_Main;
         public EmissionModule emission => m_Emission;
@@ -131,11 +129,11 @@ namespace UnityEngine
         public TextureSheetAnimationModule textureSheetAnimation => m_Sheet;
         public RotationOverLifetimeModule rotationOverLifetime => m_Rot;
 
-        public void Play() => Play(true);
-        public void Play(bool withChildren) { m_Playing = true; }
-        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { m_Playing = false; if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) m_Count = 0; }
-        public void Emit(int count) => m_Count = Math.Min(m_Main.maxParticles, m_Count + Math.Max(0, count));
-        public void Emit(EmitParams p, int count) => Emit(count);
+        // there is no renderer: playing, stopping and emitting show nothing
+        public void Play() { }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { }
+        public void Emit(int count) { }
+        public void Emit(EmitParams p, int count) { }
     }
 
     public class ParticleSystemRenderer : Renderer

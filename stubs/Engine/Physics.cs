@@ -158,14 +158,11 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
-        static readonly HashSet<(int, int)> s_Ignored = new HashSet<(int, int)>();
 
+        // transforms are always in step with the bodies, and with no collision response there is
+        // nothing for a pair of colliders to ignore
         public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
-        {
-            var k = (Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID()));
-            if (ignore) s_Ignored.Add(k); else s_Ignored.Remove(k);
-        }
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
         internal static void Simulate(float dt)
         {

@@ -10,8 +10,7 @@ namespace UnityEngine.SceneManagement
     internal sealed class SceneData
     {
         internal int handle;
-        internal string name = "", path = "";
-        internal int buildIndex = -1;
+        internal string name = "";
         internal bool loaded = true;
     }
 
@@ -34,7 +33,6 @@ namespace UnityEngine.SceneManagement
         static readonly List<string> s_Build = new List<string>();
         static readonly Dictionary<string, Action> s_Builders = new Dictionary<string, Action>();
         static readonly List<(string name, AsyncOperation op)> s_Pending = new List<(string, AsyncOperation)>();
-        internal static float s_LoadTime;
         internal static SceneData Active = new SceneData { handle = ++s_Handle, name = "Boot" };
         internal static readonly SceneData DontDestroy = new SceneData { handle = ++s_Handle, name = "DontDestroyOnLoad" };
 
@@ -86,8 +84,7 @@ namespace UnityEngine.SceneManagement
                 if (!g.m_Destroyed && g.transform.m_Parent == null && g.m_Scene == old) g.DestroyNow();
             old.loaded = false;
             sceneUnloaded?.Invoke(new Scene(old));
-            Active = new SceneData { handle = ++s_Handle, name = name, path = "Assets/Scenes/" + name + ".unity", buildIndex = s_Build.IndexOf(name) };
-            s_LoadTime = Time.time;
+            Active = new SceneData { handle = ++s_Handle, name = name };
             s_Builders[name]();
             activeSceneChanged?.Invoke(new Scene(old), new Scene(Active));
             sceneLoaded?.Invoke(new Scene(Active), LoadSceneMode.Single);
