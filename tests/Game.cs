@@ -68,6 +68,23 @@ namespace ModernWarfare.Tests
             return dir;
         }
 
+        /// <summary>A run on a new folder holding the flag file (empty).</summary>
+        public static string RunWith(string flag, out string output, int frames = Program.DefaultFrames)
+        {
+            string dir = NewFolder();
+            File.WriteAllText(Path.Combine(dir, flag), "");
+            output = Run(dir, frames);
+            return dir;
+        }
+
+        /// <summary>The run ended with the game quitting, no error logged and the flag it took gone.</summary>
+        public static void QuitCleanly(string dir, string flag, string output)
+        {
+            Assert.Contains(", quit", output);
+            Assert.DoesNotContain(output.Split('\n'), l => l.StartsWith("[Error") || l.StartsWith("[Exception"));
+            Assert.False(File.Exists(Path.Combine(dir, flag)));
+        }
+
         public static string Run(string folder, int frames = Program.DefaultFrames)
         {
             var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{folder}\" --frames {frames}")

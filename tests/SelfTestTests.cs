@@ -14,11 +14,8 @@ namespace ModernWarfare.Tests
         [Fact]
         public void EmptyFlagRunsTheInfantryBattleWritesTheReportAndQuits()
         {
-            string dir = HostRun.NewFolder();
-            File.WriteAllText(Path.Combine(dir, "selftest.flag"), "");
-            string output = HostRun.Run(dir);
-            Assert.Contains(", quit", output);
-            Assert.False(File.Exists(Path.Combine(dir, "selftest.flag")));
+            string dir = HostRun.RunWith("selftest.flag", out string output);
+            HostRun.QuitCleanly(dir, "selftest.flag", output);
             string report = File.ReadAllText(Path.Combine(dir, "selftest", "report.txt"));
             Assert.Contains("scenario: infantry", report);
             Assert.Contains("spawned 18 units", report);

@@ -105,12 +105,8 @@ namespace ModernWarfare.Tests
         [Fact]
         public void DumpFlagWritesEverySectionDeletesTheFlagAndQuits()
         {
-            string dir = HostRun.NewFolder();
-            File.WriteAllText(Path.Combine(dir, "dump.flag"), "");
-            string output = HostRun.Run(dir);
-            Assert.Contains(", quit", output);
-            Assert.DoesNotContain(output.Split('\n'), l => l.StartsWith("[Error") || l.StartsWith("[Exception"));
-            Assert.False(File.Exists(Path.Combine(dir, "dump.flag")));
+            string dir = HostRun.RunWith("dump.flag", out string output);
+            HostRun.QuitCleanly(dir, "dump.flag", output);
             string dump = File.ReadAllText(Path.Combine(dir, "dump.txt"));
             foreach (string s in new[] { "SCENES", "FACTIONS", "BLUEPRINTS", "UNIT BASES", "WEAPONS", "PROJECTILES", "COMBAT MOVES", "PROPS", "SOUNDBANK", "MAPS", "VOICES" })
                 Assert.Contains("##### " + s + "\n", dump);
@@ -122,9 +118,7 @@ namespace ModernWarfare.Tests
         [Fact]
         public void DevFlagWritesTheBodyDumpAndIcons()
         {
-            string dir = HostRun.NewFolder();
-            File.WriteAllText(Path.Combine(dir, "dev.flag"), "");
-            HostRun.Run(dir, 200);
+            string dir = HostRun.RunWith("dev.flag", out _, 200);
             string dev = Path.Combine(dir, "dev");
             Assert.StartsWith("v ", File.ReadAllText(Path.Combine(dev, "tabs_body.obj")));
             Assert.Contains("\"head\"", File.ReadAllText(Path.Combine(dev, "tabs_body.json")));
