@@ -174,7 +174,9 @@ namespace UnityEngine
         // each step, the scripts on a trigger hear OnTriggerStay for every collider with a body inside it
         static void Triggers()
         {
-            foreach (Collider t in Collider.s_All.ToArray())
+            // one snapshot serves the step: the scripts called may add or remove colliders
+            Collider[] all = Collider.s_All.ToArray();
+            foreach (Collider t in all)
             {
                 if (!t.isTrigger || !t.Usable) continue;
                 var scripts = new List<MonoBehaviour>();
@@ -182,7 +184,7 @@ namespace UnityEngine
                     if (c is MonoBehaviour mb && mb.isActiveAndEnabled && mb.m_Msgs?.OnTriggerStay != null) scripts.Add(mb);
                 if (scripts.Count == 0) continue;
                 Bounds tb = t.bounds;
-                foreach (Collider o in Collider.s_All.ToArray())
+                foreach (Collider o in all)
                 {
                     if (o == t || o.isTrigger || !o.Usable || o.attachedRigidbody == null || !o.bounds.Intersects(tb)) continue;
                     foreach (MonoBehaviour mb in scripts) if (!mb.m_Destroyed) Lifecycle.Call(mb, mb.m_Msgs.OnTriggerStay, o);
