@@ -136,7 +136,7 @@ namespace ModernWarfare
 
             pick -= dt;
             // While a dead prey is not yet counted or is still being chewed, retargeting is
-            // suspended.
+            // suspended; one that died out of reach is let go below.
             bool eating = prey != null && !Targets.Alive(prey) && (!counted || chew > 0f);
             // Retargets every 0.30 s, or at once when prey is missing or dead and chewing is not
             // under way.
@@ -154,6 +154,8 @@ namespace ModernWarfare
             Vector3 seg = aim - torso.position;
             Vector3 dir = new Vector3(seg.x, 0f, seg.z);
             float d = seg.magnitude;
+            // A prey that died away from it is not eaten: the next step picks a new one.
+            if (d > 1.25f && !Targets.Alive(prey) && !counted) { prey = null; return; }
 
             // Past 1.25 m from the aim point it only runs; chew is zeroed so chewing starts fresh
             // on arrival.

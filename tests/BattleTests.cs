@@ -149,14 +149,23 @@ namespace ModernWarfare.Tests
         }
 
         [Fact]
-        public void ZombieRisesAndBites()
+        public void ZombieBitesItsPreyToDeathAndEatsOnlyWhatItIsOn()
         {
-            int risen = Zombie.Risen, bites = Zombie.Bites;
+            int risen = Zombie.Risen, bites = Zombie.Bites, eaten = Zombie.Eaten;
             Field.Spawn("Infected", new Vector3(0f, 0f, 0f), Team.Red);
-            Dummy(new Vector3(0f, 0.5f, 3f));
-            Fight(8f);
+            // unarmed priests: one within reach, held where it stands, and one 12 m off
+            Unit near = Registry.VanillaUnit("UNIT_MEDIEVAL_PRIEST").Spawn(new Vector3(0.9f, 0f, 0f), Quaternion.identity, Team.Blue)[0].GetComponent<Unit>();
+            Unit far = Registry.VanillaUnit("UNIT_MEDIEVAL_PRIEST").Spawn(new Vector3(0f, 0f, 12f), Quaternion.identity, Team.Blue)[0].GetComponent<Unit>();
+            foreach (Rigidbody rb in near.GetComponentsInChildren<Rigidbody>()) rb.isKinematic = true;
+            Fight(5f);
             Assert.True(Zombie.Risen > risen);
+            Assert.True(near.data.Dead);
             Assert.True(Zombie.Bites > bites);
+            Assert.Equal(eaten + 1, Zombie.Eaten);
+            // the next prey is killed by someone else while the zombie is on its way
+            far.data.healthHandler.Die(null);
+            Game.Frames(50);
+            Assert.Equal(eaten + 1, Zombie.Eaten);
         }
 
         [Fact]
