@@ -124,6 +124,33 @@ namespace ModernWarfare.Tests
         }
 
         [Fact]
+        public void AssaultShipSendsBoatsThatBeachAndLandTheirMarines()
+        {
+            Field.Open(true);
+            // a coast: the beach 3 m over the sea floor (the map's ground) from x = 45 on, the game's water between
+            var beach = new GameObject("Beach");
+            beach.transform.position = new Vector3(95f, 1.5f, 0f);
+            beach.AddComponent<BoxCollider>().size = new Vector3(100f, 3f, 300f);
+            var sea = new GameObject("Sea") { layer = 4 };
+            sea.transform.position = new Vector3(-52.5f, 0.75f, 0f);
+            BoxCollider surface = sea.AddComponent<BoxCollider>();
+            surface.isTrigger = true;
+            surface.size = new Vector3(195f, 1.5f, 300f);
+            sea.AddComponent<global::Water>();
+            int boats = AmphibShip.Boats, beached = BoatDrive.Beached, landed = BoatDrive.Landed;
+            Field.Spawn("LHD", new Vector3(0f, 1.5f, 0f), Team.Red);
+            Dummy(new Vector3(65f, 3.5f, -16f));
+            Fight(7f);
+            Assert.True(AmphibShip.Boats > boats);
+            Assert.True(BoatDrive.Beached > beached);
+            Assert.True(BoatDrive.Landed > landed);
+            // the landed marines are off their seats (the game's Mount.Fall)
+            Assert.All(Object.FindObjectsOfType<RiderReleased>(), r => Assert.Null(r.GetComponent<Mount>().OtherData));
+            // a fresh scene drops the coast and the water the mod found on it
+            Field.Open(true);
+        }
+
+        [Fact]
         public void ChemGrenadeCloudSickensTheEnemy()
         {
             int throws = ChemThrow.Throws, clouds = ChemCloud.Clouds, sick = ChemCloud.Sickened, acts = HandAction.Actions;

@@ -11,9 +11,10 @@ namespace ModernWarfare.Tests
     /// <summary>The Simulation map of the shared game, where tests spawn the mod's units as the game spawns them.</summary>
     public static class Field
     {
-        public static void Open()
+        /// <summary>fresh: a new Simulation scene even if one is loaded (the mod scans for water once per scene).</summary>
+        public static void Open(bool fresh = false)
         {
-            if (SceneManager.GetActiveScene().name != "Simulation")
+            if (fresh || SceneManager.GetActiveScene().name != "Simulation")
             {
                 MapAsset map = DM.ContentDatabase.Instance().GetAllMapAssetsOrdered().First(m => m.Entity.Name == "MAP_SIMULATION_DAY");
                 TABSSceneManager.LoadMap(map, false);
