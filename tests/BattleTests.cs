@@ -179,5 +179,17 @@ namespace ModernWarfare.Tests
             Game.Frames(50);
             Assert.True(HeldFit.Fitted > fitted);
         }
+
+        [Fact]
+        public void NavalGunshipSpentOnAVehicleRearmsOnItsShip()
+        {
+            int rearms = HeliFlight.Rearms, built = NavalShip.Built;
+            Field.Spawn("AH1Z", new Vector3(0f, 0f, -90f), Team.Red);
+            // out of the tank gun's 140 m reach; it cannot die, so the whole load goes at it
+            Field.Spawn("T72B3", new Vector3(0f, 0f, 80f), Team.Blue).data.healthHandler.SetInvulnerable(true);
+            Fight(60f);
+            Assert.True(NavalShip.Built > built);
+            Assert.True(HeliFlight.Rearms > rearms);
+        }
     }
 }
