@@ -63,6 +63,21 @@ namespace ModernWarfare.Tests
         }
 
         [Fact]
+        public void RiflemenBoardAStrykerBeforeTheBattleAndGetOutInIt()
+        {
+            int boarded = IFV.Boarded, snapped = SeatPose.Snapped, out_ = IFV.Dismounted;
+            Field.Spawn("Stryker", new Vector3(0f, 0f, -20f), Team.Red);
+            // the blank hull's box is small: they stand at its centre
+            for (int i = 0; i < 2; i++) Field.Spawn("M4Rifleman", new Vector3(0f, 0f, -20f), Team.Red);
+            Dummy(new Vector3(0f, 0.5f, 20f));
+            Game.Frames(30);
+            Assert.True(IFV.Boarded > boarded);
+            Assert.True(SeatPose.Snapped > snapped);
+            Fight(3f);
+            Assert.True(IFV.Dismounted > out_);
+        }
+
+        [Fact]
         public void TransportHelicopterDropsItsTroopsByRope()
         {
             int drops = HeliFlight.Drops;
@@ -85,11 +100,15 @@ namespace ModernWarfare.Tests
         [Fact]
         public void MachineGunnerSetsUpHisTripod()
         {
-            int deployed = SetupGun.Deployed;
+            int deployed = SetupGun.Deployed, called = EmplacementAim.Called, manned = GunnerCall.Manned, fed = EmplacementAim.Fed;
             Field.Spawn("M240Gunner", new Vector3(0f, 0f, -15f), Team.Red);
+            for (int i = 0; i < 2; i++) Field.Spawn("M4Rifleman", new Vector3(i * 6f - 3f, 0f, -18f), Team.Red);
             Dummy(new Vector3(0f, 0.5f, 20f));
             Fight(10f);
             Assert.True(SetupGun.Deployed > deployed);
+            Assert.True(EmplacementAim.Called > called);
+            Assert.True(GunnerCall.Manned > manned);
+            Assert.True(EmplacementAim.Fed > fed);
         }
 
         [Fact]
