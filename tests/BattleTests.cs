@@ -172,6 +172,22 @@ namespace ModernWarfare.Tests
         }
 
         [Fact]
+        public void OnlyABadlyHurtRiflemanFallsBackFromACloseEnemy()
+        {
+            int backs = Tactics.FallBacks;
+            Field.Spawn("M4Rifleman", new Vector3(0f, 0f, 0f), Team.Red);
+            Dummy(new Vector3(0f, 0.5f, 15f));
+            Fight(3f);
+            Assert.Equal(backs, Tactics.FallBacks);
+            Field.Open();
+            Unit hurt = Field.Spawn("M4Rifleman", new Vector3(0f, 0f, 0f), Team.Red);
+            hurt.data.health = hurt.data.maxHealth * 0.3f;
+            Dummy(new Vector3(0f, 0.5f, 15f));
+            Fight(3f);
+            Assert.True(Tactics.FallBacks > backs);
+        }
+
+        [Fact]
         public void RiotPoliceHoldTheirShieldsFittedToTheHand()
         {
             int fitted = HeldFit.Fitted;
