@@ -177,10 +177,13 @@ namespace ModernWarfare.Tests
 
             Unit swimmer = Field.Spawn("M4Rifleman", new Vector3(-10f, 0f, -60f), Team.Red);
             Unit boat = Field.Spawn("MarineBoat", new Vector3(10f, 0f, -60f), Team.Red);
-            float hs = swimmer.data.health, hb = boat.data.health;
+            // the game seats the boat's crew and Marines as it spawns the boat
+            Unit[] seated = Object.FindObjectsOfType<Mount>().Where(m => m.OtherData == boat.data).Select(m => m.GetComponent<Unit>()).ToArray();
+            float hs = swimmer.data.health, hb = boat.data.health, hr = seated.Sum(u => u.data.health);
             Game.Frames(10);
             Assert.True(swimmer.data.health < hs);
             Assert.Equal(hb, boat.data.health);
+            Assert.Equal(hr, seated.Sum(u => u.data.health));
             Object.Destroy(lake.gameObject);
         }
 
