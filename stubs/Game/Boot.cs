@@ -29,7 +29,7 @@ public static class GameBoot
         cam.transform.position = at;
         cam.AddComponent<Camera>();
         cam.AddComponent<AudioListener>();
-        new GameObject("Directional Light").AddComponent<Light>().type = LightType.Directional;
+        new GameObject("Directional Light").AddComponent<Light>();
     }
 
     static void Simulation()

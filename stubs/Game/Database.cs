@@ -20,8 +20,6 @@ namespace Landfall.TABS
         public bool Equals(DatabaseID o) => modID == o.modID && m_ID == o.m_ID;
         public override bool Equals(object o) => o is DatabaseID d && Equals(d);
         public override int GetHashCode() => HashCode.Combine(modID, m_ID);
-        public static bool operator ==(DatabaseID a, DatabaseID b) => a.Equals(b);
-        public static bool operator !=(DatabaseID a, DatabaseID b) => !a.Equals(b);
         public override string ToString() => modID + ":" + m_ID;
     }
 
@@ -134,7 +132,6 @@ namespace Landfall.TABS
     public class SceneReference
     {
         public string SceneName;
-        public override string ToString() => SceneName;
     }
 
     public class VoiceBundle : ScriptableObject

@@ -12,31 +12,17 @@ namespace Landfall.TABS.UnitPlacement
         public LayerMask InvalidUnitPlacementMask = 1 << 4;
         // units, and whatever else stands on the map's default layer
         public LayerMask UnitMask = (1 << 0) | (1 << Layers.Unit);
-        public Vector3 Position;
     }
 
-    // the brush in hand: each frame it checks whether the held unit may go where the cursor points
+    // the brush in hand: the held unit and the cursor. The frame loop calls its Update each frame;
+    // nothing here reads the game's placement check there, so the body is empty.
     public class UnitPlacementBrush : MonoBehaviour
     {
         public PlacementCursor Cursor = new PlacementCursor();
         public UnitBlueprint UnitToSpawn;
-        public BrushBehaviourBase Behaviour;
-        public bool CanPlaceHere { get; private set; }
-        public Vector3 PlacePoint { get; private set; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void Update()
-        {
-            CanPlaceHere = false;
-            if (UnitToSpawn == null || Cursor == null) return;
-            // the surface under the cursor must be on a primary layer and not an invalid one
-            Vector3 from = Cursor.Position + Vector3.up * 500f;
-            if (!Physics.Raycast(from, Vector3.down, out RaycastHit hit, 1000f, Cursor.PrimaryActionMask | Cursor.InvalidUnitPlacementMask, QueryTriggerInteraction.Collide)) return;
-            if ((Cursor.InvalidUnitPlacementMask.value & (1 << hit.collider.gameObject.layer)) != 0) return;
-            Vector3 p = hit.point;
-            CanPlaceHere = Behaviour == null || Behaviour.CanPlace(UnitToSpawn, ref p, Quaternion.identity);
-            PlacePoint = p;
-        }
+        void Update() { }
     }
 
     public class BrushBehaviourBase

@@ -75,8 +75,7 @@ namespace TFBGames
     public struct AudioPathData
     {
         public string Category, Effect;
-        public float Volume, Pitch;
-        public AudioPathData(string category, string effect, float volume, float pitch) { Category = category; Effect = effect; Volume = volume; Pitch = pitch; }
+        public AudioPathData(string category, string effect, float volume, float pitch) { Category = category; Effect = effect; }
     }
 
     public struct UnitPoolInfo { }
@@ -103,8 +102,8 @@ namespace Landfall.TABS.GameMode
 
     public class GameModeService
     {
-        public GameMode CurrentGameMode { get; private set; }
-        public void SetGameMode<T>() where T : GameMode, new() { CurrentGameMode = new T(); }
+        // nothing asks for the mode back
+        public void SetGameMode<T>() where T : GameMode, new() { }
     }
 }
 
@@ -114,12 +113,10 @@ namespace Landfall.TABS
     public static class TABSSceneManager
     {
         public static bool IsLoading { get; private set; }
-        public static MapAsset CurrentMap { get; private set; }
 
         public static void LoadMap(MapAsset map, bool additive)
         {
             if (map == null) throw new ArgumentNullException(nameof(map));
-            CurrentMap = map;
             IsLoading = true;
             UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(map.SceneReference.SceneName);
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += Loaded;

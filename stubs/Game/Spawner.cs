@@ -37,12 +37,11 @@ namespace Landfall.TABS
             {
                 data.weaponHandler.rightWeapon = Hold(bp.RightWeapon, go.GetComponentInChildren<HandRight>(true)?.transform ?? rig?.m_wristRight ?? go.transform);
                 data.weaponHandler.leftWeapon = Hold(bp.LeftWeapon, go.GetComponentInChildren<HandLeft>(true)?.transform ?? rig?.m_wristLeft ?? go.transform);
-                // the holding handler holds what the hands were given
+                // the holding handler holds what the right hand was given
                 HoldingHandler hh = go.GetComponentInChildren<HoldingHandler>(true);
                 if (hh != null)
                 {
                     hh.rightObject = data.weaponHandler.rightWeapon != null ? data.weaponHandler.rightWeapon.GetComponent<Holdable>() : null;
-                    hh.leftObject = data.weaponHandler.leftWeapon != null ? data.weaponHandler.leftWeapon.GetComponent<Holdable>() : null;
                 }
             }
             foreach (GameObject prop in bp.m_props ?? new GameObject[0])

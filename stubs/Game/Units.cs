@@ -247,8 +247,8 @@ namespace Landfall.TABS
         public ConfigurableJoint leftHandJoint;
         public object leftHandActivity = new object();
         public Rigidbody leftHand, rightHand;
-        public Holdable rightObject, leftObject;
-        public void LetGoOfAll() { rightObject = null; leftObject = null; }
+        public Holdable rightObject;
+        public void LetGoOfAll() { rightObject = null; }
     }
 
     public class AddScreensShake : MonoBehaviour { public float amount = 1f; }

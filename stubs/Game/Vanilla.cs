@@ -308,7 +308,6 @@ namespace Landfall.TABS
             hh.leftHand = bones["Elbow_Left"].GetComponent<Rigidbody>();
             hh.rightHand = bones["Elbow_Right"].GetComponent<Rigidbody>();
             hh.leftHandJoint = bones["Elbow_Left"].gameObject.AddComponent<ConfigurableJoint>();
-            hh.leftHandJoint.connectedBody = bones["Arm_Left"].GetComponent<Rigidbody>();
 
             // the body mesh and its lower-detail copies, skinned to the parts, one box a part
             var lods = new List<LOD>();
