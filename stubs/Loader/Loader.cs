@@ -20,9 +20,7 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -69,11 +67,10 @@ namespace BepInEx.Bootstrap
             {
                 BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>();
                 if (meta == null || t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
-                var info = new PluginInfo { Metadata = meta, Location = Path.GetFullPath(dllPath) };
+                var info = new PluginInfo { Location = Path.GetFullPath(dllPath) };
                 PluginInfos[meta.GUID] = info;
                 Logging.Logger.CreateLogSource("BepInEx").LogInfo("Loading [" + meta.Name + " " + meta.Version + "]");
-                info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(t);
-                made.Add(info.Instance);
+                made.Add((BaseUnityPlugin)ManagerObject.AddComponent(t));
             }
             return made;
         }
