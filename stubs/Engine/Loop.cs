@@ -23,14 +23,12 @@ namespace UnityEngine
             Time.Advance(Step);
             Lifecycle.RunStarts();
             Lifecycle.Run(m => m.FixedUpdate);
-            Coroutines.Run(Coroutines.Phase.Fixed);
             Physics.Simulate(Time.fixedDeltaTime);
             Lifecycle.RunStarts();
             Lifecycle.Run(m => m.Update);
-            Coroutines.Run(Coroutines.Phase.Update);
+            Coroutines.Run();
             Lifecycle.Run(m => m.LateUpdate);
             Camera.PreCull();
-            Coroutines.Run(Coroutines.Phase.EndOfFrame);
             for (int i = 0; i < s_Later.Count; i++)
                 if (s_Later[i].at <= Time.time) { Action a = s_Later[i].act; s_Later.RemoveAt(i--); a(); }
             while (s_DestroyQueue.Count > 0)
@@ -46,39 +44,32 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static float deltaTime => Step * timeScale;
+        public static float deltaTime => Step;
         public static float fixedDeltaTime { get; set; } = EngineLoop.Step;
         public static float unscaledDeltaTime => Step;
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
         const float Step = EngineLoop.Step;
         internal static void Advance(float dt)
         {
             frameCount++;
-            time += dt * timeScale;
+            time += dt;
             unscaledTime += dt;
             realtimeSinceStartup += dt;
         }
     }
 
-    public enum LogType { Error, Warning, Log, Exception }
+    public enum LogType { Error, Exception }
 
     public static class Debug
     {
-        public static void Log(object message) => Emit(message?.ToString() ?? "Null", "", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Emit(message?.ToString() ?? "Null", "", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Emit(message?.ToString() ?? "Null", Environment.StackTrace, LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Emit(e.GetType().Name + ": " + e.Message, e.StackTrace ?? "", LogType.Exception);
-        public static void LogException(Exception e, Object context) => LogException(e);
 
         static void Emit(string msg, string stack, LogType type)
         {
-            Console.WriteLine((type == LogType.Log ? "" : "[" + type + "] ") + msg + (type == LogType.Exception ? "\n" + stack : ""));
+            Console.WriteLine("[" + type + "] " + msg + (type == LogType.Exception ? "\n" + stack : ""));
             Application.Raise(msg, stack, type);
         }
     }
@@ -87,7 +78,6 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         internal static bool s_Quit;
         public static void Quit() { s_Quit = true; }
         internal static void Raise(string c, string s, LogType t)
@@ -95,15 +85,12 @@ namespace UnityEngine
             // a handler that throws does not stop the others
             foreach (LogCallback h in logMessageReceived?.GetInvocationList() ?? Array.Empty<Delegate>())
                 try { h(c, s, t); } catch (Exception e) { Console.WriteLine("log handler: " + e.Message); }
-            logMessageReceivedThreaded?.Invoke(c, s, t);
         }
     }
 
     // ---- coroutines ----
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -114,8 +101,7 @@ namespace UnityEngine
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
         float m_Until;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; m_Until = Time.realtimeSinceStartup + time; }
+        public WaitForSecondsRealtime(float time) { m_Until = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < m_Until;
     }
     public class AsyncOperation : YieldInstruction
@@ -126,20 +112,17 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_Owner;
-        internal readonly IEnumerator m_Routine;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
-        internal Coroutines.Phase m_Phase;
         internal float m_Until;
         internal object m_Wait;
         internal bool m_Done;
         internal int m_Frame;
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Routine = routine; m_Stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Stack.Push(routine); }
         internal void Stop() { m_Done = true; m_Owner.m_Coroutines.Remove(this); Coroutines.s_All.Remove(this); }
     }
 
     internal static class Coroutines
     {
-        internal enum Phase { Update, Fixed, EndOfFrame }
         internal static readonly List<Coroutine> s_All = new List<Coroutine>();
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
@@ -153,13 +136,13 @@ namespace UnityEngine
 
         internal static void StopAll(MonoBehaviour mb) { foreach (Coroutine c in mb.m_Coroutines.ToArray()) c.Stop(); }
 
-        internal static void Run(Phase phase)
+        internal static void Run()
         {
             foreach (Coroutine c in s_All.ToArray())
             {
-                if (c.m_Done || c.m_Phase != phase) continue;
+                if (c.m_Done) continue;
                 if (c.m_Owner.m_Destroyed) { c.Stop(); continue; }
-                if (phase != Phase.EndOfFrame && c.m_Frame == Time.frameCount) continue;
+                if (c.m_Frame == Time.frameCount) continue;
                 if (!Ready(c)) continue;
                 Step(c);
             }
@@ -195,13 +178,10 @@ namespace UnityEngine
                     continue;
                 }
                 object y = top.Current;
-                c.m_Phase = Phase.Update;
                 switch (y)
                 {
                     case null: break;
                     case WaitForSeconds w: c.m_Until = Time.time + w.m_Seconds; break;
-                    case WaitForFixedUpdate _: c.m_Phase = Phase.Fixed; break;
-                    case WaitForEndOfFrame _: c.m_Phase = Phase.EndOfFrame; break;
                     case Coroutine _: case CustomYieldInstruction _: case AsyncOperation _: break;
                     case IEnumerator nested: c.m_Stack.Push(nested); continue;
                 }

@@ -1,6 +1,6 @@
 // Stand-in for the engine's (Unity's) curves and gradients, particle systems (settings only;
-// nothing is emitted or drawn), audio clips that hold their samples, audio sources that play in
-// simulated time (no sound is output), mixer groups, and UnityEvent/UnityAction.
+// nothing is emitted or drawn), audio clips that hold their samples, audio sources (settings only;
+// no sound is output), mixer groups, and UnityEvent/UnityAction.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +23,7 @@ namespace UnityEngine
         Keyframe[] m_Keys;
         public AnimationCurve(params Keyframe[] keys) { m_Keys = (keys ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
         public AnimationCurve() : this(new Keyframe[0]) { }
-        public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
+        public Keyframe[] keys => (Keyframe[])m_Keys.Clone();
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
         {
             float s = t1 != t0 ? (v1 - v0) / (t1 - t0) : 0f;
@@ -37,11 +37,8 @@ namespace UnityEngine
     [Serializable]
     public class Gradient
     {
-        GradientColorKey[] m_Color = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        GradientAlphaKey[] m_Alpha = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_Color.Clone(); set => m_Color = value.OrderBy(k => k.time).ToArray(); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_Alpha.Clone(); set => m_Alpha = value.OrderBy(k => k.time).ToArray(); }
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+        // nothing reads the keys back: there is no renderer
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     // ---- particles ----
@@ -197,10 +194,10 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-        float m_Started = -1f;
-        public float time { get => m_Started < 0 || clip == null ? 0f : (loop ? Mathf.Repeat((Time.time - m_Started) * pitch, clip.length) : Mathf.Min(clip.length, (Time.time - m_Started) * pitch)); set { } }
-        public void Play() { m_Started = Time.time; }
-        public void Stop() { m_Started = -1f; }
+        // there is no audio output: nothing reads the play position back
+        public float time { set { } }
+        public void Play() { }
+        public void Stop() { }
     }
 
     public class AudioListener : Behaviour { }

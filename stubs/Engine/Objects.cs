@@ -92,14 +92,12 @@ namespace UnityEngine
 
         // ---- lookups ----
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => (T)Find(typeof(T), false).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => Find(type, false).ToArray();
-        public static Object FindObjectOfType(Type type) => Find(type, false).FirstOrDefault();
-        static IEnumerable<Object> Find(Type type, bool inactive)
+        public static T FindObjectOfType<T>() where T : Object => (T)Find(typeof(T)).FirstOrDefault();
+        public static Object[] FindObjectsOfType(Type type) => Find(type).ToArray();
+        static IEnumerable<Object> Find(Type type)
         {
             // scripts that have woken are the only ones that can be live and active
-            if (!inactive && typeof(MonoBehaviour).IsAssignableFrom(type))
+            if (typeof(MonoBehaviour).IsAssignableFrom(type))
             {
                 foreach (MonoBehaviour mb in Lifecycle.s_Live.ToArray())
                     if (!mb.m_Destroyed && type.IsInstanceOfType(mb) && mb.gameObject.activeInHierarchy && mb.gameObject.InLoadedScene) yield return mb;
@@ -108,7 +106,7 @@ namespace UnityEngine
             foreach (GameObject g in GameObject.s_All.ToArray())
             {
                 if (g.m_Destroyed || !g.InLoadedScene) continue;
-                if (!inactive && !g.activeInHierarchy) continue;
+                if (!g.activeInHierarchy) continue;
                 if (type.IsAssignableFrom(typeof(GameObject))) yield return g;
                 foreach (Component c in g.m_Components.ToArray())
                     if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
@@ -122,12 +120,10 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
         public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
         public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
     }
 
     public class MissingReferenceException : Exception { public MissingReferenceException(string m) : base(m) { } }
@@ -199,7 +195,6 @@ namespace UnityEngine
         {
             c.m_GameObject = this;
             m_Components.Add(c);
-            c.OnAttached();
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -225,11 +220,9 @@ namespace UnityEngine
         public Component GetComponent(Type type) { foreach (Component c in Live()) if (type.IsInstanceOfType(c)) return c; return null; }
         public T[] GetComponents<T>() => Live().OfType<T>().ToArray();
         public Component[] GetComponents(Type type) => Live().Where(type.IsInstanceOfType).ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Live().OfType<T>()); }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             foreach (Component c in Descend(includeInactive)) if (type.IsInstanceOfType(c)) return c;
@@ -237,18 +230,14 @@ namespace UnityEngine
         }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Descend(includeInactive).OfType<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(Descend(includeInactive).OfType<T>()); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Descend(includeInactive).Where(type.IsInstanceOfType).ToArray();
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             foreach (Component c in Ascend(includeInactive)) if (type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => Ascend(includeInactive).OfType<T>().ToArray();
 
         // depth-first, self first; inactive subtrees are skipped unless asked for
@@ -293,7 +282,6 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject m_GameObject;
-        internal virtual void OnAttached() { }
         // engine components that physics or rendering look up keep themselves in a list
         internal virtual void Registered(bool on) { }
 
@@ -306,18 +294,13 @@ namespace UnityEngine
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public Component GetComponentInChildren(Type t, bool includeInactive = false) => m_GameObject.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => m_GameObject.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t);
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
         internal override void DestroyNow()
@@ -360,9 +343,6 @@ namespace UnityEngine
             }
             return Coroutines.Start(this, routine);
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) c.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in m_Coroutines.ToArray()) if (c.m_Routine == routine) c.Stop(); }
-        public void StopAllCoroutines() { foreach (Coroutine c in m_Coroutines.ToArray()) c.Stop(); }
     }
 
     public class ScriptableObject : Object

@@ -89,7 +89,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Transform transform { get { Rigidbody r = rigidbody; return r != null ? r.transform : collider != null ? collider.transform : null; } }
     }
 
     public class Rigidbody : Component
@@ -101,19 +100,18 @@ namespace UnityEngine
         public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
         float m_Mass = 1f;
         public float drag, angularDrag = 0.05f;
-        public bool isKinematic, useGravity = true, detectCollisions = true, freezeRotation;
+        public bool isKinematic, useGravity = true, detectCollisions = true;
         public RigidbodyInterpolation interpolation;
-        public Vector3 centerOfMass { get; set; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        // the engine's default cap on the spin rate
+        const float MaxAngularVelocity = 7f;
+        // the centre of mass is the body's origin
+        public Vector3 worldCenterOfMass => transform.position;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MovePosition(Vector3 p) => transform.position = p;
         public void MoveRotation(Quaternion q) => transform.rotation = q;
 
-        public void AddForce(Vector3 f) => AddForce(f, ForceMode.Force);
-        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
         public void AddForce(Vector3 f, ForceMode mode) { if (!isKinematic) velocity += Change(f, mode); }
         public void AddTorque(Vector3 t, ForceMode mode) { if (!isKinematic) angularVelocity += Change(t, mode); }
         Vector3 Change(Vector3 f, ForceMode mode)
@@ -132,10 +130,10 @@ namespace UnityEngine
             if (isKinematic) return;
             velocity *= Mathf.Clamp01(1f - drag * dt);
             angularVelocity *= Mathf.Clamp01(1f - angularDrag * dt);
-            if (angularVelocity.sqrMagnitude > maxAngularVelocity * maxAngularVelocity) angularVelocity = angularVelocity.normalized * maxAngularVelocity;
+            if (angularVelocity.sqrMagnitude > MaxAngularVelocity * MaxAngularVelocity) angularVelocity = angularVelocity.normalized * MaxAngularVelocity;
             if (velocity.sqrMagnitude > 0f) transform.position += velocity * dt;
             float w = angularVelocity.magnitude;
-            if (w > 1e-6f && !freezeRotation) transform.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, angularVelocity / w) * transform.rotation;
+            if (w > 1e-6f) transform.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, angularVelocity / w) * transform.rotation;
         }
     }
 
@@ -145,7 +143,6 @@ namespace UnityEngine
     }
     public class Joint : Component
     {
-        public Rigidbody connectedBody;
     }
     public class ConfigurableJoint : Joint
     {
@@ -157,7 +154,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = -1;
-        public static bool queriesHitTriggers { get; set; } = true;
 
         // transforms are always in step with the bodies, and with no collision response there is
         // nothing for a pair of colliders to ignore
@@ -195,7 +191,7 @@ namespace UnityEngine
 
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal;
             List<Collider> all = Collider.s_All;
             for (int i = 0; i < all.Count; i++)
             {
@@ -256,26 +252,16 @@ namespace UnityEngine
             return list;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, 0f, maxDistance, layerMask, q).Count > 0;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var l = Cast(origin, direction, 0f, maxDistance, layerMask, q);
             hitInfo = l.Count > 0 ? l[0] : default;
             return l.Count > 0;
         }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, 0f, maxDistance, layerMask, q).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(Cast(origin, direction, 0f, maxDistance, layerMask, q), results);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, (end - start).magnitude, layerMask, q);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var l = Cast(origin, direction, radius, maxDistance, layerMask, q);

@@ -23,8 +23,7 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
-        Vector4[] m_Tangents = new Vector4[0];
-        Vector2[] m_UV = new Vector2[0], m_UV2 = new Vector2[0];
+        Vector2[] m_UV = new Vector2[0];
         Color[] m_Colors = new Color[0];
         BoneWeight[] m_BoneWeights = new BoneWeight[0];
         Matrix4x4[] m_Bindposes = new Matrix4x4[0];
@@ -55,11 +54,10 @@ namespace UnityEngine
 
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-        public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = (Vector4[])(value ?? new Vector4[0]).Clone(); }
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = (Vector2[])(value ?? new Vector2[0]).Clone(); }
-        public Vector2[] uv2 { get => (Vector2[])m_UV2.Clone(); set => m_UV2 = (Vector2[])(value ?? new Vector2[0]).Clone(); }
+        // nothing reads the second UV set back: there is no renderer
+        public Vector2[] uv2 { set { } }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])(value ?? new Color[0]).Clone(); }
-        public Color32[] colors32 { get => m_Colors.Select(c => (Color32)c).ToArray(); set => m_Colors = (value ?? new Color32[0]).Select(c => (Color)c).ToArray(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set => m_BoneWeights = (BoneWeight[])(value ?? new BoneWeight[0]).Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
         public int vertexCount => m_Vertices.Length;
@@ -88,7 +86,6 @@ namespace UnityEngine
             if (m_Vertices.Length > 65535 && indexFormat == IndexFormat.UInt16) throw new ArgumentException("Mesh.vertices is too large for 16-bit indices");
             return idx;
         }
-        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
         public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
         {
@@ -121,7 +118,8 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_Normals = n;
         }
-        public void RecalculateTangents() { m_Tangents = new Vector4[m_Vertices.Length]; for (int i = 0; i < m_Tangents.Length; i++) m_Tangents[i] = new Vector4(1, 0, 0, 1); }
+        // nothing reads tangents back: there is no renderer
+        public void RecalculateTangents() { }
     }
 
     public sealed class Shader : Object
@@ -143,7 +141,6 @@ namespace UnityEngine
         Dictionary<string, object> m_Props = new Dictionary<string, object>();
         HashSet<string> m_Keywords = new HashSet<string>();
         Dictionary<string, string> m_Tags = new Dictionary<string, string>();
-        int m_RenderQueue = -1;
 
         public Material(Shader shader) { m_Shader = shader; name = ""; }
         public Material(Material source)
@@ -153,33 +150,28 @@ namespace UnityEngine
             m_Props = new Dictionary<string, object>(source.m_Props);
             m_Keywords = new HashSet<string>(source.m_Keywords);
             m_Tags = new Dictionary<string, string>(source.m_Tags);
-            m_RenderQueue = source.m_RenderQueue;
         }
         internal override Object Duplicate() => new Material(this);
 
         public Shader shader { get => m_Shader; set => m_Shader = value; }
-        public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : 2000; set => m_RenderQueue = value; }
+        // nothing reads the render queue back: there is no renderer
+        public int renderQueue { set { } }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         // a shader answers for the properties it was given, plus the common ones every shader here has
         public bool HasProperty(string n) => m_Props.ContainsKey(n) || n == "_Color" || n == "_MainTex";
-        public bool HasProperty(int id) => true;
         public void SetColor(string n, Color c) => m_Props[n] = c;
         public Color GetColor(string n) => m_Props.TryGetValue(n, out object v) && v is Color c ? c : Color.white;
         public void SetFloat(string n, float f) => m_Props[n] = f;
-        public float GetFloat(string n) => m_Props.TryGetValue(n, out object v) && v is float f ? f : 0f;
         public void SetInt(string n, int i) => m_Props[n] = (float)i;
-        public int GetInt(string n) => (int)GetFloat(n);
-        public void SetVector(string n, Vector4 v) => m_Props[n] = v;
-        public Vector4 GetVector(string n) => m_Props.TryGetValue(n, out object v) && v is Vector4 x ? x : default;
         public void SetTexture(string n, Texture t) => m_Props[n] = t;
         public Texture GetTexture(string n) => m_Props.TryGetValue(n, out object v) ? v as Texture : null;
         public void EnableKeyword(string k) => m_Keywords.Add(k);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
     }
 
-    public enum TextureFormat { RGBA32 = 4, DXT5 = 12 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
 
@@ -198,12 +190,11 @@ namespace UnityEngine
         internal Color[] m_Pixels;
         internal int m_W, m_H;
         bool m_Mip, m_Readable = true;
-        public TextureFormat format { get; private set; }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            m_W = Math.Max(1, width); m_H = Math.Max(1, height); format = textureFormat; m_Mip = mipChain;
+            m_W = Math.Max(1, width); m_H = Math.Max(1, height); m_Mip = mipChain;
             m_Pixels = new Color[m_W * m_H];
             for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color(0.804f, 0.804f, 0.804f, 1f);
         }
@@ -232,12 +223,11 @@ namespace UnityEngine
         public Color[] GetPixels(int miplevel) => GetPixels();
         public void SetPixel(int x, int y, Color c) { Readable(); if (x >= 0 && y >= 0 && x < m_W && y < m_H) m_Pixels[y * m_W + x] = c; }
         public void SetPixels(Color[] colors) { Readable(); if (colors.Length != m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available"); m_Pixels = (Color[])colors.Clone(); }
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) m_Readable = false; }
-        public void Compress(bool highQuality) { format = TextureFormat.DXT5; }
-        internal void Load(int w, int h, Color[] px) { m_W = w; m_H = h; m_Pixels = px; format = TextureFormat.RGBA32; }
+        // the pixels stay as they are: there is no renderer for a compressed format to serve
+        public void Compress(bool highQuality) { }
+        internal void Load(int w, int h, Color[] px) { m_W = w; m_H = h; m_Pixels = px; }
         public byte[] EncodeToPNG() { Readable(); return Png.Encode(m_W, m_H, m_Pixels); }
     }
 
@@ -251,19 +241,14 @@ namespace UnityEngine
             if (markNonReadable) tex.Apply(false, true);
             return true;
         }
-        public static byte[] EncodeToPNG(this Texture2D tex) => tex.EncodeToPNG();
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            return new Sprite { name = texture.name };
         }
     }
 
@@ -336,38 +321,24 @@ namespace UnityEngine
     public struct LOD
     {
         public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
         public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
         {
             this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
             this.renderers = renderers;
-            fadeTransitionWidth = 0f;
         }
     }
 
     public class LODGroup : Component
     {
         LOD[] m_LODs = new LOD[0];
-        public float size { get; set; } = 1f;
-        public Vector3 localReferencePoint { get; set; }
         public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
         public void SetLODs(LOD[] lods) { m_LODs = (LOD[])(lods ?? new LOD[0]).Clone(); }
-        public void RecalculateBounds()
-        {
-            Bounds? b = null;
-            foreach (LOD l in m_LODs)
-                foreach (Renderer r in l.renderers ?? new Renderer[0])
-                    if (r != null) { if (b == null) b = r.bounds; else { Bounds x = b.Value; x.Encapsulate(r.bounds); b = x; } }
-            if (b != null) { localReferencePoint = transform.InverseTransformPoint(b.Value.center); size = Mathf.Max(b.Value.size.x, b.Value.size.y, b.Value.size.z); }
-        }
+        // nothing reads the group's size or reference point back: there is no renderer
+        public void RecalculateBounds() { }
     }
 
-    public enum LightType { Spot, Directional, Point }
-    public class Light : Behaviour
-    {
-        public LightType type { get; set; } = LightType.Point;
-    }
+    public class Light : Behaviour { }
 
     public class Camera : Behaviour
     {
@@ -390,8 +361,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class ScreenCapture

@@ -37,8 +37,6 @@ namespace UnityEngine.SceneManagement
         internal static readonly SceneData DontDestroy = new SceneData { handle = ++s_Handle, name = "DontDestroyOnLoad" };
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         /// <summary>Stand-in hook: the game names a scene in its build list and gives what builds its content.</summary>
         public static void Register(string name, Action build)
@@ -76,17 +74,15 @@ namespace UnityEngine.SceneManagement
             }
         }
 
-        /// <summary>Stand-in hook: loads a scene at once (used by the host at boot).</summary>
+        /// <summary>Stand-in hook: loads a scene at once (used by the game stand-in's GameBoot at boot).</summary>
         public static void LoadNow(string name)
         {
             SceneData old = Active;
             foreach (GameObject g in GameObject.s_All.ToArray())
                 if (!g.m_Destroyed && g.transform.m_Parent == null && g.m_Scene == old) g.DestroyNow();
             old.loaded = false;
-            sceneUnloaded?.Invoke(new Scene(old));
             Active = new SceneData { handle = ++s_Handle, name = name };
             s_Builders[name]();
-            activeSceneChanged?.Invoke(new Scene(old), new Scene(Active));
             sceneLoaded?.Invoke(new Scene(Active), LoadSceneMode.Single);
         }
     }
