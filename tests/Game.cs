@@ -21,7 +21,7 @@ namespace ModernWarfare.Tests
 
         public Game()
         {
-            Console.SetOut(new Tee(Console.Out));
+            Console.SetOut(new Tee());
             Program.Start(Folder);
             Frames(600, () => Content.Built);
         }
@@ -39,8 +39,6 @@ namespace ModernWarfare.Tests
 
         sealed class Tee : TextWriter
         {
-            readonly TextWriter to;
-            public Tee(TextWriter to) { this.to = to; }
             public override Encoding Encoding => Encoding.UTF8;
             public override void Write(char c) { lock (log) log.Append(c); }
             public override void Write(string s) { lock (log) log.Append(s); }
