@@ -366,10 +366,10 @@ namespace ModernWarfare
             Destroy(this);
         }
         /// <summary>
-        /// This guard sets ended before calling End, and End returns at once when ended is already
-        /// set.
+        /// An action destroyed from outside still restores the pose and joint; End returns at once
+        /// when it has already run.
         /// </summary>
-        void OnDestroy() { if (!ended) { ended = true; End(); } }
+        void OnDestroy() { End(); }
 
         void FixedUpdate()
         {
@@ -497,7 +497,7 @@ namespace ModernWarfare
             if (HandAction.Busy(u))
             {
                 var o = u.GetComponent<HandAction>();
-                if (o != null) Destroy(o);
+                if (o != null) DestroyImmediate(o);
             }
             // the mask doesn't wait on his rifle - he throws the action
             // over whatever he was doing

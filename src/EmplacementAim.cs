@@ -198,7 +198,9 @@ namespace ModernWarfare
             // Aim point: torso, not ground.
             Vector3 aim = aimTarget.position + Vector3.up * 0.2f;
             Vector3 pivotWorld = pintle != null ? pintle.position : rb.position;
-            Vector3 local = transform.InverseTransformDirection(aim - pivotWorld);
+            // Without a pintle the base itself turns, so its bearing is taken from the anchored facing.
+            Vector3 local = pintle != null ? transform.InverseTransformDirection(aim - pivotWorld)
+                : Quaternion.Euler(0f, -baseYaw, 0f) * (aim - pivotWorld);
             float horiz = new Vector2(local.x, local.z).magnitude;
             // A target almost straight above or below the pivot gives no usable bearing, so the
             // step is skipped.

@@ -111,10 +111,15 @@ namespace ModernWarfare
                 Transform muzzle = MuzzleT();
                 Vector3 off = cfg.TubeOffsets != null && i < cfg.TubeOffsets.Length ? cfg.TubeOffsets[i] : Vector3.zero;
                 Vector3 from = (muzzle != null ? muzzle.position : transform.position + transform.forward) + transform.TransformVector(off);
-                Vector3 vel = Ordnance.Lob(from, tgt.position, cfg.Speed, cfg.Gravity, false);
+                Vector3 flat = tgt.position - from; flat.y = 0;
+                // Top-attack and guided rounds launch and home as the first round does.
+                Vector3 vel = cfg.TopAttack ? (flat.normalized * Mathf.Cos(20f * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(20f * Mathf.Deg2Rad)) * cfg.Speed
+                    : cfg.Guided ? (tgt.position + Vector3.up * 1.0f - from).normalized * cfg.Speed
+                    : Ordnance.Lob(from, tgt.position, cfg.Speed, cfg.Gravity, false);
                 vel = Quaternion.Euler(Random.Range(-spread, spread), Random.Range(-spread, spread), 0) * vel;
                 Ordnance o = Ordnance.Spawn(cfg.Visual, from + vel.normalized * 0.3f, vel, self.Team, self);
                 o.gravity = cfg.Gravity;
+                if (cfg.Guided) o.target = tgt;
                 launched++; TotalLaunched++;
                 Sounds.Play(cfg.Sound, from, 0.9f, Random.Range(0.95f, 1.05f));
                 FX.Muzzle(from, vel.normalized, 1.2f);

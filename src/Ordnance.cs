@@ -53,7 +53,7 @@ namespace ModernWarfare {
 
 		private float age;
 		private float smokeAcc;
-		private bool ignited;
+		private bool ignited, overflown;
 		private int phase;
 		private Vector3 lastPos;
 		public static int Fired, Impacts, Decoys;
@@ -108,6 +108,8 @@ namespace ModernWarfare {
 			// 0.5.
 			if (armed) Steer(dt);
 			else gravity = 9.81f;
+			// An overfly strike in Steer has already dealt the hit and destroyed the round.
+			if (overflown) return;
 			if (armed && thrust > 0f && age < ignite + motorTime)
 				vel += vel.normalized * thrust * dt;
 			// The cap comes before gravity and drag, so the final speed can exceed maxSpeed by up
@@ -285,7 +287,7 @@ namespace ModernWarfare {
 		/// above the target.
 		/// </summary>
 		private void OverflyHit() {
-			Impacts++;
+			Impacts++; overflown = true;
 			Damagable d = target.GetComponentInParent<Damagable>();
 			ArmoredHull h = d != null ? d.GetComponent<ArmoredHull>() : null;
 			if (h != null)

@@ -262,5 +262,66 @@ namespace ModernWarfare.Tests
             Assert.True(NavalShip.Built > built);
             Assert.True(HeliFlight.Rearms > rearms);
         }
+
+        [Fact]
+        public void MaskDonnedOverAGrenadeThrowGivesTheHandAndGunBackAfterwards()
+        {
+            Unit u = Field.Spawn("ChemGroza", Vector3.zero, Team.Red);
+            HoldingHandler hh = u.GetComponentInChildren<HoldingHandler>();
+            ConfigurableJointMotion motion = hh.leftHandJoint.xMotion;
+            Vector3 grip = hh.rightObject.holdableData.relativePosition;
+            Assert.True(ChemThrow.Throw(u, Content.Ord["ChemCanister"], null, 15f));
+            Game.Frames(5);
+            MaskDon.Don(u, null);
+            Game.Frames(150);
+            Assert.False(HandAction.Busy(u));
+            Assert.Equal(motion, hh.leftHandJoint.xMotion);
+            Assert.Equal(grip, hh.rightObject.holdableData.relativePosition);
+        }
+
+        [Fact]
+        public void EmplacementWithoutATraverseNodeTurnsItsWholeBaseOntoATargetOffItsFacing()
+        {
+            Unit tripod = Field.Spawn("M240Tripod", Vector3.zero, Team.Red);
+            EmplacementAim aim = tripod.GetComponentInChildren<EmplacementAim>();
+            // as built when the gun part is missing: no traverse node, the base turns
+            aim.pintle = null;
+            Field.Spawn("M4Rifleman", new Vector3(-2f, 0f, -3f), Team.Red);
+            Dummy(new Vector3(20f, 0.5f, 20f));
+            Fight(14f);
+            Vector3 f = aim.transform.forward;
+            Assert.InRange(Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg, 40f, 50f);
+        }
+
+        [Fact]
+        public void EveryRoundOfAGuidedSalvoHomesOnTheTarget()
+        {
+            // the Javelin's config fired as a two-round salvo
+            LauncherCfg cfg = Weapons.All["Javelin"].GetComponent<Launcher>().cfg;
+            Unit gunner = Field.Spawn("JavelinGunner", new Vector3(0f, 0f, -30f), Team.Red);
+            Unit tank = Field.Spawn("T90M", new Vector3(0f, 0f, 30f), Team.Blue);
+            cfg.Salvo = 2;
+            try
+            {
+                gunner.GetComponentInChildren<Launcher>().Attack(tank.data.mainRig.position, tank.data.mainRig, Vector3.zero, false);
+                Game.Frames(20);
+            }
+            finally { cfg.Salvo = 1; }
+            var rounds = Ordnance.Live.FindAll(o => o.owner == gunner);
+            Assert.Equal(2, rounds.Count);
+            Assert.All(rounds, o => Assert.NotNull(o.target));
+        }
+
+        [Fact]
+        public void OverflyMissileStrikesItsTargetOnce()
+        {
+            Unit gunner = Field.Spawn("UKNLAW", new Vector3(0f, 0f, -25f), Team.Red);
+            Unit ifv = Field.Spawn("Warrior", new Vector3(0f, 0f, 25f), Team.Blue);
+            int impacts = Ordnance.Impacts;
+            // the NLAW overflies the hull and its ray meets the crew in the same frame
+            gunner.GetComponentInChildren<Launcher>().Attack(ifv.data.mainRig.position, ifv.data.mainRig, Vector3.zero, false);
+            Game.Frames(100);
+            Assert.Equal(impacts + 1, Ordnance.Impacts);
+        }
     }
 }
