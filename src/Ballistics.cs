@@ -98,8 +98,8 @@ namespace ModernWarfare
                         stops++;
                         // plates degrade with repeated impacts
                         plateHP -= pen * 9f;
-                        // A broken plate drops to the larger of soft and 1.4.
-                        if (plateHP <= 0f && plates > soft)
+                        // A broken plate drops to the larger of soft and 1.4, and is counted once.
+                        if (plateHP <= 0f && plates > Mathf.Max(soft, 1.4f))
                         {
                             plates = Mathf.Max(soft, 1.4f);
                             ArmorSystem.PlatesCracked++;

@@ -74,8 +74,9 @@ namespace ModernWarfare
             look -= dt;
             // Re-search every 0.15 s, or at once when nothing is held. Each search clears both
             // targets, and an aircraft is only sought when no round was found, so track and air
-            // are never set together.
+            // are never set together. A switch to another round starts its kill timer afresh.
             if (look <= 0f || (track == null && air == null)) {
+                var was = track;
                 look = 0.15f; track = null; air = null;
                 float best = range;
                 foreach (var o in Ordnance.Live) {
@@ -94,6 +95,7 @@ namespace ModernWarfare
                         if (dd < np) { np = dd; air = t; }
                     }
                 }
+                if (track != was) killT = 0f;
             }
 
             Vector3 aim;

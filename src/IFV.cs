@@ -143,9 +143,11 @@ public class IFV : MonoBehaviour {
                 if (dg != null) dg.placedGunner = u;
                 Boarded++;
             } else if (placed.Count < cargoCount) {
-                // Seats are found by name, Cargo0, Cargo1 and so on, indexed by the number already
-                // placed. A unit is skipped if that seat does not exist.
-                UnityEngine.Transform cs = CargoSeat(placed.Count);
+                // Seats are found by name, Cargo0, Cargo1 and so on; the lowest one that no placed
+                // unit sits in is taken. A unit is skipped if that seat does not exist.
+                int si = 0;
+                while (placed.Exists(p => p.GetComponent<SeatPose>() != null && p.GetComponent<SeatPose>().seat == CargoSeat(si))) si++;
+                UnityEngine.Transform cs = CargoSeat(si);
                 if (cs == null) continue;
                 SeatPose.Snap(u, cs);
                 SeatPose sp = u.gameObject.AddComponent<SeatPose>();
@@ -601,8 +603,9 @@ public class IFV : MonoBehaviour {
         Destroyed++;
         UnityEngine.Vector3 c = transform.TransformPoint(new UnityEngine.Vector3(0f, 1.2f, 0f));
         Boom.Explode(c, 4.5f, 140f, 8f, unit.Team, null, 30f, "ExplL", 2.6f);
-        // Riders still aboard die with the hull. Those already released survive.
-        foreach (Unit u in Riders()) {
+        // Riders still aboard, boarded passengers and the ring gunner included, die with the
+        // hull. Those already released survive.
+        foreach (Unit u in Riders().Concat(placed).Append(ringGunner)) {
             if (MachineKit.Alive(u) && u.GetComponent<RiderReleased>() == null && u.data.healthHandler != null)
                 u.data.healthHandler.Die(null);
         }

@@ -260,15 +260,15 @@ namespace ModernWarfare
             Vector3 want = aim - gunMuzzle.position;
             float err = Vector3.Angle(transform.forward, want);
             // A burst only opens 90–470 m out with the nose within 14°; the sound plays once per
-            // burst.
+            // burst, and its rounds are clocked from no earlier than its opening.
             if (gunT <= 0f && hd < 470f && hd > 90f && err < 14f)
-            { gunT = gunBurst; Sounds.Play(Sounds.Registered.Contains(gunSound) ? gunSound : gunFallback, gunMuzzle.position, 1f, 1f); }
+            { gunT = gunBurst; nextRound = Mathf.Max(nextRound, Time.time); Sounds.Play(Sounds.Registered.Contains(gunSound) ? gunSound : gunFallback, gunMuzzle.position, 1f, 1f); }
             if (gunT <= 0f) return;
             gunT -= Time.fixedDeltaTime;
             gatRate = 3200f;
             while (Time.time >= nextRound)
             {
-                nextRound = Time.time + gunInterval;
+                nextRound += gunInterval;
                 Vector3 dv = Quaternion.Euler(Random.Range(-1.4f, 1.4f), Random.Range(-1.4f, 1.4f), 0f) * (aim - gunMuzzle.position).normalized;
                 // Shells inherit the jet's velocity; spread is ±1.4° on each axis.
                 Ordnance o = Ordnance.Spawn(gauShell, gunMuzzle.position + dv * 1.2f, dv * gunSpeed + vel, unit.Team, unit);

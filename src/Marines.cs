@@ -200,9 +200,10 @@ namespace ModernWarfare
             // The ID is recorded before the don starts, so further calls for the same unit return
             // true without starting it again.
             masked.Add(id);
-            // Past 5000 IDs the whole set is dropped, so earlier units can be masked again (and
-            // counted again in MasksOn), and Masked(u) reads false for them until then.
-            if (masked.Count > 5000) { masked.Clear(); }
+            // Past 5000 IDs the whole set is dropped but for this unit, so earlier units can be
+            // masked again (and counted again in MasksOn), and Masked(u) reads false for them
+            // until then.
+            if (masked.Count > 5000) { masked.Clear(); masked.Add(id); }
             var m = mask;
             // Mask renderers and eyes change only when MaskDon invokes this callback, not here.
             MaskDon.Don(u, () => ShowMask(u, m));

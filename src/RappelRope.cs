@@ -405,5 +405,12 @@ namespace ModernWarfare
             // Only this component is removed; the unit stays.
             Object.Destroy(this);
         }
+
+        // The frame is a scene object of its own, so it goes too when the unit is destroyed
+        // mid-rappel.
+        void OnDestroy()
+        {
+            if (frame != null) Object.Destroy(frame.gameObject);
+        }
     }
 }

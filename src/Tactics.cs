@@ -466,7 +466,7 @@ public class Tactics : MonoBehaviour
     }
     private void ReleaseGun()
     {
-        if (heldGun != null) heldGun.isKinematic = false;
+        if (heldGun != null) heldGun.isKinematic = heldKinematic;
         heldGun = null;
     }
 

@@ -17,6 +17,7 @@ namespace ModernWarfare
         private Rigidbody hip, torso, head, handL, handR;
         private float t, pick, bite, breath, chew;
         private bool skinned, dropped, counted;
+        private readonly List<Material> skins = new List<Material>();
 
         public static bool Is(Unit u) { return u != null && rotters.Contains(u.GetInstanceID()); }
 
@@ -35,6 +36,7 @@ namespace ModernWarfare
         private void OnDestroy()
         {
             if (unit != null) rotters.Remove(unit.GetInstanceID());
+            foreach (Material m in skins) Object.Destroy(m);
         }
 
         private static Rigidbody RB(Transform t) { return t == null ? null : t.GetComponent<Rigidbody>(); }
@@ -60,8 +62,9 @@ namespace ModernWarfare
                 {
                     if (src[i] == null) continue;
                     // Each renderer gets its own copy, so shared materials used by other units
-                    // keep their colour.
+                    // keep their colour; the copies go with this zombie.
                     Material m = new Material(src[i]) { name = "mw_rotten_skin" };
+                    skins.Add(m);
                     if (m.HasProperty("_Color")) m.color = new Color(0.36f, 0.50f, 0.24f);
                     if (m.HasProperty("_MainTex")) m.mainTexture = null;
                     src[i] = m;

@@ -1,3 +1,4 @@
+using System.Linq;
 using Landfall.TABS;
 using ModernWarfare;
 using UnityEngine;
@@ -261,6 +262,25 @@ namespace ModernWarfare.Tests
             Fight(60f);
             Assert.True(NavalShip.Built > built);
             Assert.True(HeliFlight.Rearms > rearms);
+        }
+
+        [Fact]
+        public void RiflemenBoardedInATruckDieWithIt()
+        {
+            Unit truck = Field.Spawn("FMTV", new Vector3(0f, 0f, -20f), Team.Red);
+            // the blank hull's box is small: they stand at its centre, near the gun ring, so one
+            // mans the gun and the other rides on a bench
+            Unit[] squad = new Unit[2];
+            for (int i = 0; i < 2; i++) squad[i] = Field.Spawn("M4Rifleman", new Vector3(0f, 0f, -20f), Team.Red);
+            // out of its guns' reach, so nobody gets out
+            Dummy(new Vector3(0f, 0.5f, 200f));
+            Game.Frames(30);
+            Assert.Equal(new[] { "seat", "stand" }, squad.Select(u => u.GetComponent<SeatPose>().pose).OrderBy(p => p));
+            Fight(1f);
+            truck.data.healthHandler.Die(null);
+            Game.Frames(10);
+            Assert.All(squad, u => Assert.True(u.data.Dead));
+            Assert.All(squad, u => Assert.Null(u.GetComponent<SeatPose>()));
         }
     }
 }
