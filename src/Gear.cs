@@ -205,6 +205,8 @@ namespace ModernWarfare
             if (template == null) return null;
             var go = Prefabs.Clone(template, "MW_" + key);
             Prefabs.Kill(go.GetComponent<LodGroupMaterialIndexer>());
+            Prefabs.Kill(go.GetComponent<UnityEngine.LODGroup>());
+            Prefabs.KillAll<Collider>(go);
             var mat = Mats.Std("mw_boot_" + key, c, null, 0.18f, 0f);
             // Every material slot on every renderer, inactive ones included, becomes the boot
             // colour. TeamColor is removed so equipping does not recolour them red or blue.

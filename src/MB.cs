@@ -391,8 +391,12 @@ namespace ModernWarfare
             float innerRecess = Mathf.Min(0.05f, (b - a).magnitude * 0.3f);
             Vector3 boreEnd = b - dirToB * innerRecess;
             // The bore starts 1e-3 back from b so its open end sits just behind the end ring. It
-            // is closed at boreEnd.
+            // is closed at boreEnd. It is seen from inside, so its faces and normals are turned
+            // inward: the walls face the axis and the closed end faces the opening.
+            int v0 = V.Count, t0 = Tris.Count;
             Cyl(b - dirToB * 1e-3f, boreEnd, rInner, rInner, seg, false, capB: true);
+            for (int i = t0; i < Tris.Count; i += 3) { int k = Tris[i + 1]; Tris[i + 1] = Tris[i + 2]; Tris[i + 2] = k; }
+            for (int i = v0; i < V.Count; i++) N[i] = -N[i];
             // The colour is restored before the rings, so they and any later parts use the
             // caller's colour.
             Col = saved;

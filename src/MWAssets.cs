@@ -169,8 +169,8 @@ namespace ModernWarfare
             // not. Sizes under 4 are also left uncompressed.
             bool powerOfTwo = (t.width & (t.width - 1)) == 0 && (t.height & (t.height - 1)) == 0 && t.width >= 4 && t.height >= 4;
             if (powerOfTwo) { try { t.Compress(true); } catch { } }
-            // Passing true here makes the texture non-readable and frees its CPU copy.
-            t.Apply(false, true);
+            // The texture stays readable, so AvgColor and the icon colours can read its pixels.
+            t.Apply(false, false);
             return t;
         }
 

@@ -157,9 +157,10 @@ namespace ModernWarfare
 
                 if (s.MeshCollider && !part.Pivot)  // a rotating part isn't collision-worthy
                 {
-                    // Added to the hull object so contacts act on the hull's Rigidbody.
+                    // Added to the hull object so contacts act on the hull's Rigidbody. An offset
+                    // part gets a copy of its mesh moved by its local position, as it is drawn.
                     var mc = bt.gameObject.AddComponent<MeshCollider>();
-                    mc.sharedMesh = mesh;
+                    mc.sharedMesh = part.LocalPos == Vector3.zero ? mesh : AssetLib.Build(src, Matrix4x4.Translate(part.LocalPos) * (part.Xf ?? s.Xf), out _);
                 }
             }
 

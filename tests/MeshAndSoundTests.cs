@@ -1,3 +1,4 @@
+using System.Linq;
 using ModernWarfare;
 using UnityEngine;
 using Xunit;
@@ -24,6 +25,30 @@ namespace ModernWarfare.Tests
             float[] back = Synth.Read(clip, out int freq);
             Assert.Equal(shot, back);
             Assert.Equal(clip.frequency, freq);
+        }
+
+        [Fact]
+        public void PipeBoreFacesItsOpenEnd()
+        {
+            // a pipe along +z, open at z = 1, seen from there: the bore's walls face its axis and
+            // its closed end faces the opening, in winding and in normals
+            Mesh m = new MB().Tube(Vector3.zero, Vector3.forward, 0.1f, 0.06f, 8).ToMesh("pipe");
+            Vector3[] v = m.vertices, n = m.normals;
+            int[] t = m.triangles;
+            int walls = 0, ends = 0;
+            for (int i = 0; i < t.Length; i += 3)
+            {
+                Vector3 a = v[t[i]], b = v[t[i + 1]], c = v[t[i + 2]];
+                // the bore's triangles have every corner on the inner radius
+                if (!new[] { a, b, c }.All(p => Mathf.Abs(new Vector2(p.x, p.y).magnitude - 0.06f) < 1e-4f)) continue;
+                bool end = Mathf.Abs(a.z - b.z) < 1e-4f && Mathf.Abs(a.z - c.z) < 1e-4f;
+                Vector3 toViewer = end ? Vector3.forward : -new Vector3(a.x + b.x + c.x, a.y + b.y + c.y, 0f);
+                if (end) ends++; else walls++;
+                Assert.True(Vector3.Dot(Vector3.Cross(b - a, c - a), toViewer) > 0f);
+                Assert.True(Vector3.Dot(n[t[i]], toViewer) > 0f);
+            }
+            Assert.Equal(16, walls);
+            Assert.Equal(6, ends);
         }
     }
 }

@@ -98,6 +98,51 @@ namespace ModernWarfare.Tests
             postfix.Invoke(null, args);
             Assert.Same(bar, args[0]);
         }
+
+        [Fact]
+        public void BootsFromAShoeWithCollidersAndALodGroupKeepOnlyItsMeshes()
+        {
+            // the game's shoe carries prop colliders and a LOD group
+            GameObject shoe = Registry.VanillaProp("CP_Western_shoes001");
+            Component[] extra = { shoe.GetComponentInChildren<MeshRenderer>(true).gameObject.AddComponent<BoxCollider>(), shoe.AddComponent<LODGroup>() };
+            try
+            {
+                GameObject boots = Gear.Boots("boots_test", "Test Boots", Color.black);
+                Assert.Empty(boots.GetComponentsInChildren<Collider>(true));
+                Assert.True(boots.GetComponent<LODGroup>() == null);
+                Assert.NotEmpty(boots.GetComponentsInChildren<MeshRenderer>(true));
+            }
+            finally { foreach (Component c in extra) UnityEngine.Object.DestroyImmediate(c); }
+        }
+
+        [Fact]
+        public void AverageColourOfAnImportedTextureComesFromItsPixels()
+        {
+            var tex = new Texture2D(8, 8, TextureFormat.RGBA32, false);
+            tex.SetPixels(Enumerable.Repeat(new Color(0.8f, 0.2f, 0.1f, 1f), 64).ToArray());
+            string file = Path.Combine(AssetLib.Dir, "tex", "test_avg.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, tex.EncodeToPNG());
+            try
+            {
+                Color avg = AssetLib.AvgColor("test_avg.png");
+                Assert.Equal(0.8f, avg.r, 2);
+                Assert.Equal(0.2f, avg.g, 2);
+                Assert.Equal(0.1f, avg.b, 2);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void MeshColliderOfAnOffsetPartLiesOnTheDrawnPart()
+        {
+            var spec = new MachineSpec { Key = "test_offset", MeshCollider = true };
+            spec.Meshes.Add(new MeshPart("w_m134door", "Body", false) { LocalPos = new Vector3(0f, 1f, 3f) });
+            Transform hull = MachineKit.MakeBase(spec).transform.FindDeep("Base");
+            MeshFilter body = hull.Find("Visual/Body").GetComponent<MeshFilter>();
+            Vector3 drawn = body.transform.TransformPoint(body.sharedMesh.bounds.center);
+            Assert.True(Vector3.Distance(drawn, hull.GetComponent<MeshCollider>().bounds.center) < 1e-3f);
+        }
     }
 
     public class HostRunTests
