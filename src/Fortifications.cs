@@ -174,7 +174,7 @@ namespace ModernWarfare
                 foreach (var q in m.P)
                 {
                     var t = xf.MultiplyPoint3x4(q);
-                    minY = Mathf.Min(minY, t.y);
+                    minY = first ? t.y : Mathf.Min(minY, t.y);
                     // The first point seeds the bounds, because a default Bounds would also
                     // enclose the origin.
                     if (first) { bounds = new Bounds(t, Vector3.zero); first = false; } else bounds.Encapsulate(t);

@@ -713,8 +713,8 @@ namespace ModernWarfare
             m.Paint(Pal.RuGreen).Cyl(V(0, 0.01f, -0.68f), V(0, 0.01f, 0.72f), 0.036f, 12);
             m.Paint(Pal.Black).Cyl(V(0, 0.01f, 0.72f), V(0, 0.01f, 0.75f), 0.040f, 12);
             m.Paint(Pal.Gun).Cyl(V(0, 0.01f, 0.75f), V(0, 0.01f, 0.85f), 0.004f, 6);
-            m.Paint(Pal.RuGreen);
             Grip(m, -0.05f, -0.03f, 12f, Pal.Polymer);
+            m.Paint(Pal.RuGreen);
             m.Box(V(0, -0.04f, 0.02f), V(0.03f, 0.04f, 0.12f));
             m.Paint(Pal.Gun).Cyl(V(0, -0.060f, 0.18f), V(0, -0.060f, 0.32f), 0.030f, 10);   // battery, below the launch axis
             m.Paint(Pal.Black).Box(V(-0.045f, 0.035f, 0.10f), V(0.020f, 0.040f, 0.040f));  // optic

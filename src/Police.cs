@@ -59,6 +59,7 @@ namespace ModernWarfare
             // This build is used only for its bounds. Its materials are overwritten below.
             Material[] mats; Mesh mi = AssetLib.Build(m, Matrix4x4.identity, out mats);
             var mb = mi.bounds;
+            Prefabs.Kill(mi);
             // With no usable vanilla renderer, vb takes the mesh's own size at the origin. Then q
             // comes out as identity (or a 180 degree turn with flip), which leaves the box size
             // unchanged, so scale equals scaleMul exactly.

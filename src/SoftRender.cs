@@ -51,7 +51,14 @@ namespace ModernWarfare
                 }
             }
             // Returning here also keeps pos[0] below from failing on an empty list.
-            if (pos.Count == 0) return new Texture2D(size, size, TextureFormat.RGBA32, false);
+            if (pos.Count == 0)
+            {
+                var blank = new Texture2D(size, size, TextureFormat.RGBA32, false);
+                // A new texture is not transparent, so the clear pixels are set.
+                blank.SetPixels(new Color[size * size]);
+                blank.Apply(false, false);
+                return blank;
+            }
 
             // fit in view space
             Vector3 mn = pos[0];

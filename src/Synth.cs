@@ -424,7 +424,7 @@ namespace ModernWarfare
             for (int i = 0; i < burn.Length; i++)
             {
                 float t = (float)i / burn.Length;
-                burn[i] *= Mathf.Sin(Mathf.PI * Mathf.Min(1f, t * 6f)) * Mathf.Exp(-t * 2.2f);
+                burn[i] *= Mathf.Sin(0.5f * Mathf.PI * Mathf.Min(1f, t * 6f)) * Mathf.Exp(-t * 2.2f);
             }
             // Cloned before filtering so both paths start from the same shaped noise.
             float[] burn2 = (float[])burn.Clone();
@@ -688,6 +688,8 @@ namespace ModernWarfare
                         bits = BitConverter.ToInt16(b, pos + 22);
                     }
                     else if (id == "data") { dataPos = pos + 8; dataLen = Math.Min(sz, b.Length - dataPos); break; }
+                    // A size past 2 GiB reads as negative and would run past the end of any file.
+                    if (sz < 0) break;
                     // RIFF pads odd-sized chunks to an even length.
                     pos += 8 + sz + (sz & 1);
                 }

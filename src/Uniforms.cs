@@ -208,7 +208,7 @@ namespace ModernWarfare
                 tex.name = "mw_" + texFile;
                 // markNonReadable false keeps pixel data on the CPU for the alpha test below.
                 // LoadImage also replaces the 2x2 placeholder size.
-                if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(file), false)) return null;
+                if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(file), false)) { Prefabs.Kill(tex); return null; }
                 tex.wrapMode = TextureWrapMode.Clamp;
                 tex.filterMode = FilterMode.Trilinear;
                 tex.Apply(true, false);
@@ -217,7 +217,7 @@ namespace ModernWarfare
                 Transform root = Body.Humanoid.transform;
                 Transform shoulder = Ext.FindDeep(root, leftArm ? "Arm_Left" : "Arm_Right");
                 Transform fore = Body.T(leftArm ? "foreL" : "foreR");
-                if (shoulder == null || fore == null) return null;
+                if (shoulder == null || fore == null) { Prefabs.Kill(tex); return null; }
                 Vector3 top = shoulder.position, bottom = fore.position;
                 Vector3 axis = (bottom - top).normalized;
                 // World up projected off the arm axis gives the direction of the top of the arm.
@@ -262,7 +262,7 @@ namespace ModernWarfare
                     Transform match;
                     if (bones[i] != null && CatalogName(bones[i], out match) == armName) armBone = i;
                 }
-                if (armBone < 0) return null;
+                if (armBone < 0) { Prefabs.Kill(tex); return null; }
 
                 // World-to-bind transform of the arm bone. Every patch vertex is weighted fully to
                 // that bone.
@@ -313,7 +313,7 @@ namespace ModernWarfare
                         tris.AddRange(new int[] { a, b, c, b, d, c, a, c, b, b, c, d });
                     }
                 }
-                if (tris.Count == 0) return null;
+                if (tris.Count == 0) { Prefabs.Kill(tex); return null; }
 
                 Mesh patch = new Mesh();
                 patch.name = "mw_patch_" + key;

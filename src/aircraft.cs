@@ -689,7 +689,7 @@ namespace ModernWarfare
             RU.RemoveAll(x => x == null);
             Vehicles.US.RemoveAll(x => x == null);
             Vehicles.RU.RemoveAll(x => x == null);
-            // forts.Count also counts entries that came back null.
+            forts.RemoveAll(x => x == null);
             Plugin.Log.LogInfo(string.Format("aircraft: {0} US + {1} RU helicopters, emplacements M240/Kord, {2} fortifications", US.Count, RU.Count, forts.Count));
         }
 

@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
 using ModernWarfare;
 using UnityEngine;
 using Xunit;
@@ -24,6 +28,36 @@ namespace ModernWarfare.Tests
             float[] back = Synth.Read(clip, out int freq);
             Assert.Equal(shot, back);
             Assert.Equal(clip.frequency, freq);
+        }
+
+        [Fact]
+        public void RocketMotorBurnsPastTheFirstSixthOfItsDuration()
+        {
+            // The TOW launch: 1.7 s of burn from 0.02 s; the launch report is over by 0.6 s.
+            float[] y = Synth.RocketLaunch(0.9f, 1.7f, 86);
+            float peak = 0f;
+            for (int i = Synth.N(0.6f); i < Synth.N(1.5f); i++) peak = Mathf.Max(peak, Mathf.Abs(y[i]));
+            Assert.True(peak > 0.1f, "burn peak from 0.6 s to 1.5 s: " + peak);
+        }
+
+        [Fact]
+        public void WavWithANegativeChunkSizeLoadsToNothing()
+        {
+            // A dropped sound file: RIFF header, then a chunk whose size field reads -8, then zeros.
+            byte[] b = new byte[48];
+            Encoding.ASCII.GetBytes("RIFF").CopyTo(b, 0);
+            BitConverter.GetBytes(40).CopyTo(b, 4);
+            Encoding.ASCII.GetBytes("WAVELIST").CopyTo(b, 8);
+            BitConverter.GetBytes(-8).CopyTo(b, 16);
+            string f = Path.Combine(Path.GetTempPath(), "mw-" + Guid.NewGuid().ToString("N") + ".wav");
+            File.WriteAllBytes(f, b);
+            try
+            {
+                Task<AudioClip> load = Task.Run(() => Wav.Load(f, "mw_arma_broken_0"));
+                Assert.True(load.Wait(5000), "Wav.Load did not return within 5 s");
+                Assert.Null(load.Result);
+            }
+            finally { File.Delete(f); }
         }
     }
 }
