@@ -146,8 +146,8 @@ public class IFV : MonoBehaviour {
                 // Seats are found by name, Cargo0, Cargo1 and so on; the lowest one that no placed
                 // unit sits in is taken. A unit is skipped if that seat does not exist.
                 int si = 0;
-                while (placed.Exists(p => p.GetComponent<SeatPose>() != null && p.GetComponent<SeatPose>().seat == CargoSeat(si))) si++;
-                UnityEngine.Transform cs = CargoSeat(si);
+                UnityEngine.Transform cs = CargoSeat(0);
+                while (cs != null && placed.Exists(p => p.GetComponent<SeatPose>() != null && p.GetComponent<SeatPose>().seat == cs)) cs = CargoSeat(++si);
                 if (cs == null) continue;
                 SeatPose.Snap(u, cs);
                 SeatPose sp = u.gameObject.AddComponent<SeatPose>();
