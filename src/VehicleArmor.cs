@@ -15,7 +15,7 @@ namespace ModernWarfare
         public Transform hull;
         public float front = 40f, side = 30f, rear = 20f, top = 12f;
 
-        private Damagable dmg;
+        private Damagable damagable;
         public static int Ricochets, Pens;
         private static float lastPing;
 
@@ -27,7 +27,7 @@ namespace ModernWarfare
         /// The hull is searched for on this object first, then on its parents. A failed lookup is
         /// retried on every call.
         /// </summary>
-        private Damagable D() => dmg != null ? dmg : (dmg = GetComponent<Damagable>() ?? GetComponentInParent<Damagable>());
+        private Damagable FindDamagable() => damagable != null ? damagable : (damagable = GetComponent<Damagable>() ?? GetComponentInParent<Damagable>());
 
         /// <summary>Plate thickness facing a round travelling along `travel`. A steep hit from above gets
         /// `top`. Otherwise hits within 40° of the nose get `front`, within 40° of the tail get `rear`,
@@ -80,7 +80,7 @@ namespace ModernWarfare
 
         public override void OnOrdnance(Ordnance o, Vector3 point, Vector3 normal, Vector3 dir, Collider col)
         {
-            var d = D();
+            var d = FindDamagable();
             // Without a Damagable, ordnance hits are ignored.
             if (d == null) return;
             // HEAT rounds face the exact thickness; other rounds roll ±15%.
@@ -105,7 +105,7 @@ namespace ModernWarfare
         /// </summary>
         public override void OnBlast(Vector3 pos, float damage, float radius, float penMM, Landfall.TABS.Unit owner)
         {
-            var d = D();
+            var d = FindDamagable();
             if (d == null) return;
             // With top at 12, the threshold is a penetration of 9.6.
             float apFrac = penMM >= top * 0.8f ? 0.6f : 0.05f;
