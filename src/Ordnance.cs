@@ -135,10 +135,10 @@ namespace ModernWarfare {
 
 			// warhead sings when it arrives from above
 			if (!whistled && !string.IsNullOrEmpty(incomingSound) && vel.y < -8f && age > 1f) {
-				RaycastHit sgi;
-				if (Physics.Raycast(p0, vel.normalized, out sgi, vel.magnitude * 1.6f, ~0, QueryTriggerInteraction.Ignore)) {
+				RaycastHit landing;
+				if (Physics.Raycast(p0, vel.normalized, out landing, vel.magnitude * 1.6f, ~0, QueryTriggerInteraction.Ignore)) {
 					whistled = true;
-					Sounds.Play(incomingSound, sgi.point + Vector3.up * 6f, 1f, UnityEngine.Random.Range(0.92f, 1.08f));
+					Sounds.Play(incomingSound, landing.point + Vector3.up * 6f, 1f, UnityEngine.Random.Range(0.92f, 1.08f));
 				}
 			}
 
