@@ -144,13 +144,13 @@ namespace ModernWarfare
             leg.SetParent(parent, false);
             leg.localPosition = new Vector3(Guns.Bore.x + x, Guns.Bore.y - 0.035f, legZ);
             // The collider is removed so the legs never push against anything.
-            var col = GameObject.CreatePrimitive(PrimitiveType.Capsule); Destroy(col.GetComponent<Collider>());
-            col.transform.SetParent(leg, false);
+            var capsule = GameObject.CreatePrimitive(PrimitiveType.Capsule); Destroy(capsule.GetComponent<Collider>());
+            capsule.transform.SetParent(leg, false);
             // A capsule primitive is 2 units tall, so half of legLen as y scale gives a leg of
             // legLen, hung below the pivot.
-            col.transform.localScale = new Vector3(0.016f, legLen * 0.5f, 0.016f);
-            col.transform.localPosition = new Vector3(0, -legLen * 0.5f, 0);
-            col.GetComponent<MeshRenderer>().sharedMaterial = m;
+            capsule.transform.localScale = new Vector3(0.016f, legLen * 0.5f, 0.016f);
+            capsule.transform.localPosition = new Vector3(0, -legLen * 0.5f, 0);
+            capsule.GetComponent<MeshRenderer>().sharedMaterial = m;
             leg.localRotation = Quaternion.Euler(-90f, 0, 0);
             return leg;
         }
