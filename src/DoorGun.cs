@@ -184,11 +184,11 @@ namespace ModernWarfare
                         burstT += dt;
                         // burstT only advances while a target is solvable. With 1.6 on and 0.7
                         // off, fire is allowed in the first 1.6 s of every 2.3 s.
-                        bool burstOn2 = (burstT % (burstOn + burstOff)) < burstOn;
+                        bool bursting = (burstT % (burstOn + burstOff)) < burstOn;
                         bool aligned = Mathf.Abs(yaw - wy) < 4f && Mathf.Abs(pitch - wp) < 4f;
                         // Short-circuit order means the raycast runs only when bursting and lined
                         // up within 4 deg. Shots counts only the shots Fire accepts.
-                        if (burstOn2 && aligned && mg != null
+                        if (bursting && aligned && mg != null
                             && ClearShot(aim)
                             && mg.Fire(aim, target.data.mainRig, aim - mg.Muzzle)) Shots++;
                     }
