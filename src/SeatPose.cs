@@ -445,7 +445,7 @@ namespace ModernWarfare
             Rigidbody rb = w != null ? w.GetComponent<Rigidbody>() : null;
             if (rb == null) return false;
             // RightHand is required; LeftHand is optional.
-            Transform grip = w.transform.FindDeep("RightHand"), bak = w.transform.FindDeep("LeftHand");
+            Transform grip = w.transform.FindDeep("RightHand"), support = w.transform.FindDeep("LeftHand");
             if (grip == null) return false;
             if (slung != rb)
             { // take the weapon over: kinematic, colliders off
@@ -498,7 +498,7 @@ namespace ModernWarfare
             // applied to the grip's present offset from the body.
             Vector3 pos = gripP - add * (grip.position - rb.position);
             aimR = gripP;
-            aimL = bak != null ? pos + add * (bak.position - rb.position) : gripP;
+            aimL = support != null ? pos + add * (support.position - rb.position) : gripP;
             // Outside battle the transform and body are set directly so the change shows at once;
             // in battle the move goes through the physics step.
             if (!Battle.Active) { rb.transform.SetPositionAndRotation(pos, wq); rb.position = pos; rb.rotation = wq; }
@@ -524,7 +524,7 @@ namespace ModernWarfare
             Weapon w = data.weaponHandler.rightWeapon ?? data.weaponHandler.leftWeapon;
             Rigidbody rb = w != null ? w.GetComponent<Rigidbody>() : null;
             if (rb == null) return false;
-            Transform grip = w.transform.FindDeep("RightHand"), bak = w.transform.FindDeep("LeftHand");
+            Transform grip = w.transform.FindDeep("RightHand"), support = w.transform.FindDeep("LeftHand");
             if (grip == null) return false;
             if (slung != rb)
             {
@@ -552,7 +552,7 @@ namespace ModernWarfare
             // ends on gripP after the turn to wq.
             Vector3 pos = gripP - add * (grip.position - rb.position);
             aimR = gripP; // hands reach the weapon instead of hanging
-            aimL = bak != null ? pos + add * (bak.position - rb.position) : gripP;
+            aimL = support != null ? pos + add * (support.position - rb.position) : gripP;
             if (!Battle.Active) { rb.transform.SetPositionAndRotation(pos, wq); rb.position = pos; rb.rotation = wq; }
             else { rb.MovePosition(pos); rb.MoveRotation(wq); }
             return true;
