@@ -581,14 +581,12 @@ public class IFV : MonoBehaviour {
             // Side exits alternate A and B, and every two riders the offset steps through -0.7, 0
             // and 0.7 along z. Rider 2 exits at A with offset 0.
             s = (side ? exitA : exitB) + new UnityEngine.Vector3(0f, 0f, ((idx / 2) % 3 - 1) * 0.7f);
-            Dismount dm0 = u.gameObject.AddComponent<Dismount>();
-            dm0.Begin(u, pose, transform.TransformPoint(s), transform.TransformDirection(new UnityEngine.Vector3(Mathf.Sign(s.x), 0f, 0.3f)));
+            u.gameObject.AddComponent<Dismount>().Begin(u, pose, transform.TransformPoint(s), transform.TransformDirection(new UnityEngine.Vector3(Mathf.Sign(s.x), 0f, 0.3f)));
         } else {
             // Rear exits form rows of three, 0.8 apart, each row 0.7 further back. Rider 4 lands
             // at x 0, z -0.7.
             s = exitA + new UnityEngine.Vector3(((idx % 3) - 1) * 0.8f, 0f, -(idx / 3) * 0.7f);
-            Dismount dm1 = u.gameObject.AddComponent<Dismount>();
-            dm1.Begin(u, pose, transform.TransformPoint(s), transform.TransformDirection(new UnityEngine.Vector3((idx % 3 - 1) * 0.3f, 0f, -1f)));
+            u.gameObject.AddComponent<Dismount>().Begin(u, pose, transform.TransformPoint(s), transform.TransformDirection(new UnityEngine.Vector3((idx % 3 - 1) * 0.3f, 0f, -1f)));
         }
         Dismounted++;
         return true;
