@@ -3,7 +3,6 @@ using BepInEx;
 using HarmonyLib;
 using Landfall.TABS;
 using UnityEngine;
-using Random = UnityEngine.Random;
 namespace ModernWarfare {
 /// Marks a rider that is not to be seated by SeatPoser.
 public class RiderReleased : MonoBehaviour {}
