@@ -144,8 +144,8 @@ namespace ModernWarfare
                     pos += fwd * Mathf.Min(3f, cur * 0.25f);   // nudges the bow onto the shore
                 }
                 else pos += fwd * cur * dt;
-                bool heads;
-                float h = Rest(pos, out heads);
+                bool afloat;
+                float h = Rest(pos, out afloat);
                 // Eases toward the rest height instead of jumping when the ground or water under
                 // the hull changes.
                 pos.y = Mathf.Lerp(pos.y, h, dt * 4f);
@@ -238,9 +238,9 @@ namespace ModernWarfare
                 ahead.Normalize();
                 // Searches at most 15 m ahead; if nothing dry is found the last point is used.
                 for (int k = 0; k < 10 && !Dry(target); k++) target += ahead * 1.5f;
-                Vector3 ash = transform.TransformDirection(new Vector3((i2 % 3 - 1) * 0.3f, 0f, 1f));
+                Vector3 facing = transform.TransformDirection(new Vector3((i2 % 3 - 1) * 0.3f, 0f, 1f));
                 var d = p.gameObject.AddComponent<Dismount>();
-                d.Begin(p, slot, target, ash);
+                d.Begin(p, slot, target, facing);
                 var wa = p.gameObject.GetComponent<WadeAshore>() ?? p.gameObject.AddComponent<WadeAshore>();
                 // Wading lasts 8 s from release.
                 wa.until = Time.time + 8f;
