@@ -361,10 +361,10 @@ namespace ModernWarfare
                     // Bursts repeat every 0.62 s: 0.38 s at 7.5 m/s with an outward half-sine kick
                     // up to 0.28, then 0.24 s at 0.7 m/s, averaging about 4.9 m/s.
                     float c = t % 0.62f;
-                    bool creep = c < 0.38f;
-                    rate = creep ? 7.5f : 0.7f;
-                    kick = creep ? Mathf.Sin(c / 0.38f * Mathf.PI) * 0.28f : Mathf.MoveTowards(kick, 0f, dt * 2f);
-                    lean = Mathf.MoveTowards(lean, creep ? 18f : 30f, dt * 120f);
+                    bool burst = c < 0.38f;
+                    rate = burst ? 7.5f : 0.7f;
+                    kick = burst ? Mathf.Sin(c / 0.38f * Mathf.PI) * 0.28f : Mathf.MoveTowards(kick, 0f, dt * 2f);
+                    lean = Mathf.MoveTowards(lean, burst ? 18f : 30f, dt * 120f);
                 }
                 depth += rate * dt;
                 // He lands once his feet would be within 1 m of the ground, and depth is clamped
