@@ -309,8 +309,7 @@ namespace ModernWarfare
                 lastOut = rope.Out;
             }
             var o = lastOut;
-            var pos = lastAnchor + o * (0.4f + kick) + Vector3.down * (0.85f + depth);
-                frame.position = pos;
+            frame.position = lastAnchor + o * (0.4f + kick) + Vector3.down * (0.85f + depth);
             // He faces back toward the rope, tilted back by lean degrees.
             frame.rotation = Quaternion.LookRotation(-o, Vector3.up) * Quaternion.Euler(-lean, 0f, 0f);
         }
