@@ -124,8 +124,8 @@ namespace ModernWarfare
                 started = true;
                 // The strike site is the placement point snapped to the ground.
                 strike = rb.position; strike.y = Battle.GroundY(strike, strike.y);
-                Vector3 ec = TeamCenter(false), tc = TeamCenter(true);
-                dir = tc - ec; dir.y = 0f;
+                Vector3 friends = TeamCenter(false), enemies = TeamCenter(true);
+                dir = enemies - friends; dir.y = 0f;
                 // Centroids under 2 m apart give no usable bearing, so the plane's own facing sets
                 // the run.
                 if (dir.sqrMagnitude < 4f) { dir = rb.rotation * Vector3.forward; dir.y = 0f; }
