@@ -195,8 +195,8 @@ namespace ModernWarfare
                 case "egress":
                 {
                     // Leaves 900 m behind the friendly centroid, away from the enemy one.
-                    Vector3 far = TeamCenter(false) - (TeamCenter(true) - TeamCenter(false)).normalized * 900f;
-                    wp = far; wantAlt = cruiseAlt + 60f;
+                    wp = TeamCenter(false) - (TeamCenter(true) - TeamCenter(false)).normalized * 900f;
+                    wantAlt = cruiseAlt + 60f;
                     if (phaseT > 16f) { done = true; if (engine != null) engine.Stop(); Retire(); return; }
                     break;
                 }
