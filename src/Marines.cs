@@ -57,7 +57,7 @@ namespace ModernWarfare
             // Both assets are required; otherwise nothing is built, All stays empty and every
             // blueprint field stays null.
             if (!AssetLib.Has("M27") || !AssetLib.Has("M16A4")) { Plugin.Log.LogWarning("marines: assets missing, skipped"); return; }
-            var P40 = Content.Bullets;
+            var bullets = Content.Bullets;
 
             Landfall.TABS.UnitRig.GearType gearHead = Landfall.TABS.UnitRig.GearType.Head, gearTorso = Landfall.TABS.UnitRig.GearType.Torso;
             var mcA = new Uniforms.Region(1.22f, 1.712f, 0.86f, 0.016f, 0.36f);
@@ -81,30 +81,30 @@ namespace ModernWarfare
             // back on by name when a cloud comes near.
             if (mask != null) foreach (var r in mask.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
 
-            var Rifle = Weapons.Gun(new GunSpec { Key = "M16A4", Display = "M16A4 (ACOG)", Sound = "M4A1", Projectile = P40["556"], Burst = 3, BurstDelay = 0.075f, Cooldown = 0.55f, Mag = 10, Reload = 2.3f, Spread = 0.85f, Range = 54f, ShootRecoil = 2.2f, TorsoRecoil = 1.3f, LeftHandZ = 0.26f, Cost = 300 });
-            var Grenadier = Weapons.Gun(new GunSpec { Key = "M16A4GL", Asset = "M16A4", Display = "M16A4 + M203", Sound = "M4A1", Projectile = P40["556"], Burst = 3, BurstDelay = 0.075f, Cooldown = 0.60f, Mag = 10, Reload = 2.4f, Spread = 0.95f, Range = 50f, ShootRecoil = 2.2f, TorsoRecoil = 1.3f, Mass = 7.5f, LeftHandZ = 0.26f, Cost = 450 });
+            var Rifle = Weapons.Gun(new GunSpec { Key = "M16A4", Display = "M16A4 (ACOG)", Sound = "M4A1", Projectile = bullets["556"], Burst = 3, BurstDelay = 0.075f, Cooldown = 0.55f, Mag = 10, Reload = 2.3f, Spread = 0.85f, Range = 54f, ShootRecoil = 2.2f, TorsoRecoil = 1.3f, LeftHandZ = 0.26f, Cost = 300 });
+            var Grenadier = Weapons.Gun(new GunSpec { Key = "M16A4GL", Asset = "M16A4", Display = "M16A4 + M203", Sound = "M4A1", Projectile = bullets["556"], Burst = 3, BurstDelay = 0.075f, Cooldown = 0.60f, Mag = 10, Reload = 2.4f, Spread = 0.95f, Range = 50f, ShootRecoil = 2.2f, TorsoRecoil = 1.3f, Mass = 7.5f, LeftHandZ = 0.26f, Cost = 450 });
             GameObject nade;
             // The grenadier gets the underbarrel launcher only if "40mm" ordnance is registered;
             // otherwise he fires the rifle alone.
             if (Content.Ord.TryGetValue("40mm", out nade)) { var ub = Grenadier.AddComponent<Underbarrel>(); ub.grenade = nade; ub.cooldown = 5.5f; }
-            var M27 = Weapons.Gun(new GunSpec { Key = "M27", Display = "M27 IAR (ACOG)", Sound = "HK416", Projectile = P40["556"], Burst = 3, BurstDelay = 0.070f, Cooldown = 0.45f, Mag = 10, Reload = 2.2f, Spread = 0.80f, Range = 56f, ShootRecoil = 2.0f, TorsoRecoil = 1.2f, LeftHandZ = 0.25f, Cost = 380 });
+            var M27 = Weapons.Gun(new GunSpec { Key = "M27", Display = "M27 IAR (ACOG)", Sound = "HK416", Projectile = bullets["556"], Burst = 3, BurstDelay = 0.070f, Cooldown = 0.45f, Mag = 10, Reload = 2.2f, Spread = 0.80f, Range = 56f, ShootRecoil = 2.0f, TorsoRecoil = 1.2f, LeftHandZ = 0.25f, Cost = 380 });
             // M27 IAR in the automatic-rifleman role: longer bursts, bigger magazine, bipod.
-            var IARot = Weapons.Gun(new GunSpec { Key = "M27AR", Asset = "M27", Display = "M27 IAR (Automatic Rifleman)", Sound = "HK416", Projectile = P40["556"], Burst = 7, BurstDelay = 0.070f, Cooldown = 0.70f, Mag = 22, Reload = 3.2f, Spread = 1.5f, Range = 56f, ShootRecoil = 1.9f, TorsoRecoil = 1.8f, Mass = 7.0f, LeftHandZ = 0.25f, Cost = 520 });
-            var bi = IARot.AddComponent<Bipod>(); bi.legZ = 0.38f; bi.legLen = 0.25f;
+            var AutoRifle = Weapons.Gun(new GunSpec { Key = "M27AR", Asset = "M27", Display = "M27 IAR (Automatic Rifleman)", Sound = "HK416", Projectile = bullets["556"], Burst = 7, BurstDelay = 0.070f, Cooldown = 0.70f, Mag = 22, Reload = 3.2f, Spread = 1.5f, Range = 56f, ShootRecoil = 1.9f, TorsoRecoil = 1.8f, Mass = 7.0f, LeftHandZ = 0.25f, Cost = 520 });
+            var bi = AutoRifle.AddComponent<Bipod>(); bi.legZ = 0.38f; bi.legLen = 0.25f;
             // Designated marksman: M39 EMR.
-            var Mark = Weapons.Gun(new GunSpec { Key = "M39", Display = "M39 EMR (Leupold)", Sound = "M110", Projectile = P40["762N"], Burst = 2, BurstDelay = 0.32f, Cooldown = 1.05f, Mag = 20, Reload = 3.0f, Spread = 0.20f, Range = 88f, ShootRecoil = 5.5f, TorsoRecoil = 2.8f, Mass = 7.0f, LeftHandZ = 0.30f, Cost = 520 });
+            var Mark = Weapons.Gun(new GunSpec { Key = "M39", Display = "M39 EMR (Leupold)", Sound = "M110", Projectile = bullets["762N"], Burst = 2, BurstDelay = 0.32f, Cooldown = 1.05f, Mag = 20, Reload = 3.0f, Spread = 0.20f, Range = 88f, ShootRecoil = 5.5f, TorsoRecoil = 2.8f, Mass = 7.0f, LeftHandZ = 0.30f, Cost = 520 });
             // Scout sniper: M40A5 bolt-action with its own 7.62 round.
             var Snip = Weapons.Gun(new GunSpec { Key = "M40A5", Display = "M40A5 Sniper Rifle", Sound = "M110", Projectile = Weapons.Bullet("762M118", 210f, 270f, 4f, 5200f, 3.6f, 14f, 6f, new Color(1f, 0.55f, 0.3f), 0.065f, 2), Burst = 1, Cooldown = 2.2f, Mag = 5, Reload = 3.6f, Spread = 0.09f, Range = 120f, ShootRecoil = 8.0f, TorsoRecoil = 3.5f, Mass = 8.0f, Hold = 0.85f, LeftHandZ = 0.36f, Cost = 1000 });
             // Only the sniper bipod sets spreadMul and recoilMul; the other bipods keep whatever
             // Bipod defaults to.
             var MBi = Snip.AddComponent<Bipod>(); MBi.legZ = 0.50f; MBi.legLen = 0.30f; MBi.spreadMul = 0.5f; MBi.recoilMul = 0.4f;
-            GameObject M250 = null;
-            // The M240B is optional: without its asset M250 stays null and no machine gunner is
+            GameObject M240B = null;
+            // The M240B is optional: without its asset M240B stays null and no machine gunner is
             // added.
             if (AssetLib.Has("M240"))
             {
-                M250 = Weapons.Gun(new GunSpec { Key = "M240B", Asset = "M240", Display = "M240B", Sound = "M240", Projectile = P40["762N"], Burst = 7, BurstDelay = 0.080f, Cooldown = 0.80f, Mag = 15, Reload = 6.5f, Spread = 1.9f, Range = 62f, ShootRecoil = 2.6f, TorsoRecoil = 3.0f, Mass = 11.0f, Hold = 0.72f, Heavy = true, Kick = 0.02f, LeftHandZ = 0.32f, Cost = 650 });
-                var MGi = M250.AddComponent<Bipod>(); MGi.legZ = 0.55f; MGi.legLen = 0.30f;
+                M240B = Weapons.Gun(new GunSpec { Key = "M240B", Asset = "M240", Display = "M240B", Sound = "M240", Projectile = bullets["762N"], Burst = 7, BurstDelay = 0.080f, Cooldown = 0.80f, Mag = 15, Reload = 6.5f, Spread = 1.9f, Range = 62f, ShootRecoil = 2.6f, TorsoRecoil = 3.0f, Mass = 11.0f, Hold = 0.72f, Heavy = true, Kick = 0.02f, LeftHandZ = 0.32f, Cost = 650 });
+                var MGi = M240B.AddComponent<Bipod>(); MGi.legZ = 0.55f; MGi.legLen = 0.30f;
             }
             // The SMAW ordnance is registered before the launcher because LauncherCfg reads
             // Content.Ord["SMAW"]; it is registered even when the launcher asset is absent.
@@ -116,7 +116,7 @@ namespace ModernWarfare
             GameObject launcher = null;
             if (AssetLib.Has("SMAW"))
             {
-                var gs3 = new GunSpec { Key = "SMAW", Display = "Mk 153 SMAW (HEAA)", Sound = "RPGLaunch", Projectile = P40["9mm"], Burst = 1, Cooldown = 6.5f, Mag = 1, Reload = 0f, Spread = 1.0f, Range = 60f, ShootRecoil = 7.0f, TorsoRecoil = 4.0f, Mass = 9.0f, LeftHandZ = 0.2f, RightHandZ = -0.04f, Cost = 700 };
+                var gs3 = new GunSpec { Key = "SMAW", Display = "Mk 153 SMAW (HEAA)", Sound = "RPGLaunch", Projectile = bullets["9mm"], Burst = 1, Cooldown = 6.5f, Mag = 1, Reload = 0f, Spread = 1.0f, Range = 60f, ShootRecoil = 7.0f, TorsoRecoil = 4.0f, Mass = 9.0f, LeftHandZ = 0.2f, RightHandZ = -0.04f, Cost = 700 };
                 launcher = Weapons.LauncherWeapon(gs3, new LauncherCfg { Visual = Content.Ord["SMAW"], Speed = 75f, Gravity = 3.0f, PreferVehicles = true, Sound = "RPGLaunch", Backblast = 1.2f });
             }
 
@@ -134,11 +134,11 @@ namespace ModernWarfare
             // stays null.
             Rifleman = Add(Content.Make("MarineRifleman", "Marine Rifleman", "US Marine: M16A4 with ACOG, three-round bursts. MARPAT woodland, LWH helmet, Scalable Plate Carrier - and an M50 gas mask he pulls on when chemicals or tear gas drift near.", Rifle, kit("spc", "spc_belt"), armR, 110f, 440));
             Add(Content.Make("MarineGrenadier", "Marine Grenadier", "Marine with the M203 40 mm grenade launcher under his M16A4. Carries the M50 mask.", Grenadier, kit("spc", "spc_belt"), armR, 110f, 620));
-            IAR = Add(Content.Make("MarineIAR", "Marine Automatic Rifleman", "M27 Infantry Automatic Rifle: long, accurate bursts; settles onto its bipod when he has a target. Carries the M50 mask.", IARot, kit("spcmg", "spcmg_belt"), armH, 120f, 760, 0.95f, 0.95f, 1f, 1.2f, 1.2f));
+            IAR = Add(Content.Make("MarineIAR", "Marine Automatic Rifleman", "M27 Infantry Automatic Rifle: long, accurate bursts; settles onto its bipod when he has a target. Carries the M50 mask.", AutoRifle, kit("spcmg", "spcmg_belt"), armH, 120f, 760, 0.95f, 0.95f, 1f, 1.2f, 1.2f));
             Add(Content.Make("MarineTeamLeader", "Marine Fire Team Leader", "Corporal with an M27 IAR on semi-auto bursts: tough, quick, leads the team in. Carries the M50 mask.", M27, kit("spc", "spc_belt"), armH, 130f, 600, 1.05f, 1.05f, 1f, 1.2f, 1f));
             Marksman = Add(Content.Make("MarineMarksman", "Marine Designated Marksman", "M39 Enhanced Marksman Rifle (7.62 NATO) with a Leupold scope - fast, accurate pairs at long range. Carries the M50 mask.", Mark, kit("spcmk", null), armR, 105f, 780));
             Add(Content.Make("MarineSniper", "Marine Scout Sniper", "M40A5 bolt-action sniper rifle: one aimed 7.62 round at a time from far out, steadied on its bipod. Carries the M50 mask.", Snip, kit("spcmk", null), armR, 100f, 1250, 0.95f, 0.95f, 1f, 1.2f, 1.3f));
-            if (M250 != null) MG = Add(Content.Make("MarineMG", "Marine Machine Gunner", "M240B (7.62 NATO): the platoon's base of fire, prone on the bipod. Heavier armour. Carries the M50 mask.", M250, kit("spcmg", "spcmg_belt"), armH, 125f, 900, 0.85f, 0.9f, 0.95f, 1.3f, 1.4f));
+            if (M240B != null) MG = Add(Content.Make("MarineMG", "Marine Machine Gunner", "M240B (7.62 NATO): the platoon's base of fire, prone on the bipod. Heavier armour. Carries the M50 mask.", M240B, kit("spcmg", "spcmg_belt"), armH, 125f, 900, 0.85f, 0.9f, 0.95f, 1.3f, 1.4f));
             if (launcher != null) SMAWGunner = Add(Content.Make("MarineSMAW", "Marine Assaultman (SMAW)", "Mk 153 SMAW shoulder-launched assault weapon: 83 mm HEAA rockets for armour and bunkers. Carries the M50 mask.", launcher, kit("spc", "spc_belt"), armR, 110f, 950, 0.95f, 0.95f, 1f, 1.2f, 1.2f));
 
             // Crew go through Units.Make, not Add, so they are not in All; they become maskable
