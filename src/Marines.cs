@@ -204,9 +204,8 @@ namespace ModernWarfare
             // masked again (and counted again in MasksOn), and Masked(u) reads false for them
             // until then.
             if (masked.Count > 5000) { masked.Clear(); masked.Add(id); }
-            var m = mask;
             // Mask renderers and eyes change only when MaskDon invokes this callback, not here.
-            MaskDon.Don(u, () => ShowMask(u, m));
+            MaskDon.Don(u, () => ShowMask(u, mask));
             MasksOn++;
             return true;
         }
