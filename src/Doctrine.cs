@@ -83,7 +83,7 @@ namespace ModernWarfare
                 LeftHandZ = 0.32f, Cost = 650 });
             var bipod = gpmg.AddComponent<Bipod>();
             bipod.legZ = 0.55f; bipod.legLen = 0.30f;
-            var ls26 = Weapons.Gun(new GunSpec { Key = "L129A1", Display = "L129A1 Sharpshooter (ACOG)",
+            var l129 = Weapons.Gun(new GunSpec { Key = "L129A1", Display = "L129A1 Sharpshooter (ACOG)",
                 Sound = "M110", Projectile = bul["762N"],
                 Burst = 2, BurstDelay = 0.30f, Cooldown = 1.0f, Mag = 20, Reload = 3.0f,
                 Spread = 0.2f, Range = 85f, ShootRecoil = 5.5f, TorsoRecoil = 2.8f,
@@ -140,10 +140,10 @@ namespace ModernWarfare
                 plates = 3.6f, plateCover = 0.60f, soft = 1.5f, blast = 0.85f };
 
             // helmet, with a fallback when the imported one is missing
-            string ach = Pick("batlskin", "ach");
+            string helm = Pick("batlskin", "ach");
             // withVest reads indexes 0 to 4, so this array must keep at least these five entries
             // in this order.
-            string[] baseKit = { "mtp_shirt", "mtp_pants", "boots_uk", ach, "gloves" };
+            string[] baseKit = { "mtp_shirt", "mtp_pants", "boots_uk", helm, "gloves" };
             // The vest falls back to "virtus", then "pc_coyote". For example, withVest("virtusgl")
             // gives "virtusgl" if registered, else "virtus", else "pc_coyote".
             Func<string, string[]> withVest = (string vest) => new[] {
@@ -164,7 +164,7 @@ namespace ModernWarfare
                 0.85f, 0.9f, 0.95f, 1.3f, 1.4f));
             All.Add(Content.Make("UKSharpshooter", "L129A1 Sharpshooter",
                 "Section sharpshooter: L129A1 (7.62 NATO) with ACOG - fast, accurate pairs.",
-                ls26, P(withVest("virtusic")), kitBatlskin, 105f, 760,
+                l129, P(withVest("virtusic")), kitBatlskin, 105f, 760,
                 1.0f, 1.0f, 1.0f, 1.0f, 1.0f));
             All.Add(Content.Make("UKSniper", "L115A3 Sniper",
                 "L115A3 Long Range Rifle in .338 Lapua Magnum. Out-ranges everyone and settles on the bipod.",
@@ -189,11 +189,11 @@ namespace ModernWarfare
             // protection.
             All.Add(Content.Make("UKPara", "Parachute Regiment",
                 "3 PARA: maroon beret, L85A3, Virtus - quicker and tougher on his feet, no helmet.",
-                l85, P(new[] { "mtp_shirt", "mtp_pants", "boots_uk", Pick("parabrt", ach), "gloves", Pick("virtus", "pc_coyote") }), kitPara, 120f, 520,
+                l85, P(new[] { "mtp_shirt", "mtp_pants", "boots_uk", Pick("parabrt", helm), "gloves", Pick("virtus", "pc_coyote") }), kitPara, 120f, 520,
                 1.12f, 1.10f, 1.05f, 1.1f, 1.0f));
             All.Add(Content.Make("UKOfficer", "Platoon Commander",
                 "Lieutenant with a Glock 17 and the radio. Fights like an officer.",
-                glock, P(new[] { "mtp_shirt", "mtp_pants", "boots_uk", Pick("parabrt", ach), "gloves", Pick("virtusic", "pc_coyote") }), kitBatlskin, 110f, 250));
+                glock, P(new[] { "mtp_shirt", "mtp_pants", "boots_uk", Pick("parabrt", helm), "gloves", Pick("virtusic", "pc_coyote") }), kitBatlskin, 110f, 250));
             // Units Content.Make returned as null are dropped, so the logged count is only the
             // units actually built.
             All.RemoveAll(x => x == null);
