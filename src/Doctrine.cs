@@ -268,11 +268,11 @@ namespace ModernWarfare
             d0 = new[] { joint.xDrive, joint.yDrive, joint.zDrive,
                 joint.angularXDrive, joint.angularYZDrive, joint.slerpDrive };
             // free the joint and drop its drives: the hand is steered directly
-            var rigid = default(JointDrive);
+            var slack = default(JointDrive);
             joint.xMotion = joint.yMotion = joint.zMotion = ConfigurableJointMotion.Free;
             joint.angularXMotion = joint.angularYMotion = joint.angularZMotion = ConfigurableJointMotion.Free;
             joint.xDrive = joint.yDrive = joint.zDrive =
-                joint.angularXDrive = joint.angularYZDrive = joint.slerpDrive = rigid;
+                joint.angularXDrive = joint.angularYZDrive = joint.slerpDrive = slack;
             // where the support hand grips the gun
             grip = hi.leftHand;
             // begun gates the restore in End, so an action whose Begin failed never writes its
