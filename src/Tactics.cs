@@ -48,7 +48,7 @@ public class Tactics : MonoBehaviour
     public static int GunsUnbugged, Sits;
     public bool BipodRest => state == SitIn || state == ProneState;
     public bool InCover => state == SitIn;
-    public bool Prone => state == 3;
+    public bool Prone => state == ProneState;
     private void Awake() => CloneFix.Fix(this);
     private void OnEnable() => All.Add(this);
     private void OnDisable() => All.Remove(this);
@@ -119,7 +119,7 @@ public class Tactics : MonoBehaviour
             if (hp01 < 0.35f && best < 22f)
             {
                 var fc = FindCover(me, cl, out Vector3 cp);
-                if (fc != null) { cover = fc; coverPt = cp; state = 1; moveT = 0; FallBacks++; return true; }
+                if (fc != null) { cover = fc; coverPt = cp; state = Cover; moveT = 0; FallBacks++; return true; }
                 Vector3 away = me - cl; away.y = 0;
                 // With mates, fall back 3.5m behind the centroid opposite the enemy. Alone, back
                 // off 7m straight away from the closest enemy.
@@ -169,7 +169,7 @@ public class Tactics : MonoBehaviour
     // Rear guard: fire at the flanking enemy
     private void CoverFlank()
     {
-        if (flankTarget == null || !Targets.Alive(flankTarget) || state == 3) return;
+        if (flankTarget == null || !Targets.Alive(flankTarget) || state == ProneState) return;
         var gun2 = Gun();
         if (gun2 == null || Time.time < nextShot) return;
         Vector3 fe = Targets.Pos(flankTarget) + Vector3.up * 0.25f;
@@ -232,7 +232,7 @@ public class Tactics : MonoBehaviour
         gunCheck -= dt;
         // The gun is snapped only in Idle, Cover, SitIn and Group. Prone holds the gun
         // kinematically itself, and rising and seated are owned by the pose.
-        if (gunCheck <= 0f) { gunCheck = GunCheck; if (state < ProneState || state == 5) UnbugGun(); }
+        if (gunCheck <= 0f) { gunCheck = GunCheck; if (state < ProneState || state == Group) UnbugGun(); }
         // While rising, no thinking or moving is done until GetUpTick ends the pose.
         if (state == 4) { GetUpTick(dt); return; }       // standing up
         // Rethink about twice a second.
