@@ -607,7 +607,7 @@ public class Tactics : MonoBehaviour
         }
         // Dividing the ID by 8 before taking mod 3 makes the choice differ between rigs. Only the
         // slot 0 group takes the bare floor.
-        int var = Mathf.Abs(unit.GetInstanceID() / 8) % 3;    // stable per rig, varies with squad
+        int slot = Mathf.Abs(unit.GetInstanceID() / 8) % 3;    // stable per rig, varies with squad
         // Cover within reach: sit with our back to it.
         if (nearF != null)
         {
@@ -616,12 +616,12 @@ public class Tactics : MonoBehaviour
             faceOut.Normalize();
             string[] poses = { "sitwall", "sitknee", "sitout" };
             // The seat sits 0.42m out from the wall, on our side of it.
-            SitDown(new Vector3(nearC.x, gy, nearC.z) + faceOut * 0.42f, faceOut, poses[var]);
+            SitDown(new Vector3(nearC.x, gy, nearC.z) + faceOut * 0.42f, faceOut, poses[slot]);
             return;
         }
         // The bare floor only with nothing within reach, and only one of them in
         // three may take it so a stalled squad never sits to a man.
-        if (var != 0) return;
+        if (slot != 0) return;
         Vector3 enemy = EnemySide(me);
         // The lowest ID bit chooses between the two open-ground poses.
         SitDown(new Vector3(me.x, gy, me.z), enemy, ((unit.GetInstanceID() & 1) == 0) ? "squat" : "sitknee");
