@@ -198,8 +198,7 @@ public class Tactics : MonoBehaviour
     {
         var wh = data != null ? data.weaponHandler : null;
         if (wh == null) return null;
-        var w = wh.rightWeapon ?? wh.leftWeapon;
-        return w as RangeWeapon;
+        return (wh.rightWeapon ?? wh.leftWeapon) as RangeWeapon;
     }
 
     // Any other role or mount action, it wins.
