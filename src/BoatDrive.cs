@@ -183,9 +183,9 @@ namespace ModernWarfare
             // Puffs every 0.07 s, and only above 3 m/s.
             if (sprayT > 0f || cur < 3f) return;
             sprayT = 0.07f;
-            Vector3 bow = pos - fwd * bowZ * 0.9f;            // the wake astern
+            Vector3 stern = pos - fwd * bowZ * 0.9f;          // the wake astern
             Vector3 side = Vector3.Cross(Vector3.up, fwd);
-            FX.Puff(bow + Vector3.up * 0.2f, -fwd * 2f + Vector3.up * 1.2f, 0.7f,
+            FX.Puff(stern + Vector3.up * 0.2f, -fwd * 2f + Vector3.up * 1.2f, 0.7f,
                     new Color(0.92f, 0.95f, 0.97f, 0.55f), 2);
             FX.Puff(pos + fwd * bowZ * 0.6f + side * 1.2f, side * 2.5f + Vector3.up, 0.45f,
                     new Color(0.92f, 0.95f, 0.97f, 0.45f), 1);
