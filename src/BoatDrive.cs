@@ -144,8 +144,8 @@ namespace ModernWarfare
                     pos += fwd * Mathf.Min(3f, cur * 0.25f);   // nudges the bow onto the shore
                 }
                 else pos += fwd * cur * dt;
-                bool heads;
-                float h = Rest(pos, out heads);
+                bool afloat;
+                float h = Rest(pos, out afloat);
                 // Eases toward the rest height instead of jumping when the ground or water under
                 // the hull changes.
                 pos.y = Mathf.Lerp(pos.y, h, dt * 4f);
@@ -183,9 +183,9 @@ namespace ModernWarfare
             // Puffs every 0.07 s, and only above 3 m/s.
             if (sprayT > 0f || cur < 3f) return;
             sprayT = 0.07f;
-            Vector3 bow = pos - fwd * bowZ * 0.9f;            // the wake astern
+            Vector3 stern = pos - fwd * bowZ * 0.9f;          // the wake astern
             Vector3 side = Vector3.Cross(Vector3.up, fwd);
-            FX.Puff(bow + Vector3.up * 0.2f, -fwd * 2f + Vector3.up * 1.2f, 0.7f,
+            FX.Puff(stern + Vector3.up * 0.2f, -fwd * 2f + Vector3.up * 1.2f, 0.7f,
                     new Color(0.92f, 0.95f, 0.97f, 0.55f), 2);
             FX.Puff(pos + fwd * bowZ * 0.6f + side * 1.2f, side * 2.5f + Vector3.up, 0.45f,
                     new Color(0.92f, 0.95f, 0.97f, 0.45f), 1);
@@ -238,9 +238,9 @@ namespace ModernWarfare
                 ahead.Normalize();
                 // Searches at most 15 m ahead; if nothing dry is found the last point is used.
                 for (int k = 0; k < 10 && !Dry(target); k++) target += ahead * 1.5f;
-                Vector3 ash = transform.TransformDirection(new Vector3((i2 % 3 - 1) * 0.3f, 0f, 1f));
+                Vector3 facing = transform.TransformDirection(new Vector3((i2 % 3 - 1) * 0.3f, 0f, 1f));
                 var d = p.gameObject.AddComponent<Dismount>();
-                d.Begin(p, slot, target, ash);
+                d.Begin(p, slot, target, facing);
                 var wa = p.gameObject.GetComponent<WadeAshore>() ?? p.gameObject.AddComponent<WadeAshore>();
                 // Wading lasts 8 s from release.
                 wa.until = Time.time + 8f;

@@ -309,8 +309,7 @@ namespace ModernWarfare
                 lastOut = rope.Out;
             }
             var o = lastOut;
-            var pos = lastAnchor + o * (0.4f + kick) + Vector3.down * (0.85f + depth);
-                frame.position = pos;
+            frame.position = lastAnchor + o * (0.4f + kick) + Vector3.down * (0.85f + depth);
             // He faces back toward the rope, tilted back by lean degrees.
             frame.rotation = Quaternion.LookRotation(-o, Vector3.up) * Quaternion.Euler(-lean, 0f, 0f);
         }
@@ -361,10 +360,10 @@ namespace ModernWarfare
                     // Bursts repeat every 0.62 s: 0.38 s at 7.5 m/s with an outward half-sine kick
                     // up to 0.28, then 0.24 s at 0.7 m/s, averaging about 4.9 m/s.
                     float c = t % 0.62f;
-                    bool creep = c < 0.38f;
-                    rate = creep ? 7.5f : 0.7f;
-                    kick = creep ? Mathf.Sin(c / 0.38f * Mathf.PI) * 0.28f : Mathf.MoveTowards(kick, 0f, dt * 2f);
-                    lean = Mathf.MoveTowards(lean, creep ? 18f : 30f, dt * 120f);
+                    bool burst = c < 0.38f;
+                    rate = burst ? 7.5f : 0.7f;
+                    kick = burst ? Mathf.Sin(c / 0.38f * Mathf.PI) * 0.28f : Mathf.MoveTowards(kick, 0f, dt * 2f);
+                    lean = Mathf.MoveTowards(lean, burst ? 18f : 30f, dt * 120f);
                 }
                 depth += rate * dt;
                 // He lands once his feet would be within 1 m of the ground, and depth is clamped

@@ -48,7 +48,7 @@ public class Tactics : MonoBehaviour
     public static int GunsUnbugged, Sits;
     public bool BipodRest => state == SitIn || state == ProneState;
     public bool InCover => state == SitIn;
-    public bool Prone => state == 3;
+    public bool Prone => state == ProneState;
     private void Awake() => CloneFix.Fix(this);
     private void OnEnable() => All.Add(this);
     private void OnDisable() => All.Remove(this);
@@ -119,7 +119,7 @@ public class Tactics : MonoBehaviour
             if (hp01 < 0.35f && best < 22f)
             {
                 var fc = FindCover(me, cl, out Vector3 cp);
-                if (fc != null) { cover = fc; coverPt = cp; state = 1; moveT = 0; FallBacks++; return true; }
+                if (fc != null) { cover = fc; coverPt = cp; state = Cover; moveT = 0; FallBacks++; return true; }
                 Vector3 away = me - cl; away.y = 0;
                 // With mates, fall back 3.5m behind the centroid opposite the enemy. Alone, back
                 // off 7m straight away from the closest enemy.
@@ -169,7 +169,7 @@ public class Tactics : MonoBehaviour
     // Rear guard: fire at the flanking enemy
     private void CoverFlank()
     {
-        if (flankTarget == null || !Targets.Alive(flankTarget) || state == 3) return;
+        if (flankTarget == null || !Targets.Alive(flankTarget) || state == ProneState) return;
         var gun2 = Gun();
         if (gun2 == null || Time.time < nextShot) return;
         Vector3 fe = Targets.Pos(flankTarget) + Vector3.up * 0.25f;
@@ -198,8 +198,7 @@ public class Tactics : MonoBehaviour
     {
         var wh = data != null ? data.weaponHandler : null;
         if (wh == null) return null;
-        var w = wh.rightWeapon ?? wh.leftWeapon;
-        return w as RangeWeapon;
+        return (wh.rightWeapon ?? wh.leftWeapon) as RangeWeapon;
     }
 
     // Any other role or mount action, it wins.
@@ -232,7 +231,7 @@ public class Tactics : MonoBehaviour
         gunCheck -= dt;
         // The gun is snapped only in Idle, Cover, SitIn and Group. Prone holds the gun
         // kinematically itself, and rising and seated are owned by the pose.
-        if (gunCheck <= 0f) { gunCheck = GunCheck; if (state < ProneState || state == 5) UnbugGun(); }
+        if (gunCheck <= 0f) { gunCheck = GunCheck; if (state < ProneState || state == Group) UnbugGun(); }
         // While rising, no thinking or moving is done until GetUpTick ends the pose.
         if (state == 4) { GetUpTick(dt); return; }       // standing up
         // Rethink about twice a second.
@@ -607,7 +606,7 @@ public class Tactics : MonoBehaviour
         }
         // Dividing the ID by 8 before taking mod 3 makes the choice differ between rigs. Only the
         // slot 0 group takes the bare floor.
-        int var = Mathf.Abs(unit.GetInstanceID() / 8) % 3;    // stable per rig, varies with squad
+        int slot = Mathf.Abs(unit.GetInstanceID() / 8) % 3;    // stable per rig, varies with squad
         // Cover within reach: sit with our back to it.
         if (nearF != null)
         {
@@ -616,12 +615,12 @@ public class Tactics : MonoBehaviour
             faceOut.Normalize();
             string[] poses = { "sitwall", "sitknee", "sitout" };
             // The seat sits 0.42m out from the wall, on our side of it.
-            SitDown(new Vector3(nearC.x, gy, nearC.z) + faceOut * 0.42f, faceOut, poses[var]);
+            SitDown(new Vector3(nearC.x, gy, nearC.z) + faceOut * 0.42f, faceOut, poses[slot]);
             return;
         }
         // The bare floor only with nothing within reach, and only one of them in
         // three may take it so a stalled squad never sits to a man.
-        if (var != 0) return;
+        if (slot != 0) return;
         Vector3 enemy = EnemySide(me);
         // The lowest ID bit chooses between the two open-ground poses.
         SitDown(new Vector3(me.x, gy, me.z), enemy, ((unit.GetInstanceID() & 1) == 0) ? "squat" : "sitknee");
