@@ -172,20 +172,20 @@ namespace ModernWarfare
                 Key = "MP5P", Display = "Protector 9mm SMG (Holo, Light)", Sound = "SMG", Projectile = bullets["9mm"],
                 Burst = 5, BurstDelay = 0.065f, Cooldown = 0.5f, Mag = 15, Reload = 2f,
                 Spread = 1.3f, Range = 38f, ShootRecoil = 1f, TorsoRecoil = 0.8f, Cost = 250 });
-            var Glockn = Weapons.Gun(new GunSpec {
+            var Glock18 = Weapons.Gun(new GunSpec {
                 Key = "Glock18", Display = "Glock 18 (Full Auto)", Pistol = true, Sound = "PL15", Projectile = bullets["9mm"],
                 Burst = 6, BurstDelay = 0.05f, Cooldown = 0.7f, Mag = 18, Reload = 1.6f,
                 Spread = 2f, Range = 28f, ShootRecoil = 1.2f, TorsoRecoil = 0.6f, Mass = 2f, Cost = 150 });
 
             // ---------------- vanilla shields & clubs to reskin ----------------
-            var pool = Registry.FindWeapons(g => g.name.IndexOf("shield", StringComparison.OrdinalIgnoreCase) >= 0);
-            var pools = Registry.FindWeapons(g => g.GetComponent<MeleeWeapon>() != null
+            var shieldPool = Registry.FindWeapons(g => g.name.IndexOf("shield", StringComparison.OrdinalIgnoreCase) >= 0);
+            var clubPool = Registry.FindWeapons(g => g.GetComponent<MeleeWeapon>() != null
                 && (g.name.IndexOf("club", StringComparison.OrdinalIgnoreCase) >= 0
                     || g.name.IndexOf("bat", StringComparison.OrdinalIgnoreCase) >= 0
                     || g.name.IndexOf("mace", StringComparison.OrdinalIgnoreCase) >= 0));
             // Lists the vanilla candidate names, since template choice below depends on them.
-            Plugin.Log.LogInfo("police: vanilla shields [" + string.Join(", ", pool.Select(x => x.name).ToArray())
-                + "] clubs [" + string.Join(", ", pools.Select(x => x.name).ToArray()) + "]");
+            Plugin.Log.LogInfo("police: vanilla shields [" + string.Join(", ", shieldPool.Select(x => x.name).ToArray())
+                + "] clubs [" + string.Join(", ", clubPool.Select(x => x.name).ToArray()) + "]");
             // Names are tried in order as case-insensitive prefixes, and the first match wins.
             // Otherwise the first entry of the list is used, or null when the list is empty.
             Func<List<GameObject>, string[], GameObject> pick = (list, names) =>
@@ -193,8 +193,8 @@ namespace ModernWarfare
                 foreach (var n in names) { var g = list.FirstOrDefault(x => x.name.StartsWith(n, StringComparison.OrdinalIgnoreCase)); if (g != null) return g; }
                 return list.FirstOrDefault();
             };
-            var shieldHost = pick(pool, new[] { "Shield_Tower", "KnightShieldNew", "KnightShield", "CenturionShield" });
-            var clubHost = pick(pools, new[] { "Club", "club", "Bat", "Mace" });
+            var shieldHost = pick(shieldPool, new[] { "Shield_Tower", "KnightShieldNew", "KnightShield", "CenturionShield" });
+            var clubHost = pick(clubPool, new[] { "Club", "club", "Bat", "Mace" });
             Plugin.Log.LogInfo("police: shield template " + (shieldHost != null ? shieldHost.name : "none")
                 + ", club template " + (clubHost != null ? clubHost.name : "none"));
             // The newer riot shield is turned to its other face and has its submeshes textured
@@ -330,7 +330,7 @@ namespace ModernWarfare
             // ---------------- Spetsnaz full-auto + shield ----------------
             if (ShieldVis != null)
                 Blitz = U("BlitzShield", "Blitz Shield (Spetsnaz)", "Assault point man: Altyn with the visor down, 6B45, ballistic shield and a full-auto Glock 18.",
-                    Glockn, ShieldVis, new[] { "emr_shirt", "emr_pants", "boots_ru", "altynvisor", "6b45", "gloves" }, bunk, 130f, 600);
+                    Glock18, ShieldVis, new[] { "emr_shirt", "emr_pants", "boots_ru", "altynvisor", "6b45", "gloves" }, bunk, 130f, 600);
             Plugin.Log.LogInfo("police: " + All.Count + " units, blitz " + (Blitz != null));
         }
 
