@@ -283,7 +283,7 @@ namespace ModernWarfare
                 // The piece itself stays out of win counts, like its crew.
                 bp.excludeFromWinCondition = true;
                 // m_placementMesh is left as is when no body mesh was recorded for this key.
-                if (MachineKit.BodyMeshes.TryGetValue(d.Key, out var piecePaint)) R.Set(bp, "m_placementMesh", piecePaint);
+                if (MachineKit.BodyMeshes.TryGetValue(d.Key, out var pieceMesh)) R.Set(bp, "m_placementMesh", pieceMesh);
                 return bp;
             }
             catch (Exception e)
