@@ -114,13 +114,13 @@ namespace ModernWarfare
                 Log("battle started");
                 float dur = 0f;
                 int shot = 1;
-                float[] haltShots = { 3f, 7f, 12f, 18f, 26f, 36f };
+                float[] shotTimes = { 3f, 7f, 12f, 18f, 26f, 36f };
                 // The horizon is 150 s for support and marines, 60 s for air, tanks and helis, and
-                // 42 s otherwise. Each haltShots list must end below its horizon or its last shot
+                // 42 s otherwise. Each shotTimes list must end below its horizon or its last shot
                 // never fires: 36 < 42, 145 < 150, 52 < 60.
                 float horizon = scenario == "support" || scenario == "marines" ? 150f : scenario == "air" || scenario == "tanks" || scenario == "helis" ? 60f : 42f;
-                if (scenario == "support" || scenario == "marines") haltShots = new float[] { 4f, 12f, 22f, 35f, 50f, 70f, 95f, 120f, 145f };
-                if (scenario == "helis") haltShots = new float[] { 3f, 9f, 16f, 24f, 32f, 42f, 52f };
+                if (scenario == "support" || scenario == "marines") shotTimes = new float[] { 4f, 12f, 22f, 35f, 50f, 70f, 95f, 120f, 145f };
+                if (scenario == "helis") shotTimes = new float[] { 3f, 9f, 16f, 24f, 32f, 42f, 52f };
                 while (dur < horizon)
                 {
                     // Unscaled time makes the battle length and shot times ignore Time.timeScale.
@@ -141,11 +141,11 @@ namespace ModernWarfare
                         float ang = dur * 0.08f;
                         rig.Set(centre + new Vector3(Mathf.Cos(ang) * -30f, 17f, Mathf.Sin(ang) * -30f), centre + Vector3.up * 2f);
                     }
-                    // Shot starts at 1, so haltShots[shot - 1] is the next pending time. Once
+                    // Shot starts at 1, so shotTimes[shot - 1] is the next pending time. Once
                     // every time has passed, the bound check stops the shots while the fight runs
                     // on to the horizon. At most one screenshot fires per frame, so a frame that
                     // jumps past two times catches up on the next frame.
-                    if (shot - 1 < haltShots.Length && dur > haltShots[shot - 1])
+                    if (shot - 1 < shotTimes.Length && dur > shotTimes[shot - 1])
                     {
                         // Names look like "03_t12.png": the shot index, then whole seconds
                         // elapsed. Zero padding keeps them sorted after 00_placement.
