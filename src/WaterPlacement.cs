@@ -21,7 +21,7 @@ namespace ModernWarfare
         /// <summary>
         /// Per root instance id, whether that hierarchy holds a boat component.
         /// </summary>
-        static readonly Dictionary<int, bool> spared = new Dictionary<int, bool>();
+        static readonly Dictionary<int, bool> boatRoots = new Dictionary<int, bool>();
         static int scanScene = int.MinValue;         // Water components belong to scenes: rescan per scene
         public static int WaterHitsAllowed;          // diag: times the cursor masks were swapped
         public static int Spared;                    // diag: troops kept off the surface rather than parked
@@ -158,12 +158,12 @@ namespace ModernWarfare
             // The cache is dropped entirely above 4000 entries.
             int id = root.GetInstanceID();
             bool boat;
-            if (!spared.TryGetValue(id, out boat))
+            if (!boatRoots.TryGetValue(id, out boat))
             {
                 boat = root.GetComponentInChildren<BoatDrive>() != null
                     || root.GetComponentInChildren<AmphibShip>() != null;
-                if (spared.Count > 4000) spared.Clear();   // stale transforms: drop, don't leak
-                spared[id] = boat;
+                if (boatRoots.Count > 4000) boatRoots.Clear();   // stale transforms: drop, don't leak
+                boatRoots[id] = boat;
             }
             // Returning false skips Water.OnTriggerStay for this collider.
             if (boat) return false;                        // crafts keep their own draft
