@@ -138,7 +138,7 @@ namespace ModernWarfare {
 			if (go != null) {
 				if (!Under(go.transform, srcRoot)) return v;
 				Transform m = Find(dstRoot, Path(srcRoot, go.transform));
-				return m ? (object)m.gameObject : null;
+				return m ? m.gameObject : null;
 			}
 			Component c = o as Component;
 			if (c != null) {
@@ -149,7 +149,7 @@ namespace ModernWarfare {
 				// object; no counterpart gives null.
 				Component[] a = c.GetComponents(c.GetType()), b = m.GetComponents(c.GetType());
 				int i = Array.IndexOf(a, c);
-				return (i >= 0 && i < b.Length) ? (object)b[i] : null;
+				return (i >= 0 && i < b.Length) ? b[i] : null;
 			}
 			return v;
 		}
