@@ -211,7 +211,7 @@ namespace ModernWarfare
                 var bounds = AllBounds(xf, d.Asset, d.Asset + "_gun", d.Asset + "_tur");
                 // Each default position is built from the one before it: pitch sits 0.5 above yaw,
                 // the muzzle 1 forward of pitch, and the breech at pitch.
-                var yawAxis = MachineKit.Pt(d.Asset, d.YawPt, xf, new Vector3(0, 0.2f * 1f, 0));
+                var yawAxis = MachineKit.Pt(d.Asset, d.YawPt, xf, new Vector3(0, 0.2f, 0));
                 var pitchAxis = MachineKit.Pt(d.Asset, d.PitchPt, xf, yawAxis + Vector3.up * 0.5f);
                 var muzzle = MachineKit.Pt(d.Asset, d.MuzzlePt, xf, pitchAxis + Vector3.forward);
                 var breech = MachineKit.Pt(d.Asset, d.BreechPt, xf, pitchAxis);
