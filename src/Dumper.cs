@@ -13,7 +13,7 @@ using UnityEngine;
 namespace ModernWarfare
 {
     // Writes a text dump of the running content database, transform hierarchies included.
-    public static partial class Dumper
+    public static class Dumper
     {
         /// <summary>
         /// DeclaredOnly makes each type in a base-type walk list only its own fields, so inherited
