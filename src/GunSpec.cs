@@ -1,5 +1,4 @@
 using System;
-using HarmonyX = HarmonyLib.Harmony;
 using UnityEngine;
 using Landfall.TABS;
 
