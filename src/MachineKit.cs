@@ -262,9 +262,9 @@ namespace ModernWarfare
             var id = Registry.Id("base:" + s.Key);
             // The shallow copy leaves the donor's entity untouched. Only the copy gets this base's
             // id and name.
-            var ej = R.Get<DatabaseEntity>(u, "m_entity").ShallowCopy();
-            Registry.SetEntity(ej, id, "UNITBASE_MW_" + s.Key.ToUpperInvariant(), null, null);
-            R.Set(u, "m_entity", ej);
+            var entity = R.Get<DatabaseEntity>(u, "m_entity").ShallowCopy();
+            Registry.SetEntity(entity, id, "UNITBASE_MW_" + s.Key.ToUpperInvariant(), null, null);
+            R.Set(u, "m_entity", entity);
             Registry.AddUnitBase(id, go);
 
             // Building the same key again replaces the earlier entry.
