@@ -165,9 +165,9 @@ namespace ModernWarfare
         public static UnityEngine.GameObject ImportedProp(string key, string display, UnitRig.GearType gear,
                                                           string bone, string asset, UnityEngine.Matrix4x4 fit)
         {
-            var asset_m = AssetLib.Load(asset);
+            var assetMesh = AssetLib.Load(asset);
             // A missing asset returns null before anything is cloned or registered.
-            if (asset_m == null) return null;
+            if (assetMesh == null) return null;
             var go = Prefabs.Clone(staticTemplate, "MW_" + key);
             for (int i = go.transform.childCount - 1; i >= 0; i--) Prefabs.Kill(go.transform.GetChild(i).gameObject);
             Prefabs.Kill(go.GetComponent<LodGroupMaterialIndexer>());
@@ -178,7 +178,7 @@ namespace ModernWarfare
             // The fit applies first, then the bone's inverse, so the built mesh lives in the
             // bone's local space. Without the bone it stays in body space.
             var m = (anchor != null ? anchor.worldToLocalMatrix : UnityEngine.Matrix4x4.identity) * fit;
-            mesh.AddComponent<MeshFilter>().sharedMesh = AssetLib.Build(asset_m, m, out var mats);
+            mesh.AddComponent<MeshFilter>().sharedMesh = AssetLib.Build(assetMesh, m, out var mats);
             mesh.AddComponent<MeshRenderer>().sharedMaterials = mats;
             var item = go.GetComponent<PropItem>();
             R.Set(item, "m_gearType", gear);
