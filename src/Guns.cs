@@ -685,8 +685,7 @@ namespace ModernWarfare
             // This is the same transform as Place, but the offset is raised a further 0.02,
             // unscaled. The tube axis at local y 0.02 therefore lands at 0.26 + 0.02 + 0.02 * 1.12
             // = 0.3024.
-            MB bm = m.Apply(Matrix4x4.TRS(Bore + new Vector3(0f, 0.02f, 0f), Quaternion.identity, Vector3.one * K));
-            return bm;
+            return m.Apply(Matrix4x4.TRS(Bore + new Vector3(0f, 0.02f, 0f), Quaternion.identity, Vector3.one * K));
         }
 
         // FIM-92 Stinger: tube with end caps, grip, seeker plate, IFF bail
