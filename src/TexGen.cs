@@ -1,5 +1,4 @@
 using UnityEngine;
-using UObj = UnityEngine.Object;
 
 namespace ModernWarfare
 {
