@@ -81,7 +81,7 @@ namespace ModernWarfare
         public static Texture2D Multicam(int size, int seed)
         {
             Color sandLo = C(0xBBA67F), sandMid = C(0xD3C6A2), brush = C(0x8A6F50),
-                  brushD = C(0x6C6B47), olive = C(0x46392A), tan = C(0x58653F);
+                  brushD = C(0x6C6B47), brown = C(0x46392A), olive = C(0x58653F);
             var px = new Color[size * size];
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
@@ -98,10 +98,10 @@ namespace ModernWarfare
                     if (b2 > 0.57f) c = brush;
                     if (b1 > 0.6f) c = brushD;
                     if (b1 < 0.37f) c = sandMid;
-                    if (b3 > 0.69f) c = olive;
-                    if (b3 < 0.31f && b1 > 0.48f) c = tan;
+                    if (b3 > 0.69f) c = brown;
+                    if (b3 < 0.31f && b1 > 0.48f) c = olive;
                     // A narrow band around 0.5 yields thin squiggly lines.
-                    if (Mathf.Abs(b4 - 0.5f) < 0.012f && b2 > 0.45f) c = olive;
+                    if (Mathf.Abs(b4 - 0.5f) < 0.012f && b2 > 0.45f) c = brown;
                     // Brightness factor falls in [0.95, 1.04).
                     px[y * size + x] = Jit(c, 0.95f + 0.09f * H(x, y, seed));
                 }
@@ -187,7 +187,7 @@ namespace ModernWarfare
                 }
             if (shark)
             {
-                Color white = C(0xB3241D), dotW = C(0xF2EEE4), black = C(0x141414);
+                Color mouth = C(0xB3241D), dotW = C(0xF2EEE4), black = C(0x141414);
                 // shark jaw + eye, U centred at 0.5 (v 0 = bottom)
                 for (int y = 0; y < h; y++)
                     for (int x = 0; x < w; x++)
@@ -207,7 +207,7 @@ namespace ModernWarfare
                             float mid = (half + gum) * 0.5f;
                             if (v > gum && v < half)
                             {
-                                Color c = white;
+                                Color c = mouth;
                                 // teeth: sawtooth zig-zag on upper and lower gum lines
                                 float tp = Mathf.Repeat((du + 0.5f) * 38f, 1f);
                                 float saw = 1f - Mathf.Abs(tp - 0.5f) * 2f;
