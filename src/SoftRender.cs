@@ -94,8 +94,7 @@ namespace ModernWarfare
                 if (Mathf.Abs(area) < 1e-6f) continue;
 
                 // flat lighting from the face normal
-                Vector3 nn = nrm[t] + nrm[t + 1] + nrm[t + 2];
-                Vector3 fn = nn.normalized;
+                Vector3 fn = (nrm[t] + nrm[t + 1] + nrm[t + 2]).normalized;
                 // Smaller z wins the depth test, so the camera faces are taken as pointing toward
                 // -z.
                 if (fn.z > 0f) fn = -fn;  // face the camera

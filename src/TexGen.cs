@@ -156,8 +156,7 @@ namespace ModernWarfare
                     float g = FBM(u, v, 16, 16, 3, seed + 99);
                     // Shade spans [1−grime/2, 1+grime/2), e.g. grime 0.4 gives 0.8 to 1.2.
                     float shade = 1f - grime * 0.5f + grime * g;
-                    Color j = Jit(c, shade * (0.97f + 0.05f * H(x, y, seed)));
-                    px[y * size + x] = j;
+                    px[y * size + x] = Jit(c, shade * (0.97f + 0.05f * H(x, y, seed)));
                 }
             return Make(size, size, px, "mw_camo_" + seed);
         }
