@@ -135,7 +135,7 @@ namespace ModernWarfare
             // The output is lengthened by the longest delay plus 50 ms so every delayed copy fits.
             // gains is indexed alongside delays and must be at least as long.
             float maxD = 0f;
-            foreach (float d in delays) maxD = Mathf.Max(maxD, (float)d);
+            foreach (float d in delays) maxD = Mathf.Max(maxD, d);
             float[] y = Pad(x, maxD + 0.05f);
             for (int k = 0; k < delays.Length; k++)
             {
