@@ -642,7 +642,7 @@ namespace ModernWarfare
             float[] y = src;
             // The rate ratio converts to 44.1 kHz. Example: a 22050 Hz source is stepped at 0.5,
             // doubling its length.
-            if (srcFreq != SR) y = Resample(y, srcFreq / 44100f);
+            if (srcFreq != SR) y = Resample(y, srcFreq / (float)SR);
             y = Resample(y, pitch);      // pitch > 1: higher notes for smaller, meaner weapons
             // The 50 ms of silence gives the shelves and thump room to ring out.
             y = Pad(y, 0.05f);
