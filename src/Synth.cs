@@ -264,15 +264,15 @@ namespace ModernWarfare
             Env(boom, 0.0002f, bodyDecay * 0.45f);
             float[] sub = Thump(thumpHz * 2.4f, thumpHz, 0.16f, 0.045f);
             // 4) environmental tail
-            float[] t = Noise(N(tail));
-            LP(t, 1400f);
-            Env(t, 0.02f, tail * 0.3f);
+            float[] tailNoise = Noise(N(tail));
+            LP(tailNoise, 1400f);
+            Env(tailNoise, 0.02f, tail * 0.3f);
 
             Add(y, crack, 0, 0.9f);
             Add(y, body, 0, 1.4f);
             Add(y, boom, 0, 0.7f);
             Add(y, sub, 0, 0.9f);
-            Add(y, t, N(0.01f), 0.25f);
+            Add(y, tailNoise, N(0.01f), 0.25f);
             // Clipping acts on the raw summed level; Normalize then sets the final peak at 0.9.
             SoftClip(y, 1.6f);
             Normalize(y, 0.9f);
@@ -370,7 +370,7 @@ namespace ModernWarfare
                 Add(y, shot, N(Mathf.Max(0f, at)), (0.55f + 0.45f * ramp) * (0.85f + 0.15f * Rnd()));
             }
             // motor whine underneath
-            float[] wine = new float[y.Length];
+            float[] whine = new float[y.Length];
             float ph = 0f;
             // The whine covers only the firing time; the rest of the buffer stays zero. It has
             // harmonics 1 to 6 of the fire rate at 1/k amplitude.
@@ -379,10 +379,10 @@ namespace ModernWarfare
                 ph += 2f * Mathf.PI * rate / SR;
                 float h = 0f;
                 for (int k = 1; k <= 6; k++) h += Mathf.Sin(ph * k + k * 1.7f) / k;
-                wine[i] = h * (1f + grit * Rnd() * 0.5f);
+                whine[i] = h * (1f + grit * Rnd() * 0.5f);
             }
-            LP(wine, 900f);
-            Add(y, wine, 0, 0.35f);
+            LP(whine, 900f);
+            Add(y, whine, 0, 0.35f);
             // one impact thud at the end
             float[] thud = Noise(N(1.2f));
             LP(thud, 500f);
@@ -698,12 +698,12 @@ namespace ModernWarfare
                 int samples = dataLen / 2;
                 int frames = samples / channels;
                 // Holds all channels interleaved; any partial last frame is dropped.
-                float[] mono = new float[frames * channels];
-                for (int i = 0; i < mono.Length; i++)
-                    mono[i] = BitConverter.ToInt16(b, dataPos + i * 2) / 32768f;
+                float[] interleaved = new float[frames * channels];
+                for (int i = 0; i < interleaved.Length; i++)
+                    interleaved[i] = BitConverter.ToInt16(b, dataPos + i * 2) / 32768f;
                 // The clip keeps the file's own rate and channel count.
                 AudioClip c = AudioClip.Create(name, frames, channels, freq, false);
-                c.SetData(mono, 0);
+                c.SetData(interleaved, 0);
                 return c;
             }
             catch (Exception e) { Plugin.Log.LogWarning("wav " + file + ": " + e.Message); return null; }
