@@ -203,7 +203,7 @@ namespace ModernWarfare
         }
 
         /// <summary>Clips already registered under one of our own effects.</summary>
-        private static AudioClip[] GameClipsOf(string name)
+        private static AudioClip[] OwnClipsOf(string name)
         {
             // Only the first variation set is used, and the returned array is the one stored on
             // that effect.
@@ -322,7 +322,7 @@ namespace ModernWarfare
             // Must follow the PKM line: PKP reuses PKM's shaped clips at a lower pitch when they
             // came from extracted files, and builds from the game's Mg-42 otherwise.
             if (Registered.Contains("PKM"))
-                AddFx("PKP", GameClipsOf("PKM"), 0.95f, 0.93f, 0.97f, 320f, 40);
+                AddFx("PKP", OwnClipsOf("PKM"), 0.95f, 0.93f, 0.97f, 320f, 40);
             else
                 Gun("PKP", "Mg-42", 0.82f, 5.0f, -1.0f, 50, 0.45f, 0.32f, 0.95f, 300);
             ArmaGun("SVD", "M14", 1.00f, 2.0f, 0f, 0, 0, 0.36f, 0.95f, 340);
