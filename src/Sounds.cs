@@ -70,18 +70,18 @@ namespace ModernWarfare
             return null;
         }
 
-        private static SoundEffectInstance FindFx(string c, string e)
+        private static SoundEffectInstance FindFx(string category, string effect)
         {
-            var cat = FindCat(c);
+            var cat = FindCat(category);
             if (cat == null) return null;
-            foreach (var fx in cat.soundEffects) if (fx != null && fx.soundRef == e) return fx;
+            foreach (var fx in cat.soundEffects) if (fx != null && fx.soundRef == effect) return fx;
             return null;
         }
 
         /// <summary>Every game clip behind an effect - for analysis and as fallback.</summary>
-        public static AudioClip[] GameClips(string c, string e)
+        public static AudioClip[] GameClips(string category, string effect)
         {
-            var fx = FindFx(c, e);
+            var fx = FindFx(category, effect);
             // Returns an empty array, never null, when the effect or its variations are missing.
             if (fx == null || fx.clipTypes == null) return new AudioClip[0];
             var list = new List<AudioClip>();
