@@ -264,8 +264,8 @@ namespace ModernWarfare
         static void ArmaExplosion(Vector3 p, float size)
         {
             // fireball sprites and a flash, then a rising smoke column, dirt and sparks
-            int nBolt = Mathf.Clamp(Mathf.RoundToInt(2f + size * 2f), 2, 8);
-            for (int i = 0; i < nBolt; i++)
+            int nFire = Mathf.Clamp(Mathf.RoundToInt(2f + size * 2f), 2, 8);
+            for (int i = 0; i < nFire; i++)
                 Emit(aFire, p + Random.insideUnitSphere * size * 0.45f + Vector3.up * size * 0.25f,
                      Random.insideUnitSphere * size * 1.2f + Vector3.up * size * 1.1f,
                      size * Random.Range(2.4f, 3.4f), Random.Range(0.7f, 1.05f), new Color(1f, Random.Range(0.85f, 1f), Random.Range(0.75f, 0.95f), 1f));
