@@ -222,14 +222,14 @@ namespace ModernWarfare
             Ensure();
             // Puffs of size 0.45 and up use the sprite smoke when it exists. Muzzle puffs reach
             // this at scale 2.5.
-            var sheet = size >= 0.45f && aSmoke != null ? aSmoke : smoke;        // sprite smoke for big puffs
+            var pool = size >= 0.45f && aSmoke != null ? aSmoke : smoke;        // sprite smoke for big puffs
             // n=3 gives 2 particles, and n=1 stays 1. Size 0.5 becomes 0.75, and the lifetime
             // below is doubled.
-            if (sheet == aSmoke) { size *= 1.5f; n = Mathf.Max(1, n * 2 / 3); }  // fewer, larger, longer-lived sheet particles
+            if (pool == aSmoke) { size *= 1.5f; n = Mathf.Max(1, n * 2 / 3); }  // fewer, larger, longer-lived sheet particles
             else if (ArmaFx) size *= 1.4f;
             for (int i = 0; i < n; i++)
-                Emit(sheet, p + Random.insideUnitSphere * size * 0.2f, dir * Random.Range(0.3f, 1.2f) + Random.insideUnitSphere * size * 0.6f,
-                     size * Random.Range(0.7f, 1.3f), Random.Range(0.6f, 1.4f) * (sheet == aSmoke ? 2f : 1f), c);
+                Emit(pool, p + Random.insideUnitSphere * size * 0.2f, dir * Random.Range(0.3f, 1.2f) + Random.insideUnitSphere * size * 0.6f,
+                     size * Random.Range(0.7f, 1.3f), Random.Range(0.6f, 1.4f) * (pool == aSmoke ? 2f : 1f), c);
         }
 
         public static void Muzzle(Vector3 p, Vector3 dir, float scale)
