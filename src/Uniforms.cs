@@ -494,18 +494,18 @@ namespace ModernWarfare
                 {
                     Transform match = null;
                     string boneName = body != null ? CatalogName(body, out match) : "Hip";
-                    Transform ex;
-                    if (bonesByName.TryGetValue(boneName, out ex)) return ex;
-                    ex = new GameObject(boneName).transform;
-                    ex.SetParent(arm, false);
+                    Transform found;
+                    if (bonesByName.TryGetValue(boneName, out found)) return found;
+                    found = new GameObject(boneName).transform;
+                    found.SetParent(arm, false);
                     if (match != null)
                     {
                         // Anchored at the nearest catalogue ancestor, not inserted on the body's chain.
-                        ex.localPosition = humanRoot.InverseTransformPoint(match.position);
-                        ex.localRotation = Quaternion.Inverse(humanRoot.rotation) * match.rotation;
+                        found.localPosition = humanRoot.InverseTransformPoint(match.position);
+                        found.localRotation = Quaternion.Inverse(humanRoot.rotation) * match.rotation;
                     }
-                    bonesByName[boneName] = ex;
-                    return ex;
+                    bonesByName[boneName] = found;
+                    return found;
                 };
                 Transform rootBone = remap(Body.T("hip"));
 
