@@ -328,11 +328,11 @@ namespace ModernWarfare
                 GameObject go = Prefabs.Clone(src, "MW_" + key);
                 Prefabs.Kill(go.GetComponent<TFBGames.LodGroupMaterialIndexer>());
                 List<SkinnedMeshRenderer> spare = new List<SkinnedMeshRenderer>(go.GetComponentsInChildren<SkinnedMeshRenderer>(true));
-                Transform arm = go.transform.Find("Armature");
-                if (arm == null) { arm = new GameObject("Armature").transform; arm.SetParent(go.transform, false); }
+                Transform armature = go.transform.Find("Armature");
+                if (armature == null) { armature = new GameObject("Armature").transform; armature.SetParent(go.transform, false); }
                 Dictionary<string, Transform> bonesByName = new Dictionary<string, Transform>();
-                foreach (Transform t in arm.GetComponentsInChildren<Transform>(true))
-                    if (t != arm && !bonesByName.ContainsKey(t.name)) bonesByName[t.name] = t;
+                foreach (Transform t in armature.GetComponentsInChildren<Transform>(true))
+                    if (t != armature && !bonesByName.ContainsKey(t.name)) bonesByName[t.name] = t;
                 // Same mapping as in Make: body bones collapse to one proxy per catalogue name.
                 System.Func<Transform, Transform> remap = delegate (Transform bone)
                 {
@@ -341,7 +341,7 @@ namespace ModernWarfare
                     Transform found;
                     if (bonesByName.TryGetValue(boneName, out found)) return found;
                     found = new GameObject(boneName).transform;
-                    found.SetParent(arm, false);
+                    found.SetParent(armature, false);
                     if (match != null)
                     {
                         found.localPosition = root.InverseTransformPoint(match.position);
@@ -480,11 +480,11 @@ namespace ModernWarfare
                 int slots = 1;
                 foreach (SkinnedMeshRenderer s in spare) slots = Mathf.Max(slots, s.sharedMaterials.Length);
 
-                Transform arm = go.transform.Find("Armature");
-                if (arm == null) { arm = new GameObject("Armature").transform; arm.SetParent(go.transform, false); }
+                Transform armature = go.transform.Find("Armature");
+                if (armature == null) { armature = new GameObject("Armature").transform; armature.SetParent(go.transform, false); }
                 Dictionary<string, Transform> bonesByName = new Dictionary<string, Transform>();
-                foreach (Transform t in arm.GetComponentsInChildren<Transform>(true))
-                    if (t != arm && !bonesByName.ContainsKey(t.name)) bonesByName[t.name] = t;
+                foreach (Transform t in armature.GetComponentsInChildren<Transform>(true))
+                    if (t != armature && !bonesByName.ContainsKey(t.name)) bonesByName[t.name] = t;
                 Transform humanRoot = Body.Humanoid.transform;
                 System.Func<Transform, Transform> remap = null;
                 // One proxy bone per catalogue name under the prop's Armature. Several body bones
@@ -497,7 +497,7 @@ namespace ModernWarfare
                     Transform found;
                     if (bonesByName.TryGetValue(boneName, out found)) return found;
                     found = new GameObject(boneName).transform;
-                    found.SetParent(arm, false);
+                    found.SetParent(armature, false);
                     if (match != null)
                     {
                         // Anchored at the nearest catalogue ancestor, not inserted on the body's chain.
