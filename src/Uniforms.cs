@@ -129,7 +129,7 @@ namespace ModernWarfare
             Dictionary<int, int> remap = new Dictionary<int, int>();
             List<Vector3> vs = new List<Vector3>(), ns = new List<Vector3>();
             List<Vector2> uv = new List<Vector2>();
-            List<BoneWeight> w2 = new List<BoneWeight>();
+            List<BoneWeight> weights = new List<BoneWeight>();
             List<int> outTris = new List<int>();
 
             for (int t = 0; t + 2 < tris.Length; t += 3)
@@ -160,7 +160,7 @@ namespace ModernWarfare
                         // The source normal is kept unchanged. Only the position uses the averaged
                         // direction.
                         ns.Add(nor[old]);
-                        w2.Add(bw[old]);
+                        weights.Add(bw[old]);
                         Vector3 wp = world[old], wn = wnor[old];
                         // Cube projection: the dominant axis of the world normal picks the plane.
                         // Ties go to X first, then Y. UV is world position divided by Tile, so
@@ -182,7 +182,7 @@ namespace ModernWarfare
             mesh.vertices = vs.ToArray();
             mesh.normals = ns.ToArray();
             mesh.uv = uv.ToArray();
-            mesh.boneWeights = w2.ToArray();
+            mesh.boneWeights = weights.ToArray();
             // The source bind poses are reused, so the copied bone indices stay valid. Renderer
             // bone arrays for this mesh must follow the body's bone order.
             mesh.bindposes = bp;
@@ -278,7 +278,7 @@ namespace ModernWarfare
                 float centre = len * 0.36f;
                 List<Vector3> vs = new List<Vector3>(), ns = new List<Vector3>();
                 List<Vector2> uv = new List<Vector2>();
-                List<BoneWeight> w2 = new List<BoneWeight>();
+                List<BoneWeight> weights = new List<BoneWeight>();
                 // 15 x 15 vertices make 14 x 14 cells. A vertex index is row * 15 + col.
                 for (int row = 0; row <= 14; row++)
                 {
@@ -295,7 +295,7 @@ namespace ModernWarfare
                         BoneWeight one = new BoneWeight();
                         one.boneIndex0 = armBone;
                         one.weight0 = 1f;
-                        w2.Add(one);
+                        weights.Add(one);
                     }
                 }
                 List<int> tris = new List<int>();
@@ -320,7 +320,7 @@ namespace ModernWarfare
                 patch.vertices = vs.ToArray();
                 patch.normals = ns.ToArray();
                 patch.uv = uv.ToArray();
-                patch.boneWeights = w2.ToArray();
+                patch.boneWeights = weights.ToArray();
                 patch.bindposes = bp;
                 patch.triangles = tris.ToArray();
                 patch.RecalculateBounds();
