@@ -160,7 +160,7 @@ namespace ModernWarfare
             var hb = B("head");
             // The radius is the larger horizontal half-extent and ignores height. The fallback
             // head gives max(.21, .21) = 0.21.
-            HeadC = hb.center; HeadR = Mathf.Max(hb.extents.x, hb.extents.z) *1.0f;
+            HeadC = hb.center; HeadR = Mathf.Max(hb.extents.x, hb.extents.z);
             Plugin.Log.LogInfo(string.Format("Body calibrated (mesh={0}) head c={1} r={2:0.000} torso={3} hip={4} shin={5} fore={6}",
                 FromMesh, HeadC.ToString("F3"), HeadR, B("torso").ToString("F3"), B("hip").ToString("F3"), B("shinL").ToString("F3"), B("foreL").ToString("F3")));
             foreach (var kv in Bone) if (kv.Value != null) Plugin.Log.LogInfo("  bone " + kv.Key + " " + kv.Value.name
