@@ -15,7 +15,7 @@ namespace ModernWarfare
     /// </summary>
     public static class Body
     {
-        public static UnityEngine.GameObject Humanoid;
+        public static GameObject Humanoid;
         public static Vector3 HeadC; public static float HeadR;
         public static bool FromMesh;
         public static Vector3[] BodyWorld;   // deformed world vertices of the idle-pose body mesh
