@@ -129,7 +129,7 @@ namespace ModernWarfare
             Dictionary<int, int> remap = new Dictionary<int, int>();
             List<Vector3> vs = new List<Vector3>(), ns = new List<Vector3>();
             List<Vector2> uv = new List<Vector2>();
-            List<BoneWeight> w2 = new List<BoneWeight>();
+            List<BoneWeight> weights = new List<BoneWeight>();
             List<int> outTris = new List<int>();
 
             for (int t = 0; t + 2 < tris.Length; t += 3)
@@ -160,7 +160,7 @@ namespace ModernWarfare
                         // The source normal is kept unchanged. Only the position uses the averaged
                         // direction.
                         ns.Add(nor[old]);
-                        w2.Add(bw[old]);
+                        weights.Add(bw[old]);
                         Vector3 wp = world[old], wn = wnor[old];
                         // Cube projection: the dominant axis of the world normal picks the plane.
                         // Ties go to X first, then Y. UV is world position divided by Tile, so
@@ -182,7 +182,7 @@ namespace ModernWarfare
             mesh.vertices = vs.ToArray();
             mesh.normals = ns.ToArray();
             mesh.uv = uv.ToArray();
-            mesh.boneWeights = w2.ToArray();
+            mesh.boneWeights = weights.ToArray();
             // The source bind poses are reused, so the copied bone indices stay valid. Renderer
             // bone arrays for this mesh must follow the body's bone order.
             mesh.bindposes = bp;
@@ -278,7 +278,7 @@ namespace ModernWarfare
                 float centre = len * 0.36f;
                 List<Vector3> vs = new List<Vector3>(), ns = new List<Vector3>();
                 List<Vector2> uv = new List<Vector2>();
-                List<BoneWeight> w2 = new List<BoneWeight>();
+                List<BoneWeight> weights = new List<BoneWeight>();
                 // 15 x 15 vertices make 14 x 14 cells. A vertex index is row * 15 + col.
                 for (int row = 0; row <= 14; row++)
                 {
@@ -295,7 +295,7 @@ namespace ModernWarfare
                         BoneWeight one = new BoneWeight();
                         one.boneIndex0 = armBone;
                         one.weight0 = 1f;
-                        w2.Add(one);
+                        weights.Add(one);
                     }
                 }
                 List<int> tris = new List<int>();
@@ -320,7 +320,7 @@ namespace ModernWarfare
                 patch.vertices = vs.ToArray();
                 patch.normals = ns.ToArray();
                 patch.uv = uv.ToArray();
-                patch.boneWeights = w2.ToArray();
+                patch.boneWeights = weights.ToArray();
                 patch.bindposes = bp;
                 patch.triangles = tris.ToArray();
                 patch.RecalculateBounds();
@@ -328,11 +328,11 @@ namespace ModernWarfare
                 GameObject go = Prefabs.Clone(src, "MW_" + key);
                 Prefabs.Kill(go.GetComponent<TFBGames.LodGroupMaterialIndexer>());
                 List<SkinnedMeshRenderer> spare = new List<SkinnedMeshRenderer>(go.GetComponentsInChildren<SkinnedMeshRenderer>(true));
-                Transform arm = go.transform.Find("Armature");
-                if (arm == null) { arm = new GameObject("Armature").transform; arm.SetParent(go.transform, false); }
+                Transform armature = go.transform.Find("Armature");
+                if (armature == null) { armature = new GameObject("Armature").transform; armature.SetParent(go.transform, false); }
                 Dictionary<string, Transform> bonesByName = new Dictionary<string, Transform>();
-                foreach (Transform t in arm.GetComponentsInChildren<Transform>(true))
-                    if (t != arm && !bonesByName.ContainsKey(t.name)) bonesByName[t.name] = t;
+                foreach (Transform t in armature.GetComponentsInChildren<Transform>(true))
+                    if (t != armature && !bonesByName.ContainsKey(t.name)) bonesByName[t.name] = t;
                 // Same mapping as in Make: body bones collapse to one proxy per catalogue name.
                 System.Func<Transform, Transform> remap = delegate (Transform bone)
                 {
@@ -341,7 +341,7 @@ namespace ModernWarfare
                     Transform found;
                     if (bonesByName.TryGetValue(boneName, out found)) return found;
                     found = new GameObject(boneName).transform;
-                    found.SetParent(arm, false);
+                    found.SetParent(armature, false);
                     if (match != null)
                     {
                         found.localPosition = root.InverseTransformPoint(match.position);
@@ -480,11 +480,11 @@ namespace ModernWarfare
                 int slots = 1;
                 foreach (SkinnedMeshRenderer s in spare) slots = Mathf.Max(slots, s.sharedMaterials.Length);
 
-                Transform arm = go.transform.Find("Armature");
-                if (arm == null) { arm = new GameObject("Armature").transform; arm.SetParent(go.transform, false); }
+                Transform armature = go.transform.Find("Armature");
+                if (armature == null) { armature = new GameObject("Armature").transform; armature.SetParent(go.transform, false); }
                 Dictionary<string, Transform> bonesByName = new Dictionary<string, Transform>();
-                foreach (Transform t in arm.GetComponentsInChildren<Transform>(true))
-                    if (t != arm && !bonesByName.ContainsKey(t.name)) bonesByName[t.name] = t;
+                foreach (Transform t in armature.GetComponentsInChildren<Transform>(true))
+                    if (t != armature && !bonesByName.ContainsKey(t.name)) bonesByName[t.name] = t;
                 Transform humanRoot = Body.Humanoid.transform;
                 System.Func<Transform, Transform> remap = null;
                 // One proxy bone per catalogue name under the prop's Armature. Several body bones
@@ -494,18 +494,18 @@ namespace ModernWarfare
                 {
                     Transform match = null;
                     string boneName = body != null ? CatalogName(body, out match) : "Hip";
-                    Transform ex;
-                    if (bonesByName.TryGetValue(boneName, out ex)) return ex;
-                    ex = new GameObject(boneName).transform;
-                    ex.SetParent(arm, false);
+                    Transform found;
+                    if (bonesByName.TryGetValue(boneName, out found)) return found;
+                    found = new GameObject(boneName).transform;
+                    found.SetParent(armature, false);
                     if (match != null)
                     {
                         // Anchored at the nearest catalogue ancestor, not inserted on the body's chain.
-                        ex.localPosition = humanRoot.InverseTransformPoint(match.position);
-                        ex.localRotation = Quaternion.Inverse(humanRoot.rotation) * match.rotation;
+                        found.localPosition = humanRoot.InverseTransformPoint(match.position);
+                        found.localRotation = Quaternion.Inverse(humanRoot.rotation) * match.rotation;
                     }
-                    bonesByName[boneName] = ex;
-                    return ex;
+                    bonesByName[boneName] = found;
+                    return found;
                 };
                 Transform rootBone = remap(Body.T("hip"));
 
