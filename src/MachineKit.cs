@@ -241,7 +241,6 @@ namespace ModernWarfare
                 mph.jointStrength = Mathf.Max(mph.jointStrength, 1f) * 4f;
                 mph.angularJointStrength = Mathf.Max(mph.angularJointStrength, 1f) * 4f;
 
-                mph.dropMountWithinRange = 0f;
                 mph.overrideInputDirection = false;
                 mph.overrideInputFull = false;
                 mph.disablePossession = true;
