@@ -69,7 +69,7 @@ namespace ModernWarfare
             var gms = ServiceLocator.GetService<GameModeService>();
             gms.SetGameMode<SandboxGameMode>();
             var maps = DM.ContentDatabase.Instance().GetAllMapAssetsOrdered();
-            var map = maps.FirstOrDefault(m => m != null && m.Entity.Name == (scenario == "air" ? "MAP_SIMULATION_DAY" : "MAP_SIMULATION_DAY"));
+            var map = maps.FirstOrDefault(m => m != null && m.Entity.Name == "MAP_SIMULATION_DAY");
             Log("loading map " + (map != null ? map.MapName : "null"));
             TABSSceneManager.LoadMap(map, false);
             t = 0f;
