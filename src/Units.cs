@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyX = HarmonyLib.Harmony;
 using UnityEngine;
 using Landfall.TABS;
 using TABS.UI;
