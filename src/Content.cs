@@ -454,16 +454,16 @@ namespace ModernWarfare
             // This is the static US list itself, not a copy. Infantry is added here, and
             // BuildFactions later appends vehicles, aircraft and specials, so infantry stays at
             // the front of the faction.
-            var useast = US;
-            useast.Add(Make("M4Rifleman", "M4A1 Rifleman",
+            var us = US;
+            us.Add(Make("M4Rifleman", "M4A1 Rifleman",
                 "US Army rifleman. M4A1 Block II with M150 ACOG, PEQ-15 and KAC grip, ESAPI plate frame, ACH with Comtacs. 3-round bursts.",
                 m4, P(X(US_Common, pick(new string[] { "ach", "pc_coyote", "pc_coyote_belt" }, new string[] { "ach", "pc_coyote" }))),
                 armor, hp: 110, cost: 450, speed: 1f, anim: 1f, step: 1f, balance: 1f));
-            useast.Add(Make("M4Grenadier", "M320 Grenadier",
+            us.Add(Make("M4Grenadier", "M320 Grenadier",
                 "Rifleman with an M320 40mm grenade launcher under the M4A1.",
                 m4m320, P(X(US_Common, pick(new string[] { "ach", "pc_coyote", "pc_coyote_belt" }, new string[] { "ach", "pc_coyote", "pack_us" }))),
                 armor, hp: 110, cost: 650, speed: 1f, anim: 1f, step: 1f, balance: 1f));
-            useast.Add(Make("SpecOps", "Spec Ops Operator",
+            us.Add(Make("SpecOps", "Spec Ops Operator",
                 "Tier-1 operator: heavily modified HK416 (EOTech 553, PEQ-15, tan AFG, SureFire brake), FAST helmet with GPNVG-18 quad NVG, Level IV+ plates.",
                 hk, P(X(US_Common, pick(new string[] { "fast", "gpnvg", "pc_ranger", "pc_ranger_belt" }, new string[] { "fast", "pc_ranger", "gloves" }))),
                 armorPlate, hp: 140, cost: 1300, speed: 1.1f, anim: 1.1f, step: 1.05f, balance: 1.2f));
@@ -474,7 +474,7 @@ namespace ModernWarfare
                 var mxc = Gun(new GunSpec { Key = "MXC", Display = "MXC Carbine (Holo, IR laser)", Sound = "M4A1", Projectile = bul["556"],
                     Burst = 4, BurstDelay = 0.068f, Cooldown = 0.4f, Mag = 10, Reload = 1.9f,
                     Spread = 0.75f, Range = 48f, ShootRecoil = 1.9f, TorsoRecoil = 1.1f, Mass = 3.5f, Cost = 450 });
-                useast.Add(Make("MXCAssaulter", "MXC Assaulter",
+                us.Add(Make("MXCAssaulter", "MXC Assaulter",
                     "Close-quarters assaulter with the compact MXC carbine (holographic sight, IR laser): quick four-round bursts on the move. FAST helmet, plate carrier, light and fast.",
                     mxc, P(X(US_Common, pick(new string[] { "fast", "pvs15", "pc_ranger", "pc_ranger_belt", "gloves" }, new string[] { "fast", "pc_ranger", "gloves" }))),
                     armorPlate, hp: 125, cost: 900, speed: 1.12f, anim: 1.1f, step: 1.05f, balance: 1.1f));
@@ -484,49 +484,49 @@ namespace ModernWarfare
                 var mxcS = Gun(new GunSpec { Key = "MXCS", Display = "MXC Carbine (Suppressed)", Sound = "VSS", Projectile = bul["556"],
                     Burst = 3, BurstDelay = 0.075f, Cooldown = 0.45f, Mag = 10, Reload = 1.9f,
                     Spread = 0.6f, Range = 50f, ShootRecoil = 1.6f, TorsoRecoil = 0.9f, Mass = 3.9f, Flash = 0.15f, Smoke = 0.08f, Cost = 520 });
-                useast.Add(Make("MXCRecon", "MXC Recon Operator (Suppressed)",
+                us.Add(Make("MXCRecon", "MXC Recon Operator (Suppressed)",
                     "Recon operator with a suppressed MXC: quiet, accurate three-round bursts, GPNVG-18 night vision on the FAST, Level IV+ plates.",
                     mxcS, P(X(US_Common, pick(new string[] { "fast", "gpnvg", "pc_ranger", "pc_ranger_belt", "gloves" }, new string[] { "fast", "pc_ranger", "gloves" }))),
                     armorPlate, hp: 135, cost: 1150, speed: 1.08f, anim: 1.08f, step: 1.05f, balance: 1.15f));
             }
-            useast.Add(Make("M249Gunner", "M249 SAW Gunner",
+            us.Add(Make("M249Gunner", "M249 SAW Gunner",
                 "Heavy-armoured automatic rifleman: M249 PIP with M145 optic, heavy FAST with shark nose art and PVS-15, IOTV (SAW). Slow and steady.",
                 m249, P(X(US_Common, pick(new string[] { "heavyfast", "chops", "pvs15", "iotv", "pc_coyote_belt" }, new string[] { "heavyfast", "iotv", "deltoid", "groin_us", "gloves" }))),
                 armorHeavy, hp: 130, cost: 950, speed: 0.78f, anim: 0.85f, step: 0.9f, balance: 1.4f, mass: 1.6f));
-            useast.Add(Make("Marksman", "M110 Marksman",
+            us.Add(Make("Marksman", "M110 Marksman",
                 "Designated marksman with the M110 (7.62 NATO) and Leupold Mk4.",
                 m110, P(X(US_Common, pick(new string[] { "ach", "pc_coyote", "pc_coyote_belt" }, new string[] { "ach", "pc_coyote" }))),
                 armor, hp: 105, cost: 800, speed: 1f, anim: 1f, step: 1f, balance: 1f));
-            useast.Add(Make("Sniper50", "M107 .50 Sniper",
+            us.Add(Make("Sniper50", "M107 .50 Sniper",
                 "Barrett M107 anti-materiel rifle. One shot, one kill - and it hurts light vehicles and helicopters.",
                 m107, P(X(US_Common, pick(new string[] { "ach", "pc_coyote", "pc_coyote_belt" }, new string[] { "ach", "pc_coyote", "pack_us" }))),
                 armor, hp: 100, cost: 1500, speed: 0.95f, anim: 0.95f, step: 1.0f, balance: 1.2f, mass: 1.3f));
-            useast.Add(Make("JavelinGunner", "Javelin Gunner",
+            us.Add(Make("JavelinGunner", "Javelin Gunner",
                 "FGM-148 Javelin: fire-and-forget, top-attack tandem warhead. Hunts tanks.",
                 jav, P(X(US_Common, pick(new string[] { "ach", "pc_coyote", "pc_coyote_belt" }, new string[] { "ach", "pc_coyote", "pack_us" }))),
                 armor, hp: 110, cost: 1800, speed: 0.92f, anim: 0.95f, step: 1.0f, balance: 1.2f, mass: 1.3f, friendly: false));
             // friendly: true is set only on the two MANPADS units; Make defaults it to false.
-            useast.Add(Make("StingerGunner", "Stinger Gunner",
+            us.Add(Make("StingerGunner", "Stinger Gunner",
                 "FIM-92 Stinger MANPADS. Only engages aircraft and follows friendly troops.",
                 stinger, P(X(US_Common, pick(new string[] { "ach", "pc_coyote", "pc_coyote_belt" }, new string[] { "ach", "pc_coyote", "pack_us" }))),
                 armor, hp: 105, cost: 1400, speed: 1.0f, anim: 1.0f, step: 1.0f, balance: 1.0f, friendly: true));
 
             // Same as US: the static RU list, filled with infantry before BuildFactions appends
             // the rest.
-            var ruwest = RU;
-            ruwest.Add(Make("AKRifleman", "AK-74M Rifleman",
+            var ru = RU;
+            ru.Add(Make("AKRifleman", "AK-74M Rifleman",
                 "Motor rifleman in full Ratnik: 6B47 helmet with ESS goggles, 6B45 vest, EMR camo, AK-74M with Kobra sight.",
                 akm, P(X(RU_Common, pick(new string[] { "6b47", "6b45" }, new string[] { "6b47", "6b45" }))),
                 armorRU, hp: 110, cost: 420, speed: 1f, anim: 1f, step: 1f, balance: 1f));
-            ruwest.Add(Make("AKGrenadier", "GP-25 Grenadier",
+            ru.Add(Make("AKGrenadier", "GP-25 Grenadier",
                 "AK-74M with a GP-25 under-barrel grenade launcher.",
                 akGP, P(X(RU_Common, pick(new string[] { "6b47", "6b45" }, new string[] { "6b47", "6b45", "pack_ru" }))),
                 armorRU, hp: 110, cost: 600, speed: 1f, anim: 1f, step: 1f, balance: 1f));
-            ruwest.Add(Make("PKMGunner", "PKM Gunner",
+            ru.Add(Make("PKMGunner", "PKM Gunner",
                 "Squad machine gunner with the PKM (7.62x54R).",
                 pkm, P(X(RU_Common, pick(new string[] { "6b47hs", "6b45mg" }, new string[] { "6b47hs", "6b45mg" }))),
                 armorRU, hp: 125, cost: 850, speed: 0.85f, anim: 0.9f, step: 0.95f, balance: 1.3f, mass: 1.4f));
-            ruwest.Add(Make("PKPGunner", "PKP Pecheneg Gunner",
+            ru.Add(Make("PKPGunner", "PKP Pecheneg Gunner",
                 "PKP Pecheneg with forced-air cooled heavy barrel - sustained, accurate fire. Heavier Ratnik armour.",
                 pkp, P(X(RU_Common, pick(new string[] { "6b47hs", "6b45mg" }, new string[] { "6b47hs", "6b45mg", "groin_ru", "gloves" }))),
                 armorRUplate, hp: 130, cost: 1050, speed: 0.8f, anim: 0.88f, step: 0.92f, balance: 1.4f, mass: 1.5f));
@@ -538,26 +538,26 @@ namespace ModernWarfare
                     Spread = 1.5f, Range = 54f, ShootRecoil = 2.2f, TorsoRecoil = 2.0f, Mass = 7f, Hold = 0.8f, LeftHandZ = 0.30f, Cost = 520 });
                 // The bipod goes onto the prefab before Make, so the unit gets the gun with it.
                 var b = rpk.AddComponent<Bipod>(); b.legZ = 0.50f; b.legLen = 0.28f;
-                ruwest.Add(Make("RPKGunner", "RPK-74M Gunner",
+                ru.Add(Make("RPKGunner", "RPK-74M Gunner",
                     "Squad automatic rifleman with the RPK-74M: long-barrelled 5.45, 45-round magazines, bursts from the bipod.",
                     rpk, P(X(RU_Common, pick(new string[] { "6b47", "6b45mg" }, new string[] { "6b47", "6b45mg" }))),
                     armorRU, hp: 120, cost: 640, speed: 0.92f, anim: 0.95f, step: 0.97f, balance: 1.2f, mass: 1.2f));
             }
-            ruwest.Add(Make("SVDMarksman", "SVD Marksman",
+            ru.Add(Make("SVDMarksman", "SVD Marksman",
                 "Dragunov (SVDM) designated marksman with PSO-1M2 sight.",
                 svd, P(X(RU_Common, pick(new string[] { "6b47", "6b45" }, new string[] { "6b47", "6b45" }))),
                 armorRU, hp: 105, cost: 750, speed: 1f, anim: 1f, step: 1f, balance: 1f));
-            ruwest.Add(Make("RPGGunner", "RPG-7 Gunner",
+            ru.Add(Make("RPGGunner", "RPG-7 Gunner",
                 "RPG-7V2 with PGO-7 sight and PG-7VL HEAT rockets. Prefers armour.",
                 rpg, P(X(RU_Common, pick(new string[] { "6b47", "6b45" }, new string[] { "6b47", "6b45", "pack_ru" }))),
                 armorRU, hp: 110, cost: 900, speed: 1f, anim: 1f, step: 1f, balance: 1f));
-            ruwest.Add(Make("IglaGunner", "Igla Gunner",
+            ru.Add(Make("IglaGunner", "Igla Gunner",
                 "9K38 Igla MANPADS. Only engages aircraft and follows friendly troops.",
                 igla, P(X(RU_Common, pick(new string[] { "6b47", "6b45" }, new string[] { "6b47", "6b45", "pack_ru" }))),
                 armorRU, hp: 105, cost: 1300, speed: 1f, anim: 1f, step: 1f, balance: 1f, friendly: true));
             // Spetsnaz does not use RU_Common. Both lists here are complete kits, so the
             // procedural one names the belt, knee pads and boots itself.
-            ruwest.Add(Make("Spetsnaz", "Spetsnaz Operator",
+            ru.Add(Make("Spetsnaz", "Spetsnaz Operator",
                 "Special purpose operator: AK-12 with 1P87 sight, 6B47 with Comtacs and 1PN138 NVG, Level IV+ plates.",
                 ak12, P(pick(new string[] { "emr_shirt", "emr_pants", "boots_ru", "6b47hs", "1pn138", "6b45" }, new string[] { "emr_shirt", "emr_pants", "6b47olive", "balaclava", "6b45olive", "belt_ru", "knee_ru", "boots_ru", "gloves" })),
                 armorPlate, hp: 135, cost: 1200, speed: 1.08f, anim: 1.08f, step: 1.05f, balance: 1.2f, mass: 1.0f));
