@@ -165,15 +165,15 @@ namespace ModernWarfare
                     Material[] bm;
                     // Built with the same base_ so the barrels line up with the body mesh.
                     var barrels = AssetLib.Build(AssetLib.Load(s.SpinBarrel), base_, out bm);
-                    var bmesh = barrels.bounds.center;
+                    var barrelCentre = barrels.bounds.center;
                     var bverts = barrels.vertices;
-                    for (int i = 0; i < bverts.Length; i++) bverts[i] -= bmesh;
+                    for (int i = 0; i < bverts.Length; i++) bverts[i] -= barrelCentre;
                     barrels.vertices = bverts; barrels.RecalculateBounds();
                     var spin = new GameObject("MW_Barrels");
                     spin.transform.SetParent(modelRoot.transform, false);
                     // Vertices moved by -centre and the child placed at +centre: nothing shifts
                     // visually, but the pivot is now the barrel centre.
-                    spin.transform.localPosition = bmesh;
+                    spin.transform.localPosition = barrelCentre;
                     spin.AddComponent<MeshFilter>().sharedMesh = barrels;
                     spin.AddComponent<MeshRenderer>().sharedMaterials = bm;
                     GatlingSpin.Add(g, spin.transform, Vector3.forward, null, false);
@@ -252,14 +252,14 @@ namespace ModernWarfare
             }
 
             // Spread the collider boxes over the model's length in thirds.
-            float span = bounds.min.z, span2 = bounds.max.z;
+            float zMin = bounds.min.z, zMax = bounds.max.z;
             int ci = 0;
             foreach (var c in g.GetComponentsInChildren<BoxCollider>(true))
             {
                 if (c.GetComponent<HandRight>() != null || c.GetComponent<HandLeft>() != null) continue;
                 // Example: bounds z -0.2 to 0.4 give boxes centred at -0.1, 0.1 and 0.3, each 0.2
                 // long.
-                float zA = span + (span2 - span) * ci / 3f, zB = span + (span2 - span) * (ci + 1) / 3f;
+                float zA = zMin + (zMax - zMin) * ci / 3f, zB = zMin + (zMax - zMin) * (ci + 1) / 3f;
                 c.transform.localPosition = new Vector3(Guns.Bore.x, Guns.Bore.y - 0.02f, (zA + zB) * 0.5f);
                 c.transform.localRotation = Quaternion.identity;
                 c.transform.localScale = new Vector3(0.06f, 0.1f, zB - zA);
