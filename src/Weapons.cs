@@ -522,9 +522,8 @@ namespace ModernWarfare
             if (model == null || k <= 0f) return;
             // Linear decay from 1: about 0.07 s to settle, or about 0.11 s for heavy guns.
             k = Mathf.Max(0f, k - Time.deltaTime * (heavy ? 9f : 14f));
-            float e = k;
             // At full kick 0.025 the model moves 0.025 back and 0.0075 up.
-            model.localPosition = rest - Vector3.forward * kick * e + Vector3.up * kick * 0.3f * e;
+            model.localPosition = rest - Vector3.forward * kick * k + Vector3.up * kick * 0.3f * k;
         }
     }
 }
