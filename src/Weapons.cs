@@ -512,8 +512,8 @@ namespace ModernWarfare
             {
                 var p0 = port != null ? port.position : transform.position;
                 // Casings inherit 60% of the gun's velocity, but only from a non-kinematic body.
-                var ps = body != null && !body.isKinematic ? body.velocity * 0.6f : Vector3.zero;
-                Casings.EjectFrom(casing, transform, p0, ps);
+                var inherit = body != null && !body.isKinematic ? body.velocity * 0.6f : Vector3.zero;
+                Casings.EjectFrom(casing, transform, p0, inherit);
             }
         }
 
