@@ -39,8 +39,8 @@ namespace ModernWarfare {
 			if (AssetLib.Has("v_speedboat_px")) m.Meshes.Add(new MeshPart("v_speedboat_px","Frame",false));
 
 			// bow gun
-			Bounds b25 = MachineKit.MeshBounds("v_speedboat_t1y", xf);
-			Vector3 bYaw = new Vector3(b25.center.x, b25.min.y, b25.center.z);
+			Bounds bYawBounds = MachineKit.MeshBounds("v_speedboat_t1y", xf);
+			Vector3 bYaw = new Vector3(bYawBounds.center.x, bYawBounds.min.y, bYawBounds.center.z);
 			Vector3 bPitch = P("mem_osahlavne", new Vector3(0,0.93f,-4.2f));
 			m.Meshes.Add(new MeshPart("v_speedboat_t1y","BowYaw",true){ PivotAt=bYaw });
 			m.Meshes.Add(new MeshPart("v_speedboat_t1p","BowGun",true){ PivotAt=bPitch });
