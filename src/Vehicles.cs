@@ -322,25 +322,25 @@ namespace ModernWarfare {
 				// Grips and frame are placed from the breech and the back of the gun mesh, with
 				// every offset scaled. At Scale 1.1 the frame sits 0.55 below and 0.44 behind the
 				// grip base, and the grips are 0.0935 to either side.
-				Bounds gb = MachineKit.MeshBounds(d.Asset+"_gun", xf); float aB = d.Scale;
-				Vector3 legBase = new Vector3(bz.x, bz.y+0.01f*aB, gb.min.z+0.06f*aB);
+				Bounds gb = MachineKit.MeshBounds(d.Asset+"_gun", xf); float scale = d.Scale;
+				Vector3 gripBase = new Vector3(bz.x, bz.y+0.01f*scale, gb.min.z+0.06f*scale);
 				// An empty gun mesh gives zero-size bounds, so the grip base goes 0.62·scale
 				// behind the breech instead.
-				if (gb.size.sqrMagnitude<1e-4f) legBase = bz+new Vector3(0,0.01f,-0.62f)*aB;
-				Vector3 gunFrame = new Vector3(legBase.x, legBase.y-0.5f*aB, legBase.z-0.4f*aB);
+				if (gb.size.sqrMagnitude<1e-4f) gripBase = bz+new Vector3(0,0.01f,-0.62f)*scale;
+				Vector3 gunFrame = new Vector3(gripBase.x, gripBase.y-0.5f*scale, gripBase.z-0.4f*scale);
 				spec.Empties.Add(new EmptySpec("GunnerFrame","GunYaw",gunFrame,Vector3.forward));
-				spec.Empties.Add(new EmptySpec("GunGripL","GunPitch",legBase+new Vector3(-0.085f*aB,0,0),Vector3.forward));
-				spec.Empties.Add(new EmptySpec("GunGripR","GunPitch",legBase+new Vector3(0.085f*aB,0,0),Vector3.forward));
+				spec.Empties.Add(new EmptySpec("GunGripL","GunPitch",gripBase+new Vector3(-0.085f*scale,0,0),Vector3.forward));
+				spec.Empties.Add(new EmptySpec("GunGripR","GunPitch",gripBase+new Vector3(0.085f*scale,0,0),Vector3.forward));
 			}
 
 			// A missing point puts the seat at the hull centre, unclamped. Points above HatchY
 			// drop to InteriorY in model space before transforming; for the Stryker a point at y
 			// 1.8 goes to 1.17. The seat is then lifted 0.12·scale and passed through UnderRoof at
 			// 0.97.
-			Func<string,Vector3> hp = s => { if (!m.HasPt(s)) return b.center; Vector3 lp = m.Pts[s]; if (d.InteriorY>0 && lp.y>d.HatchY) lp.y = d.InteriorY; return MachineKit.UnderRoof(d.Asset, xf, xf.MultiplyPoint3x4(lp) + Vector3.up*0.12f*d.Scale, 0.97f); };
+			Func<string,Vector3> seatPos = s => { if (!m.HasPt(s)) return b.center; Vector3 lp = m.Pts[s]; if (d.InteriorY>0 && lp.y>d.HatchY) lp.y = d.InteriorY; return MachineKit.UnderRoof(d.Asset, xf, xf.MultiplyPoint3x4(lp) + Vector3.up*0.12f*d.Scale, 0.97f); };
 			// Crew seats are the only SeatSpecs made here, so seat i is CrewSeatPts[i] and rider
 			// i. The Stryker's remote gun is bound to seat 1, its gunner.
-			foreach (string s in d.CrewSeatPts) spec.Seats.Add(new SeatSpec(hp(s), Vector3.forward){KeepAI=false});
+			foreach (string s in d.CrewSeatPts) spec.Seats.Add(new SeatSpec(seatPos(s), Vector3.forward){KeepAI=false});
 			for (int i=0;i<d.CargoPts.Length;i++) {
 				string s = d.CargoPts[i];
 				Vector3 f = Vector3.forward;
@@ -348,7 +348,7 @@ namespace ModernWarfare {
 				if (m.HasPt(fk)) { f = xf.MultiplyVector(-m.Pts[fk]); f.y=0; if (f.sqrMagnitude<1e-4f) f = Vector3.forward; f.Normalize(); }
 				// Cargo positions are empties, not seats, so they add nothing to the seat count;
 				// cargoCount below counts them.
-				spec.Empties.Add(new EmptySpec("Cargo"+i,null,hp(s),f));
+				spec.Empties.Add(new EmptySpec("Cargo"+i,null,seatPos(s),f));
 			}
 			spec.Boxes.Add(new Bounds(b.center, Vector3.Scale(b.size, new Vector3(0.9f,0.85f,0.95f))));
 
