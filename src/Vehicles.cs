@@ -675,10 +675,10 @@ namespace ModernWarfare {
 			// 0.75 outward from a bottom hinge when there is one, else from a top hinge. A side
 			// with no door starts from x ±1, which gives an exit at x ±1.75.
 			if (doors.Count>0) {
-				Vector3 frontE = doors.ContainsKey("lb")? doors["lb"] : doors.ContainsKey("lt")? doors["lt"] : Vector3.right;
-				Vector3 rearE = doors.ContainsKey("rb")? doors["rb"] : doors.ContainsKey("rt")? doors["rt"] : Vector3.left;
-				ifv.exitA = new Vector3(frontE.x+Mathf.Sign(frontE.x)*0.75f, 0, frontE.z);
-				ifv.exitB = new Vector3(rearE.x +Mathf.Sign(rearE.x )*0.75f, 0, rearE.z );
+				Vector3 leftE = doors.ContainsKey("lb")? doors["lb"] : doors.ContainsKey("lt")? doors["lt"] : Vector3.right;
+				Vector3 rightE = doors.ContainsKey("rb")? doors["rb"] : doors.ContainsKey("rt")? doors["rt"] : Vector3.left;
+				ifv.exitA = new Vector3(leftE.x +Mathf.Sign(leftE.x )*0.75f, 0, leftE.z );
+				ifv.exitB = new Vector3(rightE.x+Mathf.Sign(rightE.x)*0.75f, 0, rightE.z);
 				ifv.sideExits=true;
 			}
 
