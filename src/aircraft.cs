@@ -36,7 +36,7 @@ namespace ModernWarfare
             var b = MachineKit.MakeBase(spec);
             // If there is no Base node this throws. Fort and Barracks catch the exception, log it
             // and give null.
-            var bang = b.transform.FindDeep("Base"); bang.gameObject.AddComponent<FortStatic>();
+            var baseNode = b.transform.FindDeep("Base"); baseNode.gameObject.AddComponent<FortStatic>();
             // Huge health and a near-zero target priority keep the piece standing and rarely shot
             // at. Cost is the only number that varies between forts.
             var u = Units.Make(new UnitSpec { Key = key, Display = display, Desc = display + " - placeable cover. Stops bullets, never dies, never counts as a target.",
