@@ -762,14 +762,14 @@ namespace ModernWarfare
             // The pitch part is moved under the yaw part, keeping its world pose, so elevation
             // rides on traverse. If the pitch part is missing, the yaw part does both jobs.
             if (pitch != null) pitch.SetParent(yaw, true);
-            var dguard = bas.gameObject.AddComponent<DoorGun>();
-            dguard.seat = dg.Seat; dguard.yawPart = yaw; dguard.pitchPart = pitch;
-            dguard.frame = g.transform.FindDeep("SeatFrame" + dg.Seat);
+            var gun = bas.gameObject.AddComponent<DoorGun>();
+            gun.seat = dg.Seat; gun.yawPart = yaw; gun.pitchPart = pitch;
+            gun.frame = g.transform.FindDeep("SeatFrame" + dg.Seat);
             // pivot0 and framePos0 are the positions from PrepDoorGun, in the machine's
             // transformed model space.
-            dguard.pivot0 = dg.Yaw; dguard.framePos0 = dg.Frame;
-            dguard.mg = Mounted(bas, dg.Weapon, g.transform.FindDeep("DoorMuzzle" + dg.Part));
-            dguard.loop = dg.Loop ?? "";
+            gun.pivot0 = dg.Yaw; gun.framePos0 = dg.Frame;
+            gun.mg = Mounted(bas, dg.Weapon, g.transform.FindDeep("DoorMuzzle" + dg.Part));
+            gun.loop = dg.Loop ?? "";
             // Parented under the pitch yoke so the barrel bundle rides with the gun.
             var brl = g.transform.FindDeep("DoorGun" + dg.Part + "Barrel");
             if (brl != null)
@@ -781,22 +781,22 @@ namespace ModernWarfare
                 // world forward.
                 var bore = mz != null ? (mz.position - brl.position) : Vector3.forward;
                 brl.SetParent(par, true);
-                GatlingSpin.Add(bas.gameObject, brl, par.InverseTransformDirection(bore), dguard.mg, false);
+                GatlingSpin.Add(bas.gameObject, brl, par.InverseTransformDirection(bore), gun.mg, false);
             }
             // Arcs: a side gun covers from ahead round to abeam, a rear gun covers aft.
             var side = dg.Yaw.x >= 0f ? 1f : -1f;
             // The side comes from the sign of the yaw point's x, and x of exactly 0 counts as the
             // positive side. The arcs on the two sides mirror each other. A side gun covers
             // 12..160 on +x and -160..-12 on -x. A rear gun covers 110..225 and -225..-110.
-            dguard.arcMin = (dg.Rear ? (side > 0f ? 110f : -225f) : (side > 0f ? 12f : -160f));
-            dguard.arcMax = (dg.Rear ? (side > 0f ? 225f : -110f) : (side > 0f ? 160f : -12f));
+            gun.arcMin = (dg.Rear ? (side > 0f ? 110f : -225f) : (side > 0f ? 12f : -160f));
+            gun.arcMax = (dg.Rear ? (side > 0f ? 225f : -110f) : (side > 0f ? 160f : -12f));
             // While orbiting, a side gun is held to 0..60 (or -60..0) and a rear gun to 140..200
             // (or -200..-140).
-            dguard.orbitMin = side > 0f ? (dg.Rear ? 140f : 0f) : (dg.Rear ? -200f : -60f);
-            dguard.orbitMax = side > 0f ? (dg.Rear ? 200f : 60f) : (dg.Rear ? -140f : 0f);
+            gun.orbitMin = side > 0f ? (dg.Rear ? 140f : 0f) : (dg.Rear ? -200f : -60f);
+            gun.orbitMax = side > 0f ? (dg.Rear ? 200f : 60f) : (dg.Rear ? -140f : 0f);
             // The rest heading is 75 for a side gun and 175 for a rear gun, negated on the -x
             // side.
-            dguard.home = (dg.Rear ? 175f : 75f) * side;
+            gun.home = (dg.Rear ? 175f : 75f) * side;
             // The poser sits him here, both hands on the grips.
             if (dg.Seat < poser.poses.Length)
             {
