@@ -820,21 +820,21 @@ namespace ModernWarfare
             var dg = ChinGunshipImpl(g, hf, gun, loop, rockets, atgm);
             if (dg == null) return;
             // Spin a separate barrel mesh if there is one, otherwise the whole gun about its bore.
-            var yaw = g.transform.FindDeep("ChinGun");
+            var chinGun = g.transform.FindDeep("ChinGun");
             var mz = g.transform.FindDeep("ChinMuzzle");
             // The axis is the muzzle's forward in ChinGun's local space. Without a muzzle it is
             // forward.
-            var axis = (mz != null && yaw != null) ? yaw.InverseTransformDirection(mz.forward) : Vector3.forward;
+            var axis = (mz != null && chinGun != null) ? chinGun.InverseTransformDirection(mz.forward) : Vector3.forward;
             var brl = g.transform.FindDeep("ChinBarrels");
-            if (brl != null && yaw != null)
+            if (brl != null && chinGun != null)
             {
                 // The barrels move under ChinGun, keeping their world pose, so they follow both
                 // traverse and elevation.
-                brl.SetParent(yaw, true);
-                GatlingSpin.Add(g.transform.FindDeep("Base").gameObject, brl, yaw.InverseTransformDirection(mz != null ? (mz.position - brl.position) : yaw.forward), dg.mg, false);
+                brl.SetParent(chinGun, true);
+                GatlingSpin.Add(g.transform.FindDeep("Base").gameObject, brl, chinGun.InverseTransformDirection(mz != null ? (mz.position - brl.position) : chinGun.forward), dg.mg, false);
             }
-            else if (yaw != null && yaw.parent != null)
-                GatlingSpin.Add(g.transform.FindDeep("Base").gameObject, yaw, yaw.parent.InverseTransformDirection(yaw.TransformDirection(axis)), dg.mg, true);
+            else if (chinGun != null && chinGun.parent != null)
+                GatlingSpin.Add(g.transform.FindDeep("Base").gameObject, chinGun, chinGun.parent.InverseTransformDirection(chinGun.TransformDirection(axis)), dg.mg, true);
         }
 
         static DoorGun ChinGunshipImpl(GameObject g, HeliFlight hf, string gun, string loop, string rockets, string atgm)
