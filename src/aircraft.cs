@@ -1071,11 +1071,11 @@ namespace ModernWarfare
                 aim.pintle = tr;
             }
             // The gunner behind the gun with his hands on the grips; the second man kneels beside it.
-            var seat = bas.gameObject.AddComponent<SeatPoser>();
+            var poser = bas.gameObject.AddComponent<SeatPoser>();
             // Seat 0 is the gunner, in the given pose with both hands on the grips. Seat 1 kneels
             // and never fires.
-            seat.poses = new[] { pose, "kneel" }; seat.armsFree = new[] { false, false }; seat.noFire = new[] { false, true };
-            seat.gripL = b.transform.FindDeep("GripL"); seat.gripR = b.transform.FindDeep("GripR");
+            poser.poses = new[] { pose, "kneel" }; poser.armsFree = new[] { false, false }; poser.noFire = new[] { false, true };
+            poser.gripL = b.transform.FindDeep("GripL"); poser.gripR = b.transform.FindDeep("GripR");
             // The emplacement costs nothing; it reaches the field through the Gunner unit's setup
             // move.
             var u = Units.Make(new UnitSpec { Key = spec.Key, Display = display + " (release at a spot to set it down)", Template = "UNIT_SECRET_WITCH_BROOM", Base = b, Right = null, TwoHanded = false, Health = hp, Cost = 0, SizeRandom = 0f, Icon = icon });
