@@ -1126,8 +1126,8 @@ namespace ModernWarfare
                 var mv = new GameObject("Model"); mv.transform.SetParent(p.transform, false);
                 // The bomb mesh is turned 180 degrees about y. When the asset is missing,
                 // OrdPrefab gets no model.
-                mv.AddComponent<MeshFilter>().sharedMesh = AssetLib.Build(AssetLib.Load(asset), Matrix4x4.Rotate(Quaternion.Euler(0f, 180f, 0f)), out var _m);
-                mv.AddComponent<MeshRenderer>().sharedMaterials = _m;
+                mv.AddComponent<MeshFilter>().sharedMesh = AssetLib.Build(AssetLib.Load(asset), Matrix4x4.Rotate(Quaternion.Euler(0f, 180f, 0f)), out var mats);
+                mv.AddComponent<MeshRenderer>().sharedMaterials = mats;
             }
             return p;
         }
