@@ -135,10 +135,10 @@ namespace ModernWarfare
                     for (int i = 0; i < mats.Length; i++) mats[i] = hoodMat;
                     rr.sharedMaterials = mats;
                 }
-            var isct = Gear.ImportedProp("6b45blk", "6B45 (Black)", Landfall.TABS.UnitRig.GearType.Chest, "torso", "v_6b45", Gear.ChestFit(1.0f));
-            Tint(isct, new Color(0.24f, 0.24f, 0.25f));
-            var cupV = Gear.ImportedProp("curpack", "Combination Unit Respirator (Navy)", Landfall.TABS.UnitRig.GearType.Chest, "torso", "b_cur", Gear.ChestFit(1.0f));
-            Tint(cupV, new Color(0.42f, 0.55f, 0.95f));
+            var blackVest = Gear.ImportedProp("6b45blk", "6B45 (Black)", Landfall.TABS.UnitRig.GearType.Chest, "torso", "v_6b45", Gear.ChestFit(1.0f));
+            Tint(blackVest, new Color(0.24f, 0.24f, 0.25f));
+            var curPack = Gear.ImportedProp("curpack", "Combination Unit Respirator (Navy)", Landfall.TABS.UnitRig.GearType.Chest, "torso", "b_cur", Gear.ChestFit(1.0f));
+            Tint(curPack, new Color(0.42f, 0.55f, 0.95f));
             var glovesMat = Mats.Std("mw_rubber_black", new Color(0.07f, 0.07f, 0.075f), null, 0.6f, 0f);
             // If the region-painted gloves fail, a modelled glove prop on the left forearm is used
             // instead.
@@ -195,8 +195,8 @@ namespace ModernWarfare
         {
             // With no NBCD hood the key is null, and P skips it.
             string hoodAccent = Gear.Props.ContainsKey("nbcdhood") ? "nbcdhood" : null;
-            string isct = Gear.Props.ContainsKey("6b45blk") ? "6b45blk" : "6b45";
-            return P(hoodAccent, "cbrn_top", "cbrn_pants", "boots_ru", "cbrn_hood", "chem_collar", mask, isct, "curpack", "cbrn_gloves");
+            string vest = Gear.Props.ContainsKey("6b45blk") ? "6b45blk" : "6b45";
+            return P(hoodAccent, "cbrn_top", "cbrn_pants", "boots_ru", "cbrn_hood", "chem_collar", mask, vest, "curpack", "cbrn_gloves");
         }
 
         static MB ChemBalaclava()
