@@ -66,15 +66,15 @@ namespace ModernWarfare
         private static void BuildRussian()
         {
             var ammo = Content.Bullets;
-            var kh = Landfall.TABS.UnitRig.GearType.Helmet;
+            var helmetSlot = Landfall.TABS.UnitRig.GearType.Helmet;
             // Gas masks
-            Gear.ImportedProp("gpmask", "Full-Face Respirator (APR)", kh, "head", "f_gp", Gear.HeadFit(1.0f));
-            var pmk4 = Gear.ImportedProp("pmk4", "PMK-4 Gas Mask", kh, "head", "f_pmk4", Gear.HeadFit(1.0f));
+            Gear.ImportedProp("gpmask", "Full-Face Respirator (APR)", helmetSlot, "head", "f_gp", Gear.HeadFit(1.0f));
+            var pmk4 = Gear.ImportedProp("pmk4", "PMK-4 Gas Mask", helmetSlot, "head", "f_pmk4", Gear.HeadFit(1.0f));
             // Hides every renderer, inactive children included, so the PMK-4 is carried but not
             // seen on the face.
             if (pmk4 != null) foreach (var r in pmk4.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
-            Gear.ImportedProp("pmg2", "PMG-2 Gas Mask (Hood)", kh, "head", "f_pmg2", Gear.HeadFit(1.0f));
-            Gear.ImportedProp("pmg", "PMG Gas Mask", kh, "head", "f_pmg", Gear.HeadFit(1.0f));
+            Gear.ImportedProp("pmg2", "PMG-2 Gas Mask (Hood)", helmetSlot, "head", "f_pmg2", Gear.HeadFit(1.0f));
+            Gear.ImportedProp("pmg", "PMG Gas Mask", helmetSlot, "head", "f_pmg", Gear.HeadFit(1.0f));
             // Falls back to the generic respirator when the PMK-4 failed to import.
             string spetsMask = Gear.Props.ContainsKey("pmk4") ? "pmk4" : "gpmask";
             // Prefers pmg, then pmg2, then gpmask. If even gpmask is missing, P leaves the mask
@@ -116,7 +116,7 @@ namespace ModernWarfare
             collarTorso.Paint(suitOliveTint).Cyl(new Vector3(0f, 1.585f, -0.008f), new Vector3(0f, 1.81f, 0.004f), 0.175f, 0.106f, 24, false, false);
             var chemCollar = Gear.Prop("chem_collar", "L-1 Hood Drape", Landfall.TABS.UnitRig.GearType.Chest, "torso", collarTorso, new[] { Mats.VC });
             // NBCD hood, tinted; its material also goes on the collar
-            var hoodAccent = Gear.ImportedProp("nbcdhood", "L-1 Hood (NBCD)", kh, "head", "u_nbcdhood_h", Gear.HeadFit(1.2f));
+            var hoodAccent = Gear.ImportedProp("nbcdhood", "L-1 Hood (NBCD)", helmetSlot, "head", "u_nbcdhood_h", Gear.HeadFit(1.2f));
             // Must run before the hood material is read below, or the collar gets the untinted
             // material.
             Tint(hoodAccent, new Color(1.2f, 1.42f, 1.2f));
