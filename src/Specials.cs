@@ -388,23 +388,23 @@ namespace ModernWarfare
             });
             Vector3[] quad;
             var quadModel = QuadLauncherModel(out quad);
-            var hg = new GunSpec { Key = "XM4Quad", Display = "XM-4 Quad Rocket Launcher", Model = quadModel, Sound = "Rocket",
+            var quadSpec = new GunSpec { Key = "XM4Quad", Display = "XM-4 Quad Rocket Launcher", Model = quadModel, Sound = "Rocket",
                 Projectile = ammo["9mm"], Burst = 1, Cooldown = 7f, Mag = 1, Reload = 0f, Spread = 1.2f, Range = 85f,
                 ShootRecoil = 4f, TorsoRecoil = 2f, Mass = 12f, Heavy = true, LeftHandZ = 0.12f, RightHandZ = 0.02f, Cost = 0 };
             // four-tube rack fires a salvo of four rockets
-            var quadLauncher = Weapons.LauncherWeapon(hg, new LauncherCfg { Visual = Content.Ord["QuadRocket"], Speed = 75f,
+            var quadLauncher = Weapons.LauncherWeapon(quadSpec, new LauncherCfg { Visual = Content.Ord["QuadRocket"], Speed = 75f,
                 Gravity = 1.5f, Sound = "Rocket", Backblast = 0.8f, MinRange = 10,
                 Salvo = 4, SalvoDelay = 0.2f, TubeOffsets = quad });
 
             var US_exo = new ArmorSpec { helmet = 2.8f, helmetCover = 0.8f, plates = 4.5f, plateCover = 0.88f, soft = 2.4f, limbs = 2.6f, blast = 0.5f, plateHP = 220f };
             // TwoHanded is false so each hand holds its own weapon. Right stays null when the M134
             // asset is missing.
-            var rx = new UnitSpec { Key = "ExoProto", Display = "XS-1 Prototype Exosuit", Desc = "US Army prototype powered exoskeleton: carries a hand-held M134 minigun in one hand and an XM-4 four-tube rocket launcher in the other, two extra powered arms on the frame, heavy plates on every limb. Slow, enormous and very hard to stop.",
+            var exoSpec = new UnitSpec { Key = "ExoProto", Display = "XS-1 Prototype Exosuit", Desc = "US Army prototype powered exoskeleton: carries a hand-held M134 minigun in one hand and an XM-4 four-tube rocket launcher in the other, two extra powered arms on the frame, heavy plates on every limb. Slow, enormous and very hard to stop.",
                 Right = mini, Left = quadLauncher, TwoHanded = false, Props = P("ocp_shirt", "ocp_pants", "boots_us", "heavyfast", "gpnvg", "pc_ranger", "exo_legs", "exo_frame", "exo_hip", "exo_bracer", "exo_shoulder", "gloves"),
                 Armor = US_exo, Health = 900, Cost = 3800, Mass = 3.0f, Size = 1.25f, SizeRandom = 0f,
                 Speed = 0.80f, Anim = 0.85f, Step = 1.2f, Balance = 2.2f, BalanceForce = 1.8f, Icon = AssetLib.Icon("w_m134door") };
             // Not wrapped in Safe; a throw here is caught by the try around BuildExo.
-            US.Add(Units.Make(rx));
+            US.Add(Units.Make(exoSpec));
         }
     }
 }
