@@ -66,15 +66,15 @@ namespace ModernWarfare
         private static void BuildRussian()
         {
             var ammo = Content.Bullets;
-            var kh = Landfall.TABS.UnitRig.GearType.Helmet;
+            var helmetSlot = Landfall.TABS.UnitRig.GearType.Helmet;
             // Gas masks
-            Gear.ImportedProp("gpmask", "Full-Face Respirator (APR)", kh, "head", "f_gp", Gear.HeadFit(1.0f));
-            var pmk4 = Gear.ImportedProp("pmk4", "PMK-4 Gas Mask", kh, "head", "f_pmk4", Gear.HeadFit(1.0f));
+            Gear.ImportedProp("gpmask", "Full-Face Respirator (APR)", helmetSlot, "head", "f_gp", Gear.HeadFit(1.0f));
+            var pmk4 = Gear.ImportedProp("pmk4", "PMK-4 Gas Mask", helmetSlot, "head", "f_pmk4", Gear.HeadFit(1.0f));
             // Hides every renderer, inactive children included, so the PMK-4 is carried but not
             // seen on the face.
             if (pmk4 != null) foreach (var r in pmk4.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
-            Gear.ImportedProp("pmg2", "PMG-2 Gas Mask (Hood)", kh, "head", "f_pmg2", Gear.HeadFit(1.0f));
-            Gear.ImportedProp("pmg", "PMG Gas Mask", kh, "head", "f_pmg", Gear.HeadFit(1.0f));
+            Gear.ImportedProp("pmg2", "PMG-2 Gas Mask (Hood)", helmetSlot, "head", "f_pmg2", Gear.HeadFit(1.0f));
+            Gear.ImportedProp("pmg", "PMG Gas Mask", helmetSlot, "head", "f_pmg", Gear.HeadFit(1.0f));
             // Falls back to the generic respirator when the PMK-4 failed to import.
             string spetsMask = Gear.Props.ContainsKey("pmk4") ? "pmk4" : "gpmask";
             // Prefers pmg, then pmg2, then gpmask. If even gpmask is missing, P leaves the mask
@@ -116,7 +116,7 @@ namespace ModernWarfare
             collarTorso.Paint(suitOliveTint).Cyl(new Vector3(0f, 1.585f, -0.008f), new Vector3(0f, 1.81f, 0.004f), 0.175f, 0.106f, 24, false, false);
             var chemCollar = Gear.Prop("chem_collar", "L-1 Hood Drape", Landfall.TABS.UnitRig.GearType.Chest, "torso", collarTorso, new[] { Mats.VC });
             // NBCD hood, tinted; its material also goes on the collar
-            var hoodAccent = Gear.ImportedProp("nbcdhood", "L-1 Hood (NBCD)", kh, "head", "u_nbcdhood_h", Gear.HeadFit(1.2f));
+            var hoodAccent = Gear.ImportedProp("nbcdhood", "L-1 Hood (NBCD)", helmetSlot, "head", "u_nbcdhood_h", Gear.HeadFit(1.2f));
             // Must run before the hood material is read below, or the collar gets the untinted
             // material.
             Tint(hoodAccent, new Color(1.2f, 1.42f, 1.2f));
@@ -135,10 +135,10 @@ namespace ModernWarfare
                     for (int i = 0; i < mats.Length; i++) mats[i] = hoodMat;
                     rr.sharedMaterials = mats;
                 }
-            var isct = Gear.ImportedProp("6b45blk", "6B45 (Black)", Landfall.TABS.UnitRig.GearType.Chest, "torso", "v_6b45", Gear.ChestFit(1.0f));
-            Tint(isct, new Color(0.24f, 0.24f, 0.25f));
-            var cupV = Gear.ImportedProp("curpack", "Combination Unit Respirator (Navy)", Landfall.TABS.UnitRig.GearType.Chest, "torso", "b_cur", Gear.ChestFit(1.0f));
-            Tint(cupV, new Color(0.42f, 0.55f, 0.95f));
+            var blackVest = Gear.ImportedProp("6b45blk", "6B45 (Black)", Landfall.TABS.UnitRig.GearType.Chest, "torso", "v_6b45", Gear.ChestFit(1.0f));
+            Tint(blackVest, new Color(0.24f, 0.24f, 0.25f));
+            var curPack = Gear.ImportedProp("curpack", "Combination Unit Respirator (Navy)", Landfall.TABS.UnitRig.GearType.Chest, "torso", "b_cur", Gear.ChestFit(1.0f));
+            Tint(curPack, new Color(0.42f, 0.55f, 0.95f));
             var glovesMat = Mats.Std("mw_rubber_black", new Color(0.07f, 0.07f, 0.075f), null, 0.6f, 0f);
             // If the region-painted gloves fail, a modelled glove prop on the left forearm is used
             // instead.
@@ -195,8 +195,8 @@ namespace ModernWarfare
         {
             // With no NBCD hood the key is null, and P skips it.
             string hoodAccent = Gear.Props.ContainsKey("nbcdhood") ? "nbcdhood" : null;
-            string isct = Gear.Props.ContainsKey("6b45blk") ? "6b45blk" : "6b45";
-            return P(hoodAccent, "cbrn_top", "cbrn_pants", "boots_ru", "cbrn_hood", "chem_collar", mask, isct, "curpack", "cbrn_gloves");
+            string vest = Gear.Props.ContainsKey("6b45blk") ? "6b45blk" : "6b45";
+            return P(hoodAccent, "cbrn_top", "cbrn_pants", "boots_ru", "cbrn_hood", "chem_collar", mask, vest, "curpack", "cbrn_gloves");
         }
 
         static MB ChemBalaclava()
@@ -388,23 +388,23 @@ namespace ModernWarfare
             });
             Vector3[] quad;
             var quadModel = QuadLauncherModel(out quad);
-            var hg = new GunSpec { Key = "XM4Quad", Display = "XM-4 Quad Rocket Launcher", Model = quadModel, Sound = "Rocket",
+            var quadSpec = new GunSpec { Key = "XM4Quad", Display = "XM-4 Quad Rocket Launcher", Model = quadModel, Sound = "Rocket",
                 Projectile = ammo["9mm"], Burst = 1, Cooldown = 7f, Mag = 1, Reload = 0f, Spread = 1.2f, Range = 85f,
                 ShootRecoil = 4f, TorsoRecoil = 2f, Mass = 12f, Heavy = true, LeftHandZ = 0.12f, RightHandZ = 0.02f, Cost = 0 };
             // four-tube rack fires a salvo of four rockets
-            var quadLauncher = Weapons.LauncherWeapon(hg, new LauncherCfg { Visual = Content.Ord["QuadRocket"], Speed = 75f,
+            var quadLauncher = Weapons.LauncherWeapon(quadSpec, new LauncherCfg { Visual = Content.Ord["QuadRocket"], Speed = 75f,
                 Gravity = 1.5f, Sound = "Rocket", Backblast = 0.8f, MinRange = 10,
                 Salvo = 4, SalvoDelay = 0.2f, TubeOffsets = quad });
 
             var US_exo = new ArmorSpec { helmet = 2.8f, helmetCover = 0.8f, plates = 4.5f, plateCover = 0.88f, soft = 2.4f, limbs = 2.6f, blast = 0.5f, plateHP = 220f };
             // TwoHanded is false so each hand holds its own weapon. Right stays null when the M134
             // asset is missing.
-            var rx = new UnitSpec { Key = "ExoProto", Display = "XS-1 Prototype Exosuit", Desc = "US Army prototype powered exoskeleton: carries a hand-held M134 minigun in one hand and an XM-4 four-tube rocket launcher in the other, two extra powered arms on the frame, heavy plates on every limb. Slow, enormous and very hard to stop.",
+            var exoSpec = new UnitSpec { Key = "ExoProto", Display = "XS-1 Prototype Exosuit", Desc = "US Army prototype powered exoskeleton: carries a hand-held M134 minigun in one hand and an XM-4 four-tube rocket launcher in the other, two extra powered arms on the frame, heavy plates on every limb. Slow, enormous and very hard to stop.",
                 Right = mini, Left = quadLauncher, TwoHanded = false, Props = P("ocp_shirt", "ocp_pants", "boots_us", "heavyfast", "gpnvg", "pc_ranger", "exo_legs", "exo_frame", "exo_hip", "exo_bracer", "exo_shoulder", "gloves"),
                 Armor = US_exo, Health = 900, Cost = 3800, Mass = 3.0f, Size = 1.25f, SizeRandom = 0f,
                 Speed = 0.80f, Anim = 0.85f, Step = 1.2f, Balance = 2.2f, BalanceForce = 1.8f, Icon = AssetLib.Icon("w_m134door") };
             // Not wrapped in Safe; a throw here is caught by the try around BuildExo.
-            US.Add(Units.Make(rx));
+            US.Add(Units.Make(exoSpec));
         }
     }
 }

@@ -36,7 +36,7 @@ namespace ModernWarfare
             var b = MachineKit.MakeBase(spec);
             // If there is no Base node this throws. Fort and Barracks catch the exception, log it
             // and give null.
-            var bang = b.transform.FindDeep("Base"); bang.gameObject.AddComponent<FortStatic>();
+            var baseNode = b.transform.FindDeep("Base"); baseNode.gameObject.AddComponent<FortStatic>();
             // Huge health and a near-zero target priority keep the piece standing and rarely shot
             // at. Cost is the only number that varies between forts.
             var u = Units.Make(new UnitSpec { Key = key, Display = display, Desc = display + " - placeable cover. Stops bullets, never dies, never counts as a target.",
@@ -762,14 +762,14 @@ namespace ModernWarfare
             // The pitch part is moved under the yaw part, keeping its world pose, so elevation
             // rides on traverse. If the pitch part is missing, the yaw part does both jobs.
             if (pitch != null) pitch.SetParent(yaw, true);
-            var dguard = bas.gameObject.AddComponent<DoorGun>();
-            dguard.seat = dg.Seat; dguard.yawPart = yaw; dguard.pitchPart = pitch;
-            dguard.frame = g.transform.FindDeep("SeatFrame" + dg.Seat);
+            var gun = bas.gameObject.AddComponent<DoorGun>();
+            gun.seat = dg.Seat; gun.yawPart = yaw; gun.pitchPart = pitch;
+            gun.frame = g.transform.FindDeep("SeatFrame" + dg.Seat);
             // pivot0 and framePos0 are the positions from PrepDoorGun, in the machine's
             // transformed model space.
-            dguard.pivot0 = dg.Yaw; dguard.framePos0 = dg.Frame;
-            dguard.mg = Mounted(bas, dg.Weapon, g.transform.FindDeep("DoorMuzzle" + dg.Part));
-            dguard.loop = dg.Loop ?? "";
+            gun.pivot0 = dg.Yaw; gun.framePos0 = dg.Frame;
+            gun.mg = Mounted(bas, dg.Weapon, g.transform.FindDeep("DoorMuzzle" + dg.Part));
+            gun.loop = dg.Loop ?? "";
             // Parented under the pitch yoke so the barrel bundle rides with the gun.
             var brl = g.transform.FindDeep("DoorGun" + dg.Part + "Barrel");
             if (brl != null)
@@ -781,22 +781,22 @@ namespace ModernWarfare
                 // world forward.
                 var bore = mz != null ? (mz.position - brl.position) : Vector3.forward;
                 brl.SetParent(par, true);
-                GatlingSpin.Add(bas.gameObject, brl, par.InverseTransformDirection(bore), dguard.mg, false);
+                GatlingSpin.Add(bas.gameObject, brl, par.InverseTransformDirection(bore), gun.mg, false);
             }
             // Arcs: a side gun covers from ahead round to abeam, a rear gun covers aft.
             var side = dg.Yaw.x >= 0f ? 1f : -1f;
             // The side comes from the sign of the yaw point's x, and x of exactly 0 counts as the
             // positive side. The arcs on the two sides mirror each other. A side gun covers
             // 12..160 on +x and -160..-12 on -x. A rear gun covers 110..225 and -225..-110.
-            dguard.arcMin = (dg.Rear ? (side > 0f ? 110f : -225f) : (side > 0f ? 12f : -160f));
-            dguard.arcMax = (dg.Rear ? (side > 0f ? 225f : -110f) : (side > 0f ? 160f : -12f));
+            gun.arcMin = (dg.Rear ? (side > 0f ? 110f : -225f) : (side > 0f ? 12f : -160f));
+            gun.arcMax = (dg.Rear ? (side > 0f ? 225f : -110f) : (side > 0f ? 160f : -12f));
             // While orbiting, a side gun is held to 0..60 (or -60..0) and a rear gun to 140..200
             // (or -200..-140).
-            dguard.orbitMin = side > 0f ? (dg.Rear ? 140f : 0f) : (dg.Rear ? -200f : -60f);
-            dguard.orbitMax = side > 0f ? (dg.Rear ? 200f : 60f) : (dg.Rear ? -140f : 0f);
+            gun.orbitMin = side > 0f ? (dg.Rear ? 140f : 0f) : (dg.Rear ? -200f : -60f);
+            gun.orbitMax = side > 0f ? (dg.Rear ? 200f : 60f) : (dg.Rear ? -140f : 0f);
             // The rest heading is 75 for a side gun and 175 for a rear gun, negated on the -x
             // side.
-            dguard.home = (dg.Rear ? 175f : 75f) * side;
+            gun.home = (dg.Rear ? 175f : 75f) * side;
             // The poser sits him here, both hands on the grips.
             if (dg.Seat < poser.poses.Length)
             {
@@ -820,21 +820,21 @@ namespace ModernWarfare
             var dg = ChinGunshipImpl(g, hf, gun, loop, rockets, atgm);
             if (dg == null) return;
             // Spin a separate barrel mesh if there is one, otherwise the whole gun about its bore.
-            var yaw = g.transform.FindDeep("ChinGun");
+            var chinGun = g.transform.FindDeep("ChinGun");
             var mz = g.transform.FindDeep("ChinMuzzle");
             // The axis is the muzzle's forward in ChinGun's local space. Without a muzzle it is
             // forward.
-            var axis = (mz != null && yaw != null) ? yaw.InverseTransformDirection(mz.forward) : Vector3.forward;
+            var axis = (mz != null && chinGun != null) ? chinGun.InverseTransformDirection(mz.forward) : Vector3.forward;
             var brl = g.transform.FindDeep("ChinBarrels");
-            if (brl != null && yaw != null)
+            if (brl != null && chinGun != null)
             {
                 // The barrels move under ChinGun, keeping their world pose, so they follow both
                 // traverse and elevation.
-                brl.SetParent(yaw, true);
-                GatlingSpin.Add(g.transform.FindDeep("Base").gameObject, brl, yaw.InverseTransformDirection(mz != null ? (mz.position - brl.position) : yaw.forward), dg.mg, false);
+                brl.SetParent(chinGun, true);
+                GatlingSpin.Add(g.transform.FindDeep("Base").gameObject, brl, chinGun.InverseTransformDirection(mz != null ? (mz.position - brl.position) : chinGun.forward), dg.mg, false);
             }
-            else if (yaw != null && yaw.parent != null)
-                GatlingSpin.Add(g.transform.FindDeep("Base").gameObject, yaw, yaw.parent.InverseTransformDirection(yaw.TransformDirection(axis)), dg.mg, true);
+            else if (chinGun != null && chinGun.parent != null)
+                GatlingSpin.Add(g.transform.FindDeep("Base").gameObject, chinGun, chinGun.parent.InverseTransformDirection(chinGun.TransformDirection(axis)), dg.mg, true);
         }
 
         static DoorGun ChinGunshipImpl(GameObject g, HeliFlight hf, string gun, string loop, string rockets, string atgm)
@@ -1071,11 +1071,11 @@ namespace ModernWarfare
                 aim.pintle = tr;
             }
             // The gunner behind the gun with his hands on the grips; the second man kneels beside it.
-            var seat = bas.gameObject.AddComponent<SeatPoser>();
+            var poser = bas.gameObject.AddComponent<SeatPoser>();
             // Seat 0 is the gunner, in the given pose with both hands on the grips. Seat 1 kneels
             // and never fires.
-            seat.poses = new[] { pose, "kneel" }; seat.armsFree = new[] { false, false }; seat.noFire = new[] { false, true };
-            seat.gripL = b.transform.FindDeep("GripL"); seat.gripR = b.transform.FindDeep("GripR");
+            poser.poses = new[] { pose, "kneel" }; poser.armsFree = new[] { false, false }; poser.noFire = new[] { false, true };
+            poser.gripL = b.transform.FindDeep("GripL"); poser.gripR = b.transform.FindDeep("GripR");
             // The emplacement costs nothing; it reaches the field through the Gunner unit's setup
             // move.
             var u = Units.Make(new UnitSpec { Key = spec.Key, Display = display + " (release at a spot to set it down)", Template = "UNIT_SECRET_WITCH_BROOM", Base = b, Right = null, TwoHanded = false, Health = hp, Cost = 0, SizeRandom = 0f, Icon = icon });
@@ -1126,8 +1126,8 @@ namespace ModernWarfare
                 var mv = new GameObject("Model"); mv.transform.SetParent(p.transform, false);
                 // The bomb mesh is turned 180 degrees about y. When the asset is missing,
                 // OrdPrefab gets no model.
-                mv.AddComponent<MeshFilter>().sharedMesh = AssetLib.Build(AssetLib.Load(asset), Matrix4x4.Rotate(Quaternion.Euler(0f, 180f, 0f)), out var _m);
-                mv.AddComponent<MeshRenderer>().sharedMaterials = _m;
+                mv.AddComponent<MeshFilter>().sharedMesh = AssetLib.Build(AssetLib.Load(asset), Matrix4x4.Rotate(Quaternion.Euler(0f, 180f, 0f)), out var mats);
+                mv.AddComponent<MeshRenderer>().sharedMaterials = mats;
             }
             return p;
         }
