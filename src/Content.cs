@@ -699,7 +699,7 @@ namespace ModernWarfare
 
         static void BuildFactions()
         {
-            var emblemUS = TexGen.ToSprite(TexGen.Emblem(128, Pal.C(0x2F3324), Pal.C(0x4B5233), UnityEngine.Color.white, Pal.C(0x1B1D14)));
+            var emblemUS = TexGen.ToSprite(TexGen.Emblem(128, Pal.C(0x2F3324), Pal.C(0x4B5233), Color.white, Pal.C(0x1B1D14)));
             var emblemRU = TexGen.ToSprite(TexGen.Emblem(128, Pal.C(0x8A6A2A), Pal.C(0x3E4A2E), Pal.C(0xC42A20), Pal.C(0xE3C068)));
             US.AddRange(Vehicles.US);
             US.AddRange(Aircraft.US);

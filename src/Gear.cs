@@ -70,7 +70,7 @@ namespace ModernWarfare
             // valid even if a removal takes effect at once.
             for (int i = go.transform.childCount - 1; i >= 0; i--) Prefabs.Kill(go.transform.GetChild(i).gameObject);
             Prefabs.Kill(go.GetComponent<LodGroupMaterialIndexer>());
-            Prefabs.Kill(go.GetComponent<UnityEngine.LODGroup>());
+            Prefabs.Kill(go.GetComponent<LODGroup>());
 
             var mesh = new GameObject("Mesh");
             mesh.transform.SetParent(go.transform, false);
@@ -121,49 +121,49 @@ namespace ModernWarfare
         // One transform for all of it:
         //     scale to taste  ->  rotate into Arma orientation  ->  Y on body height  ->  XZ on body centre
 
-        public static UnityEngine.Matrix4x4 HeadFit(float extraScale)
+        public static Matrix4x4 HeadFit(float extraScale)
         {
             var hb = Body.B("head");
             // Head bounds narrower than 5 cm count as missing and are rebuilt from HeadC and
             // HeadR: 2R wide and deep, 2.5R tall.
-            if (hb.size.x < 0.05f) hb = new UnityEngine.Bounds(Body.HeadC, new UnityEngine.Vector3(Body.HeadR * 2f, Body.HeadR * 2.5f, Body.HeadR * 2f));
+            if (hb.size.x < 0.05f) hb = new Bounds(Body.HeadC, new Vector3(Body.HeadR * 2f, Body.HeadR * 2.5f, Body.HeadR * 2f));
             // Maps the Arma shell width onto the head width. For example, a 0.31 wide head gives
             // 0.31 / 0.155 = 2.0, times extraScale.
             float s = (hb.size.x / ArmaHeadW) * extraScale;
             // X is fixed at 0 rather than the head centre, so helmets stay on the body's midline.
             // Y sits HeadTopClearance above the crown.
-            var anchor = new UnityEngine.Vector3(0f, hb.max.y + HeadTopClearance, hb.center.z) + HeadOffset;
+            var anchor = new Vector3(0f, hb.max.y + HeadTopClearance, hb.center.z) + HeadOffset;
             // Read right to left: ArmaHeadTop moves to the origin, the mesh turns half round Y,
             // tilts by HeadTilt, scales, and is then placed at the anchor. The Arma shell top
             // therefore lands exactly on the anchor. The scale is uniform, so swapping it with the
             // rotations changes nothing, but moving the anchor translate further right would scale
             // and tilt the offset too.
-            return UnityEngine.Matrix4x4.Translate(anchor)
-                 * UnityEngine.Matrix4x4.Scale(UnityEngine.Vector3.one * s)
-                 * UnityEngine.Matrix4x4.Rotate(UnityEngine.Quaternion.Euler(HeadTilt, 0f, 0f))
-                 * UnityEngine.Matrix4x4.Rotate(UnityEngine.Quaternion.Euler(0f, 180f, 0f))
-                 * UnityEngine.Matrix4x4.Translate(-ArmaHeadTop);
+            return Matrix4x4.Translate(anchor)
+                 * Matrix4x4.Scale(Vector3.one * s)
+                 * Matrix4x4.Rotate(Quaternion.Euler(HeadTilt, 0f, 0f))
+                 * Matrix4x4.Rotate(Quaternion.Euler(0f, 180f, 0f))
+                 * Matrix4x4.Translate(-ArmaHeadTop);
         }
 
-        public static UnityEngine.Matrix4x4 ChestFit(float extraScale)
+        public static Matrix4x4 ChestFit(float extraScale)
         {
             var tb = Body.B("torso");
             // Uses the same width ratio as the head, so a 0.34 wide torso gives exactly
             // extraScale. There is no fallback here, so zero-width torso bounds give a zero scale.
             float s = (tb.size.x / ArmaChestW) * extraScale;
-            var anchor = new UnityEngine.Vector3(tb.center.x, tb.center.y, tb.center.z) + ChestOffset;
+            var anchor = new Vector3(tb.center.x, tb.center.y, tb.center.z) + ChestOffset;
             // Same order as HeadFit but with no tilt, and X follows the torso centre instead of
             // being fixed at 0.
-            return UnityEngine.Matrix4x4.Translate(anchor)
-                 * UnityEngine.Matrix4x4.Scale(UnityEngine.Vector3.one * s)
-                 * UnityEngine.Matrix4x4.Rotate(UnityEngine.Quaternion.Euler(0f, 180f, 0f))
-                 * UnityEngine.Matrix4x4.Translate(-ArmaChest);
+            return Matrix4x4.Translate(anchor)
+                 * Matrix4x4.Scale(Vector3.one * s)
+                 * Matrix4x4.Rotate(Quaternion.Euler(0f, 180f, 0f))
+                 * Matrix4x4.Translate(-ArmaChest);
         }
 
         // One rule for every imported prop: take the mesh as Arma made it, convert its
         // units, then apply one transform chosen per item.
-        public static UnityEngine.GameObject ImportedProp(string key, string display, UnitRig.GearType gear,
-                                                          string bone, string asset, UnityEngine.Matrix4x4 fit)
+        public static GameObject ImportedProp(string key, string display, UnitRig.GearType gear,
+                                                          string bone, string asset, Matrix4x4 fit)
         {
             var assetMesh = AssetLib.Load(asset);
             // A missing asset returns null before anything is cloned or registered.
@@ -171,13 +171,13 @@ namespace ModernWarfare
             var go = Prefabs.Clone(staticTemplate, "MW_" + key);
             for (int i = go.transform.childCount - 1; i >= 0; i--) Prefabs.Kill(go.transform.GetChild(i).gameObject);
             Prefabs.Kill(go.GetComponent<LodGroupMaterialIndexer>());
-            Prefabs.Kill(go.GetComponent<UnityEngine.LODGroup>());
+            Prefabs.Kill(go.GetComponent<LODGroup>());
             var mesh = new GameObject("Mesh");
             mesh.transform.SetParent(go.transform, false);
             var anchor = Body.T(bone);
             // The fit applies first, then the bone's inverse, so the built mesh lives in the
             // bone's local space. Without the bone it stays in body space.
-            var m = (anchor != null ? anchor.worldToLocalMatrix : UnityEngine.Matrix4x4.identity) * fit;
+            var m = (anchor != null ? anchor.worldToLocalMatrix : Matrix4x4.identity) * fit;
             mesh.AddComponent<MeshFilter>().sharedMesh = AssetLib.Build(assetMesh, m, out var mats);
             mesh.AddComponent<MeshRenderer>().sharedMaterials = mats;
             var item = go.GetComponent<PropItem>();
@@ -205,7 +205,7 @@ namespace ModernWarfare
             if (template == null) return null;
             var go = Prefabs.Clone(template, "MW_" + key);
             Prefabs.Kill(go.GetComponent<LodGroupMaterialIndexer>());
-            Prefabs.Kill(go.GetComponent<UnityEngine.LODGroup>());
+            Prefabs.Kill(go.GetComponent<LODGroup>());
             Prefabs.KillAll<Collider>(go);
             var mat = Mats.Std("mw_boot_" + key, c, null, 0.18f, 0f);
             // Every material slot on every renderer, inactive ones included, becomes the boot

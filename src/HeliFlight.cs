@@ -491,7 +491,7 @@ namespace ModernWarfare {
             Vector3 tp = Targets.Pos(t);
             // guidingUntil is set at launch, so the machine hovers nose-on while the missile
             // flies.
-            if (UnityEngine.Time.time < guidingUntil) {         // the missile is still in flight - hold position with the nose on the target
+            if (Time.time < guidingUntil) {         // the missile is still in flight - hold position with the nose on the target
                 Vector3 g = tp - pos; g.y = 0f;
                 target = pos; target.y = Mathf.Max(pos.y, Battle.GroundY(pos, gy) + cruiseAlt);
                 wantYawRef = g.sqrMagnitude > 1f ? Mathf.Atan2(g.x, g.z) * Mathf.Rad2Deg : yaw;

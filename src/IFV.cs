@@ -30,13 +30,13 @@ public class IFV : MonoBehaviour {
     public float shellSpeed = 190f, shotEvery = 0.3f, burstPause = 1.1f;
     public int burstShots = 3;
     public string casing = "";
-    public UnityEngine.Transform turret, gun, muzzle, tow, towMuzzle;
-    public UnityEngine.Transform ramp, doorLT, doorLB, doorRT, doorRB;
+    public Transform turret, gun, muzzle, tow, towMuzzle;
+    public Transform ramp, doorLT, doorLB, doorRT, doorRB;
     public float towStow = 90f, rampOpen = -97f, doorLTAng = 90f, doorLBAng = 70f, doorRTAng = -90f, doorRBAng = -70f;
     public GameObject heShell, apShell, atgm;
     public MountedGun coax, coax2;
     public float wheelRadius = 0.5f;
-    public UnityEngine.Vector3 exitA, exitB, exhaust;
+    public Vector3 exitA, exitB, exhaust;
     public bool sideExits;
 
     Rigidbody rb;
@@ -49,8 +49,8 @@ public class IFV : MonoBehaviour {
     int seatCount, outCount;
     bool started, dead, unloaded;
     string phase = "advance";
-    List<UnityEngine.Transform> wheels = new List<UnityEngine.Transform>();
-    UnityEngine.Vector3 gunRest;
+    List<Transform> wheels = new List<Transform>();
+    Vector3 gunRest;
     AudioSource engine;
     static MethodInfo fall;
     public static int Shells, Missiles, Dismounted, Destroyed;
@@ -59,7 +59,7 @@ public class IFV : MonoBehaviour {
     public int cargoCount;
     List<Unit> placed = new List<Unit>();
     Unit ringGunner;
-    UnityEngine.Transform CargoSeat(int i) {
+    Transform CargoSeat(int i) {
         return Ext.FindDeep(transform.root, "Cargo" + i);
     }
     float boardT;
@@ -74,15 +74,15 @@ public class IFV : MonoBehaviour {
     /// 1.05 ≈ 2.6.
     /// </summary>
     float HullRadius() { return Mathf.Lerp(halfWid, halfLen, 0.55f) * 1.05f; }
-    UnityEngine.Vector3 Avoid(UnityEngine.Quaternion yq, float dt) {
-        UnityEngine.Vector3 push = UnityEngine.Vector3.zero;
-        UnityEngine.Vector3 f = yq * UnityEngine.Vector3.forward, rt = yq * UnityEngine.Vector3.right;
+    Vector3 Avoid(Quaternion yq, float dt) {
+        Vector3 push = Vector3.zero;
+        Vector3 f = yq * Vector3.forward, rt = yq * Vector3.right;
         float myR = HullRadius();
         bool blockedAhead = false;
         foreach (IFV o in All) {
             // Carriers that have not started have no valid pos yet, so they are ignored.
             if (o == null || o == this || !o.started) continue;
-            UnityEngine.Vector3 d = o.pos - pos; d.y = 0f;
+            Vector3 d = o.pos - pos; d.y = 0f;
             float dist = d.magnitude, minD = myR + o.HullRadius();
             // The look-out distance grows with speed, so fast carriers react earlier.
             if (dist > minD + 4f + Mathf.Abs(vel) * 1.5f) continue;
@@ -90,8 +90,8 @@ public class IFV : MonoBehaviour {
                 push -= (d / dist) * (minD - dist) * Mathf.Min(1f, dt * 4f);
             // Multiplying by the sign of vel makes "ahead" mean behind when reversing. A
             // standstill counts as forward.
-            float ahead = UnityEngine.Vector3.Dot(d, f) * Mathf.Sign(vel == 0f ? 1f : vel);
-            float lat = UnityEngine.Vector3.Dot(d, rt);
+            float ahead = Vector3.Dot(d, f) * Mathf.Sign(vel == 0f ? 1f : vel);
+            float lat = Vector3.Dot(d, rt);
             if (Mathf.Abs(vel) > 0.2f && ahead > 0f && Mathf.Abs(lat) < minD * 0.9f && dist < minD + 2.5f + Mathf.Abs(vel)) {
                 blockedAhead = true;
                 // The side is chosen once and kept until the way is clear, so the carrier does not
@@ -118,19 +118,19 @@ public class IFV : MonoBehaviour {
         // Dead passengers are pruned so their seats count as free again.
         placed.RemoveAll(u => u == null || u.data == null || u.data.Dead);
         if (ringGunner != null && (ringGunner.data == null || ringGunner.data.Dead)) ringGunner = null;
-        UnityEngine.Transform gf = Ext.FindDeep(transform.root, "GunnerFrame");
+        Transform gf = Ext.FindDeep(transform.root, "GunnerFrame");
         foreach (Unit u in Targets.Units()) {
             if (u == null || u == unit || u.Team != unit.Team) continue;
             if (u.data == null || u.data.Dead || u.data.hip == null || u.GetComponentInChildren<Tactics>() == null) continue;
             if (u.GetComponent<SeatPose>() != null || placed.Contains(u) || u == ringGunner) continue;
-            UnityEngine.Vector3 lp = transform.InverseTransformPoint(u.data.hip.position);
+            Vector3 lp = transform.InverseTransformPoint(u.data.hip.position);
             // Tests a local-space box around the hull, 25% larger than the hull plus 0.4.
             if (Mathf.Abs(lp.x) > halfWid * 1.25f + 0.4f || Mathf.Abs(lp.z) > halfLen * 1.25f + 0.4f) continue;
             if (lp.y > 6f || lp.y < -3f) continue;
             // A unit becomes the gunner if it stands within 2 m of the frame, or once every cargo
             // seat is full.
             bool ring = gf != null && ringGunner == null &&
-                        (new UnityEngine.Vector2(u.data.hip.position.x - gf.position.x, u.data.hip.position.z - gf.position.z).magnitude < 2f ||
+                        (new Vector2(u.data.hip.position.x - gf.position.x, u.data.hip.position.z - gf.position.z).magnitude < 2f ||
                          placed.Count >= cargoCount);
             if (ring) {
                 SeatPose.Snap(u, gf);
@@ -146,7 +146,7 @@ public class IFV : MonoBehaviour {
                 // Seats are found by name, Cargo0, Cargo1 and so on; the lowest one that no placed
                 // unit sits in is taken. A unit is skipped if that seat does not exist.
                 int si = 0;
-                UnityEngine.Transform cs = CargoSeat(0);
+                Transform cs = CargoSeat(0);
                 while (cs != null && placed.Exists(p => p.GetComponent<SeatPose>() != null && p.GetComponent<SeatPose>().seat == cs)) cs = CargoSeat(++si);
                 if (cs == null) continue;
                 SeatPose.Snap(u, cs);
@@ -165,29 +165,29 @@ public class IFV : MonoBehaviour {
     float hpCheckT;
     float lastHp = -1f;
     Unit airTarget;
-    UnityEngine.Vector3 airLast, airVel;
+    Vector3 airLast, airVel;
     bool smoked;
     public static int Smokes;
     /// <summary>
     /// Heavy-gun blast: a muzzle flash with side vents, and a ring of 14 dust puffs that is
     /// stronger toward the line of fire. It also starts the hull rock.
     /// </summary>
-    void TankBlast(UnityEngine.Vector3 from, UnityEngine.Vector3 dir) {
-        UnityEngine.Vector3 a = UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, dir).normalized;
+    void TankBlast(Vector3 from, Vector3 dir) {
+        Vector3 a = Vector3.Cross(Vector3.up, dir).normalized;
         FX.Muzzle(from, dir, 4.5f);
         FX.Muzzle(from - dir * 0.25f + a * 0.3f, a, 1.6f);
         FX.Muzzle(from - dir * 0.25f - a * 0.3f, -a, 1.6f);
-        FX.Puff(from + dir * 1.5f, dir * 3f, 1.4f, new UnityEngine.Color(0.62f, 0.6f, 0.57f, 0.55f), 5);
-        FX.Puff(from + dir * 4f, dir * 1.5f + UnityEngine.Vector3.up * 0.5f, 1.8f, new UnityEngine.Color(0.7f, 0.68f, 0.64f, 0.4f), 3);
-        UnityEngine.Vector3 c = transform.position;
+        FX.Puff(from + dir * 1.5f, dir * 3f, 1.4f, new Color(0.62f, 0.6f, 0.57f, 0.55f), 5);
+        FX.Puff(from + dir * 4f, dir * 1.5f + Vector3.up * 0.5f, 1.8f, new Color(0.7f, 0.68f, 0.64f, 0.4f), 3);
+        Vector3 c = transform.position;
         for (int i = 0; i < 14; i++) {
             float ang = i / 14f * Mathf.PI * 2f;
-            UnityEngine.Vector3 o = new UnityEngine.Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
+            Vector3 o = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
             float dist = UnityEngine.Random.Range(2.2f, 4.5f);
-            UnityEngine.Vector3 g = c + o * dist; g.y = Battle.GroundY(g, c.y) + 0.2f;
+            Vector3 g = c + o * dist; g.y = Battle.GroundY(g, c.y) + 0.2f;
             // fwd runs from 0.6 behind the gun to 1.2 in line with it.
-            float fwd = 0.6f + 0.6f * Mathf.Max(0f, UnityEngine.Vector3.Dot(o, new UnityEngine.Vector3(dir.x, 0f, dir.z).normalized));
-            FX.Puff(g, o * 5f * fwd + UnityEngine.Vector3.up * 0.8f, 0.9f * fwd, new UnityEngine.Color(0.72f, 0.66f, 0.55f, 0.5f), 1);
+            float fwd = 0.6f + 0.6f * Mathf.Max(0f, Vector3.Dot(o, new Vector3(dir.x, 0f, dir.z).normalized));
+            FX.Puff(g, o * 5f * fwd + Vector3.up * 0.8f, 0.9f * fwd, new Color(0.72f, 0.66f, 0.55f, 0.5f), 1);
         }
         rock = 1f;
     }
@@ -209,14 +209,14 @@ public class IFV : MonoBehaviour {
         smoked = true;
         Smokes++;
         Sounds.Play("Thunk", transform.position, 1f, 0.8f);
-        UnityEngine.Vector3 f = turret != null ? turret.forward : transform.forward; f.y = 0f; f.Normalize();
+        Vector3 f = turret != null ? turret.forward : transform.forward; f.y = 0f; f.Normalize();
         for (int i = 0; i < 12; i++) {
             // Twelve puffs fan out from -70° to +70° around the turret's facing, 8 to 13 m away.
             float ang = (i / 11f - 0.5f) * 140f;
-            UnityEngine.Vector3 o = UnityEngine.Quaternion.Euler(0f, ang, 0f) * f;
-            UnityEngine.Vector3 g = transform.position + o * UnityEngine.Random.Range(8f, 13f);
+            Vector3 o = Quaternion.Euler(0f, ang, 0f) * f;
+            Vector3 g = transform.position + o * UnityEngine.Random.Range(8f, 13f);
             g.y = Battle.GroundY(g, transform.position.y) + 1.2f;
-            FX.Puff(g, UnityEngine.Vector3.up * 0.6f + o * 0.8f, 3.2f, new UnityEngine.Color(0.82f, 0.82f, 0.8f, 0.75f), 4);
+            FX.Puff(g, Vector3.up * 0.6f + o * 0.8f, 3.2f, new Color(0.82f, 0.82f, 0.8f, 0.75f), 4);
         }
     }
     void Awake() { CloneFix.Fix(this); }
@@ -224,7 +224,7 @@ public class IFV : MonoBehaviour {
         rb = GetComponent<Rigidbody>();
         unit = GetComponentInParent<Unit>();
         seatCount = GetComponentsInChildren<MountPos>(true).Length;
-        foreach (UnityEngine.Transform t in GetComponentsInChildren<UnityEngine.Transform>(true))
+        foreach (Transform t in GetComponentsInChildren<Transform>(true))
             if (t.name.StartsWith("Wheel")) wheels.Add(t);
         if (gun != null) gunRest = gun.localPosition;
         // Mount.Fall is not public, so it is fetched once by reflection and shared by every
@@ -235,7 +235,7 @@ public class IFV : MonoBehaviour {
             engine = gameObject.AddComponent<AudioSource>();
             engine.clip = ec; engine.loop = true; engine.spatialBlend = 1f;
             engine.volume = 0f;
-            engine.rolloffMode = UnityEngine.AudioRolloffMode.Linear;
+            engine.rolloffMode = AudioRolloffMode.Linear;
             engine.minDistance = 3f; engine.maxDistance = 110f; engine.dopplerLevel = 0.3f;
             if (Sounds.EffectsMixer != null) engine.outputAudioMixerGroup = Sounds.EffectsMixer;
             // A random start offset keeps several engines from looping in step.
@@ -250,8 +250,8 @@ public class IFV : MonoBehaviour {
         // sampling runs again anyway.
         if (!force && Time.time - groundT < 0.1f && Time.time >= groundT) return;
         groundT = Time.time;
-        UnityEngine.Quaternion yq = UnityEngine.Quaternion.Euler(0f, yaw, 0f);
-        UnityEngine.Vector3 f = yq * UnityEngine.Vector3.forward * halfLen, rt = yq * UnityEngine.Vector3.right * halfWid;
+        Quaternion yq = Quaternion.Euler(0f, yaw, 0f);
+        Vector3 f = yq * Vector3.forward * halfLen, rt = yq * Vector3.right * halfWid;
         gF = Battle.GroundY(pos + f, pos.y); gB = Battle.GroundY(pos - f, pos.y);
         gL = Battle.GroundY(pos - rt, pos.y); gR = Battle.GroundY(pos + rt, pos.y);
     }
@@ -283,11 +283,11 @@ public class IFV : MonoBehaviour {
     Unit Pick() {
         Unit best = null;
         float bs = float.MaxValue;
-        UnityEngine.Vector3 p = transform.position;
+        Vector3 p = transform.position;
         foreach (Unit u in Targets.Units()) {
             if (!Targets.Alive(u) || u.Team == unit.Team) continue;
             if (u.GetComponentInChildren<FortStatic>() != null) continue;
-            float d = UnityEngine.Vector3.Distance(p, Targets.Pos(u));
+            float d = Vector3.Distance(p, Targets.Pos(u));
             if (d > maxRange) continue;
             float s = d;
             if (Targets.IsVehicle(u)) s *= 0.55f;
@@ -305,9 +305,9 @@ public class IFV : MonoBehaviour {
         // read back from the rigidbody when battle begins.
         if (!Battle.Active) {
             rb.isKinematic = true;
-            rb.velocity = UnityEngine.Vector3.zero;
-            rb.angularVelocity = UnityEngine.Vector3.zero;
-            rb.rotation = UnityEngine.Quaternion.Euler(0f, rb.rotation.eulerAngles.y, 0f);
+            rb.velocity = Vector3.zero;
+            rb.angularVelocity = Vector3.zero;
+            rb.rotation = Quaternion.Euler(0f, rb.rotation.eulerAngles.y, 0f);
             started = false;
             if (boardable) BoardScan();
             return;
@@ -330,8 +330,8 @@ public class IFV : MonoBehaviour {
         }
         // With no target, the aim point sits 30 m straight ahead, so the desired heading equals
         // the current yaw.
-        UnityEngine.Vector3 aim = target != null ? Targets.Pos(target) : pos + UnityEngine.Quaternion.Euler(0f, yaw, 0f) * UnityEngine.Vector3.forward * 30f;
-        UnityEngine.Vector3 to = aim - pos; to.y = 0f;
+        Vector3 aim = target != null ? Targets.Pos(target) : pos + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * 30f;
+        Vector3 to = aim - pos; to.y = 0f;
         float dTgt = target != null ? to.magnitude : 999f;
         float wantYaw = yaw, wantVel = 0f;
         // The length check keeps Atan2 off a near-zero vector.
@@ -389,11 +389,11 @@ public class IFV : MonoBehaviour {
         if (wantVel > 0f && Mathf.Abs(adiff) > 50f) wantVel *= wheeled ? 0.5f : 0.15f;
         yaw = Mathf.MoveTowardsAngle(yaw, wantYaw, turn * dt);
         vel = Mathf.MoveTowards(vel, wantVel, accel * dt);
-        UnityEngine.Quaternion yq = UnityEngine.Quaternion.Euler(0f, yaw, 0f);
-        UnityEngine.Vector3 push = Avoid(yq, dt);
+        Quaternion yq = Quaternion.Euler(0f, yaw, 0f);
+        Vector3 push = Avoid(yq, dt);
         // Avoid can change yaw, so the rotation is rebuilt.
-        yq = UnityEngine.Quaternion.Euler(0f, yaw, 0f);
-        pos += yq * UnityEngine.Vector3.forward * vel * dt + push;
+        yq = Quaternion.Euler(0f, yaw, 0f);
+        pos += yq * Vector3.forward * vel * dt + push;
         if (phase != "dismount") SampleGround(false);
         float avgY = (gF + gB + gL + gR) * 0.25f;
         // Height eases toward the mean of the four ground samples.
@@ -413,7 +413,7 @@ public class IFV : MonoBehaviour {
         rock = Mathf.MoveTowards(rock, 0f, dt * 2.2f);
         float trav = turret != null ? tYaw * Mathf.Deg2Rad : 0f;
         float jolt = Mathf.Sin(rock * Mathf.PI) * 2.2f;
-        rb.MoveRotation(yq * UnityEngine.Quaternion.Euler(pitch - jolt * Mathf.Cos(trav), 0f, roll + jolt * Mathf.Sin(trav)));
+        rb.MoveRotation(yq * Quaternion.Euler(pitch - jolt * Mathf.Cos(trav), 0f, roll + jolt * Mathf.Sin(trav)));
         CheckSmoke(dt);
         // stillT gates raising the launcher after 1.2 s stopped.
         stillT = Mathf.Abs(vel) < 0.25f ? stillT + dt : 0f;
@@ -424,47 +424,47 @@ public class IFV : MonoBehaviour {
     void Turret(float dt) {
         if (turret == null) return;
         float wantYaw = 0f, wantElev = 0f;
-        UnityEngine.Vector3 aim = UnityEngine.Vector3.zero;
+        Vector3 aim = Vector3.zero;
         bool tgtIsMech = false;
         if (target != null) {
             tgtIsMech = Targets.IsVehicle(target);
-            aim = Targets.Pos(target) + UnityEngine.Vector3.up * (tgtIsMech ? 0.6f : 0.2f);
+            aim = Targets.Pos(target) + Vector3.up * (tgtIsMech ? 0.6f : 0.2f);
             if (Targets.IsAir(target)) {
-                UnityEngine.Vector3 now = Targets.Pos(target);
+                Vector3 now = Targets.Pos(target);
                 // The air-target velocity is smoothed over frames and reset when the target
                 // changes. Lead time is distance over shell speed, at least 50: 380 m at 190 gives
                 // 2 s.
-                if (airTarget == target && dt > 0f) airVel = UnityEngine.Vector3.Lerp(airVel, (now - airLast) / dt, 0.2f);
-                else airVel = UnityEngine.Vector3.zero;
+                if (airTarget == target && dt > 0f) airVel = Vector3.Lerp(airVel, (now - airLast) / dt, 0.2f);
+                else airVel = Vector3.zero;
                 airTarget = target; airLast = now;
-                float tof = UnityEngine.Vector3.Distance(now, turret.position) / Mathf.Max(50f, shellSpeed);
+                float tof = Vector3.Distance(now, turret.position) / Mathf.Max(50f, shellSpeed);
                 aim = now + airVel * tof;
                 // Air targets take cannon fire only, never missiles.
                 tgtIsMech = false;
             }
             // The aim is taken in hull space, so tYaw is relative to the hull.
-            UnityEngine.Vector3 l = transform.InverseTransformDirection(aim - turret.position);
+            Vector3 l = transform.InverseTransformDirection(aim - turret.position);
             wantYaw = Mathf.Atan2(l.x, l.z) * Mathf.Rad2Deg;
-            wantElev = Mathf.Clamp(Mathf.Atan2(l.y, new UnityEngine.Vector2(l.x, l.z).magnitude) * Mathf.Rad2Deg, minElev, maxElev);
+            wantElev = Mathf.Clamp(Mathf.Atan2(l.y, new Vector2(l.x, l.z).magnitude) * Mathf.Rad2Deg, minElev, maxElev);
         }
         tYaw = Mathf.MoveTowardsAngle(tYaw, wantYaw, turretRate * dt);
         tElev = Mathf.MoveTowards(tElev, wantElev, elevRate * dt);
-        turret.localRotation = UnityEngine.Quaternion.Euler(0f, tYaw, 0f);
+        turret.localRotation = Quaternion.Euler(0f, tYaw, 0f);
         recoil = Mathf.MoveTowards(recoil, 0f, dt * 1.2f);
         if (gun != null) {
-            gun.localRotation = UnityEngine.Quaternion.Euler(-tElev, 0f, 0f);
-            gun.localPosition = gunRest - gun.localRotation * UnityEngine.Vector3.forward * recoil * 0.12f;
+            gun.localRotation = Quaternion.Euler(-tElev, 0f, 0f);
+            gun.localPosition = gunRest - gun.localRotation * Vector3.forward * recoil * 0.12f;
         }
         // The launcher rises over 2.2 s after 1.2 s stopped and stows when moving. A gun-launched
         // missile is always ready.
         if (tow != null) towT = Mathf.MoveTowards(towT, stillT > 1.2f ? 1f : 0f, dt / 2.2f);
         else if (gunLaunched) towT = 1f;
         if (target == null) return;
-        float dist = UnityEngine.Vector3.Distance(aim, muzzle != null ? muzzle.position : turret.position);
+        float dist = Vector3.Distance(aim, muzzle != null ? muzzle.position : turret.position);
         // Nothing fires until the turret is laid within 2.5° on both axes.
         bool laid = Mathf.Abs(Mathf.DeltaAngle(tYaw, wantYaw)) < 2.5f && Mathf.Abs(tElev - wantElev) < 2.5f;
         if (!laid || dist > maxRange) return;
-        UnityEngine.Rigidbody rig = target.data != null ? target.data.mainRig : null;
+        Rigidbody rig = target.data != null ? target.data.mainRig : null;
         // Missiles go only at ground vehicles beyond 25 m, or 45 m when gun-launched. A
         // gun-launched missile follows the cannon timing and then waits 16 s.
         if (tgtIsMech && atgm != null && towT >= 0.99f && Time.time >= towReady && dist > (gunLaunched ? 45f : 25f) && !Targets.IsAir(target)) {
@@ -491,12 +491,12 @@ public class IFV : MonoBehaviour {
             }
         }
     }
-    void FireShell(GameObject shell, UnityEngine.Vector3 aim) {
-        UnityEngine.Vector3 p = muzzle.position;
-        UnityEngine.Vector3 v = Ordnance.Lob(p, aim, shellSpeed, 4f, false);
+    void FireShell(GameObject shell, Vector3 aim) {
+        Vector3 p = muzzle.position;
+        Vector3 v = Ordnance.Lob(p, aim, shellSpeed, 4f, false);
         // Spread in degrees grows with speed: 0.4° when stopped, 1.9° at 6 m/s or more.
         float disp = 0.4f + Mathf.Min(Mathf.Abs(vel), 6f) * 0.25f;
-        v = UnityEngine.Quaternion.Euler(UnityEngine.Random.Range(-disp, disp), UnityEngine.Random.Range(-disp, disp), 0f) * v;
+        v = Quaternion.Euler(UnityEngine.Random.Range(-disp, disp), UnityEngine.Random.Range(-disp, disp), 0f) * v;
         if (heavy) TankBlast(p, v.normalized);
         Ordnance o = Ordnance.Spawn(shell, p + v.normalized * 0.2f, v, unit.Team, unit);
         o.gravity = 4f;
@@ -507,18 +507,18 @@ public class IFV : MonoBehaviour {
         // A "stub" casing is thrown up and back. Any other casing goes out to the right.
         if (!string.IsNullOrEmpty(casing) && turret != null) {
             if (casing == "stub")
-                Casings.Eject(casing, turret.TransformPoint(new UnityEngine.Vector3(0.3f, 0.9f, -1.6f)),
+                Casings.Eject(casing, turret.TransformPoint(new Vector3(0.3f, 0.9f, -1.6f)),
                               turret.up * 2.5f - turret.forward * 2.5f + turret.right * 0.6f);
             else
-                Casings.Eject(casing, turret.TransformPoint(new UnityEngine.Vector3(0.55f, 0.6f, 0.2f)),
+                Casings.Eject(casing, turret.TransformPoint(new Vector3(0.55f, 0.6f, 0.2f)),
                               turret.right * 3f + turret.up * 1.5f);
         }
         FX.Muzzle(p, v.normalized, 2.6f);
-        FX.Puff(p, v.normalized * 2f, 0.35f, new UnityEngine.Color(0.78f, 0.76f, 0.72f, 0.5f), 2);
+        FX.Puff(p, v.normalized * 2f, 0.35f, new Color(0.78f, 0.76f, 0.72f, 0.5f), 2);
     }
-    void FireTOW(Unit t, UnityEngine.Vector3 aim) {
-        UnityEngine.Vector3 p = towMuzzle != null ? towMuzzle.position : muzzle.position;
-        UnityEngine.Vector3 v = (aim - p).normalized;
+    void FireTOW(Unit t, Vector3 aim) {
+        Vector3 p = towMuzzle != null ? towMuzzle.position : muzzle.position;
+        Vector3 v = (aim - p).normalized;
         Ordnance o = Ordnance.Spawn(atgm, p + v * 0.4f, v * 35f, unit.Team, unit);
         o.target = t.data != null && t.data.mainRig != null ? t.data.mainRig.transform : t.transform;
         // Blocks the next missile for 9 s. A gun-launched shot lengthens this to 16 s afterwards.
@@ -526,22 +526,22 @@ public class IFV : MonoBehaviour {
         Missiles++;
         Sounds.Play("TOWLaunch", p, 1f, UnityEngine.Random.Range(0.96f, 1.04f));
         FX.Muzzle(p, v, 2f);
-        FX.Puff(p - v * 1.2f, -v * 5f, 0.7f, new UnityEngine.Color(0.85f, 0.84f, 0.8f, 0.65f), 8);
+        FX.Puff(p - v * 1.2f, -v * 5f, 0.7f, new Color(0.85f, 0.84f, 0.8f, 0.65f), 8);
     }
     void Animate(float dt) {
         // A full door swing takes 1.3 s, eased by SmoothStep.
         doorT = Mathf.MoveTowards(doorT, doorWant, dt / 1.3f);
         float da = Mathf.SmoothStep(0f, 1f, doorT);
-        if (ramp != null) ramp.localRotation = UnityEngine.Quaternion.Euler(rampOpen * da, 0f, 0f);
-        if (doorLT != null) doorLT.localRotation = UnityEngine.Quaternion.Euler(0f, doorLTAng * da, 0f);
-        if (doorRT != null) doorRT.localRotation = UnityEngine.Quaternion.Euler(0f, doorRTAng * da, 0f);
-        if (doorLB != null) doorLB.localRotation = UnityEngine.Quaternion.Euler(0f, 0f, doorLBAng * da);
-        if (doorRB != null) doorRB.localRotation = UnityEngine.Quaternion.Euler(0f, 0f, doorRBAng * da);
-        if (tow != null) tow.localRotation = UnityEngine.Quaternion.Euler(0f, 0f, towStow * (1f - Mathf.SmoothStep(0f, 1f, towT)));
+        if (ramp != null) ramp.localRotation = Quaternion.Euler(rampOpen * da, 0f, 0f);
+        if (doorLT != null) doorLT.localRotation = Quaternion.Euler(0f, doorLTAng * da, 0f);
+        if (doorRT != null) doorRT.localRotation = Quaternion.Euler(0f, doorRTAng * da, 0f);
+        if (doorLB != null) doorLB.localRotation = Quaternion.Euler(0f, 0f, doorLBAng * da);
+        if (doorRB != null) doorRB.localRotation = Quaternion.Euler(0f, 0f, doorRBAng * da);
+        if (tow != null) tow.localRotation = Quaternion.Euler(0f, 0f, towStow * (1f - Mathf.SmoothStep(0f, 1f, towT)));
         // Wheel spin is distance over radius: vel 7, dt 0.02 and radius 0.5 give about 16° per
         // step.
         float spin = vel * dt / Mathf.Max(0.1f, wheelRadius) * Mathf.Rad2Deg;
-        foreach (UnityEngine.Transform w in wheels) if (w != null) w.Rotate(UnityEngine.Vector3.right, spin, Space.Self);
+        foreach (Transform w in wheels) if (w != null) w.Rotate(Vector3.right, spin, Space.Self);
     }
     void Effects(float dt) {
         float mv = Mathf.Clamp01(Mathf.Abs(vel) / Mathf.Max(1f, speed));
@@ -549,10 +549,10 @@ public class IFV : MonoBehaviour {
         smokeT -= dt;
         if (smokeT <= 0f) {
             smokeT = 0.12f;
-            UnityEngine.Vector3 p = transform.TransformPoint(exhaust);
+            Vector3 p = transform.TransformPoint(exhaust);
             // Exhaust drifts toward its own side. The 0.001 sends an x of zero to the right.
-            FX.Engine(p, UnityEngine.Vector3.up * 1.2f + transform.right * Mathf.Sign(exhaust.x + 0.001f) * 0.8f, 0.35f + 0.35f * mv,
-                      new UnityEngine.Color(0.16f, 0.16f, 0.15f, 0.25f + 0.35f * mv));
+            FX.Engine(p, Vector3.up * 1.2f + transform.right * Mathf.Sign(exhaust.x + 0.001f) * 0.8f, 0.35f + 0.35f * mv,
+                      new Color(0.16f, 0.16f, 0.15f, 0.25f + 0.35f * mv));
         }
     }
     /// <summary>
@@ -575,18 +575,18 @@ public class IFV : MonoBehaviour {
         try { if (m != null && fall != null) fall.Invoke(m, null); } catch (Exception e) { Plugin.Log.LogWarning("dismount: " + e.Message); }
         // outCount persists across calls, so each rider gets a different exit spot.
         int idx = outCount++;
-        UnityEngine.Vector3 s;
+        Vector3 s;
         if (sideExits) {
             bool side = (idx % 2 == 0);
             // Side exits alternate A and B, and every two riders the offset steps through -0.7, 0
             // and 0.7 along z. Rider 2 exits at A with offset 0.
-            s = (side ? exitA : exitB) + new UnityEngine.Vector3(0f, 0f, ((idx / 2) % 3 - 1) * 0.7f);
-            u.gameObject.AddComponent<Dismount>().Begin(u, pose, transform.TransformPoint(s), transform.TransformDirection(new UnityEngine.Vector3(Mathf.Sign(s.x), 0f, 0.3f)));
+            s = (side ? exitA : exitB) + new Vector3(0f, 0f, ((idx / 2) % 3 - 1) * 0.7f);
+            u.gameObject.AddComponent<Dismount>().Begin(u, pose, transform.TransformPoint(s), transform.TransformDirection(new Vector3(Mathf.Sign(s.x), 0f, 0.3f)));
         } else {
             // Rear exits form rows of three, 0.8 apart, each row 0.7 further back. Rider 4 lands
             // at x 0, z -0.7.
-            s = exitA + new UnityEngine.Vector3(((idx % 3) - 1) * 0.8f, 0f, -(idx / 3) * 0.7f);
-            u.gameObject.AddComponent<Dismount>().Begin(u, pose, transform.TransformPoint(s), transform.TransformDirection(new UnityEngine.Vector3((idx % 3 - 1) * 0.3f, 0f, -1f)));
+            s = exitA + new Vector3(((idx % 3) - 1) * 0.8f, 0f, -(idx / 3) * 0.7f);
+            u.gameObject.AddComponent<Dismount>().Begin(u, pose, transform.TransformPoint(s), transform.TransformDirection(new Vector3((idx % 3 - 1) * 0.3f, 0f, -1f)));
         }
         Dismounted++;
         return true;
@@ -599,7 +599,7 @@ public class IFV : MonoBehaviour {
     void Die() {
         dead = true;
         Destroyed++;
-        UnityEngine.Vector3 c = transform.TransformPoint(new UnityEngine.Vector3(0f, 1.2f, 0f));
+        Vector3 c = transform.TransformPoint(new Vector3(0f, 1.2f, 0f));
         Boom.Explode(c, 4.5f, 140f, 8f, unit.Team, null, 30f, "ExplL", 2.6f);
         // Riders still aboard, boarded passengers and the ring gunner included, die with the
         // hull. Those already released survive.
@@ -611,21 +611,21 @@ public class IFV : MonoBehaviour {
             foreach (Material m in r.materials)
                 if (m != null && m.HasProperty("_Color")) m.color = m.color * 0.25f;
         if (engine != null) engine.Stop();
-        if (turret != null) turret.localRotation = UnityEngine.Quaternion.Euler(
+        if (turret != null) turret.localRotation = Quaternion.Euler(
             UnityEngine.Random.Range(-6f, 6f), tYaw + UnityEngine.Random.Range(-25f, 25f), UnityEngine.Random.Range(-4f, 4f));
     }
     /// <summary>
     /// Burns for 50 s, with denser, larger fire for the first 12 s.
     /// </summary>
     void Burn(float dt) {
-        if (rb != null) { rb.isKinematic = true; rb.velocity = UnityEngine.Vector3.zero; }
+        if (rb != null) { rb.isKinematic = true; rb.velocity = Vector3.zero; }
         burnT += dt;
         if (burnT > 50f) return;
         smokeT -= dt;
         if (smokeT > 0f) return;
         smokeT = burnT < 12f ? 0.07f : 0.16f;
         float big = burnT < 12f ? 1.1f : 0.8f;
-        FX.FireTick(transform.TransformPoint(new UnityEngine.Vector3(UnityEngine.Random.Range(-0.6f, 0.6f), 1.8f, UnityEngine.Random.Range(-1f, 1f))), big);
+        FX.FireTick(transform.TransformPoint(new Vector3(UnityEngine.Random.Range(-0.6f, 0.6f), 1.8f, UnityEngine.Random.Range(-1f, 1f))), big);
     }
 }
 

@@ -350,13 +350,13 @@ namespace ModernWarfare
 
     /// <summary>A hand weapon fixed to a mount: its physics, colliders and holding are turned off,
     /// its barrel is aligned with the mount, and it fires only when told to.</summary>
-    public class MountedGun : UnityEngine.MonoBehaviour
+    public class MountedGun : MonoBehaviour
     {
         public string weapon;                   // base-gun key
-        public UnityEngine.Transform mount;
+        public Transform mount;
 
         RangeWeapon rw;
-        UnityEngine.Transform shoot;
+        Transform shoot;
         float next;
         public float lastFired = -10f;
 
@@ -367,15 +367,15 @@ namespace ModernWarfare
             // Without a mount or weapon, rw stays null, so Ready is false and Fire always returns
             // false.
             if (mount == null || weapon == null) return;
-            UnityEngine.GameObject prefab;
+            GameObject prefab;
             if (!Weapons.All.TryGetValue(weapon, out prefab)) return;
 
             var go = UnityEngine.Object.Instantiate(prefab, mount.position, mount.rotation);
             // Kinematic, so it stays where the mount puts it.
-            var rb = go.GetComponent<UnityEngine.Rigidbody>();
+            var rb = go.GetComponent<Rigidbody>();
             if (rb != null) { rb.isKinematic = true; rb.detectCollisions = false; rb.useGravity = false; }
             // Its colliders would shove the vehicle it sits on.
-            foreach (var col in go.GetComponentsInChildren<UnityEngine.Collider>(true)) col.enabled = false;
+            foreach (var col in go.GetComponentsInChildren<Collider>(true)) col.enabled = false;
 
             var hold = go.GetComponent<Holdable>();
             if (hold != null) hold.enabled = false;
@@ -394,8 +394,8 @@ namespace ModernWarfare
         }
 
         public RangeWeapon Weapon { get { return rw; } }
-        public bool Ready { get { return rw != null && UnityEngine.Time.time >= next; } }
-        public UnityEngine.Vector3 Muzzle { get { return shoot != null ? shoot.position : (mount != null ? mount.position : transform.position); } }
+        public bool Ready { get { return rw != null && Time.time >= next; } }
+        public Vector3 Muzzle { get { return shoot != null ? shoot.position : (mount != null ? mount.position : transform.position); } }
         /// <summary>
         /// 60 is used until a RangeWeapon is found.
         /// </summary>
@@ -403,13 +403,13 @@ namespace ModernWarfare
 
         /// <summary>Fire, if the cooldown allows. Call only when the targeting logic has the barrel
         /// on target.</summary>
-        public bool Fire(UnityEngine.Vector3 targetPos, UnityEngine.Rigidbody targetRig, UnityEngine.Vector3 dir)
+        public bool Fire(Vector3 targetPos, Rigidbody targetRig, Vector3 dir)
         {
             if (!Ready) return false;
             // The cooldown is set before Attack, so a throwing Attack still uses up the shot and
             // Fire still returns true. The 0.05 s floor caps firing at 20 shots a second.
-            next = UnityEngine.Time.time + UnityEngine.Mathf.Max(0.05f, rw.internalCooldown);
-            lastFired = UnityEngine.Time.time;
+            next = Time.time + Mathf.Max(0.05f, rw.internalCooldown);
+            lastFired = Time.time;
             try { rw.Attack(targetPos, targetRig, dir.normalized, false); }
             catch (System.Exception e) { Plugin.Log.LogWarning("mounted gun " + weapon + ": " + e.Message); }
             return true;
