@@ -170,28 +170,28 @@ public class Tactics : MonoBehaviour
     private void CoverFlank()
     {
         if (flankTarget == null || !Targets.Alive(flankTarget) || state == ProneState) return;
-        var gun2 = Gun();
-        if (gun2 == null || Time.time < nextShot) return;
+        var gun = Gun();
+        if (gun == null || Time.time < nextShot) return;
         Vector3 fe = Targets.Pos(flankTarget) + Vector3.up * 0.25f;
         Vector3 fto = fe - data.hip.position;
-        if (fto.magnitude > gun2.maxRange) return;
+        if (fto.magnitude > gun.maxRange) return;
         bool coverReloading = false;
         // If the reloading flag cannot be read it counts as not reloading.
-        try { coverReloading = R.Get<bool>(gun2, "reloading"); } catch { }
+        try { coverReloading = R.Get<bool>(gun, "reloading"); } catch { }
         if (coverReloading) { nextShot = Time.time + 0.3f; return; }
-        if (shoot == null || !shoot.IsChildOf(gun2.transform))
+        if (shoot == null || !shoot.IsChildOf(gun.transform))
         {
-            var sp = gun2.GetComponentInChildren<ShootPosition>(true);
-            shoot = sp != null ? sp.transform : gun2.transform;
+            var sp = gun.GetComponentInChildren<ShootPosition>(true);
+            shoot = sp != null ? sp.transform : gun.transform;
         }
         var ftor = data.torso != null ? data.torso.GetComponent<Rigidbody>() : null;
         var fmg = fe - data.hip.position; fmg.y = 0;
         if (ftor != null && !ftor.isKinematic)
             ftor.AddTorque(Vector3.up * Vector3.SignedAngle(data.torso.forward, fmg, Vector3.up) * 0.04f, ForceMode.VelocityChange);
-        try { gun2.Attack(fe, flankTarget.data.mainRig, (fe - shoot.position).normalized); }
+        try { gun.Attack(fe, flankTarget.data.mainRig, (fe - shoot.position).normalized); }
         catch (Exception e) { Plugin.Log.LogWarning("flank fire: " + e.Message); }
         // Shots come no faster than every 0.3s, stretched by up to 30% at random.
-        nextShot = Time.time + Mathf.Max(0.3f, gun2.internalCooldown) * UnityEngine.Random.Range(1f, 1.3f);
+        nextShot = Time.time + Mathf.Max(0.3f, gun.internalCooldown) * UnityEngine.Random.Range(1f, 1.3f);
     }
 
     private RangeWeapon Gun()
