@@ -116,8 +116,8 @@ namespace ModernWarfare
             GameObject launcher = null;
             if (AssetLib.Has("SMAW"))
             {
-                var gs3 = new GunSpec { Key = "SMAW", Display = "Mk 153 SMAW (HEAA)", Sound = "RPGLaunch", Projectile = bullets["9mm"], Burst = 1, Cooldown = 6.5f, Mag = 1, Reload = 0f, Spread = 1.0f, Range = 60f, ShootRecoil = 7.0f, TorsoRecoil = 4.0f, Mass = 9.0f, LeftHandZ = 0.2f, RightHandZ = -0.04f, Cost = 700 };
-                launcher = Weapons.LauncherWeapon(gs3, new LauncherCfg { Visual = Content.Ord["SMAW"], Speed = 75f, Gravity = 3.0f, PreferVehicles = true, Sound = "RPGLaunch", Backblast = 1.2f });
+                var smawSpec = new GunSpec { Key = "SMAW", Display = "Mk 153 SMAW (HEAA)", Sound = "RPGLaunch", Projectile = bullets["9mm"], Burst = 1, Cooldown = 6.5f, Mag = 1, Reload = 0f, Spread = 1.0f, Range = 60f, ShootRecoil = 7.0f, TorsoRecoil = 4.0f, Mass = 9.0f, LeftHandZ = 0.2f, RightHandZ = -0.04f, Cost = 700 };
+                launcher = Weapons.LauncherWeapon(smawSpec, new LauncherCfg { Visual = Content.Ord["SMAW"], Speed = 75f, Gravity = 3.0f, PreferVehicles = true, Sound = "RPGLaunch", Backblast = 1.2f });
             }
 
             var armR = new ArmorSpec { helmet = 1.7f, helmetCover = 0.75f, plates = 3.6f, plateCover = 0.62f, soft = 1.55f, blast = 0.80f };
