@@ -845,17 +845,17 @@ namespace ModernWarfare
             hf.atgmL = Mounted(bas, atgm, g.transform.FindDeep("MuzzleATGML"));
             hf.atgmR = Mounted(bas, atgm, g.transform.FindDeep("MuzzleATGMR"));
             var yaw = g.transform.FindDeep("ChinYaw");
-            var gun2 = g.transform.FindDeep("ChinGun");
+            var chinGun = g.transform.FindDeep("ChinGun");
             var tadsYaw = g.transform.FindDeep("TadsYaw");
             var tadsGun = g.transform.FindDeep("TadsBall");
             // Rocket and missile mounts stay in place even when this returns null.
-            if (yaw == null || gun2 == null) return null;
+            if (yaw == null || chinGun == null) return null;
             // The gun elevates inside its yaw carrier; the sight ball likewise.
-            gun2.SetParent(yaw, true);
+            chinGun.SetParent(yaw, true);
             if (tadsYaw != null && tadsGun != null) tadsGun.SetParent(tadsYaw, true);
             // The chin gun reuses the door-gun aimer, worked from seat 1.
             var dg = bas.gameObject.AddComponent<DoorGun>();
-            dg.seat = 1; dg.yawPart = yaw; dg.pitchPart = gun2;
+            dg.seat = 1; dg.yawPart = yaw; dg.pitchPart = chinGun;
             dg.yaw2 = tadsYaw; dg.pitch2 = tadsGun;
             dg.mg = Mounted(bas, gun, g.transform.FindDeep("ChinMuzzle"));
             // The gun traverses 110 to either side of the nose and elevates between -60 and 10.
