@@ -51,16 +51,9 @@ namespace ModernWarfare
                 if ((tPos - origin).magnitude < cfg.MinRange) { Diag("target inside minimum range"); return; }
 
                 Vector3 vel;
-                if (cfg.TopAttack)
+                if (cfg.TopAttack || cfg.Guided)
                 {
-                    Vector3 flat = tPos - origin; flat.y = 0;
-                    // Climbs at a fixed 20 degrees along the flat bearing to the target, whatever
-                    // the height difference.
-                    vel = (flat.normalized * Mathf.Cos(20f * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(20f * Mathf.Deg2Rad)) * cfg.Speed;
-                }
-                else if (cfg.Guided)
-                {
-                    vel = (tPos + Vector3.up * 1.0f - origin).normalized * cfg.Speed;
+                    vel = HomingLaunch(origin, tPos);
                 }
                 else if (cfg.Lob)
                 {
@@ -111,10 +104,8 @@ namespace ModernWarfare
                 Transform muzzle = MuzzleT();
                 Vector3 off = cfg.TubeOffsets != null && i < cfg.TubeOffsets.Length ? cfg.TubeOffsets[i] : Vector3.zero;
                 Vector3 from = (muzzle != null ? muzzle.position : transform.position + transform.forward) + transform.TransformVector(off);
-                Vector3 flat = tgt.position - from; flat.y = 0;
                 // Top-attack and guided rounds launch and home as the first round does.
-                Vector3 vel = cfg.TopAttack ? (flat.normalized * Mathf.Cos(20f * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(20f * Mathf.Deg2Rad)) * cfg.Speed
-                    : cfg.Guided ? (tgt.position + Vector3.up * 1.0f - from).normalized * cfg.Speed
+                Vector3 vel = cfg.TopAttack || cfg.Guided ? HomingLaunch(from, tgt.position)
                     : Ordnance.Lob(from, tgt.position, cfg.Speed, cfg.Gravity, false);
                 vel = Quaternion.Euler(Random.Range(-spread, spread), Random.Range(-spread, spread), 0) * vel;
                 Ordnance o = Ordnance.Spawn(cfg.Visual, from + vel.normalized * 0.3f, vel, self.Team, self);
@@ -126,6 +117,18 @@ namespace ModernWarfare
                 if (cfg.Backblast > 0) FX.Puff(from - vel.normalized * 1.2f, -vel.normalized * 3f, 0.4f * cfg.Backblast, new Color(0.8f, 0.78f, 0.74f, 0.6f), 4);
             }
             inSalvo = false;
+        }
+
+        /// <summary>
+        /// Launch velocity of a top-attack or guided round. Top-attack climbs at a fixed 20 degrees
+        /// along the flat bearing to the target, whatever the height difference; guided flies
+        /// straight at a point 1 m above it.
+        /// </summary>
+        private Vector3 HomingLaunch(Vector3 from, Vector3 tPos)
+        {
+            if (!cfg.TopAttack) return (tPos + Vector3.up * 1.0f - from).normalized * cfg.Speed;
+            Vector3 flat = tPos - from; flat.y = 0;
+            return (flat.normalized * Mathf.Cos(20f * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(20f * Mathf.Deg2Rad)) * cfg.Speed;
         }
 
         /// <summary>
